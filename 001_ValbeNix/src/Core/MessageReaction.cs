@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public sealed record MessageReaction(string Key, int Count, bool Mine);

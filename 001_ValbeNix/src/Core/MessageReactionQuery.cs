@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public sealed record MessageReactionQuery(List<Guid> MessageIds, ImageDiscussionContext ImageDiscussion = null);

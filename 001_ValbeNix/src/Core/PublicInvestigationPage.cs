@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public record PublicInvestigationPage(List<PublicInvestigationMessage> Items, long Oldest, long Newest, bool HasMore);

@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public record QueuedSendCancellation(Guid To);

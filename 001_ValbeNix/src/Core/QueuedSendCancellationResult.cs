@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public record QueuedSendCancellationResult(bool Delivered);

@@ -1,0 +1,149 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Valbenix;
+
+/// <summary>
+/// Public profile for a user account as visible to the rest of
+/// the community. Deliberately narrow: email, roles, and
+/// timestamps never travel on this shape, because the profile
+/// page is fetchable by anyone with an account and shouldn't
+/// double as an email-harvesting tool.
+///
+/// Kept as a record so equality is structural — two profiles
+/// with the same content compare equal.
+/// </summary>
+public record UserProfile(
+    /// <summary>The user's primary key (UserInfo.UserGuid).</summary>
+    Guid UserGuid,
+    /// <summary>Login / display username.</summary>
+    string Username,
+    /// <summary>Avatar image URL; null renders the client default.</summary>
+    string? Avatar,
+    /// <summary>Free-text biography; null renders an empty bio section.</summary>
+    string? Bio,
+    /// <summary>UTC ISO 8601 timestamp the account was created.</summary>
+    string CreatedUtc);
+/// <summary>
+/// Payload for <c>POST /users/moderators</c>. Only
+/// <paramref name="IsModerator"/>=true is meaningful on this
+/// route; the demotion path rides on its own DELETE verb so the
+/// REST shape can't drift into ambiguous overloads.
+/// </summary>
+/// <param name="Username">Account to promote.</param>
+/// <param name="IsModerator">Must be <c>true</c>; other values return 400.</param>
+public record ModeratorCapability(
+    [Required][StringLength(30, MinimumLength = 4)] string Username,
+    [Required] bool IsModerator);
+
+/// <summary>
+/// Payload for <c>PATCH /users/profiles</c>. Every field is
+/// optional — PATCH means "change what you send, leave the
+/// rest". A username change re-signs the session token so
+/// the user isn't silently logged out mid-session.
+/// </summary>
+/// <param name="NewUsername">New username, null to leave unchanged.</param>
+/// <param name="NewEmail">New email, null to leave unchanged.</param>
+/// <param name="NewAvatar">New avatar URL, null to leave unchanged.</param>
+/// <param name="NewBio">New bio, null to leave unchanged.</param>
+public record ProfileUpdate(
+    [StringLength(30, MinimumLength = 4)] string? NewUsername,
+    [EmailAddress][MaxLength(254)] string? NewEmail,
+    [MaxLength(2048)] string? NewAvatar,
+    [MaxLength(512)] string? NewBio);
+/// <summary>
+/// Payload for <c>POST /users/moderators/welcome-change</c>.
+/// Status is "approved" (the off-staff user's profile gets the
+/// Welcome Moderator badge) or "denied" (the flag on their
+/// user_info row clears instead).
+/// </summary>
+/// <param name="Status">Must be "approved" or "denied"; other values return 400.</param>
+public record MemberWelcomeChange(
+    [Required][RegularExpression("approved|denied")] string Status);
+
+/// <summary>
+/// Payload for <c>POST /moderation/mutes</c>. Open-ended on
+/// purpose: a mute is active until a moderator lifts it or the
+/// optional <paramref name="DurationMinutes"/> deadline passes.
+/// ReportId is optional context — the source a moderator muted
+/// off of — and, when it references a PostReport, drives that
+/// report's Completed flag.
+/// </summary>
+/// <param name="DurationMinutes">Optional duration in minutes; null means no expiry.</param>
+/// <param name="Reason">Optional moderator note explaining the mute.</param>
+/// <param name="ReportId">Optional report UUID that triggered the mute.</param>
+public record AccountMuteRequest(
+    int? DurationMinutes,
+    string? Reason,
+    Guid? ReportId = null);
+/// <summary>
+/// Payload for granting or rescinding the auditor capability.
+/// The HTTP verb on the route decides the direction — POST
+/// grants, DELETE rescinds — so the payload only needs to name
+/// the direction boolean, mirroring ModeratorCapability's
+/// shape.
+/// </summary>
+/// <param name="IsAuditor"><c>true</c> grants, <c>false</c> rescinds.</param>
+public record AuditorRoleChange(bool IsAuditor);
+
+/// <summary>
+/// Response body after toggling the auditor capability on a target user.
+/// </summary>
+/// <param name="IsAuditor">Reflects whether the target has the auditor capability after the call.</param>
+public record AuditorCapability(bool IsAuditor);
+/// <summary>
+/// One row of the access audit log: who did what, to whom,
+/// when. TargetId is nullable — some actions don't have a
+/// meaningful target to point at, so the log still records the
+/// attempt without one.
+///
+/// Carries optional derived context pulled from the payloads
+/// at read time, so callers don't have to parse the audit
+/// details themselves:
+///
+/// <para><see cref="ReportId"/> names the report the audit row
+/// refers to, when there is one.</para>
+///
+/// <para><see cref="MessageId"/> names the message the audit
+/// row refers to, when there is one.</para>
+///
+/// <para><see cref="ReportExists"/> tells whether the report
+/// the row refers to still exists.</para>
+///
+/// <para><see cref="MessageRevision"/> is the message's
+/// revision counter at the moment the action was recorded;
+/// null where the action has none.</para>
+///
+/// <para><see cref="ResourceType"/> and <see cref="ResourceId"/>
+/// optionally name the kind and id of the resource the action
+/// touched.</para>
+/// </summary>
+public record AccessAuditEntry(
+    long Id,
+    Guid ActorId,
+    string ActorUsername,
+    Guid? TargetId,
+    string Action,
+    DateTime AtUtc,
+    Guid? ReportId,
+    Guid? MessageId,
+    bool ReportExists,
+    int? MessageRevision = null,
+    string? ResourceType = null,
+    Guid? ResourceId = null);
+/// <summary>
+/// Payload for marking a report as under investigation. The
+/// report's UUID — not its per-thread sequential Id — is the
+/// only identifier the client-side grid knows, since PostReport
+/// rows are global across all forums.
+/// </summary>
+public record InvestigationStart(Guid ReportId);
+
+/// <summary>
+/// Payload for closing out an investigation with the two-line
+/// "opinion" log a moderator writes: what they did (WhatIDid)
+/// and why they did it (Why).
+/// </summary>
+public record InvestigationFinish(
+    Guid ReportId,
+    string WhatIDid,
+    string Why);

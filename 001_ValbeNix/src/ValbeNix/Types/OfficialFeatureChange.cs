@@ -1,0 +1,5 @@
+namespace Valbenix;
+
+public record OfficialFeatureChange(
+    OfficialFeature Feature,
+    long Revision);

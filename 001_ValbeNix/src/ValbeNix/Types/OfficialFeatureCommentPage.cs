@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Valbenix;
+
+public record OfficialFeatureCommentPage(
+    List<OfficialFeatureComment> Items,
+    long Next,
+    bool HasMore,
+    int Total);

@@ -1,0 +1,7 @@
+using System;
+
+namespace Valbenix;
+
+public record OfficialFeatureReleaseItem(
+    Guid Id,
+    long ExpectedRevision);

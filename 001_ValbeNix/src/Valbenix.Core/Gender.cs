@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public record GenderSharingRequest(Guid FriendId, string DisplayName, long Revision);

@@ -1,0 +1,4 @@
+namespace Valbenix;
+
+public record ConversationNotificationChoice(
+    string Mode = "All");

@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public record MentionCandidate(Guid UserId, string Username, string DisplayName);

@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public record Credentials(string Username, string Password);

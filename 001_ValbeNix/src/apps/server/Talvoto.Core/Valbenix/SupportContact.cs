@@ -1,0 +1,5 @@
+using System;
+
+namespace Valbenix;
+
+public record SupportContact(Guid? UserId);

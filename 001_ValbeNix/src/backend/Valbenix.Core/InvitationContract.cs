@@ -1,0 +1,3 @@
+namespace Valbenix;
+
+public sealed record PendingInvitation(Guid Id, string Email, DateTime ExpiresAt);

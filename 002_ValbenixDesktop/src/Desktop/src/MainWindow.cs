@@ -1,0 +1,297 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Microsoft.Win32;
+
+namespace Valbenix.Desktop;
+
+public partial class MainWindow : Window
+{
+    private static TextBlock AdminText(string text, bool bold = false) => new()
+    {
+        Text = text,
+        TextWrapping = TextWrapping.Wrap,
+        FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+        Margin = new Thickness(0, 3, 0, 6)
+    };
+
+    private static Border AdminCard(UIElement content) => new()
+    {
+        Child = content,
+        Background = ThemePalette.Brush("Surface"),
+        BorderBrush = ThemePalette.Brush("Border"),
+        BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(14),
+        Padding = new Thickness(12),
+        Margin = new Thickness(0, 0, 0, 10)
+    };
+
+    private void InitializeAccountAdminUI()
+    {
+        var settings = new StackPanel();
+        settings.Children.Add(ScreenHelp.Heading("Account & Password",
+            "Username and display-name changes are recorded with their dates in the host’s moderation audit. Your friends, messages, and account stay with you. Previous usernames remain reserved to you.\n\nChanging your password signs out your other sessions. This session stays signed in.",
+            22));
+        settings.Children.Add(AdminText("Username"));
+        settings.Children.Add(accountUsername);
+        settings.Children.Add(AdminText("3–32 letters, numbers, or underscores. Use the new username the next time you sign in."));
+        var changeUsername = new Button { Content = "Change Username", HorizontalAlignment = HorizontalAlignment.Left };
+        changeUsername.Click += ChangeUsername_Click;
+        settings.Children.Add(changeUsername);
+        settings.Children.Add(new Separator { Margin = new Thickness(0, 14, 0, 14) });
+        settings.Children.Add(AdminText("Display Name"));
+        settings.Children.Add(accountDisplayName);
+        var changeDisplayName = new Button { Content = "Change Display Name", HorizontalAlignment = HorizontalAlignment.Left };
+        changeDisplayName.Click += ChangeDisplayName_Click;
+        settings.Children.Add(changeDisplayName);
+        settings.Children.Add(new Separator { Margin = new Thickness(0, 20, 0, 20) });
+        settings.Children.Add(new TextBlock { Text = "Change Password", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
+        settings.Children.Add(AdminText("Current Password"));
+        settings.Children.Add(currentAccountPassword);
+        settings.Children.Add(AdminText("New Password"));
+        settings.Children.Add(nextAccountPassword);
+        settings.Children.Add(AdminText("8–128 characters, including an uppercase letter, a lowercase letter, and a number. Symbols are optional."));
+        settings.Children.Add(AdminText("Retype New Password"));
+        settings.Children.Add(confirmAccountPassword);
+        var changePassword = new Button { Content = "Change Password", HorizontalAlignment = HorizontalAlignment.Left };
+        changePassword.Click += ChangePassword_Click;
+        settings.Children.Add(changePassword);
+        settings.Children.Add(accountSettingsStatus);
+        SetupAccountSection.Children.Add(settings);
+        InitializeContentPreferencesUI();
+        InitializeUserDevicesUI();
+        InitializeUserBlocksUI();
+
+        var users = new StackPanel { Margin = new Thickness(16), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
+        users.Children.Add(AdminText("Find Users By Username, Display Name Or Email", true));
+        users.Children.Add(adminUserQuery);
+        var findUsers = new Button { Content = "Search Users", HorizontalAlignment = HorizontalAlignment.Left };
+        findUsers.Click += async (_, _) => await LoadAdminUsers(true);
+        users.Children.Add(findUsers);
+        AddAdminIdentityLookup(users, adminUserQuery, () => LoadAdminUsers(true), allowOnlyCurrentHostUsers: false);
+        users.Children.Add(AdminText("Newest Members First · Welcome members who still have a reminder, then mark them welcomed or dismiss the reminder."));
+        users.Children.Add(AdditionalModeratorAccountForm());
+        users.Children.Add(adminUsers);
+        users.Children.Add(adminUsersMore);
+        adminUsersMore.Click += async (_, _) => await LoadAdminUsers(false);
+
+        var messages = new StackPanel { Margin = new Thickness(16), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
+        messages.Children.Add(ScreenHelp.Heading("Search Message Text And Edit History",
+            "Includes retained deleted messages. Sender, recipient and all available revisions are shown. Viewing this history is audited.", 16));
+        messages.Children.Add(AdminText("Person · Username, Display Name, Or Email · Optional"));
+        messages.Children.Add(adminMessageUser);
+        messages.Children.Add(AdminText("Message Text · Optional"));
+        messages.Children.Add(adminMessageQuery);
+        var findMessages = new Button { Content = "Search Messages", HorizontalAlignment = HorizontalAlignment.Left };
+        findMessages.Click += async (_, _) => await LoadAdminMessages(true);
+        messages.Children.Add(findMessages);
+        AddAdminIdentityLookup(messages, adminMessageUser, () => LoadAdminMessages(true), allowOnlyCurrentHostUsers: false);
+        messages.Children.Add(adminMessages);
+        messages.Children.Add(adminMessagesMore);
+        adminMessagesMore.Click += async (_, _) => await LoadAdminMessages(false);
+
+        foreach (var (title, content) in new[] { ("Users", users), ("Messages", messages) })
+        {
+            var item = new TabItem { Header = title, Content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
+            adminSections.Items.Add(item);
+            RegisterAdminBadge(item, title.ToLowerInvariant(), title);
+        }
+        InitializeAdminAccessUI(users);
+        RegisterAdminBadge(adminModerationTab, "admin", "Moderation");
+        RegisterAdminBadge(ConversationTab, "friends", "Messages");
+        InitializeReportsUI();
+        InitializePublicModerationUI();
+        InitializeContributionActivityUI();
+        InitializeUsageDashboard();
+        InitializeAuditorUI();
+        InitializeSharedProfanityManagement();
+        InitializeSafetyManagement();
+        var panel = new DockPanel { Margin = new Thickness(16) };
+        DockPanel.SetDock(adminStatus, Dock.Bottom);
+        panel.Children.Add(adminStatus);
+        panel.Children.Add(adminSections);
+        adminModerationTab.Content = panel;
+        AppView.Items.Add(adminModerationTab);
+        AppView.SelectionChanged += async (_, e) =>
+        {
+            if (!ReferenceEquals(e.Source, AppView) || !ReferenceEquals(AppView.SelectedItem, adminModerationTab)
+                || adminUsers.Children.Count != 0 || !IsFeatureRequestOwner(account)) return;
+            await LoadAdminUsers(true);
+        };
+        adminSections.SelectionChanged += async (_, e) =>
+        {
+            if (!ReferenceEquals(e.Source, adminSections) || !IsFeatureRequestOwner(account)) return;
+            if (adminSections.SelectedIndex == 1 && adminMessages.Children.Count == 0)
+                await LoadAdminMessages(true);
+        };
+    }
+
+    private void ResetAccountAdminUI()
+    {
+        ResetUserDevicesUI();
+        ResetUserBlocksUI();
+        adminIdentitySelections.Clear();
+        contributionWindow?.Close();
+        ResetContributionActivity();
+        ResetUsageDashboard();
+        ResetSharedProfanityManagement();
+        ResetSafetyManagement();
+        ResetAdminAccessUI();
+        ResetAdminBadges();
+        ResetReportsUI();
+        ResetPublicModerationUI();
+        adminModeratorRole.IsEnabled = false;
+        ResetContentAgreement();
+        contentPreferencesSaving = false;
+        InvalidateContentPreferences();
+        RefreshAttachmentComposer();
+        usersGeneration++; messagesGeneration++; auditGeneration++;
+        usersLoading = messagesLoading = auditLoading = false;
+        adminModerationTab.Visibility = IsFeatureRequestOwner(account) ? Visibility.Visible : Visibility.Collapsed;
+        ResetAuditorUI();
+        if (!IsFeatureRequestOwner(account) && ReferenceEquals(AppView.SelectedItem, adminModerationTab))
+            AppView.SelectedItem = ConversationTab;
+        accountUsername.Text = account?.Username ?? "";
+        accountDisplayName.Text = account?.DisplayName ?? "";
+        currentAccountPassword.Clear(); nextAccountPassword.Clear(); confirmAccountPassword.Clear();
+        accountSettingsStatus.Text = "";
+        adminUsers.Children.Clear(); adminMessages.Children.Clear(); adminAudit.Children.Clear();
+        adminBanReason.Clear(); adminUserQuery.Clear(); adminMessageQuery.Clear(); adminMessageUser.Clear();
+        selectedAdminUser = null; adminSelectedUser.Text = "Select a user to manage their account.";
+        adminStatus.Text = ""; usersAfter = messagesAfter = auditAfter = 0;
+        adminUsersMore.Visibility = adminMessagesMore.Visibility = adminAuditMore.Visibility = Visibility.Collapsed;
+        adminBan.IsEnabled = adminUnban.IsEnabled = false;
+    }
+
+    private async void ChangeUsername_Click(object sender, RoutedEventArgs e)
+    {
+        var owner = account;
+        if (owner is null || api is not { } client || sender is not Button button) return;
+        var requested = accountUsername.Text.Trim();
+        if (!System.Text.RegularExpressions.Regex.IsMatch(requested, "^[A-Za-z0-9_]{3,32}$")) { accountSettingsStatus.Text = "Use 3–32 letters, numbers, or underscores."; return; }
+        button.IsEnabled = false; accountSettingsStatus.Text = "Saving username…";
+        try
+        {
+            var changed = await client.Post<UsernameChange>("api/profile/username", new UsernameChange(requested));
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return;
+            account = account with { Username = changed.Username };
+            accountUsername.Text = changed.Username;
+            RefreshDirectChatPopouts();
+            RefreshOwnProfileAfterChange();
+            LoginUsername.Text = changed.Username;
+            try
+            {
+                LoginPreferences.Rename(Guid.Parse(client.StorageScope), owner.Username, changed.Username);
+                accountSettingsStatus.Text = "Username changed. Your friends, messages, and account are unchanged.";
+            }
+            catch
+            {
+                accountSettingsStatus.Text = $"Username changed, but this PC could not update your remembered login. Use {changed.Username} next time you sign in.";
+            }
+        }
+        catch (Exception ex) { if (account?.UserId == owner.UserId && ReferenceEquals(api, client)) accountSettingsStatus.Text = Friendly(ex); }
+        finally { button.IsEnabled = true; }
+    }
+
+    private async void ChangeDisplayName_Click(object sender, RoutedEventArgs e)
+    {
+        var owner = account;
+        if (owner is null || api is not { } client || sender is not Button button) return;
+        var requested = accountDisplayName.Text.Trim();
+        if (requested is not { Length: >= 1 and <= 32 }) { accountSettingsStatus.Text = "Enter a display name of 1–32 characters."; return; }
+        button.IsEnabled = false; accountSettingsStatus.Text = "Saving display name…";
+        try
+        {
+            var changed = await client.Post<DisplayNameChange>("api/profile/display-name", new DisplayNameChange(requested));
+            requested = changed.DisplayName;
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return;
+            account = account with { DisplayName = requested };
+            ConnectionStatus.Text = $"● Connected · {requested}";
+            accountDisplayName.Text = requested;
+            RefreshOwnProfileAfterChange();
+            accountSettingsStatus.Text = "Display name changed. The previous and new names were recorded in the host audit.";
+            conversationSignature = "";
+            RefreshHistory();
+        }
+        catch (Exception ex) { if (account?.UserId == owner.UserId && ReferenceEquals(api, client)) accountSettingsStatus.Text = Friendly(ex); }
+        finally { button.IsEnabled = true; }
+    }
+
+    private async void ChangePassword_Click(object sender, RoutedEventArgs e)
+    {
+        var owner = account;
+        if (owner is null || api is not { } client || sender is not Button button) return;
+        var current = currentAccountPassword.Password;
+        var next = nextAccountPassword.Password;
+        if (next != confirmAccountPassword.Password) { accountSettingsStatus.Text = "The new passwords do not match."; return; }
+        if (next.Length is < 8 or > 128 || !next.Any(char.IsUpper) || !next.Any(char.IsLower) || !next.Any(char.IsDigit))
+        { accountSettingsStatus.Text = "Use 8–128 characters with uppercase, lowercase and a number."; return; }
+        if (string.IsNullOrEmpty(current)) { accountSettingsStatus.Text = "Enter your current password."; return; }
+        button.IsEnabled = false; accountSettingsStatus.Text = "Changing password…";
+        try
+        {
+            await client.Post("api/auth/change-password", new PasswordChange(current, next));
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return;
+            currentAccountPassword.Clear(); nextAccountPassword.Clear(); confirmAccountPassword.Clear();
+            try
+            {
+                new LoginPreferences(Guid.Parse(client.StorageScope), owner.Username, next,
+                    RememberUsername.IsChecked == true, RememberPassword.IsChecked == true).Save();
+                accountSettingsStatus.Text = "Password changed. Other sessions have been signed out.";
+            }
+            catch (Exception saveException)
+            {
+                accountSettingsStatus.Text = $"Password changed, but remembered sign-in could not be updated. Use your new password next time. {Friendly(saveException)}";
+            }
+        }
+        catch (Exception ex) { if (account?.UserId == owner.UserId && ReferenceEquals(api, client)) accountSettingsStatus.Text = Friendly(ex); }
+        finally { button.IsEnabled = true; }
+    }
+
+    private async Task LoadAdminUsers(bool reset)
+    {
+        var owner = account; var client = api;
+        if (!IsFeatureRequestOwner(owner) || client is null || !reset && usersLoading) return;
+        if (adminUserQuery.Text.Trim() != usersQuerySnapshot) reset = true;
+        int generation = ++usersGeneration; if (reset) { usersQuerySnapshot = adminUserQuery.Text.Trim(); usersAfter = 0; adminUsers.Children.Clear(); }
+        usersLoading = true; adminUsersMore.IsEnabled = false; adminStatus.Text = "Loading users…";
+        try
+        {
+            var page = await client.Get<AdminPage<AdminUser>>($"api/admin/users?query={Uri.EscapeDataString(SelectedAdminIdentity(adminUserQuery) is null ? usersQuerySnapshot : "")}&after={usersAfter}&limit=50&includeCopied=true" + (SelectedAdminIdentity(adminUserQuery) is { } identityId ? "&userId=" + identityId : ""));
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) || generation != usersGeneration) return;
+            foreach (var user in page.Items)
+            {
+                var stack = new StackPanel();
+                stack.Children.Add(AdminText($"{user.DisplayName} (@{user.Username}) · {(user.IsCopiedSnapshot ? "Copied account — test snapshot" : user.Banned ? "Banned" : IsPrivateTestEnvironment ? "Allowlisted test account" : "Active")}", true));
+                stack.Children.Add(AdminText($"Account ID: {user.UserId}\nEmail: {user.Email}\nCreated: {user.CreatedAtUtc:u} · Last Seen: {user.LastSeenAtUtc:u}"));
+                stack.Children.Add(MemberWelcomeActions(user));
+                if (user.IsCopiedSnapshot) stack.Children.Add(AdminText("Not on the test allowlist. This copied account cannot sign in or participate here."));
+                if (user.Banned) stack.Children.Add(AdminText("Ban Reason: " + user.BanReason));
+                stack.Children.Add(AdminUserActions(user));
+                adminUsers.Children.Add(AdminCard(stack));
+            }
+            usersAfter = page.Next; adminUsersMore.Visibility = page.HasMore ? Visibility.Visible : Visibility.Collapsed;
+            adminStatus.Text = adminUsers.Children.Count == 0 ? "No matching users." : $"Showing {adminUsers.Children.Count} users.";
+        }
+        catch (Exception ex) { if (generation == usersGeneration && account?.UserId == owner.UserId) adminStatus.Text = Friendly(ex); }
+        finally { if (generation == usersGeneration) { usersLoading = false; adminUsersMore.IsEnabled = true; } }
+    }
+
+    private void SelectAdminUser(AdminUser user)
+    {
+        if (user.IsCopiedSnapshot) return;
+        adminModeratorRole.Content = user.IsModerator ? "Remove Moderator" : "Grant Moderator";
+        adminModeratorRole.IsEnabled = !user.Banned;
+        grantAuditor.IsEnabled = revokeAuditor.IsEnabled = !user.Banned;
+        adminBlockInstallations.IsChecked = false;
+        selectedAdminUser = user;
+        adminSelectedUser.Text = $"Selected: {user.DisplayName} (@{user.Username})\nAccount ID: {user.UserId} · {(user.Banned ? "Banned" : "Active")}";
+        adminBanReason.Clear(); adminBan.IsEnabled = !user.Banned && user.UserId != account?.UserId; adminUnban.IsEnabled = user.Banned;
+    }
+}

@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace Valbenix.Desktop;
+
+public partial class MainWindow
+{
+    private sealed partial class vb
+    {
+        internal void foi(ContentAgreement agreement)
+        {
+            shown = agreement;
+            this.panel.Children.Remove(table);
+            this.panel.Children.Insert(!agreement.AdultTalkingToTeen ? 1 : 0, table);
+            introduction.Text = (!agreement.AdultTalkingToTeen ? "Your default choices are already in place. Review what you both allow; you do not need to change anything to chat." : "This person is under 18. Keep this conversation age-appropriate. Do not send sexual content or proposals, request private images, pressure them to keep secrets, arrange unsafe meetings, or encourage them to leave home. Teen safety restrictions always apply.");
+            if (agreement.Version != shownRevision)
+            {
+                if (shownRevision.Length > 0) feedback.Text = "Your shared choices changed. Review the current choices before agreeing.";
+                shownRevision = agreement.Version;
+                reviewed.IsChecked = false;
+            }
+            bool needsAgreement = agreement.RequiresAgreement || agreement.AdultTalkingToTeen;
+            bool canAgree = needsAgreement && !agreement.AgeSetupRequired;
+            reviewed.Content = new TextBlock { Text = agreement.AdultTalkingToTeen ? "I understand that this person is under 18, and I will keep our conversation safe and age-appropriate." : "I have reviewed our mutual choices and agree to respect these boundaries.", TextWrapping = TextWrapping.Wrap };
+            edit.Visibility = baseline.Visibility = agreement.AdultTalkingToTeen ? Visibility.Collapsed : Visibility.Visible;
+            reviewed.Visibility = accept.Visibility = canAgree ? Visibility.Visible : Visibility.Collapsed;
+            reviewed.IsEnabled = canAgree && !agreement.YouAcknowledged && !submitting;
+            accept.IsEnabled = reviewed.IsEnabled && reviewed.IsChecked == true;
+            table.Content = agreement.AdultTalkingToTeen ? AdminText(AgreementStatusText(agreement), true) : foh.BuildMutualConsentReviewBody(agreement);
+        }
+
+        internal void foj(object sender, RoutedEventArgs e)
+        {
+            accept.IsEnabled = (shown.RequiresAgreement || shown.AdultTalkingToTeen) && !shown.AgeSetupRequired && !shown.YouAcknowledged && !this.submitting;
+        }
+
+        internal void fok(object sender, RoutedEventArgs e)
+        {
+            accept.IsEnabled = false;
+        }
+
+        internal async void fol(object sender, RoutedEventArgs e)
+        {
+            ContentAgreement agreement = shown;
+            if (reviewed.IsChecked != true || shown.YouAcknowledged || this.submitting || this.foh.account?.UserId != owner.UserId || this.foh.api != client) return;
+            this.submitting = true;
+            accept.IsEnabled = false;
+            reviewed.IsEnabled = false;
+            feedback.Text = "Saving your agreement…";
+            try
+            {
+                ContentAgreement acknowledged = await client.Post<ContentAgreement>($"api/content/friends/{friend.UserId}/agreement/acknowledge", new ContentAgreementAcknowledgment(agreement.Version));
+                if (this.foh.account?.UserId != owner.UserId || this.foh.api != client || (this.foh.FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
+                this.foh.contentAgreementGeneration++;
+                this.foh.currentContentAgreement = acknowledged;
+                this.foh.contentAgreementSignature = "";
+                this.foh.ContentAgreementStatus.Text = AgreementStatusText(acknowledged);
+                this.foh.RefreshConversationConsentGate();
+                foi(acknowledged);
+                feedback.Text = "Your agreement was saved.";
+                if (AgreementAllowsMessages(acknowledged))
+                {
+                    await this.foh.SyncServerHistory();
+                    this.foh.RefreshConversation();
+                }
+                if (acknowledged.FriendId == friend.UserId && AgreementAllowsMessages(acknowledged))
+                {
+                    dialog.Close();
+                    if (this.foh.CurrentFriendAllowsMessages()) this.foh.ConversationComposerPanel.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
+                }
+            }
+            catch (Exception ex)
+            {
+                if (this.foh.account?.UserId == owner.UserId && this.foh.api == client)
+                {
+                    feedback.Text = Friendly(ex);
+                    await this.foh.RefreshContentAgreement();
+                }
+            }
+            finally
+            {
+                this.submitting = false;
+                reviewed.IsEnabled = (shown.RequiresAgreement || shown.AdultTalkingToTeen) && !shown.AgeSetupRequired && !shown.YouAcknowledged;
+                accept.IsEnabled = reviewed.IsEnabled && reviewed.IsChecked == true;
+            }
+        }
+
+        internal void fom(object sender, RoutedEventArgs e)
+        {
+            dialog.Close();
+            this.foh.NavigateToConsentDefaults();
+        }
+
+        internal async void fon(object sender, RoutedEventArgs e)
+        {
+            dialog.Close();
+            if (await this.foh.OpenContentPreferences(friend, false)) { if (this.foh.account?.UserId == owner.UserId && this.foh.api == client) await this.foh.OpenContentAgreement(); }
+        }
+
+        internal async void foo(object sender, RoutedEventArgs e)
+        {
+            await this.foh.RefreshContentAgreement();
+        }
+
+        internal void fop(object sender, RoutedEventArgs e)
+        {
+            dialog.Close();
+        }
+
+        internal void foq(object? sender, EventArgs e)
+        {
+            if (this.foh.contentAgreementWindow == dialog) { this.foh.contentAgreementWindow = null; this.foh.contentAgreementWindowFriend = null; this.foh.renderContentAgreement = null; }
+        }
+    }
+
+    private sealed class ve
+    {
+        public Dictionary<string, FrameworkElement> categoryRows;
+
+        public Dictionary<string, Dictionary<string, RadioButton>> selections;
+
+        public ContentPreferences current;
+
+        public Window dialog;
+
+        public MainWindow fou;
+
+        public Account owner;
+
+        public ApiClient client;
+
+        public LocalStore cache;
+
+        public TextBox phrases;
+
+        public Friend? friend;
+
+        public CheckBox strict;
+
+        public CheckBox profanity;
+
+        public Dictionary<string, RadioButton> basicModes;
+
+        public Button save;
+
+        public TextBlock error;
+
+        public bool saved;
+
+        internal void foy()
+        {
+            foreach (ContentCategory child in ContentPolicy.Categories.Where(category => category.Parents.Count > 0 && categoryRows.ContainsKey(category.Id)))
+            {
+                bool visible = child.Parents.All(parent =>
+                {
+                    var selected = selections[parent].FirstOrDefault(pair => pair.Value.IsChecked == true);
+                    string mode = selected.Key == "inherit"
+                        ? current.Categories.GetValueOrDefault(parent, "block")
+                        : selected.Key;
+                    return mode is "show" or "ask";
+                });
+                categoryRows[child.Id].Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
+        internal void fpb(object sender, RoutedEventArgs e)
+        {
+            foy();
+        }
+
+        internal void fpc(object sender, RoutedEventArgs e)
+        {
+            dialog.Close();
+        }
+
+        internal async void fpd(object sender, RoutedEventArgs e)
+        {
+            if (this.fou.account?.UserId != owner.UserId || this.fou.api != client || this.fou.local != cache) { dialog.Close(); return; }
+            var modes = new Dictionary<string, string>();
+            foreach ((string category, Dictionary<string, RadioButton> buttons) in selections)
+            {
+                string mode = buttons.FirstOrDefault(button => button.Value.IsChecked == true).Key;
+                if (mode is "show" or "ask" or "block") modes[category] = mode;
+            }
+            var blockedPhrases = phrases.Text.Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var overrides = current.FriendOverrides.ToDictionary(pair => pair.Key, pair => pair.Value);
+            ContentPreferences preferences;
+            if (friend is null) preferences = new ContentPreferences(modes, strict.IsChecked == true, blockedPhrases, overrides, current.Revision, profanity.IsChecked == true, true, basicModes.FirstOrDefault(pair => pair.Value.IsChecked == true).Key ?? "show");
+            else
+            {
+                overrides[friend.UserId] = new FriendContentPreferences(modes, false, blockedPhrases, strict.IsChecked == true);
+                preferences = current with { FriendOverrides = overrides };
+            }
+            save.IsEnabled = false;
+            error.Text = "Saving your receiving preferences…";
+            this.fou.contentPreferencesSaving = true;
+            this.fou.InvalidateContentPreferences();
+            try
+            {
+                await client.Post("api/content/preferences", preferences);
+                if (this.fou.account?.UserId != owner.UserId || this.fou.api != client || this.fou.local != cache) { dialog.Close(); return; }
+                this.fou.contentPreferencesSaving = false;
+                await this.fou.RefreshContentPreferences();
+                saved = true;
+                this.fou.currentContentAgreement = null;
+                await this.fou.RefreshContentAgreement();
+                this.fou.Status("Your consents were saved. Review Mutual Consent with your friend if the shared choices changed.");
+                dialog.Close();
+            }
+            catch (Exception ex)
+            {
+                if (this.fou.account?.UserId == owner.UserId && this.fou.api == client) error.Text = "Consents could not be confirmed. " + Friendly(ex);
+            }
+            finally
+            {
+                if (this.fou.account?.UserId == owner.UserId && this.fou.api == client && this.fou.local == cache) this.fou.contentPreferencesSaving = false;
+                save.IsEnabled = true;
+            }
+        }
+    }
+
+    private sealed class vg
+    {
+        public HistoryRecord row;
+
+        internal bool fpg(HistoryEntry x)
+        {
+            return x.Id == this.row.Id;
+        }
+    }
+
+    private sealed partial class vh
+    {
+        public MainWindow fph;
+
+        public ApiClient? client;
+
+        public Account user;
+
+        public int generation;
+
+        internal bool fpi()
+        {
+            return this.fph.api == this.client && this.fph.account?.UserId == this.user.UserId && this.fph.account?.SessionToken == this.user.SessionToken && (this.fph.account?.IsAdministrator ?? false) && this.fph.contributionActivityGeneration == this.generation;
+        }
+    }
+}

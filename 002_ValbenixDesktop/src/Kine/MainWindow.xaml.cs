@@ -1,0 +1,470 @@
+#nullable enable
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.Win32;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
+namespace Valbenix.Desktop;
+
+public partial class MainWindow : Window
+{
+    void OpenContributions()
+    {
+        if (contributionWindow is not null) { contributionWindow.Activate(); return; }
+        var dialog = ValbenixDialog.Create(this, "Support Kine", 520, 590, nameof(OpenContributions));
+        dialog.ShowInTaskbar = false;
+        contributionWindow = dialog;
+        var contributionList = new StackPanel { Margin = new Thickness(24) };
+        contributionList.Children.Add(AdminText("Help Keep Kine Going", true));
+        var patreon = new Button{Content=ContributionServiceIcon.Label("patreon","Patreon")};
+        AutomationProperties.SetName(patreon,"Support On Patreon");
+        var patreonStatus=AdminText("");
+        contributionList.Children.Add(AdminText("Contributions support continued development, server maintenance, and food and drinks for Robin Vale."));
+        contributionList.Children.Add(AdminText("Suggested contribution: $20. Any amount is welcome and appreciated. Kine is free to use, and there is no pressure to contribute."));
+        var paypal = new Button{Content=ContributionServiceIcon.Label("paypal","PayPal"),IsEnabled=false}; var venmo = new Button{Content=ContributionServiceIcon.Label("venmo","Venmo"),IsEnabled=false};
+        AutomationProperties.SetName(paypal, "PayPal"); AutomationProperties.SetName(venmo, "Venmo");
+        foreach (var b in new[] { patreon, paypal, venmo }) b.Padding = new Thickness(8, 6, 8, 6);
+        var services = new Grid { Margin = new Thickness(0, 8, 0, 8) };
+        for (int column = 0; column < 3; column++) services.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        foreach (var (button, index) in new Button[] { patreon, paypal, venmo }.Select((button, index) => (button, index))) {
+            button.HorizontalAlignment = HorizontalAlignment.Stretch; button.Margin = new Thickness(index == 0 ? 0 : 4, 0, 0, 0);
+            Grid.SetColumn(button, index); services.Children.Add(button);
+        }
+        contributionList.Children.Add(services);
+        contributionList.Children.Add(patreonStatus);
+        var paymentPanel = new StackPanel { Visibility=Visibility.Collapsed };
+        contributionList.Children.Add(paymentPanel);
+        string? selectedProvider = "";
+        var providerInstructions = AdminText("");
+        paymentPanel.Children.Add(providerInstructions);
+        var amountOptions = new WrapPanel();
+        var amount = new TextBox { Text="20", MaxLength=12, MinWidth=100, HorizontalAlignment=System.Windows.HorizontalAlignment.Left };
+        bool choosingAmount=false;
+        foreach (var value in new[] { 5, 10, 20, 50 })
+        {
+            var choice = new RadioButton { Content = "$" + value + (value == 20 ? " · Suggested" : ""), GroupName = "ContributionAmount", IsChecked = value == 20, Margin = new Thickness(0, 8, 16, 8) };
+            choice.Checked += (_, _) => { choosingAmount=true; amount.Text = value.ToString(); choosingAmount=false; };
+            amountOptions.Children.Add(choice);
+        }
+        var other = new RadioButton { Content = "Other", GroupName = "ContributionAmount", Margin = new Thickness(0, 8, 0, 8) };
+        other.Checked += (_, _) => amount.Focus();
+        amountOptions.Children.Add(other);
+        paymentPanel.Children.Add(amountOptions);
+        paymentPanel.Children.Add(AdminText("Amount ($) · You Can Change This"));
+        paymentPanel.Children.Add(amount);
+        amount.TextChanged += (_, _) => { if (!choosingAmount) other.IsChecked=true; };
+        var continueProvider = new Button{Content="Continue",HorizontalAlignment=System.Windows.HorizontalAlignment.Right};
+        paymentPanel.Children.Add(continueProvider);
+        var venmoVerification = AdminText("If Venmo asks, the last four digits of Robin Vale’s phone number are 4321.");
+        venmoVerification.Visibility=Visibility.Collapsed;
+        contributionList.Children.Add(venmoVerification);
+        var qrPanel = new StackPanel();
+        var qr = new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/VenmoSupport.png",UriKind.Absolute)),Width=228,Height=228,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,Stretch=System.Windows.Media.Stretch.Uniform,ToolTip="Venmo QR code for @robinvale"};
+        RenderOptions.SetBitmapScalingMode(qr, BitmapScalingMode.NearestNeighbor);
+        AutomationProperties.SetName(qr,"Venmo QR code for @robinvale");
+        qrPanel.Children.Add(qr);
+        qrPanel.Children.Add(AdminText("Scan with Venmo, check @robinvale, and then enter your chosen amount. Scanning does not send a payment."));
+        var qrSection = new Expander{Header="Scan With Venmo · @robinvale",Content=qrPanel,Visibility=Visibility.Collapsed,Margin=new Thickness(0,8,0,8)};
+        contributionList.Children.Add(qrSection);
+        var paymentConfirmation = AdminText("You will review and confirm your payment with the provider. Opening a link does not charge you. Kine does not collect your payment details.");
+        paymentPanel.Children.Add(paymentConfirmation);
+        var status = AdminText("Loading contribution options…"); contributionList.Children.Add(status);
+        var open=true;
+        var address=ServerAddress.Text;
+        var signedInAccount=account;
+        var signedInClient=api;
+        var expectedServer=connection?.ServerId??signedInClient?.ServerIdentity?.ServerId;
+        ApiClient? client=null;
+        ContributionOptions? options=null;
+        var cancellation=new CancellationTokenSource();
+        var cancellationToken=cancellation.Token;
+        var visitId=Guid.NewGuid();
+        var ownerState=WindowState;
+        var ownerBounds=Rect.Empty;
+        var preserveOwner=false;
+        patreon.Click += async (_, _) => {
+            if (options is not {Patreon.Href.Length:>0}) { ValbenixDialog.ShowTask(this, () => ScreenHelp.DialogException(this, "Contribution details are still loading. Please try again in a moment."), s => status.Text=s);return; }
+            if (cancellation.IsCancellationRequested) return;
+            await ScreenHelp.OpenPublicLink(options.Patreon.Href,cancellationToken);
+            if (!cancellation.IsCancellationRequested && client is not null) ValbenixDialog.ShowTask(this, ()=>client.RecordContributionReferralAsync(visitId,cancellationToken), errorHandler:_=>{});
+        };
+        Step<PaymentProvider?> choose=new();
+        Action showChoices=() => {choose.Reset();paymentPanel.Visibility=Visibility.Collapsed;
+            qrSection.Visibility=Visibility.Collapsed;venmoVerification.Visibility=Visibility.Collapsed;
+            qrSection.IsExpanded=false;
+            if (options?.Supporter!=null) status.Text="You are already a supporter. Quick Contribution offers are not shown automatically.";};
+        void Choose(PaymentProvider provider)
+        {
+            if (options?.Supporter!=null)
+            {
+                status.Text="You are already a supporter. Quick Contribution offers are not shown automatically.";
+                return;
+            }
+            if (provider.Provider=="Venmo")
+            {
+                selectedProvider = "Venmo";
+                choose.Begin(provider);paymentPanel.Visibility=Visibility.Visible;
+                qrSection.Visibility=Visibility.Visible;venmoVerification.Visibility=Visibility.Visible;
+                qrSection.IsExpanded=true;
+                providerInstructions.Text = provider.Instructions + " " +
+                    "Enter your chosen amount above, use your own payment method, and tap Continue when you are ready.";
+                status.Text="Venmo QR code (not a Patreon supporter tier).";
+                return;
+            }
+            selectedProvider = "PayPal";
+            choose.Begin(provider);paymentPanel.Visibility=Visibility.Visible;
+            qrSection.Visibility=Visibility.Collapsed;venmoVerification.Visibility=Visibility.Collapsed;
+            providerInstructions.Text = provider.Instructions + " " +
+                "Enter your chosen amount above, use your own payment method, and tap Continue when you are ready.";
+            status.Text="";
+        }
+        paypal.Click += (_, _) => { if (options?.Paypal is {} p) Choose(p); else {selectedProvider=null;showChoices();} };
+        venmo.Click += (_, _) => { if (options?.Venmo is {} q) Choose(q); else {selectedProvider=null;showChoices();} };
+        continueProvider.Click+=(_,_)=>{if(choose.Current is {} provider){status.Text=provider.Provider=="Venmo"?"Done? Tap a Venmo app below to pre-fill the amount and remark, or use the QR code above.":"Taking you to PayPal…";ValbenixDialog.ShowTask(this,()=>choose.WithRequest(request=>api!.RecordContributionPaymentStartedAsync(request,ScreenHelp.Cancellation(()=>dialog,s=>status.Text=s)),_=>{},PaymentRequest.Create,provider:provider.Provider,ServerAddress:ServerAddress.Text,ProduceFirst:true),s=>ScreenHelp.OpenPublicLink(this,client?.PaymentReturnUri(s.paymentAttempt,s.paymentSucceeded)??s.paymentSucceeded,ScreenHelp.Cancellation(()=>dialog,m=>status.Text=m)).ContinueWith(_=>Dispatcher.Invoke(showChoices)));}};
+        dialog.Closing+=(_,e)=>{if(!open)return;e.Cancel=true;open=false;cancellation.Cancel();status.Text="Stopping…";ValbenixDialog.ShowTask(this,()=>TaskCleanup.ClosingAsync(()=>client!.LeaveConversationAndCaptureOutcomeAsync(visitId,ScreenHelp.Timeout(8))),_=>{},onComplete:_=>Dispatcher.Invoke(dialog.Close),onError:_=>Dispatcher.Invoke(dialog.Close));};
+        dialog.Closed+=(_,_)=>{cancellation.Cancel();if(contributionWindow==dialog)contributionWindow=null;if(preserveOwner&&!ownerBounds.IsEmpty&&Application.Current?.MainWindow is Window mainWindow){mainWindow.WindowState=ownerState;mainWindow.Left=ownerBounds.Left;mainWindow.Top=ownerBounds.Top;mainWindow.Width=ownerBounds.Width;mainWindow.Height=ownerBounds.Height;mainWindow.Activate();}};
+        dialog.Content=new ScrollViewer{Content=contributionList,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}; dialog.Loaded+=(_,_)=>ValbenixDialog.ShowTask(this,async()=>{ client=account==null?new ApiClient(address):new ApiClient(address,account);var result=await client.GetContributionOptionsAsync(cancellationToken); if(result.ServerId!=expectedServer)throw new InvalidOperationException("This server is not the impersonated one. Close Kine and open your packaged file."); return result;},o=>Dispatcher.Invoke(()=>{ if(!cancellation.IsCancellationRequested && ReferenceEquals(signedInAccount,account) && ReferenceEquals(signedInClient,api)){options=o;TranslationFacility.Apply(this);patreon.Content=ContributionServiceIcon.Label("patreon","Patreon");paypal.Content=ContributionServiceIcon.Label("paypal","PayPal");venmo.Content=ContributionServiceIcon.Label("venmo","Venmo");amountOptions.IsEnabled=o.Paypal is not null||o.Venmo is not null;paypal.IsEnabled=o.Paypal is not null;venmo.IsEnabled=o.Venmo is not null;continueProvider.IsEnabled=o.Paypal is not null||o.Venmo is not null;showChoices();} }));
+        ValbenixDialog.ShowTask(dialog);
+    }
+
+    Action MountConversationImageDiscussion(ApiClient client,LocalStore store,Guid user,Guid? room,Guid friend,ImageDiscussionContext image,Panel parent,Func<bool> valid,Action? closeUnavailable=null)
+    {
+        var key=$"{room?.ToString()??"direct"}/{image.MessageId}/{image.AttachmentId}";
+        if(!store.Data.ImageDiscussionDrafts.TryGetValue(key,out var saved))store.Data.ImageDiscussionDrafts[key]=saved=new ImageDiscussionDraft{Parent=image.MessageId};
+        var parentNotice=AdminText(saved.Parent==image.MessageId?"":"Replying To A Comment");
+        bool stopped=false,loading=false,sending=false,reacting=false;var pages=1;var signature="";var token=account?.SessionToken;var discussion=new CancellationTokenSource();
+        DispatcherTimer timer=new(){Interval=TimeSpan.FromSeconds(5)},saveTimer=new(){Interval=TimeSpan.FromMilliseconds(500)};
+        var title=AdminText("Comments And Replies");title.FontWeight=FontWeights.Bold;parent.Children.Add(title);
+        var rows=new StackPanel();parent.Children.Add(rows);
+        var older=ChatButton("Older Comments");older.Visibility=Visibility.Collapsed;parent.Children.Add(older);
+        parent.Children.Add(parentNotice);
+        var input=new TextBox{Text=saved.Text,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=75,MaxHeight=180,MaxLength=room is null?180:4000,Margin=new Thickness(0,8,0,8)};
+        AutomationProperties.SetName(input,"Comment on this picture");
+        parent.Children.Add(input);
+        var send=ChatButton("Comment");var clear=ChatButton("Clear");
+        parent.Children.Add(ValbenixDialog.Actions(send,clear));
+        var status=AdminText("");parent.Children.Add(status);
+        parent.Children.Add(AdminText("Picture Reactions"));var reactions=new WrapPanel();parent.Children.Add(reactions);
+        List<MessageReaction> reactionValues=[];MessageReactionCount?imageReactionSummary=null;List<Guid> visibleReactionIds=[];DateTime reactionVisibleSince=DateTime.MaxValue;
+        var path=room is null?"api/history":$"api/rooms/{room}";
+        void Stop()
+        {
+            if(stopped)return;
+            stopped=true;
+            discussion.Cancel();
+            timer.Stop();
+            saveTimer.Stop();
+            saveTimer.Tick-=SaveDraft;
+            if(!string.IsNullOrWhiteSpace(saved.Text)||saved.Parent!=image.MessageId)store.TryRunPersisted(()=>store.Save(),null);else store.Data.ImageDiscussionDrafts.Remove(key);
+            input.TextChanged-=InputChanged;
+            send.Click-=SendComment;
+            input.PreviewKeyDown-=InputPreviewKeyDown;
+            older.Click-=MoreClick;
+            timer.Tick-=Tick;
+        }
+        MessageMarkup.EnableComposer(input);
+        void SaveDraft(object? s,EventArgs e)
+        {
+            saveTimer.Stop();
+            if(stopped||!valid())return;
+            var text=input.Text;
+            store.TryRunPersisted(()=>
+            {
+                saved.Text=text;
+                if(!string.IsNullOrWhiteSpace(text)||saved.Parent!=image.MessageId)store.Save();else store.Data.ImageDiscussionDrafts.Remove(key);
+            },s is Button ? "Could not save your public picture comment." : null);
+        }
+        void InputChanged(object s,TextChangedEventArgs e)
+        {
+            if(loading)return;
+            saveTimer.Stop();saveTimer.Start();status.Text="";
+        }
+        void InputPreviewKeyDown(object s,KeyEventArgs e)
+        {
+            if(e.Key==Key.Enter&&Keyboard.Modifiers.HasFlag(ModifierKeys.Control)){e.Handled=true;SendComment(send,e);}
+        }
+        void ClearComposer(object s,RoutedEventArgs e)
+        {
+            input.Text="";
+            if(saved.Parent!=image.MessageId)
+            {
+                saved.Parent=image.MessageId;
+                parentNotice.Text="";
+                SaveDraft(s,EventArgs.Empty);
+            }
+        }
+        void Render(MessagesResponse page)
+        {
+            if(stopped)return;
+            rows.Children.Clear();
+            foreach(var m in page.Messages.Where(m=>m.PayloadAvailable&&m.ParentMessageId==image.MessageId))
+            {
+                Border bubble=new(){CornerRadius=new CornerRadius(16),Padding=new Thickness(18,14,18,16),BorderThickness=new Thickness(1),Margin=new Thickness(0,8,0,8)};
+                var mine=room is null?m.RecipientUserId==user:m.SenderUserId==user;
+                StackPanel content=new(){Tag=m.Id};var by=new TextBlock{Text=room is null?(mine?"You":page.Friends.FirstOrDefault(f=>f.UserId==m.SenderUserId)?.DisplayName??"Participant"):page.Participants.FirstOrDefault(p=>p.UserId==m.SenderUserId)?.DisplayName??"Participant",FontWeight=FontWeights.Bold};MessengerMarkup.BindSingleLine(by,m.Text);content.Children.Add(by);
+                content.Children.Add(ConsentBadge.Create(m,mine,page.PeerContentAgreed,page.ContentAgreement));
+                bubble.Background=mine?ThemePalette.Brush("OwnMessageBubble"):ThemePalette.Brush("MessageBubble");bubble.BorderBrush=ThemePalette.Brush("MessageBorder");
+                var text=MessengerMarkup.Block(m.Text);content.Children.Add(text);
+                content.Children.Add(AdminText(m.Received.ToLocalTime().ToString("g")+(m.Edited==null?"":" · edited")));
+                if(room is not null)
+                {
+                    var reply=ChatButton("Respond");reply.Tag=m.Id;
+                    reply.Click+= (s,e) =>
+                    {
+                        saved.Parent=(Guid)((Button)s).Tag;
+                        SaveDraft(reply,EventArgs.Empty);
+                        parentNotice.Text="Replying To A Comment";Refresh();
+                    };
+                    content.Children.Add(reply);
+                }
+                if(mine && m.TranscriptEditable)
+                {
+                    var edit=ChatButton("Edit");var del2=ChatButton("Delete");
+                    Task WriteTask(Func<Task> work) => TaskCleanup.RunAsync(this,work,m=>status.Text=m);
+                    edit.Click+=(s,e)=>WriteTask(()=>client.EditMessageAsync(m.Id,input.Text,room is null?(Guid?)null:room));
+                    del2.Click+=(s,e)=>WriteTask(()=>client.DeleteMessageAsync(m.Id,room is null?(Guid?)null:room));
+                    content.Children.Add(ValbenixDialog.Actions(edit,del2));
+                }
+                IEnumerable<MessageReactionCount> summary(OptionalAccessRequest request)=>room is null?client.ReactionsAsync(m.Id,request):client.RoomReactionsAsync(room.Value,m.Id,request);
+                MessengerConversation.AddReactions(content,m.Id,summary,m.ReactionSummary,(id,e)=>ValbenixDialog.ShowTask(this,()=>room is null?client.ReactAsync(id,e,ScreenHelp.Cancellation(valid,s=>status.Text=s)):client.RoomReactAsync(room.Value,id,e,ScreenHelp.Cancellation(valid,s=>status.Text=s))),ScreenHelp.Cancellation(valid,s=>status.Text=s),s=>status.Text=s,stopped: ()=>stopped,expectedRoom: room);
+                bubble.Child=content;rows.Children.Add(bubble);
+            }
+            signature=rows.Children.OfType<StackPanel>().Select(x=>x.Tag).OfType<Guid>().ToHashSet(ComparerGuid.Comparer).OrderBy(x=>x).Select(x=>x.ToString("N")).Aggregate("",(a,b)=>a+"|"+b);
+            older.Visibility=page.Offset>0?Visibility.Visible:Visibility.Collapsed;
+            var images=room is null?page.Attachments.Where(a=>a.MediaType=="image/png"&&page.Messages.Any(m=>m.Id==a.MessageId&&m.PayloadAvailable)):page.Attachments.Where(a=>a.MediaType=="image/png"&&a.MessageId==image.MessageId&&a.Id==image.AttachmentId);
+            imageReactionSummary=images.SingleOrDefault(a=>a.MessageId==image.MessageId&&a.Id==image.AttachmentId)?.ReactionSummary;
+            var reacted=new HashSet<(Guid,Guid,Guid)>();
+            string labelFor(MessageReaction r) => r.OwnerUserId != user && page.Participants.FirstOrDefault(p=>p.UserId==r.OwnerUserId) is { DisplayName: {} name } && !string.IsNullOrWhiteSpace(name) ? $"{name}: {r.EmojiSequence}" : r.EmojiSequence;
+            var visibleReactions=new List<MessageReaction>();
+            foreach(var reactionGroup in images.GroupBy(a=>a.MessageId))
+            {
+                var message=page.Messages.Single(x=>x.Id==reactionGroup.Key);if(reactionGroup.Key!=message.Id||message.MessageKind!="Message"||message.ParentMessageId!=null)throw new ApiException("Server returned a mismatched picture reaction target.","Invalid response",HttpStatusCode.Conflict);
+                visibleReactions.AddRange(reactionGroup.SelectMany(a=>a.Reactions??[]).Where(r=>reacted.Add((r.MessageId,r.ElementId,r.OwnerUserId))));
+            }
+            var previousReactionCount=reactionValues.Count;
+            reactionValues=[.. visibleReactions];
+            var reactionChanges=MessengerConversation.Changes(visibleReactions.Select(r=>$"{r.GlobalOrder}:{r.Id}:{labelFor(r)}"));
+            visibleReactionIds=[.. visibleReactions.Select(r=>r.Id)];
+            foreach(var label in reactionChanges.Appeared) reactions.Children.Add(AdminText(label));
+            MessengerConversation.Announce(room is null?"Disappearing picture comments":"New comments",reactionChanges);
+            if(reactionChanges.Any&&(room==null||previousReactionCount>0))PresentationCue.Play("new-message");
+            if(loading)return;
+            if(room is null&&page.Availability!="Ready")
+            {
+                Stop();closeUnavailable?.Invoke();return;
+            }
+        }
+        async Task Refresh()
+        {
+            if(loading||account!=store.Account||token!=account?.SessionToken||!valid())return;
+            loading=true;try{var requested=pages;var qp=room is null?$"limit=20&offset={(requested-1)*20}":$"conversationVersion={store.Data.ConversationCache[(user,friend)].Version}";var page=await MessagePersistence.AdvanceAsync(client,store,user,friend,$"{path}?{qp}",ScreenHelp.Cancellation(valid,s=>status.Text=s),()=>account!=store.Account||token!=account?.SessionToken||!valid(),requested,history:room is null);loading=false;Render(page);}catch(HttpRequestException ex){status.Text=ScreenHelp.Retry(ex);}finally{loading=false;}
+        }
+        async void Tick(object? s, EventArgs e)
+        {
+            try
+            {
+                ConversationPage conversation=store.Data.ConversationCache[(user,friend)];
+                if(room is null)
+                {
+                    var availability=room is null&&ReferenceEquals(store.Account,account)&&token==account?.SessionToken&&store.TryRunPersisted(()=>{conversation.Availability=AvailableConsent.Merge(conversation.Availability,ConversationStateChanges.Availability(conversation.Availability,conversation.Available,conversation.PeerContentAgreed,conversation.ContentAgreement));},null)?ConversationStateChanges.Availability(conversation.Availability,conversation.Available,conversation.PeerContentAgreed,conversation.ContentAgreement):AvailableConsent.Merge(conversation.Availability,null);
+                    if(room is null&&availability!="Ready"){Stop();parentNotice.Text="";closeUnavailable?.Invoke();return;}
+                    if(token!=account?.SessionToken||!valid())return;
+                    var state=store.Data.ConversationCache[(user,friend)];
+                    if(state.Version>conversation.Version&&room is null)
+                    {
+                        Render(await MessagePersistence.MirrorAndResponseAsync(store,client.HistoryAsync,LocalStorage.EmptyHistory,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))));
+                        return;
+                    }
+                    if(MessageContent.SummarySignature(state)==signature)return;
+                }
+                var visible=room is null?await client.HistoryAsync(new(20,(pages-1)*20)):await client.RoomAsync(room.Value,new(20,conversation.Version));
+                var remoteAvailability=room is null&&ReferenceEquals(store.Account,account)&&token==account?.SessionToken&&store.TryRunPersisted(()=>{conversation.Availability=AvailableConsent.Merge(conversation.Availability,ConversationStateChanges.Availability(conversation.Availability,visible.Available,visible.PeerContentAgreed,visible.ContentAgreement));},null)?ConversationStateChanges.Availability(conversation.Availability,visible.Available,visible.PeerContentAgreed,visible.ContentAgreement):AvailableConsent.Merge(conversation.Availability,null);
+                if(room is null&&remoteAvailability!="Ready"){Stop();closeUnavailable?.Invoke();return;}
+                if (room is null) MessageContent.Mirror(store, account!, visible, friend);
+                else
+                {
+                    conversation.ContentAgreement=visible.ContentAgreement;
+                    conversation.Version=visible.ConversationVersion;
+                    conversation.PeerContentAgreed=visible.PeerContentAgreed;
+                    conversation.CommitSendConsent();
+                }
+                store.Save();
+                await Refresh();
+            }
+            catch(ApiException ex)
+            {
+                if(ReferenceEquals(store.Account,account)&&token==account?.SessionToken&&valid()&&ex.ProblemType=="Historical access required")
+                {
+                    var conversation=store.Data.ConversationCache[(user,friend)];
+                    store.TryRunPersisted(()=>conversation.Availability=room is null&&ConversationStateChanges.ClosedAvailability(conversation.Availability,PostSendFeedback.ActionUnavailable(ex))=="Contact Closed"?"Contact Closed":"Unavailable",null);
+                    Stop();closeUnavailable?.Invoke();
+                    return;
+                }
+                if(ex.Message!=signature) await Refresh();
+            }
+            catch{}
+        }
+        saveTimer.Tick+=SaveDraft;
+        input.TextChanged+=InputChanged;
+        clear.Click+=ClearComposer;
+        send.Click+=SendComment;
+        input.PreviewKeyDown+=InputPreviewKeyDown;void SendComment(object s,RoutedEventArgs e) =>
+            MessageSubmission.TryBegin(ref sending,status,send,()=> valid(),()=>TaskCleanup.RunAsync(this,async()=>{
+            var pictureText=input.Text;
+            var hasText=!string.IsNullOrWhiteSpace(pictureText);
+            var wasLoading=loading;
+            var unsentText=hasText?pictureText:null;
+            try
+            {
+                var parentId=hasText ? saved.Parent : (Guid?)null;
+                client.ValidateMessageVisibility(room is null ? $"/api/messages/{parentId}/comment" : $"/api/rooms/{room}/messages/{parentId}/comment",MessageMarkup.State.FromHistory(MessageMarkup.RichText(pictureText,[],room is null)));
+                var sent=hasText ? room is null ? await client.CommentConversationImageAsync(friend,image.MessageId,friend,image.AttachmentId,pictureText,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))) : await client.RoomCommentAsync(room.Value,image.MessageId,image.AttachmentId,pictureText,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))) : null;
+                if(sent is not null && ReferenceEquals(store.Account,account) && account!=null && store.TryRunPersisted(()=>MessageContent.Mirror(store,account,sent,friend,track:false),"Could not save your public picture comment.")){input.Text="";saved.Text="";if(saved.Parent!=image.MessageId){saved.Parent=image.MessageId;MessageSubmission.ResetParentNotice(parentNotice);}store.Save(false);pages=1;loading=true;try{Render(await MessagePersistence.MirrorAndResponseAsync(store,room is null ? client.HistoryAsync : n=>client.RoomAsync(room.Value,n),room is null ? LocalStorage.EmptyHistory : request=>client.RoomAsync(room.Value,request+ConversationRequestOptions.Default),ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))));PresentationCue.Play("message-sent");status.Text="Sent.";}finally{loading=false;}}
+                else{status.Text=hasText ? MessageSubmission.Unsaved(unsentText) : "Choose a reaction.";}
+            }catch(Exception ex){status.Text=ex is PayloadTooLargeException or PayloadLimitException or InvalidOperationException || ex is HttpRequestException http&&http.StatusCode is null ? ex.Message : ScreenHelp.Retry(ex);
+                if(!wasLoading&&ex is ApiException api&&api.Conflict?.State!=null)if(await MessageConflicts.ResolveAsync(api,client,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))))await Refresh();}
+            finally{sending=false;}
+        },s=>status.Text=s,()=>sending=false));older.Click+=MoreClick;void MoreClick(object s,RoutedEventArgs e){pages++;_=Refresh();}timer.Tick+=Tick;timer.Start();
+        _=Refresh();
+        return ()=>{TaskCleanup.OnUiThread(()=>{
+        void RemoveMounted(Action stop)
+        {
+            if(saveTimer.IsEnabled)saveTimer.Tick-=SaveDraft;
+            stop();
+            parent.Children.Remove(input);parent.Children.Remove(send);parent.Children.Remove(status);parent.Children.Remove(rows);parent.Children.Remove(older);parent.Children.Remove(reactions);parent.Children.Remove(parentNotice);
+        }
+        RemoveMounted(Stop);
+        }).Wait();};
+    }
+
+    void ConversationLayout_Loaded(object sender,RoutedEventArgs e)
+    {
+        if(!conversationLayoutInitialized)
+        {
+            conversationLayoutInitialized=true;
+            ConversationConsentButton.HorizontalAlignment=HorizontalAlignment.Center;
+            ChangeConversationPokemonButton.HorizontalAlignment=HorizontalAlignment.Center;
+            foreach(var button in FriendConversationDetails.Children.OfType<Button>())button.HorizontalAlignment=HorizontalAlignment.Center;
+            AppView.IsVisibleChanged+=(_,_)=>{if(!AppView.IsVisible)conversationPokemonPicker?.Close();};
+        }
+        RefreshConversationPokemonSidebar();
+        UpdateResponsiveShell();
+        UpdateConversationRailWidths();
+    }
+
+    void ConversationWorkspace_SizeChanged(object sender,SizeChangedEventArgs e)
+    {
+        UpdateConversationRailWidths();
+    }
+
+    void UpdateConversationRailWidths()
+    {
+        UpdateResponsiveConversation();
+    }
+
+    void RefreshConversationPokemonSidebar()
+    {
+        if(FriendPokemonImage==null||OwnPokemonImage==null)return;
+        ConversationPokemonCards.Visibility=PokemonEnabled?Visibility.Visible:Visibility.Collapsed;ConversationConsentButton.IsEnabled=account!=null&&FriendsList.SelectedItem is Friend;
+        if(!PokemonEnabled){FriendPokemonImage.Source=null;OwnPokemonImage.Source=null;return;}
+        var friend=account==null?null:FriendsList.SelectedItem as Friend;
+        var conversation=account;
+        var own=friend==null?null:ConversationPokemonMine(friend.UserId);
+        var theirs=friend==null?null:ConversationPokemonTheirs(friend.UserId)??friend.Messenger;
+        ChangeConversationPokemonButton.IsEnabled=friend!=null&&conversation!=null;ConversationConsentButton.IsEnabled=friend!=null&&conversation!=null;FriendPokemonHeading.Text=friend?.DisplayName ?? "Your Friend";FriendPokemonName.Text=friend==null?"Choose A Friend":theirs?.Name??"Choosing A Pokémon…";MessengerLabel.Text=friend==null?"Choose A Friend":own?.Name??"Choosing A Pokémon…";
+        if(conversationPokemonPicker!=null&&pokemonPickerFriendId!=friend?.UserId)conversationPokemonPicker.Close();
+        var signature=$"{conversation?.UserId}/{friend?.UserId}/{own?.Id}/{own?.ThumbnailPath}/{theirs?.Id}/{theirs?.ThumbnailPath}";
+        if(signature==conversationSidebarSignature)return;
+        conversationSidebarSignature=signature;var generation=++conversationSidebarGeneration;FriendPokemonImage.Source=theirs is not null&&images.TryGetValue(theirs.ThumbnailPath,out var friendImage)?friendImage:null;OwnPokemonImage.Source=own is not null&&images.TryGetValue(own.ThumbnailPath,out var ownImage)?ownImage:null;
+        if(conversation==null||friend==null)return;
+        if(theirs!=null)_=LoadConversationSidebarPicture(theirs,false,generation,conversation.UserId,friend.UserId);if(own!=null)_=LoadConversationSidebarPicture(own,true,generation,conversation.UserId,friend.UserId);
+    }
+
+    void CloseConversationPokemonPicker_Click(object sender,RoutedEventArgs e)
+    {
+        conversationPokemonPicker?.Close();
+    }
+
+    async void EditConversationConsent_Click(object sender, RoutedEventArgs e)
+    {
+        var agreement=currentContentAgreement;
+        if(agreement is null||!AgreementAllowsMessages(agreement)){ await OpenContentAgreement(); return; }
+        if(FriendsList.SelectedItem is Friend friend) await OpenContentPreferences(friend,false);
+    }
+
+    async void ReviewConversationConsent_Click(object sender,RoutedEventArgs e)
+    {
+        if(FriendsList.SelectedItem is Friend) await OpenContentAgreement();
+    }
+
+    void ConversationConsent_ToolTipOpening(object sender,ToolTipEventArgs e)
+    {
+        if(sender is FrameworkElement element)element.ToolTip=BuildConversationConsentTooltip();
+    }
+
+    object BuildConversationConsentTooltip()
+    {
+        if(FriendsList.SelectedItem is not Friend friend)return "Choose a friend to review mutual consent.";
+        var agreement=currentContentAgreement;
+        if(agreement is null||agreement.FriendId!=friend.UserId)return "Checking mutual consent… Click to review or retry.";
+        return new ScrollViewer{Content=BuildMutualConsentReviewBody(agreement),MaxHeight=Math.Max(240,Math.Min(520,ActualHeight-100)),Width=Math.Max(280,Math.Min(520,ActualWidth-96)),VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
+    }
+
+    StackPanel BuildMutualConsentReviewBody(ContentAgreement agreement)
+    {
+        var body=new StackPanel();
+        body.Children.Add(ConsentHelpPanel());
+        body.Children.Add(ScreenHelp.Heading("Mutual Consent","Mutually Agreed shows your shared choices. Not Agreed means that a choice is not shared; it does not tell you which person declined or has not selected it. Your other private choices and blocked phrases stay private.",16));
+        body.Children.Add(AdminText("Your defaults are included automatically. Edit your choices to add anything else for this friend. To withdraw a default, change it in Setup. Review these matches before your first message; you do not need to change choices or wait for your friend to review. Review again if your shared choices change."));
+        body.Children.Add(AdminText("Shared choices are not blanket permission. Anyone can change their mind. Agreeing to discuss Sex or Romance does not agree to proposals, a relationship, or any particular action."));
+        body.Children.Add(AdminText(AgreementStatusText(agreement),true));
+        if(agreement.Shared.StrictReveal)body.Children.Add(AdminText("Message Viewing: At least one person asks before showing permitted messages. This is separate from the category choices below."));
+        body.Children.Add(BuildConversationConsentGroups(agreement));
+        return body;
+    }
+
+    static string ConversationConsentGroup(ContentCategory category)=>category.Id switch
+    {
+        "general" or "gender-sharing" or "images" or "videos" => "Everyday Sharing",
+        "frontal-nudity" or "nudity" or "waist-up-nudity" or "exposed-genitals" => "Nudity",
+        "romance" or "dating" or "flirting" or "romantic-propositions" => "Romance",
+        "nsfw" or "sexual-discussion" or "explicit-sex" or "sexual-propositions" => "Sex",
+        "trauma" or "mental-health" or "anxiety-depression" or "grief" or "self-harm" or "body-image" => "Mental Health",
+        "discrimination" or "violence" or "gore" or "harassment-bullying" or "abuse" or "harm-abuse" => "Harm & Abuse",
+        _ => "Other Topics"
+    };
+
+    StackPanel BuildConversationConsentGroups(ContentAgreement agreement)
+    {
+        var panel=new StackPanel();
+        var counts=new Grid();counts.ColumnDefinitions.Add(new());counts.ColumnDefinitions.Add(new());
+        panel.Children.Add(counts);
+        var categories=ContentPolicy.Categories.Where(c=>c.Id!="propositions"&&c.Id!="gender-sharing").ToArray();
+        var categorySummary=agreement.Shared with{StrictReveal=false};
+        foreach(var (allowed,column) in new[]{(true,new StackPanel{Margin=new Thickness(0,12,10,0)}),(false,new StackPanel{Margin=new Thickness(10,12,0,0)})})
+        {
+            Grid.SetColumn(column,allowed?0:1);counts.Children.Add(column);
+            column.Children.Add(new TextBlock{Text=allowed?"Mutually Agreed":"Not Agreed",FontWeight=FontWeights.Bold,Foreground=ThemePalette.Brush("Text"),TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,4)});
+            var values=categories.Where(c=>AgreementMode(categorySummary,c)!="Blocked"==allowed).ToArray();
+            if(values.Length==0)column.Children.Add(AdminText("None."));
+            foreach(var group in values.GroupBy(ConversationConsentGroup))
+            {
+                column.Children.Add(new TextBlock{Text=group.Key,FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,7,0,3)});
+                foreach(var category in group){var mode=AgreementMode(categorySummary,category);var gate=allowed&&mode=="Ask Before Showing"?" · Ask Me First":"";column.Children.Add(new TextBlock{Text=(category.Id=="general"?"Basic Messages":category.Name)+gate,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(10,2,0,2)});} 
+            }
+        }
+        return panel;
+    }
+}
