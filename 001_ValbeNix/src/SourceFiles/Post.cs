@@ -40,3 +40,6 @@ public record PersonalPost(
 /// <summary>One page of a personal wall. Next is the sequence to
 /// continue from.</summary>
 public record PersonalPostPage(List<PersonalPost> Items, long Next, bool HasMore);
+
+/// <summary>One picture on a personal post, with its optional caption.</summary>
+public record PersonalPostAttachment(Guid Id, string? Caption = null);

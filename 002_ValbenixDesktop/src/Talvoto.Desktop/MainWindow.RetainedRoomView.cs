@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Talvoto.Core;
 using Valbenix.Core;
 
 namespace Valbenix.Desktop;

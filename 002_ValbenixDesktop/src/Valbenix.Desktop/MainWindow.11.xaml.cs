@@ -17,7 +17,6 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using Point = System.Windows.Point;
 using ListViewItem = System.Windows.Controls.ListViewItem;
-using Kine.Core;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 using ColumnDefinition = System.Windows.Controls.ColumnDefinition;

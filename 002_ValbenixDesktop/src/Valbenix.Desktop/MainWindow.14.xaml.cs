@@ -1,4 +1,3 @@
-using Kine.Core;
 using Valbenix;
 using System;
 using System.Threading;

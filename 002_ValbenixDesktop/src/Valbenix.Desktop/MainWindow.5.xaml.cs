@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
 namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window

@@ -10,7 +10,6 @@ using System.Windows.Interop;
 using System.Windows.Automation;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Application = Valbenix.Shared.Application;
 
 namespace Valbenix.Desktop;
 

@@ -1,4 +1,3 @@
-using Kine;
 using System.IO;
 using System.Net.Http;
 using System.Net.NetworkInformation;

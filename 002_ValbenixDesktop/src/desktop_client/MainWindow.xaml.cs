@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Threading;
-using Kine.Core;
 #pragma warning disable CS8619
 #pragma warning disable CS8625
 namespace Valbenix.Desktop;

@@ -11,7 +11,6 @@ using Clipboard = System.Windows.Clipboard;
 using IOPath = System.IO.Path;
 using Microsoft.Win32;
 using Valbenix.Core;
-using Valbenix.Desktop.Legal;
 using MessageBox = System.Windows.MessageBox;
 namespace Valbenix.Desktop;
 

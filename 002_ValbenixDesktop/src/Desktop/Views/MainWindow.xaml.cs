@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Talvoto;
 using Microsoft.Win32;
 
 namespace Valbenix.Desktop;

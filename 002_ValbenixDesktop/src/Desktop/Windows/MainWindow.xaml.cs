@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Kine.Core.Content;
-using Kine.Core.Moderation;
 namespace Valbenix.Desktop;
 public partial class MainWindow : Window
 {

@@ -1,7 +1,4 @@
 using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Kine.Core;
-using Kine.Desktop.Windows;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using Microsoft.Web.WebView2.Wpf;
 using System.Windows.Automation;
 using System.Windows.Threading;
 

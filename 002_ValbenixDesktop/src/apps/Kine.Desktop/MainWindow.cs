@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Packaging;
 using System.Windows.Media;
-using Kine.Core;
-using Kine.Core.Widgets;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Windows;

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using Talvoto.Core;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
 

@@ -1,4 +1,3 @@
-using Kine.Core;
 using System.Collections;
 using System.IO;
 using System.Security.Cryptography;

@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using Valbenix.Client;
-using Valbenix.Contracts;
 using Valbenix.Core;
 using System;
 using System.Buffers;

@@ -3,27 +3,6 @@ using System.ComponentModel.DataAnnotations;
 namespace Valbenix;
 
 /// <summary>
-/// Public profile for a user account as visible to the rest of
-/// the community. Deliberately narrow: email, roles, and
-/// timestamps never travel on this shape, because the profile
-/// page is fetchable by anyone with an account and shouldn't
-/// double as an email-harvesting tool.
-///
-/// Kept as a record so equality is structural — two profiles
-/// with the same content compare equal.
-/// </summary>
-public record UserProfile(
-    /// <summary>The user's primary key (UserInfo.UserGuid).</summary>
-    Guid UserGuid,
-    /// <summary>Login / display username.</summary>
-    string Username,
-    /// <summary>Avatar image URL; null renders the client default.</summary>
-    string? Avatar,
-    /// <summary>Free-text biography; null renders an empty bio section.</summary>
-    string? Bio,
-    /// <summary>UTC ISO 8601 timestamp the account was created.</summary>
-    string CreatedUtc);
-/// <summary>
 /// Payload for <c>POST /users/moderators</c>. Only
 /// <paramref name="IsModerator"/>=true is meaningful on this
 /// route; the demotion path rides on its own DELETE verb so the
@@ -35,21 +14,6 @@ public record ModeratorCapability(
     [Required][StringLength(30, MinimumLength = 4)] string Username,
     [Required] bool IsModerator);
 
-/// <summary>
-/// Payload for <c>PATCH /users/profiles</c>. Every field is
-/// optional — PATCH means "change what you send, leave the
-/// rest". A username change re-signs the session token so
-/// the user isn't silently logged out mid-session.
-/// </summary>
-/// <param name="NewUsername">New username, null to leave unchanged.</param>
-/// <param name="NewEmail">New email, null to leave unchanged.</param>
-/// <param name="NewAvatar">New avatar URL, null to leave unchanged.</param>
-/// <param name="NewBio">New bio, null to leave unchanged.</param>
-public record ProfileUpdate(
-    [StringLength(30, MinimumLength = 4)] string? NewUsername,
-    [EmailAddress][MaxLength(254)] string? NewEmail,
-    [MaxLength(2048)] string? NewAvatar,
-    [MaxLength(512)] string? NewBio);
 /// <summary>
 /// Payload for <c>POST /users/moderators/welcome-change</c>.
 /// Status is "approved" (the off-staff user's profile gets the

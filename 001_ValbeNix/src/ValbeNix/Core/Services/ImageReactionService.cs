@@ -1,4 +1,3 @@
-using Valbenix.Core.Models;
 
 namespace Valbenix;
 

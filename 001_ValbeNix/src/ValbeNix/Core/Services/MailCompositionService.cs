@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Valbenix.Core.Models;
 namespace Valbenix;
 
 public sealed record RoomConsent(

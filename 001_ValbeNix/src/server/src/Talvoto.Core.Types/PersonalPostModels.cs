@@ -1,5 +1,7 @@
 namespace Valbenix;
 
+public record PersonalPostImageOpen(int Revision, string ImageVisibility, bool Reveal, bool Thumbnail);
+
 public record PersonalPostImageContext(
     Guid SourcePostId,
     Guid ImageId,

@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Kine;
 using Path = System.IO.Path;
 
 namespace Valbenix.Desktop;

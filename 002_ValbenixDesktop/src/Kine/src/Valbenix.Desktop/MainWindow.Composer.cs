@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using CoreHistoryEntry = Valbenix.Core.HistoryEntry;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net.Http;
-using CoreHistoryEntry = Valbenix.Core.HistoryEntry;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Windows;

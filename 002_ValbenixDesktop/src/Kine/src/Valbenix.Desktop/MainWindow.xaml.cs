@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CoreHistoryEntry = Valbenix.Core.HistoryEntry;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
