@@ -495,4 +495,168 @@ public partial class MainWindow : Window
             panel.Children.Add(input);
         }
     }
+
+    // What an operation captured when it began; the IsCurrent… checks above compare it with the window's state now.
+    private sealed class OfferValidationOperation
+    {
+        public Account owner;
+        public LocalStore store;
+    }
+    private sealed class ConversationPronounsOperation
+    {
+        public CancellationTokenSource cancellation;
+        public ApiClient client;
+        public Guid viewer;
+        public Friend friend;
+    }
+    private sealed class NudgeToggleOperation
+    {
+        public Account owner;
+        public ApiClient client;
+    }
+    private sealed class DistanceUnitSaveOperation
+    {
+        public LocalStore store;
+        public Guid? owner;
+        public int generation;
+    }
+    private sealed class DistanceUnitOperation
+    {
+        public Account owner;
+        public LocalStore store;
+        public ApiClient client;
+    }
+    private sealed class MessageAttachmentOperation
+    {
+        public LocalStore store;
+        public Account owner;
+        public Guid friend;
+        public long generation;
+    }
+    private sealed class UncertainMessageSendOperation
+    {
+        public LocalStore store;
+        public Account owner;
+        public Guid friend;
+        public long generation;
+    }
+    private sealed class ContactSettingsSaveOperation
+    {
+        public Account owner;
+        public ApiClient client;
+        public LocalStore cache;
+    }
+    private sealed class ContactSettingsLoadOperation
+    {
+        public Account owner;
+        public ApiClient client;
+        public LocalStore cache;
+    }
+    private sealed class MyReportsOperation
+    {
+        public int generation;
+        public Account owner;
+        public ApiClient client;
+        public LocalStore cache;
+    }
+    private sealed class NearbyRoomsOperation
+    {
+        public CancellationTokenSource cancellation;
+        public ApiClient client;
+        public Guid? user;
+        public ChatPlace place;
+        public bool selectedMetric;
+        public int selectedRange;
+    }
+    private sealed class OfficialFeaturesOperation
+    {
+        public ApiClient client;
+        public Guid? user;
+        public int generation;
+    }
+    private sealed class PersonalUsageLoadOperation
+    {
+        public Account owner;
+        public ApiClient client;
+        public LocalStore cache;
+    }
+    private sealed class PersonalUsageEngagement
+    {
+        public PersonalPostView state;
+        public ProfileView view;
+        public int epoch;
+        public CancellationTokenSource cancellation;
+    }
+    private sealed class PersonalUsageFavorite
+    {
+        public PersonalPostView state;
+        public ProfileView view;
+        public int epoch;
+        public CancellationTokenSource cancellation;
+    }
+    private sealed class OfferCatalogOperation
+    {
+        public List<PokemonCard> catalog;
+    }
+    private sealed class MultiChatWatchOperation
+    {
+        public CancellationTokenSource cancellation;
+        public RoomPresenceView view;
+    }
+    private sealed class SafetySeenOperation
+    {
+        public int epoch;
+        public Account owner;
+        public ApiClient client;
+        public LocalStore cache;
+        public string? visitedKey;
+    }
+    private sealed class WindowsStartupOperation
+    {
+        public LocalStore store;
+        public Account owner;
+        public ApiClient client;
+    }
+    private sealed class ProfanityFilterReadOperation
+    {
+        public ApiClient client;
+        public Account user;
+        public int epoch;
+    }
+    private sealed class ProfanityFilterSaveOperation
+    {
+        public ApiClient client;
+        public Account user;
+        public int epoch;
+    }
+    private sealed class SignInOperation
+    {
+        public Account owner;
+        public LocalStore store;
+        public ApiClient client;
+    }
+    private sealed class UsageReportOperation
+    {
+        public int generation;
+        public ApiClient client;
+        public Account user;
+    }
+    private sealed class PersonalMultichatSettingOperation
+    {
+        public Account owner;
+        public LocalStore store;
+        public ApiClient client;
+    }
+    private sealed class PersonalMultichatSettingLoadOperation
+    {
+        public Account owner;
+        public LocalStore store;
+        public ApiClient client;
+    }
+    private sealed class PersonalMultichatSettingSaveOperation
+    {
+        public Account owner;
+        public LocalStore store;
+        public ApiClient client;
+    }
 }

@@ -295,6 +295,16 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>The session a notification was opened in: its client, account and local store.</summary>
+    private struct NotificationSession
+    {
+        public ApiClient client;
+
+        public Account owner;
+
+        public LocalStore store;
+    }
+
     private sealed class MentionNotificationItem
     {
         public Func<bool> current;
@@ -309,7 +319,7 @@ public partial class MainWindow
             {
                 return;
             }
-            MainWindow.aau session = default;
+            MainWindow.NotificationSession session = default;
             session.client = window.api;
             if (session.client == null)
             {
@@ -351,7 +361,7 @@ public partial class MainWindow
             }
         }
 
-        internal bool IsCurrent(ref MainWindow.aau session)
+        internal bool IsCurrent(ref MainWindow.NotificationSession session)
         {
             if (window.api == session.client)
             {

@@ -164,11 +164,6 @@ public partial class MainWindow
         AppView.IsVisibleChanged+=(_,_)=>_=LoadContactSettings(EnsureContactSettings()!);
         Closed+=(_,_)=>ResetContactSettings();
     }
-    sealed class ContactSettingsState(Account owner,ApiClient client)
-    {
-        public Account Owner=owner;public ApiClient Client=client;public readonly System.Threading.CancellationTokenSource Cancellation=new();
-        public bool Loading,Loaded,Saving;public int Revision;
-    }
     /// <summary>Whether the state still belongs to the signed-in account and its client and has not been cancelled.</summary>
     bool ContactSettingsCurrent(ContactSettingsState state)=>ReferenceEquals(contactSettings,state)&&account?.UserId==state.Owner.UserId&&ReferenceEquals(api,state.Client)&&!state.Cancellation.IsCancellationRequested;
     ContactSettingsState? EnsureContactSettings()

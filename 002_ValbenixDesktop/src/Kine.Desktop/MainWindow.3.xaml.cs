@@ -8,7 +8,7 @@ using System.Windows.Markup;
 
 namespace Valbenix.Desktop
 {
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
 	private sealed class InvestigationContext
 	{

@@ -99,7 +99,7 @@ public partial class MainWindow
         await SaveNotificationChange();
     }
 
-    private ContextMenu FriendMenu(Friend friend)
+    private ContextMenu BuildFriendMenu(Friend friend)
     {
         var menu = new ContextMenu { DataContext = friend };
         menu.Opened += static (_, _) => UserProfileCard.HideWarmFlyout();
@@ -177,7 +177,7 @@ public partial class MainWindow
     {
         if (sender is FrameworkElement row && row.DataContext is Friend friend)
         {
-            row.ContextMenu = FriendMenu(friend);
+            row.ContextMenu = BuildFriendMenu(friend);
         }
         else if (sender is FrameworkElement roomRow && roomRow.DataContext is RoomConversationTile room)
         {
@@ -197,7 +197,7 @@ public partial class MainWindow
         }
 
         var menu = button.DataContext is Friend friend
-            ? FriendMenu(friend)
+            ? BuildFriendMenu(friend)
             : button.DataContext is RoomConversationTile room
                 ? RoomConversationMenu(room)
                 : null;

@@ -6,17 +6,6 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
-    private List<Friend> friends = [];
-    private bool nearbyMetric;
-    private readonly ComboBox nearbyRadius;
-    private readonly TextBlock nearbyStatus;
-    private readonly Button nearbyCreate;
-    private ChatPlace? nearbySelected;
-    private readonly DispatcherTimer postFeedTimer;
-    private PostFeedSurface nearbyPostFeed = null!;
-    private bool showingLegacyNearbyChats;
-    private ContentControl nearbyResultsHost = null!;
-    private FrameworkElement legacyNearbyResults = null!;
 
     private async Task ToggleNearbyChats()
     {
@@ -36,8 +25,6 @@ public partial class MainWindow : Window
             await RefreshActivePostFeed();
         }
     }
-    private ApiClient? api;
-    private Account? account;
 
     private async Task LoadPostFeed(PostFeedSurface feed, bool more)
     {

@@ -10,32 +10,44 @@ using System.Windows.Threading;
 
 namespace Valbenix.Desktop;
 
-public partial class MainWindow : IComponentConnector, IStyleConnector
+public partial class MainWindow
 {
+    /// <summary>The hashtag whose chats were listed, with the session that listed them.</summary>
+    private sealed class DiscoveryChatsScope
+    {
+        public MainWindow window;
+
+        public Account owner;
+
+        public ApiClient client;
+
+        public string key;
+    }
+
     private sealed class DiscoveryChatOpen
     {
         public RoomSummary chat;
 
         public Button open;
 
-        public xs chats;
+        public DiscoveryChatsScope chats;
 
         internal async void OpenChatClicked(object? sender, RoutedEventArgs e)
         {
-            if (chats.fwj.account?.UserId != chats.owner.UserId || chats.fwj.api != chats.client || chats.key != chats.fwj.discoverySelectedKey)
+            if (chats.window.account?.UserId != chats.owner.UserId || chats.window.api != chats.client || chats.key != chats.window.discoverySelectedKey)
             {
                 return;
             }
             open.IsEnabled = false;
             try
             {
-                await chats.fwj.OpenRoom(chat, false);
+                await chats.window.OpenRoom(chat, false);
             }
             catch (Exception exception)
             {
-                if (chats.fwj.account?.UserId == chats.owner.UserId && chats.fwj.api == chats.client)
+                if (chats.window.account?.UserId == chats.owner.UserId && chats.window.api == chats.client)
                 {
-                    chats.fwj.discoveryChatsStatus.Text = Friendly(exception);
+                    chats.window.discoveryChatsStatus.Text = Friendly(exception);
                 }
             }
             finally

@@ -5,8 +5,6 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
-    ApiClient api;
-
 #region personal-posts
 
     async Task LoadPersonalPosts(PersonalPostView state, bool more = false)

@@ -16,18 +16,6 @@ using System.Windows.Threading;
 namespace Valbenix.Desktop;
 public partial class MainWindow : Window
 {
-    private record InteractionReviewEntry(
-        string Source,
-        string Relationship,
-        Guid Id,
-        Guid ContextId,
-        InteractionReviewPerson Author,
-        List<InteractionReviewPerson> Counterparts,
-        DateTime? AtUtc,
-        int Revision,
-        bool Deleted,
-        List<MessageVersion> Versions,
-        List<InteractionCaptionReview>? ImageCaptions = null);
     private record InteractionReviewPage(
         List<InteractionReviewEntry> Items,
         Dictionary<string, long> Cursors,

@@ -13,7 +13,6 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
-    private ApiClient api = null!;
 
     private FrameworkElement PersonalPostCard(PersonalPostView state, PersonalPost post, bool reply)
     {

@@ -18,10 +18,6 @@ public partial class MainWindow
     private sealed partial class DeletionRequestPanel
     {
         private sealed record RequestRow(string Label, AccountDeletionRequest Value);
-        private sealed partial record HistoryRow
-        {
-            public HistoryRow(string Label) => this.Label = Label;
-        }
 
         internal DeletionRequestPanel(MainWindow owner)
         {

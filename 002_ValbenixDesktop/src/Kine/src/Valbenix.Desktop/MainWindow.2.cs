@@ -145,14 +145,6 @@ public partial class MainWindow : Window
             }
             ApplyCaptureWindows();
         }
-        async Task RefreshCaptureRole()
-        {
-            var generation=captureGeneration;if(captureClient is not ApiClient client||captureUser is not Guid user)return;
-            captureRoleBusy=true;
-            try{var state=await client.Get<CaptureConsentState>("api/users/me/capture-consent");if(generation!=captureGeneration||captureClient!=client||captureUser!=user)return;captureRoleBypass=state.ModeratorBypassActive;captureRoleValidUntil=DateTime.UtcNow.AddSeconds(Math.Min(TimeSpan.FromMinutes(5).TotalSeconds,Math.Max(10,state.RefreshSeconds)));nextCaptureRoleRead=DateTime.UtcNow.AddSeconds(Math.Max(10,state.RefreshSeconds));}
-            catch{}
-            finally{captureRoleBusy=false;if(generation==captureGeneration)ApplyCaptureWindows();}
-        }
         async Task RefreshCaptureConsent(CaptureView view)
         {
             var generation=captureGeneration;if(captureClient is not ApiClient client||view.Busy)return;view.Busy=true;
