@@ -43,3 +43,24 @@ public record PersonalPostPage(List<PersonalPost> Items, long Next, bool HasMore
 
 /// <summary>One picture on a personal post, with its optional caption.</summary>
 public record PersonalPostAttachment(Guid Id, string? Caption = null);
+
+/// <summary>Activity on a personal post for the caller: a comment on
+/// their post, a reply to their comment, or a comment on a post they
+/// took part in (Kind). Preview is null when the activity is no longer
+/// available.</summary>
+public record PersonalPostNotification(
+    Guid Id,
+    long Sequence,
+    string Kind,
+    Guid PostId,
+    Guid AuthorId,
+    string DisplayName,
+    string? Preview,
+    bool Held,
+    bool Blocked,
+    bool Read,
+    DateTime CreatedAtUtc);
+
+/// <summary>One page of post notifications. Next is the sequence to
+/// continue before; UnreadCount is the caller's unread count.</summary>
+public record PersonalPostNotificationPage(List<PersonalPostNotification> Items, long Next, bool HasMore, int UnreadCount);

@@ -29,6 +29,29 @@ public record AdminAudit(
 	string? NewDisplayName,
 	DateTime AtUtc);
 
+/// <summary>One account as listed on the operator's Users page.</summary>
+public record AdminUser(
+	Guid UserId,
+	string Username,
+	string DisplayName,
+	string Email,
+	DateTime CreatedAtUtc,
+	DateTime LastSeenAtUtc,
+	bool Banned,
+	string? BanReason,
+	bool IsModerator,
+	bool IsCopiedSnapshot);
+
+/// <summary>One known app installation as listed on the operator's App Installations page.</summary>
+public record AppInstallation(
+	Guid Id,
+	DateTime CreatedAtUtc,
+	DateTime LastSeenAtUtc,
+	bool Banned,
+	string? BanReason,
+	List<string> Usernames,
+	InstallationFailure? LastFailure);
+
 /// <summary>Request to change a user's display name.</summary>
 public record DisplayNameChange(string DisplayName);
 

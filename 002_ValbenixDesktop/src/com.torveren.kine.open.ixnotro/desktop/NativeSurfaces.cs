@@ -228,3 +228,60 @@ public sealed class PokeWindow : Window
         timer.Tick += (_, _) => Close(); Closed += (_, _) => timer.Stop(); Loaded += (_, _) => timer.Start();
     }
 }
+
+/// <summary>The celebration for a Pokémon that joins the collection: the ball flies in and opens on a
+/// <see cref="PokemonCelebrationStage"/>, and the celebration music starts as the Pokémon appears.
+/// A preview plays without music.</summary>
+public sealed class CatchWindow : Window
+{
+    public CatchWindow(PokemonCard card, ImageSource? image, bool first, bool preview, Func<bool, IDisposable?> playMusic)
+    {
+        Title = "Kine — " + (first ? "Your first Pokémon" : card.Name + " joins you");
+        Width = 760; Height = 700; MinWidth = 400; MinHeight = 380; WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
+        Background = new SolidColorBrush(Color.FromRgb(9, 16, 34));
+        SourceInitialized += (_, _) => { ValbenixDialog.Apply(this); PrivacyWindow.Set(this); };
+        var stage = new PokemonCelebrationStage(card, image, first);
+        var close = new System.Windows.Controls.Button { Content = "Skip animation", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 18), Padding = new Thickness(24, 10, 24, 10) };
+        var root = new System.Windows.Controls.Grid();
+        root.Children.Add(new System.Windows.Controls.Viewbox { Child = stage, Stretch = Stretch.Uniform, Margin = new Thickness(12, 12, 12, 64) });
+        root.Children.Add(close);
+        Content = root;
+        var clock = new Stopwatch();
+        IDisposable? music = null;
+        bool musicStarted = false;
+        void BeginMusic()
+        {
+            if (musicStarted || preview) return;
+            musicStarted = true;
+            music = playMusic(first);
+        }
+        void Finish()
+        {
+            clock.Stop();
+            CompositionTarget.Rendering -= Frame;
+            stage.SetTime(stage.Duration);
+            BeginMusic();
+            close.Content = first ? "Let’s go!" : "Continue";
+        }
+        void Frame(object? sender, EventArgs e)
+        {
+            stage.SetTime(MotionPolicy.Current.AnimationsAllowed ? clock.Elapsed.TotalSeconds : stage.Duration);
+            // The music starts as the ball opens on the Pokémon.
+            if (stage.Time >= 2.65) BeginMusic();
+            if (stage.Time >= stage.Duration) Finish();
+        }
+        close.Click += (_, _) => { if (stage.Time < stage.Duration) Finish(); else Close(); };
+        Loaded += (_, _) =>
+        {
+            if (!MotionPolicy.Current.AnimationsAllowed) { Finish(); return; }
+            clock.Restart();
+            CompositionTarget.Rendering += Frame;
+        };
+        Closed += (_, _) =>
+        {
+            clock.Stop();
+            CompositionTarget.Rendering -= Frame;
+            music?.Dispose(); music = null;
+        };
+    }
+}

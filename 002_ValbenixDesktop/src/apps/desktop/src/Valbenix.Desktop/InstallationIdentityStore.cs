@@ -5,6 +5,9 @@ using System.Text.Json;
 
 namespace Valbenix.Desktop;
 
+/// <summary>This PC's installation identity with one host: its id and the 64-hex-digit credential sent as X-Valbenix-Installation.</summary>
+internal sealed record InstallationIdentity(Guid Id, string Token);
+
 /// <summary>
 /// Keeps this PC's lifetime standing with one host separate from any account identity.
 /// The token is personal support referral data: protect it with Windows' user-profile
