@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+
+namespace Valbenix.Desktop;
+
+/// <summary>Headings and help text shared by the app's screens.</summary>
+internal static class ScreenHelp
+{
+    /// <summary>A screen's title with the short explanation under it, in one block.</summary>
+    internal static TextBlock Heading(string title, string help, double size = 20)
+    {
+        var heading = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
+        heading.Inlines.Add(new Run(title) { FontSize = size, FontWeight = FontWeights.SemiBold });
+        heading.Inlines.Add(new LineBreak());
+        heading.Inlines.Add(new Run(help) { Foreground = ThemePalette.Brush("Muted") });
+        return heading;
+    }
+}
