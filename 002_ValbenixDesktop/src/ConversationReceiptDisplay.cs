@@ -34,6 +34,7 @@ public partial class MainWindow
 		catch (Exception exception) { if (IsCurrentClient(owner, client)) receiptPreferenceStatus.Text = "Read-receipt settings could not load. " + Friendly(exception); return null; }
 		finally { receiptPreferenceGate.Release(); }
 	}
+	private bool IsCurrentClient(Account owner, ApiClient client) => account?.UserId == owner.UserId && ReferenceEquals(api, client);
 	private string DirectReceiptCaption(HistoryEntry entry)
 	{
 		if (account?.UserId != entry.From || !entry.ServerHistory || entry.PendingSend || entry.SendCancelled) return "";
@@ -46,7 +47,7 @@ public partial class MainWindow
 		for (int index = 0; index < VisualTreeHelper.GetChildrenCount(parent); index++) if (ReceiptBubble(VisualTreeHelper.GetChild(parent, index)) is FrameworkElement child) return child;
 		return null;
 	}
-	private ConversationMessage[] RealizedReceiptRows() => ConversationList.GetVisualDescendant<Panel>()?.Children.OfType<ListBoxItem>().Take(512).Select(item => item.DataContext).OfType<ConversationMessage>().ToArray() ?? [];
+	private ConversationMessage[] RealizedReceiptRows() => GenderFindVisual<VirtualizingStackPanel>(ConversationList)?.Children.OfType<ListBoxItem>().Take(512).Select(item => item.DataContext).OfType<ConversationMessage>().ToArray() ?? [];
 	private bool DirectReceiptVisible(ConversationMessage row)
 	{
 		if (attachmentOverlay != null || !ConversationWorkspace.IsVisible || !ConversationIsVisible || !row.CanDisplayContent || row.Entry.ContentHeld || row.Entry.ContentBlocked || row.Entry.DeletePending || row.Entry.PendingAck || row.Entry.SendCancelled) return false;
@@ -146,7 +147,7 @@ public partial class MainWindow
 			}
 			if (preferences?.ShareReadReceipts == true && preferences.EnabledAtUtc is DateTime enabledAt)
 			{
-				ConversationMessage[] read = rows.Where(x => DirectReceiptVisible(x) && x.Entry.From == friend.UserId && !x.Entry.ReadReceiptReceived && x.Entry.At >= enabledAt).Take(50).ToArray();
+				ConversationMessage[] read = rows.Where(x => ReadReceiptPending(x, friend, enabledAt, preferences)).Take(50).ToArray();
 				if (read.Length > 0)
 				{
 					var readVersions = read.ToDictionary(x => x.Entry.Id, x => x.Entry.Revision);

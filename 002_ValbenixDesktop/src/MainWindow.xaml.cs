@@ -261,8 +261,8 @@ public partial class MainWindow : Window
     {
         if (operation.visitedKey is null
             || !safetySettingsTabs.TryGetValue(operation.visitedKey, out var visited)
-            || !ReferenceEquals(AppView.SelectedItem, visited.Tab)
-            || visited.Tab?.Visibility != Visibility.Visible)
+            || !ReferenceEquals(AppView.SelectedItem, visited.tab)
+            || visited.tab?.Visibility != Visibility.Visible)
         {
             return;
         }
@@ -275,6 +275,9 @@ public partial class MainWindow : Window
         ActivityCursor.MarkSeen(operation.cache.Data.AdminBadgeSeen, visitedCursorKey, latest);
         PersistBadgeSeen(operation.cache);
     }
+
+    // The usage dashboard is for administrators and moderators.
+    private bool CanReviewUsage() => account is { } user && (user.IsAdministrator || user.IsModerator);
 
     private bool IsCurrentWindowsStartupOperation(WindowsStartupOperation operation)
     {

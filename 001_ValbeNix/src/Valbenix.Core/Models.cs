@@ -40,7 +40,8 @@ public record AdminUser(
 	bool Banned,
 	string? BanReason,
 	bool IsModerator,
-	bool IsCopiedSnapshot);
+	bool IsCopiedSnapshot,
+	string? WelcomeState = null);
 
 /// <summary>One known app installation as listed on the operator's App Installations page.</summary>
 public record AppInstallation(

@@ -2,7 +2,7 @@ namespace Valbenix;
 public record MessageReportInbox(List<MessageReport> Items, long Next, bool HasMore);
 public record MessageReportActivity(int Unread, ModerationReply Latest, Guid? ReportId = null, int ContactsUnread = 0);
 public record ReportRead(long ThroughSequence);
-public record PublicModerationReport(Guid Id, long Sequence, Guid RoomId, Guid MessageId, string ReporterName, string Reason, DateTime CreatedAtUtc, bool Responded, List<ModerationReply> Replies, List<MessageVersion> Evidence, bool Deleted);
+public record PublicModerationReport(Guid Id, long Sequence, Guid RoomId, Guid MessageId, string ReporterName, string Reason, DateTime CreatedAtUtc, bool Responded, List<ModerationReply> Replies, List<MessageVersion> Evidence, bool Deleted, string Scope = "public");
 public record PublicModerationInbox(List<PublicModerationReport> Items, long Next, bool HasMore);
 public record MessageVersion(int Revision, DateTime At, string Text);
 public static class MessageVersions

@@ -9,6 +9,32 @@ public partial class MainWindow : Window
 {
     sealed partial class RoomConsentReview
     {
+        public MainWindow owner = null!;
+        public RoomChat s = null!;
+        public RoomConsent shown = null!;
+        public bool submitting;
+        public Window dialog = null!;
+        public CheckBox reviewed = null!;
+        public Button agree = null!;
+        public Button refresh = null!;
+        public TextBlock status = null!;
+        public TextBlock feedback = null!;
+
+        internal void UpdateControls()
+        {
+            reviewed.IsEnabled = !submitting && (shown.RequiresAgreement || shown.AdultTalkingToTeen) && !shown.AgeSetupRequired && !shown.YouAcknowledged;
+            agree.IsEnabled = reviewed.IsEnabled && reviewed.IsChecked == true && s.Consent is not null;
+            refresh.IsEnabled = !submitting;
+        }
+
+        internal void ShowConsent(RoomConsent consent)
+        {
+            if (consent.Version != shown.Version) reviewed.IsChecked = false;
+            shown = consent;
+            status.Text = RoomConsentStatus(consent);
+            UpdateControls();
+        }
+
         internal async void Acknowledge(object sender, RoutedEventArgs e)
         {
             if (submitting || reviewed.IsChecked != true || shown.YouAcknowledged || s.Consent is null || s.Closed)

@@ -80,6 +80,7 @@ public partial class MainWindow
             InterestChatPage page = await client.Get<InterestChatPage>(path, cancellation.Token);
             if (generation != discoveryChatPageGeneration) return;
             discoveryChatAsOf = page.AsOfUtc;
+            DiscoveryChatsScope chats = new() { window = this, owner = owner, client = client, key = key };
             foreach (RoomSummary chat in page.Items) if (discoveryChatIds.Add(chat.Id))
             {
             StackPanel text = new(); text.Children.Add(new TextBlock { Text = (chat.UnreadCount>0?"● ":"")+chat.Name, FontWeight=FontWeights.SemiBold, TextWrapping=TextWrapping.Wrap });
@@ -87,7 +88,7 @@ public partial class MainWindow
             if (chat.LastMessageAt is { } at) text.Children.Add(new TextBlock { Text = at.ToLocalTime().ToString("g"), FontSize=11, Foreground=ThemePalette.Brush("Muted")});
             Button open=new(){Content=text,HorizontalContentAlignment=HorizontalAlignment.Left,HorizontalAlignment=HorizontalAlignment.Left,MinHeight=0,Padding=new Thickness(8,5,8,5),Margin=new Thickness(0,0,0,4),Background=ThemePalette.Brush("Surface")};
             System.Windows.Automation.AutomationProperties.SetName(open, "Open "+chat.Name + (chat.AdultsOnly ? ", adults only" : ""));
-            open.Click += (_,_) => { ShowRoomComposer(key, chat); QueueDiscoveryChatFill(); }; discoveryRecentChats.Children.Add(open); }
+            open.Click += new DiscoveryChatOpen { chat = chat, open = open, chats = chats }.OpenChatClicked; open.Click += (_,_) => QueueDiscoveryChatFill(); discoveryRecentChats.Children.Add(open); }
             discoveryChatCursor = page.NextCursor; discoveryChatMore = page.NextCursor is not null;
             discoveryChatMoreButton.Visibility = discoveryChatMore ? Visibility.Visible : Visibility.Collapsed;
             discoveryChatsStatus.Text = discoveryChatIds.Count==0 ? "No chats in this date range. Choose another range or start a New Chat." : "Latest activity first";
@@ -188,6 +189,80 @@ public partial class MainWindow
         discoveryCountTimer.Tick += async (_,_) => { discoveryCountTimer.Stop(); await RefreshDiscoveryChipCounts(); };
         discoveryPeopleStatus.Text = "Choose a hashtag to find people with this interest.";
         discoveryChatsStatus.Text = "Choose a hashtag to see its latest public chats.";
+    }
+    private static string DiscoveryOtherCount(int count) => count + (count == 1 ? " Other User" : " Other Users");
+    private void InitializeDiscoverySections()
+    {
+        StackPanel sections = new();
+        sections.Children.Add(AdminText("My Interests"));
+        sections.Children.Add(discoveryMyEmpty);
+        sections.Children.Add(discoveryMyTags);
+        sections.Children.Add(AdminText("All Interests"));
+        sections.Children.Add(discoveryTags);
+        discoveryTagScroll.Content = sections;
+    }
+    private void ClearDiscoverySections()
+    {
+        discoveryTags.Children.Clear(); discoveryMyTags.Children.Clear();
+        discoveryCards.Clear(); discoveryCatalogKeys.Clear(); discoveryCatalogOrder.Clear(); discoveryInterestButtons.Clear();
+        discoveryMyEmpty.Text = "Loading your interests…"; discoveryMyEmpty.Visibility = Visibility.Visible;
+    }
+    private void EnsureDiscoveryCard(string key, string label, int otherUsers)
+    {
+        if (discoveryCards.TryGetValue(key, out var existing)) { existing.count.Text = DiscoveryOtherCount(otherUsers); return; }
+        TextBlock count = new() { Text = DiscoveryOtherCount(otherUsers), FontSize = 12, TextWrapping = TextWrapping.Wrap };
+        StackPanel text = new(); text.Children.Add(new TextBlock { Text = "#" + label, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap }); text.Children.Add(count);
+        Button open = new() { Content = text, HorizontalContentAlignment = HorizontalAlignment.Left, Background = ThemePalette.Brush("Surface"), Padding = new Thickness(8, 5, 8, 5) };
+        System.Windows.Automation.AutomationProperties.SetName(open, "Open #" + label);
+        open.Click += async (_,_) => await OpenDiscoveryTag(key, label);
+        Button add = new() { Content = "Add", IsEnabled = false, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(8, 0, 8, 0) };
+        System.Windows.Automation.AutomationProperties.SetName(add, "Add #" + label + " to my interests");
+        add.Click += async (_,_) => await AddDiscoveryInterest(key, label);
+        discoveryInterestButtons[key] = add;
+        StackPanel content = new(); content.Children.Add(open); content.Children.Add(add);
+        Border card = new() { Child = content, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(4) };
+        discoveryCards[key] = (card, count);
+    }
+    private void ReconcileDiscoverySections()
+    {
+        HashSet<string> mine = (discoveryOwnInterests?.Labels ?? []).Select(InterestLabels.Key).ToHashSet(StringComparer.Ordinal);
+        int myIndex = 0, otherIndex = 0;
+        foreach (string key in discoveryCatalogOrder)
+        {
+            if (!discoveryCards.TryGetValue(key, out var entry)) continue;
+            WrapPanel target = mine.Contains(key) ? discoveryMyTags : discoveryTags;
+            int index = ReferenceEquals(target, discoveryMyTags) ? myIndex++ : otherIndex++;
+            if (ReferenceEquals(entry.card.Parent, target) && target.Children.IndexOf(entry.card) == index) continue;
+            (entry.card.Parent as Panel)?.Children.Remove(entry.card);
+            target.Children.Insert(Math.Min(index, target.Children.Count), entry.card);
+        }
+        discoveryMyEmpty.Text = discoveryOwnInterests is null ? "Loading your interests…" : "None of your interests are in this list yet.";
+        discoveryMyEmpty.Visibility = discoveryMyTags.Children.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+    private void InitializeDiscoveryDetailsWindowContent(ScrollViewer detailsScroll)
+    {
+        DockPanel surface = new() { Margin = new Thickness(20), Visibility = Visibility.Collapsed };
+        DockPanel header = new() { Margin = new Thickness(0, 0, 0, 8) };
+        header.Children.Add(discoveryBack); header.Children.Add(discoveryDetailTitle);
+        DockPanel.SetDock(header, Dock.Top);
+        surface.Children.Add(header); surface.Children.Add(detailsScroll);
+        discoveryBack.Click += (_,_) => CloseDiscoveryDetailsWindow();
+        discoveryDetailSurface = surface; discoveryDetailsContent = detailsScroll;
+        discoveryLayout?.Children.Add(surface);
+    }
+    private void ShowDiscoveryDetailsWindow(string label)
+    {
+        ResetDiscoveryProfilePreviews();
+        discoveryDetailTitle.Text = "#" + label;
+        if (discoveryBrowseSurface is not null) discoveryBrowseSurface.Visibility = Visibility.Collapsed;
+        if (discoveryDetailSurface is not null) discoveryDetailSurface.Visibility = Visibility.Visible;
+        discoveryDetailsScroll?.ScrollToTop();
+    }
+    private void CloseDiscoveryDetailsWindow()
+    {
+        ResetDiscoveryProfilePreviews();
+        if (discoveryDetailSurface is not null) discoveryDetailSurface.Visibility = Visibility.Collapsed;
+        if (discoveryBrowseSurface is not null) discoveryBrowseSurface.Visibility = Visibility.Visible;
     }
     private void ResetDiscoveryUI()
     {

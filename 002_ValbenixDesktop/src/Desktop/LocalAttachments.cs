@@ -24,6 +24,21 @@ public sealed class LocalAttachments
         _ = Task.Run(() => AppPictureFolders.HideIfExists(directory));
     }
     string DraftPath(Guid id) => Path.Combine(directory, $"d-{id:N}.vault");
+    // Deletes staged drafts (attachment id → room id) and reports the ones that could not be removed.
+    public HashSet<Guid> DeleteDrafts(IEnumerable<KeyValuePair<Guid, Guid>> drafts)
+    {
+        HashSet<Guid> failed = [];
+        files.Wait();
+        try
+        {
+            foreach (var draft in drafts)
+                try { var path = DraftPath(draft.Key); if (File.Exists(path)) File.Delete(path); }
+                catch (IOException) { failed.Add(draft.Key); }
+                catch (UnauthorizedAccessException) { failed.Add(draft.Key); }
+        }
+        finally { files.Release(); }
+        return failed;
+    }
     string CachePath(Guid id, int revision, long policy, bool thumbnail) =>
         Path.Combine(directory, $"c-{id:N}-{revision}-{policy}-{(thumbnail ? "thumb" : "full")}.vault");
 

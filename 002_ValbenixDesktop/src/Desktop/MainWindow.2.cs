@@ -334,7 +334,7 @@ public partial class MainWindow : Window
             button.Click += (_, _) =>
             {
                 if (!chat.Closed && ReferenceEquals(api, chat.Client) && account?.UserId == chat.UserId)
-                    _ = OpenUserProfile(person.UserId, new FriendRequestOrigin("room", chat.Room.Id, null, null), false, null);
+                    OpenUserProfile(person.UserId, new FriendRequestOrigin("room", chat.Room.Id, null, null), false, null);
             };
             panel.Children.Add(button);
         }
@@ -373,6 +373,10 @@ public partial class MainWindow : Window
         };
     }
 
+    private bool RoomReplyPreviewCurrent(RoomChat chat, long epoch) =>
+        !chat.Closed && chat.VisibilityEpoch == epoch && ReferenceEquals(api, chat.Client) &&
+        ReferenceEquals(local, chat.Store) && account?.UserId == chat.UserId;
+
     private async Task SetRoomReplyPreview(RoomChat chat, Guid target, TextBlock label, bool composer)
     {
         var epoch = chat.VisibilityEpoch;
@@ -381,7 +385,7 @@ public partial class MainWindow : Window
             cached.PolicyRevision == chat.Policy && cached.VisibilityRevision == chat.Visibility)
         {
             if (RoomReplyPreviewCurrent(chat, epoch))
-                label.Text = RoomReplyPreviewText(cached);
+                label.Text = RoomReplyPreviewText(cached, composer);
             return;
         }
         label.Text = composer
@@ -400,7 +404,7 @@ public partial class MainWindow : Window
                 $"api/rooms/{chat.Room.Id}/messages/{target}", cancellation.Token);
             if (!RoomReplyPreviewCurrent(chat, epoch) || cancellation.IsCancellationRequested) return;
             label.Text = message.PolicyRevision == chat.Policy && message.VisibilityRevision == chat.Visibility
-                ? RoomReplyPreviewText(message)
+                ? RoomReplyPreviewText(message, composer)
                 : "Replied-to message needs refreshed permissions.";
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)

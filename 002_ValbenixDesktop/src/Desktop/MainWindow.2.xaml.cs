@@ -135,7 +135,7 @@ public partial class MainWindow
         {
             var updated = await client.Put<PokemonFeatureSettings>(
                 "api/pokemon/settings",
-                new PokemonFeatureChoice(enabled, pokemonFeatureSettings.Revision));
+                new PokemonFeatureChoice(enabled, pokemonFeatureSettings.Revision), default);
             if (!ReferenceEquals(api, client) || account != owner || generation != pokemonFeatureGeneration)
                 return;
             pokemonFeatureSettings = updated;
@@ -317,7 +317,7 @@ public partial class MainWindow
                 RenderPersonalPosts(active, true);
                 feed.Loading.Text = "";
                 if (PostFeedActive(feed))
-                    _ = LoadPostFeed(feed);
+                    _ = LoadPostFeed(feed, false);
             }
         };
     }
@@ -373,9 +373,13 @@ public partial class MainWindow
                 source.Click += (_, _) =>
                 {
                     if (sources.Any(toggle => toggle.IsChecked == true))
+                    {
+                        feed.Sources = string.Join(",", sources.Where(toggle => toggle.IsChecked == true).Select(toggle => (string)toggle.Tag));
                         _ = ReloadPostFeed(feed);
+                    }
                 };
             }
+            feed.Sources = string.Join(",", sources.Select(toggle => (string)toggle.Tag));
         }
         foreach (var option in new[]
         {
@@ -429,6 +433,120 @@ public partial class MainWindow
         return feed;
     }
 
+    void ShowComposePost() => _ = ComposePersonalPost(null, "", RefreshActivePostFeed);
+
+    Task ShowPersonalGallery()
+    {
+        if (account is not { } owner || api is not { } client)
+            return Task.CompletedTask;
+        ShowAccountImagePicker(() => account?.UserId == owner.UserId && ReferenceEquals(api, client), null);
+        return Task.CompletedTask;
+    }
+
+    /// Each source toggle of the feed carries a dot that appears when that source has posts you have not scrolled past.
+    void AttachFeedUnreadIndicator(PostFeedSurface feed, ToggleButton source)
+    {
+        var label = (string)source.Content;
+        var dot = new Border
+        {
+            Width = 8,
+            Height = 8,
+            CornerRadius = new CornerRadius(4),
+            Background = ThemePalette.Brush("Accent"),
+            Margin = new Thickness(6, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            Visibility = Visibility.Collapsed,
+            ToolTip = "New posts"
+        };
+        var content = new StackPanel { Orientation = Orientation.Horizontal };
+        content.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center });
+        content.Children.Add(dot);
+        source.Content = content;
+        System.Windows.Automation.AutomationProperties.SetName(source, label);
+        feed.UnreadIndicators[(string)source.Tag] = new FeedUnreadIndicator(source, label, dot);
+    }
+
+    void ResetFeedUnread(PostFeedSurface feed)
+    {
+        feed.UnreadEpoch++;
+        feed.UnreadCancellation?.Cancel();
+        feed.UnreadCancellation = null;
+        feed.UnreadBusy = false;
+        foreach (var indicator in feed.UnreadIndicators.Values)
+        {
+            indicator.Items.Clear();
+            indicator.Discussions.Clear();
+            indicator.Dot.Visibility = Visibility.Collapsed;
+            System.Windows.Automation.AutomationProperties.SetName(indicator.Button, indicator.Label);
+        }
+    }
+
+    async Task RefreshFeedUnread(PostFeedSurface feed)
+    {
+        if (feed.UnreadBusy || feed.UnreadIndicators.Count == 0 || feed.View is not { } state || local is not { } store || !PostFeedActive(feed))
+            return;
+        feed.UnreadBusy = true;
+        var epoch = feed.UnreadEpoch;
+        var cancellation = CancellationTokenSource.CreateLinkedTokenSource(state.Profile.Cancellation.Token);
+        feed.UnreadCancellation = cancellation;
+        try
+        {
+            var since = Uri.EscapeDataString(feed.SinceUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
+            var until = Uri.EscapeDataString(DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
+            foreach (var (source, indicator) in feed.UnreadIndicators.ToArray())
+            {
+                var page = await state.Profile.Client.Get<PersonalPostPage>(
+                    $"api/posts/feed?scope={Uri.EscapeDataString(source)}&sinceUtc={since}&untilUtc={until}&before=0", cancellation.Token);
+                if (epoch != feed.UnreadEpoch || !ReferenceEquals(local, store) || !PersonalCurrent(state))
+                    return;
+                var seen = store.Data.PostFeedSeenSequences.GetValueOrDefault(feed.Scope + "/" + source);
+                var unread = page.Items.Any(post => post.Sequence > seen && post.AuthorId != state.Profile.Viewer);
+                indicator.Dot.Visibility = unread ? Visibility.Visible : Visibility.Collapsed;
+                System.Windows.Automation.AutomationProperties.SetName(indicator.Button, unread ? indicator.Label + ", new posts" : indicator.Label);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch
+        {
+            // The dots are a hint; the feed itself reports its own loading errors.
+        }
+        finally
+        {
+            if (ReferenceEquals(feed.UnreadCancellation, cancellation))
+            {
+                feed.UnreadCancellation = null;
+                feed.UnreadBusy = false;
+            }
+            cancellation.Dispose();
+        }
+    }
+
+    /// Posts scrolled into the feed count as seen for every source that is shown.
+    async Task MarkFeedRead(PostFeedSurface feed)
+    {
+        if (feed.View is not { } state || local is not { } store || !PostFeedActive(feed) || state.Items.Count == 0)
+            return;
+        QueueFeedSeen(feed);
+        var newest = state.Items.Max(post => post.Sequence);
+        var changed = false;
+        foreach (var (source, indicator) in feed.UnreadIndicators)
+        {
+            if (indicator.Button.IsChecked != true)
+                continue;
+            var key = feed.Scope + "/" + source;
+            if (store.Data.PostFeedSeenSequences.GetValueOrDefault(key) >= newest)
+                continue;
+            store.Data.PostFeedSeenSequences[key] = newest;
+            indicator.Dot.Visibility = Visibility.Collapsed;
+            System.Windows.Automation.AutomationProperties.SetName(indicator.Button, indicator.Label);
+            changed = true;
+        }
+        if (changed)
+            await store.SaveAsync();
+    }
+
     async void PostFeedRefresh_KeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Handled || e.Key != Key.F5 || Keyboard.Modifiers != ModifierKeys.None)
@@ -452,7 +570,7 @@ public partial class MainWindow
             active.Next = 0;
         }
         feed.Scroll.ScrollToTop();
-        await LoadPostFeed(feed);
+        await LoadPostFeed(feed, false);
     }
 
     async Task ChoosePostFeedDateRange(PostFeedSurface feed)
@@ -493,7 +611,7 @@ public partial class MainWindow
             }
             feed.Scroll.ScrollToTop();
             dialog.Close();
-            _ = LoadPostFeed(feed);
+            _ = LoadPostFeed(feed, false);
         };
         dialog.Content = panel;
         ValbenixDialog.ShowTask(dialog);
@@ -518,7 +636,7 @@ public partial class MainWindow
         DisposePostFeed(feed);
         var active = CreatePersonalPostFeedView((_, more) => more
             ? LoadNextMergedFeedPage(feed)
-            : LoadPostFeed(feed));
+            : LoadPostFeed(feed, false));
         feed.View = active;
         active.RowsRendered = () => MergePostFeedRows(feed);
         feed.Host.Children.Clear();
@@ -623,6 +741,6 @@ public partial class MainWindow
                 active.HasMore = false;
             }
         }
-        await LoadPostFeed(nearbyPostFeed);
+        await LoadPostFeed(nearbyPostFeed, false);
     }
 }

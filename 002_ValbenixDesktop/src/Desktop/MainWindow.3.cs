@@ -124,6 +124,60 @@ public partial class MainWindow
         _ = RefreshSharedProfanityAlerts();
     }
 
+    // Adds the typed word, or removes the chosen one; every change is audited by the host.
+    async Task ChangeSharedProfanity(bool add)
+    {
+        var client = api;
+        if (client is null || account is null || !CanManageSharedProfanity() || sharedProfanityBusy)
+        {
+            return;
+        }
+        var word = add ? sharedProfanityInput.Text.Trim() : (sharedProfanityWords.SelectedItem as SharedProfanityWord)?.Word;
+        if (string.IsNullOrWhiteSpace(word))
+        {
+            sharedProfanityStatus.Text = add ? "Enter a word or phrase to add." : "Choose a word or phrase to remove.";
+            return;
+        }
+        int epoch = sharedProfanityEpoch;
+        sharedProfanityBusy = true;
+        sharedProfanityAdd.IsEnabled = sharedProfanityRemove.IsEnabled = false;
+        sharedProfanityStatus.Text = add ? "Adding to the shared filter…" : "Removing from the shared filter…";
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        try
+        {
+            await client.Post(add ? "api/moderation/profanity" : "api/moderation/profanity/remove", new SharedProfanityChange(word), timeout.Token);
+            if (epoch != sharedProfanityEpoch)
+            {
+                return;
+            }
+            if (add)
+            {
+                sharedProfanityInput.Clear();
+            }
+            sharedProfanityBusy = false;
+            await LoadSharedProfanity();
+            if (epoch == sharedProfanityEpoch)
+            {
+                sharedProfanityStatus.Text = (add ? "Added “" : "Removed “") + word + "”. " + sharedProfanityStatus.Text;
+            }
+        }
+        catch (Exception exception)
+        {
+            if (epoch == sharedProfanityEpoch)
+            {
+                sharedProfanityStatus.Text = Friendly(exception);
+            }
+        }
+        finally
+        {
+            if (epoch == sharedProfanityEpoch)
+            {
+                sharedProfanityBusy = false;
+                sharedProfanityAdd.IsEnabled = sharedProfanityRemove.IsEnabled = true;
+            }
+        }
+    }
+
     static string ProfanityAuditDescription(SharedProfanityAudit row) =>
         $"{row.Action}: {row.Word}\nBy {row.ActorName} · {row.AtUtc.ToLocalTime():g}\nAudit #{row.Id} · Account {row.ActorId}";
 
@@ -231,14 +285,10 @@ public partial class MainWindow
                     using var ackTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
                     try
                     {
-                        using var response = await client.Post(
+                        await client.Post(
                             "api/moderation/profanity/removals/ack",
-                            new SharedProfanityRemovalAck(row.Id),
+                            new SharedProfanityAcknowledgement([row.Id]),
                             ackTimeout.Token);
-                        if (!response.IsSuccessStatusCode)
-                        {
-                            return;
-                        }
                         if (!IsLoaded || epoch != sharedProfanityEpoch)
                         {
                             return;
@@ -320,7 +370,7 @@ public partial class MainWindow
                 RefreshContentPreferences(),
                 LoadPokemonFeatureSettings(),
                 LoadPresenceSettings());
-            if (!ReferenceEquals(signInReadinessOwner, store) || account?.Id != owner.Id)
+            if (!ReferenceEquals(signInReadinessOwner, store) || account?.UserId != owner.UserId)
             {
                 return false;
             }
@@ -347,7 +397,7 @@ public partial class MainWindow
         }
         finally
         {
-            if (ReferenceEquals(signInReadinessOwner, store) && account?.Id == owner.Id)
+            if (ReferenceEquals(signInReadinessOwner, store) && account?.UserId == owner.UserId)
             {
                 signInReadinessRunning = false;
                 if (!ready)

@@ -9,6 +9,200 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow
 {
+    // Reloads the newest page of mention and reply notifications (and one older page when
+    // asked for more) into mentionNotificationCache, which the notification panel renders.
+    private async Task RefreshMentionNotifications(bool more, bool previewOpen, ApiClient client, Func<bool> current, CancellationToken token)
+    {
+        var loader = new MentionPageLoader { client = client, token = token, current = current, window = this };
+        var head = await loader.LoadPage(0);
+        if (!current()) return;
+        if (mentionNotificationNext == 0 || !head.HasMore || head.Next > mentionNotificationNext)
+        {
+            mentionNotificationNext = head.Next;
+            mentionNotificationHasMore = head.HasMore && head.Next > 0;
+        }
+        if (more && mentionNotificationHasMore)
+        {
+            var page = await loader.LoadPage(mentionNotificationNext);
+            if (!current()) return;
+            mentionNotificationNext = page.Next;
+            mentionNotificationHasMore = page.HasMore && page.Next > 0;
+        }
+        mentionNotificationUnread = System.Linq.Enumerable.Count(mentionNotificationCache.Values, entry => !entry.Notification.Attention.Read);
+    }
+
+    // Forgets the loaded mention rows; a full reset (sign-out, account change) also forgets the unread count.
+    private void ResetMentionNotificationViews(bool full)
+    {
+        mentionNotificationCache.Clear();
+        mentionNotificationNext = 0;
+        mentionRevalidationCursor = 0;
+        mentionNotificationHasMore = false;
+        if (full) mentionNotificationUnread = 0;
+    }
+
+    private FrameworkElement MentionNotificationRow(ConversationAttentionNotification notification, Func<bool> current)
+    {
+        var attention = notification.Attention;
+        var panel = new StackPanel();
+        panel.Children.Add(new TextBlock { Text = (attention.Read ? "" : "● ") + notification.DisplayName + (attention.Mentioned ? " mentioned you" : " replied to you") + (attention.Scope == "room" ? " in a group chat" : " in your conversation"), FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = attention.CreatedAtUtc.ToLocalTime().ToString("g"), Foreground = ThemePalette.Brush("Muted"), Margin = new Thickness(0, 3, 0, 3) });
+        panel.Children.Add(new TextBlock { Text = notification.Preview ?? "", TextWrapping = TextWrapping.Wrap });
+        var button = new Button
+        {
+            Content = panel,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Padding = new Thickness(10, 8, 10, 8),
+            Margin = new Thickness(0, 0, 0, 6),
+            Background = ThemePalette.Brush("Surface"),
+            Foreground = ThemePalette.Brush("Text")
+        };
+        button.Click += new MentionNotificationItem { current = current, window = this, attention = attention }.Open;
+        return button;
+    }
+
+    // Reloads the newest page of reactions to the user's messages (and one older page when
+    // asked for more) into reactionNotificationCache, and announces a new reaction once.
+    private async Task RefreshReactionNotifications(bool more, bool previewOpen, bool announce, ApiClient client, LocalStore store, Guid owner, Func<bool> current, CancellationToken token)
+    {
+        if (reactionNotificationOwner != owner)
+        {
+            ResetReactionNotificationViews(true);
+            reactionNotificationOwner = owner;
+        }
+        var head = await client.Get<MessageReactionNotificationPage>("api/reaction-notifications?before=0", token);
+        if (!current()) return;
+        var scope = new ReactionNotificationScope { head = head, current = current, store = store, window = this, owner = owner, client = client };
+        scope.headFilter = scope.IsInHead;
+        var ids = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(head.Items, item => item.Id));
+        foreach (var cached in System.Linq.Enumerable.ToArray(reactionNotificationCache.Values))
+            if (scope.headFilter((cached.Notification, cached.ReceivedAt)) && !ids.Contains(cached.Notification.Id))
+                reactionNotificationCache.Remove(cached.Notification.Id);
+        foreach (var item in head.Items) reactionNotificationCache[item.Id] = (item, DateTime.UtcNow);
+        if (reactionNotificationNext == 0 || !head.HasMore || head.Next > reactionNotificationNext)
+        {
+            reactionNotificationNext = head.Next;
+            reactionNotificationHasMore = head.HasMore && head.Next > 0;
+        }
+        if (more && reactionNotificationHasMore)
+        {
+            var page = await client.Get<MessageReactionNotificationPage>($"api/reaction-notifications?before={reactionNotificationNext}", token);
+            if (!current()) return;
+            foreach (var item in page.Items) reactionNotificationCache[item.Id] = (item, DateTime.UtcNow);
+            reactionNotificationNext = page.Next;
+            reactionNotificationHasMore = page.HasMore && page.Next > 0;
+        }
+        reactionNotificationUnread = System.Linq.Enumerable.Count(reactionNotificationCache.Values, entry => !entry.Notification.Read);
+        var newest = System.Linq.Enumerable.MaxBy(head.Items, item => item.Sequence);
+        if (newest is null || newest.Read || newest.Sequence <= reactionDeliveryCursor) return;
+        var first = reactionDeliveryCursor == 0;
+        reactionDeliveryCursor = newest.Sequence;
+        var alert = new ReactionNotificationItem { item = newest, scope = scope };
+        if (first || !announce || previewOpen || !submittedReactionAlerts.Add(newest.Id) || !alert.ShouldNotify()) return;
+        notifications ??= new WindowsNotifications(this);
+        notifications.Show(newest.DisplayName + " reacted " + ReactionChoices.Label(newest.Key), newest.Scope == "room" ? "To your message in a group chat." : "To your message.", null, alert.Open, "reactions");
+        pendingReactionAlert = newest.Id;
+    }
+
+    // Forgets the loaded reaction rows; a full reset (sign-out, account change) also forgets the unread count and alerts.
+    private void ResetReactionNotificationViews(bool full)
+    {
+        reactionNotificationCache.Clear();
+        reactionNotificationNext = 0;
+        reactionRevalidationCursor = 0;
+        reactionNotificationHasMore = false;
+        if (!full) return;
+        reactionNotificationUnread = 0;
+        reactionNotificationOwner = null;
+        reactionDeliveryCursor = 0;
+        pendingReactionAlert = null;
+        submittedReactionAlerts.Clear();
+    }
+
+    private FrameworkElement ReactionNotificationView(MessageReactionNotification item, Func<bool> current)
+    {
+        var panel = new StackPanel();
+        panel.Children.Add(new TextBlock { Text = (item.Read ? "" : "● ") + item.DisplayName + " reacted " + ReactionChoices.Label(item.Key) + (item.Scope == "room" ? " to your message in a group chat" : " to your message"), FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = item.CreatedAtUtc.ToLocalTime().ToString("g"), Foreground = ThemePalette.Brush("Muted"), Margin = new Thickness(0, 3, 0, 3) });
+        var button = new Button
+        {
+            Content = panel,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Padding = new Thickness(10, 8, 10, 8),
+            Margin = new Thickness(0, 0, 0, 6),
+            Background = ThemePalette.Brush("Surface"),
+            Foreground = ThemePalette.Brush("Text")
+        };
+        var row = new ReactionNotificationRow { current = current, window = this, item = item, button = button };
+        button.Click += row.OnOpenClick;
+        button.Loaded += row.OnLoaded;
+        button.IsVisibleChanged += row.OnIsVisibleChanged;
+        button.Loaded += (_, _) => Activated += row.OnWindowEvent;
+        button.Unloaded += (_, _) => Activated -= row.OnWindowEvent;
+        return button;
+    }
+
+    // Opens the direct conversation with a member a moderator is welcoming; a member who
+    // is not yet a friend gets their profile opened so a friend request can be sent.
+    private async Task OpenMemberWelcomeConversation(AdminUser member)
+    {
+        if (api is not { } client || account is not { } owner || local is not { } store) return;
+        var scope = new MemberWelcomeScope { window = this, owner = owner, client = client, store = store, member = member };
+        try
+        {
+            var roster = await client.Get<List<Friend>>("api/friends");
+            if (!scope.IsCurrent()) return;
+            ApplyFriendRoster(roster);
+            if (!System.Linq.Enumerable.Any(friends, scope.IsMemberFriend))
+            {
+                OpenUserProfile(member.UserId);
+                adminStatus.Text = member.DisplayName + " is not on your friends list yet. Send a friend request from their profile to start a welcome conversation.";
+                return;
+            }
+            AppView.SelectedItem = ConversationTab;
+            ShowConversationListFor("friend:" + member.UserId.ToString("N"));
+            RefreshFriends(true);
+            var tile = System.Linq.Enumerable.FirstOrDefault(friendTiles, scope.IsMemberTile);
+            if (tile is null) { adminStatus.Text = "The conversation with this member is not available right now."; return; }
+            FriendsList.SelectedItem = tile;
+            FriendsList.ScrollIntoView(tile);
+        }
+        catch (Exception exception) { if (scope.IsCurrent()) adminStatus.Text = Friendly(exception); }
+    }
+
+    // Brings the conversation a mention or reply notification points at on screen.
+    private async Task<bool> OpenConversationNotification(string scope, Guid contextId)
+    {
+        if (api is not { } client || account is not { } owner) return false;
+        bool Current() => ReferenceEquals(api, client) && account?.UserId == owner.UserId;
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        try
+        {
+            if (scope == "room")
+            {
+                var room = await client.Get<RoomSummary>($"api/profiles/rooms/{contextId}", deadline.Token);
+                if (!Current()) return false;
+                await OpenRoom(room);
+                return Current();
+            }
+            AppView.SelectedItem = ConversationTab;
+            ShowConversationListFor("friend:" + contextId.ToString("N"));
+            RefreshFriends(true);
+            var tile = System.Linq.Enumerable.FirstOrDefault(friendTiles, value => value.UserId == contextId);
+            if (tile is null) { Status("This conversation is no longer available."); return false; }
+            FriendsList.SelectedItem = tile;
+            FriendsList.ScrollIntoView(tile);
+            return true;
+        }
+        catch (Exception exception)
+        {
+            if (Current()) Status("This conversation could not open. " + Friendly(exception));
+            return false;
+        }
+    }
+
     private sealed partial class ReportedMessageRow
     {
         internal void MarkRemoved()
@@ -20,11 +214,11 @@ public partial class MainWindow
 
         internal async void ShowAttachment(object sender, RoutedEventArgs e)
         {
-            if (!gff.geq())
+            if (!investigation.IsCurrent())
             {
                 return;
             }
-            await gff.geo.ShowAdminAttachmentViewer(new AdminMessage(message.Id, message.SenderId, Guid.Empty, message.Username, message.DisplayName, "", "", message.At, message.Revision, message.Versions, message.Deleted, default(DateTime?), true, message.Attachment));
+            await investigation.window.ShowAdminAttachmentViewer(new AdminMessage(message.Id, message.SenderId, Guid.Empty, message.Username, message.DisplayName, "", "", message.At, message.Revision, message.Versions, message.Deleted, default(DateTime?), true, message.Attachment));
         }
     }
 
@@ -36,12 +230,12 @@ public partial class MainWindow
 
         internal async void ShowImage(object sender, RoutedEventArgs e)
         {
-            if (!row.gff.geq())
+            if (!row.investigation.IsCurrent())
             {
                 return;
             }
-            Guid? conversation = row.page.Report.SourceKind == "personal-post" ? row.gff.reportId : null;
-            await row.gff.geo.ShowReportedRoomImage(attachment, row.gff.owner, row.gff.client, conversation, row.gff.reportId);
+            Guid? conversation = row.page.Report.SourceKind == "personal-post" ? row.investigation.reportId : null;
+            await row.investigation.window.ShowReportedRoomImage(attachment, row.investigation.owner, row.investigation.client, conversation, row.investigation.reportId);
         }
     }
 
@@ -71,7 +265,7 @@ public partial class MainWindow
 
         internal void SaveDraft()
         {
-            investigation.geo.investigationResponseDrafts[draftKey] = (message.Text, (recipients.SelectedItem as ComboBoxItem)?.Tag as string ?? "Reporter");
+            investigation.window.investigationResponseDrafts[draftKey] = (message.Text, (recipients.SelectedItem as ComboBoxItem)?.Tag as string ?? "Reporter");
         }
 
         internal void MessageChanged(object sender, TextChangedEventArgs e)
@@ -86,7 +280,7 @@ public partial class MainWindow
 
         internal void Revise(object sender, RoutedEventArgs e)
         {
-            if (!investigation.geq() | sending)
+            if (!investigation.IsCurrent() | sending)
             {
                 return;
             }
@@ -101,7 +295,7 @@ public partial class MainWindow
 
         internal async void Send(object sender, RoutedEventArgs e)
         {
-            if (!investigation.geq() | sending)
+            if (!investigation.IsCurrent() | sending)
             {
                 return;
             }
@@ -114,28 +308,28 @@ public partial class MainWindow
             }
             string recipient = (recipients.SelectedItem as ComboBoxItem)?.Tag as string ?? "Reporter";
             sending = true;
-            investigation.geo.investigationWritesInFlight = investigation.geo.investigationWritesInFlight + 1;
+            investigation.window.investigationWritesInFlight = investigation.window.investigationWritesInFlight + 1;
             send.IsEnabled = false;
             message.IsReadOnly = true;
             recipients.IsEnabled = false;
             try
             {
                 await investigation.client.Post($"api/admin/reports/{investigation.reportId}/contact", new InvestigationContactSubmission(responseId, recipient, text));
-                if (!investigation.geq())
+                if (!investigation.IsCurrent())
                 {
                     return;
                 }
                 feedback.Text = "Response sent to " + ((recipient == "Reporter") ? MainWindow.Person(page.Reporter) : MainWindow.Person(page.Reported)) + ".";
                 uncertain = false;
                 message.Clear();
-                investigation.geo.investigationResponseDrafts.Remove(draftKey);
+                investigation.window.investigationResponseDrafts.Remove(draftKey);
                 responseId = Guid.NewGuid();
                 revise.Visibility = Visibility.Collapsed;
                 send.Content = "Send Response";
             }
             catch (Exception ex)
             {
-                if (investigation.geq())
+                if (investigation.IsCurrent())
                 {
                     uncertain = true;
                     feedback.Text = "Delivery could not be confirmed. Retry sends this same response. " + MainWindow.Friendly(ex);
@@ -145,9 +339,9 @@ public partial class MainWindow
             }
             finally
             {
-                investigation.geo.investigationWritesInFlight = investigation.geo.investigationWritesInFlight - 1;
+                investigation.window.investigationWritesInFlight = investigation.window.investigationWritesInFlight - 1;
                 sending = false;
-                if (investigation.geq())
+                if (investigation.IsCurrent())
                 {
                     send.IsEnabled = true;
                     message.IsReadOnly = uncertain;

@@ -17,6 +17,15 @@ public partial class MainWindow
   button.ToolTipOpening+=async(_,_)=>RenderFriendInterestGroups(button.ToolTip as System.Windows.Controls.Panel??new System.Windows.Controls.WrapPanel(),await LoadFriendInterestsAsync());
   return button;
  }
+ FrameworkElement friendDetailsContent
+ {
+  get
+  {
+   var panel=new StackPanel{Margin=new System.Windows.Thickness(8)};
+   RenderFriendInterestGroups(panel,FriendsList.SelectedItem is Friend friend?local?.Data.MutualInterests.GetValueOrDefault(friend.UserId):null);
+   return new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
+  }
+ }
  void RenderFriendInterestGroups(System.Windows.Controls.Panel target,MutualInterests? row)
  {
   target.Children.Clear();
@@ -27,6 +36,29 @@ public partial class MainWindow
    if(labels.Count==0)target.Children.Add(new TextBlock{Text=titleText=="Shared Interests"?"No shared interests yet.":"No other interests to show.",TextWrapping=TextWrapping.Wrap});
    else{var panel=new System.Windows.Controls.WrapPanel();foreach(var label in labels)panel.Children.Add(CreateDiscoveryInterestChip(label));target.Children.Add(panel);}
   }
+ }
+ async Task RefreshMutualInterests()
+ {
+  if(FriendsList.SelectedItem is not Friend friend||account is null||api is null||local is null)return;
+  var owner=account;var client=api;var cache=local;
+  try
+  {
+   var interests=await client.Get<MutualInterests>($"api/profiles/people/{friend.UserId}/mutual-interests");
+   if(account?.UserId!=owner.UserId||!ReferenceEquals(api,client)||!ReferenceEquals(local,cache))return;
+   cache.Data.MutualInterests[friend.UserId]=interests;
+   await cache.SaveAsync();
+   if(account?.UserId!=owner.UserId||!ReferenceEquals(local,cache))return;
+   if(FriendsList.SelectedItem is Friend selected&&selected.UserId==friend.UserId)mutualInterestSummary.Text=InterestSummary(interests);
+   renderMutualInterestsWindow?.Invoke();
+  }
+  catch(Exception ex){if(account?.UserId==owner.UserId&&ReferenceEquals(api,client))mutualInterestSummary.Text=Friendly(ex);}
+ }
+ async Task<MutualInterests?> LoadFriendInterestsAsync()
+ {
+  if(FriendsList.SelectedItem is not Friend friend||local is null)return null;
+  var cache=local;
+  if(!cache.Data.MutualInterests.ContainsKey(friend.UserId))await RefreshMutualInterests();
+  return ReferenceEquals(local,cache)?cache.Data.MutualInterests.GetValueOrDefault(friend.UserId):null;
  }
  void InitializeInterestsUI(){
   // Build the setup interest editor only when Setup is shown.

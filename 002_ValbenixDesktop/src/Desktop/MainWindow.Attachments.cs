@@ -22,7 +22,7 @@ public partial class MainWindow
   return completion.Task;
   async void Fetch(){
    try{
-    await CacheAttachmentAsync(client,store,owner,entry,thumbnail,background,token);
+    await new AttachmentFetch{window=this,store=store,key=key,background=background,token=token,client=client,entry=entry,thumbnail=thumbnail,completion=completion,owner=owner}.RunAsync();
     completion.TrySetResult();
    }catch(OperationCanceledException){attachmentFetches.Remove(key);completion.TrySetCanceled(token);}
    catch(Exception error){attachmentFetches.Remove(key);completion.TrySetException(error);}

@@ -29,14 +29,14 @@ public partial class MainWindow
         var generation = revealGeneration;
         var owner = account;
         var item = revealQueue.Dequeue();
-        preparingPokemon = item.Card.Id;
-        images.TryGetValue(item.Card.ImagePath, out var image);
-        image ??= images.GetValueOrDefault(item.Card.ThumbnailPath);
+        preparingPokemon = item.Pokemon.Id;
+        images.TryGetValue(item.Pokemon.ImagePath, out var image);
+        image ??= images.GetValueOrDefault(item.Pokemon.ThumbnailPath);
         preparingReveal = false;
         preparingPokemon = null;
-        if (tradeRevealedPokemon.Remove(item.Card.Id))
+        if (tradeRevealedPokemon.Remove(item.Pokemon.Id))
         {
-            RemovePendingReveal(item.Card.Id);
+            RemovePendingReveal(item.Pokemon.Id);
             _ = ShowNextPokemonReveal();
             return Task.CompletedTask;
         }
@@ -45,20 +45,30 @@ public partial class MainWindow
             revealQueue.Enqueue(item);
             return Task.CompletedTask;
         }
-        var reveal = new CatchWindow(item.Card, image, item.First, false, PlayPokemonCelebration) { Owner = this };
-        currentReveal = reveal; currentRevealPokemon = item.Card.Id;
+        var reveal = new CatchWindow(item.Pokemon, image, item.First, false, PlayPokemonCelebration) { Owner = this };
+        currentReveal = reveal; currentRevealPokemon = item.Pokemon.Id;
         reveal.Closed += (_, _) =>
         {
             if (!ReferenceEquals(currentReveal, reveal)) return;
             var shown = currentRevealPokemon;
             if (shown is Guid id) RemovePendingReveal(id);
             currentReveal = null; currentRevealPokemon = null;
-            if (generation == revealGeneration && ReferenceEquals(account, owner) && account is not null && shown is Guid opened && local is not null && local.Data.Pokemon.Any(p => p.Id == opened)) _ = api?.Post("api/pokemon/reveal", new PokemonRevealRequest { AccountId = account.UserId, PokemonId = opened }).ContinueWith(_ => { });
+            if (generation == revealGeneration && ReferenceEquals(account, owner) && account is not null && shown is Guid opened && local is not null && pokemon.Any(p => p.Id == opened)) _ = api?.Post("api/pokemon/reveal", new PokemonRevealRequest { AccountId = account.UserId, PokemonId = opened }).ContinueWith(_ => { });
             _ = ShowNextPokemonReveal();
         };
         reveal.Show();
         _ = EnsureFontPreviewImage();
         return Task.CompletedTask;
+    }
+    // The picture of the next queued celebration is fetched while this one plays, so it opens with its Pokémon.
+    async Task EnsureFontPreviewImage()
+    {
+        foreach (var (card, _) in revealQueue.ToArray())
+        {
+            if (images.ContainsKey(card.ImagePath) || images.ContainsKey(card.ThumbnailPath)) continue;
+            try { await Picture(card, false); }
+            catch { /* The celebration opens without its picture; the collection still shows it. */ }
+        }
     }
     void InitializeCelebrationSoundUI()
     {
@@ -197,7 +207,7 @@ public partial class MainWindow
     }
     async Task SaveContactSettings(ContactSettingsState state)
     {
-        if(state.Saving||!state.Loaded||!ContactSettingsCurrent(state))return;state.Saving=true;contactSettingsRetry.Visibility=Visibility.Collapsed;
+        if(!state.Loaded||!ContactSettingsCurrent(state))return;state.Revision++;if(state.Saving)return;state.Saving=true;contactSettingsRetry.Visibility=Visibility.Collapsed;
         try
         {
             while(ContactSettingsCurrent(state))

@@ -29,6 +29,28 @@ public partial class MainWindow : Window
         ReplyComposerText.Text = reply?.Text ?? "";
     }
 
+    MessageReply? CaptureComposerReply(Guid friendId) => local?.Data.ReplyDrafts.GetValueOrDefault(friendId);
+
+    // The reply that was sent no longer waits in the composer (a newer reply chosen meanwhile stays).
+    void CompleteComposerReply(Guid friendId, MessageReply? sent)
+    {
+        if (sent is null || local is null || local.Data.ReplyDrafts.GetValueOrDefault(friendId) != sent) return;
+        local.Data.ReplyDrafts.Remove(friendId);
+        RefreshComposerReply();
+    }
+
+    // Inline edits and image previews belong to the account that started them.
+    private void EnsureComposerAccount()
+    {
+        if (composerAccount == account?.UserId) return;
+        composerAccount = account?.UserId;
+        inlineEdits.Clear();
+        composerImagePreviews.Clear();
+    }
+
+    private bool IsCurrentComposer(Guid owner, Guid friend)
+        => account?.UserId == owner && FriendsList.SelectedItem is Friend selected && selected.UserId == friend;
+
     void ReplyToMessage_Click(object sender,RoutedEventArgs e)
     {
         if(local is null||account is null||FriendsList.SelectedItem is not Friend friend||ActionMessage(sender) is not {ServerHistory:true,PendingSend:false,DeletePending:false} entry||!CanDisplayIncoming(entry)||!(entry.From==account.UserId&&entry.To==friend.UserId||entry.From==friend.UserId&&entry.To==account.UserId))return;
@@ -152,7 +174,7 @@ public partial class MainWindow : Window
         ShowPictureSources(
             anchor,
             () => ChooseMessageImagesFromPc(),
-            () => OpenLbsPicturesAsync(friend, owner, store, client),
+            () => ChooseMessageLibrary(friend, () => ReferenceEquals(local, store) && ReferenceEquals(api, client) && IsCurrentComposer(owner!.UserId, friend)),
             Status);
     }
 
@@ -197,6 +219,29 @@ public partial class MainWindow : Window
     {
         if (FriendsList.SelectedItem is not Friend friend) return;
         await RemoveComposerAttachmentAsync(friend.UserId);
+    }
+
+    private async Task RemoveComposerAttachmentAsync(Guid friend)
+    {
+        if (local is not { } store || account is not { } owner) return;
+        // Pictures still being prepared for this chat must not come back after Remove All Images.
+        attachmentStagingGenerations[(owner.UserId, friend)] = AttachmentStagingGeneration(owner.UserId, friend) + 1;
+        if (!store.Data.AttachmentBatches.Remove(friend, out var drafts)) return;
+        foreach (var draft in drafts)
+        {
+            composerImagePreviews.Remove(draft.Id);
+            store.Attachments.RemoveDraft(draft.Id);
+        }
+        RefreshAttachmentComposer();
+        try
+        {
+            await store.SaveAsync();
+            if (ReferenceEquals(local, store)) Status("Images removed. Your text draft is unchanged.");
+        }
+        catch (Exception error)
+        {
+            if (ReferenceEquals(local, store)) Status("Could not save the removal. " + Friendly(error));
+        }
     }
 
     private async Task LoadConversationAttachment(ConversationMessage row, int generation, Account owner, LocalStore cache)
@@ -245,6 +290,64 @@ public partial class MainWindow : Window
             From = account.UserId,
             Attachment = message.Attachment
         }, true, true);
+    }
+
+    private async Task ShowAttachmentViewer(HistoryEntry entry, bool explicitConfirm, bool admin = false)
+    {
+        if (account is not { } owner || api is not { } client || local is not { } cache || entry.Attachment is null || Content is not Grid page) return;
+        CloseAttachmentViewer();
+        var revision = activeContentPreferences?.Revision ?? -1L;
+        var overlay = new Grid { Background = ThemePalette.Brush("Background") };
+        Grid.SetRowSpan(overlay, 100);
+        Grid.SetColumnSpan(overlay, 100);
+        Panel.SetZIndex(overlay, 1000);
+        var layout = ImageDiscussionLayout(overlay, !admin);
+        var frame = new Grid();
+        layout.Image.Children.Add(frame);
+        var image = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(12) };
+        frame.Children.Add(image);
+        var downloads = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom };
+        frame.Children.Add(downloads);
+        var close = ChatButton("Close Image");
+        close.HorizontalAlignment = HorizontalAlignment.Left;
+        close.VerticalAlignment = VerticalAlignment.Top;
+        overlay.Children.Add(close);
+        var scope = new AttachmentViewerScope
+        {
+            window = this, frame = frame, overlay = overlay, client = client, entry = entry, messageRevision = entry.Revision,
+            revision = revision, generation = attachmentViewerGeneration, owner = owner, cache = cache
+        };
+        close.Click += scope.CloseClicked;
+        frame.MouseDown += scope.FrameMouseDown;
+        overlay.MouseDown += scope.OverlayMouseDown;
+        attachmentOverlay = overlay;
+        attachmentFullImage = image;
+        attachmentViewerMessage = entry.Id;
+        attachmentViewerAdmin = admin;
+        attachmentViewerAccount = owner.UserId;
+        attachmentViewerRevision = entry.Revision;
+        base.PreviewKeyDown += AttachmentViewer_KeyDown;
+        UsageSurface.TrackOverlay(overlay, "image-viewer");
+        page.Children.Add(overlay);
+        try
+        {
+            var picture = admin ? await OpenAdminAttachmentPicture(entry.Id) : await OpenAttachmentPicture(entry, explicitConfirm, revision);
+            if (scope.generation != attachmentViewerGeneration) return;
+            if (picture is null) { CloseAttachmentViewer(); return; }
+            image.Source = picture;
+            if (admin) return;
+            var friend = entry.From == owner.UserId ? entry.To : entry.From;
+            closeAttachmentDiscussion = MountConversationImageDiscussion(client, cache, owner.UserId, null, friend,
+                new ImageDiscussionContext(entry.Id, entry.Attachment.Id, entry.Revision, revision), layout.Discussion, scope.IsCurrent, CloseAttachmentViewer);
+            ImageDownloadControls(downloads, client, $"api/history/messages/{entry.Id}/attachment/download-consent",
+                async () => await scope.Download(), scope.IsCurrent);
+        }
+        catch (Exception error)
+        {
+            if (!scope.IsOpenable()) return;
+            CloseAttachmentViewer();
+            Status("Could not open the image. " + Friendly(error));
+        }
     }
 
     private void AttachmentViewer_KeyDown(object sender, KeyEventArgs e)

@@ -11,6 +11,38 @@ public partial class MainWindow
 {
     private sealed partial class vb
     {
+        public MainWindow foh;
+
+        public Account owner;
+
+        public ApiClient client;
+
+        public Friend friend;
+
+        public Window dialog;
+
+        public StackPanel panel;
+
+        public ContentControl table;
+
+        public TextBlock introduction;
+
+        public TextBlock feedback;
+
+        public CheckBox reviewed;
+
+        public Button accept;
+
+        public Button edit;
+
+        public Button baseline;
+
+        public ContentAgreement shown;
+
+        public string shownRevision = "";
+
+        public bool submitting;
+
         internal void foi(ContentAgreement agreement)
         {
             shown = agreement;

@@ -137,7 +137,7 @@ public partial class MainWindow : Window
                     var preview = Array.Empty<byte>();
                     try
                     {
-                        preview = await client.GetBytes(ImageLibraryPath(item, true), stop.Token);
+                        preview = await client.GetBytes(ImageUrl(item, true), stop.Token);
                         var source = await DecodeAttachment(preview, true);
                         if (!Current() || epoch != generation) return;
                         picture.Source = source;
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
                     var bytes = Array.Empty<byte>();
                     try
                     {
-                        bytes = await client.GetBytes(ImageLibraryPath(item, false), stop.Token);
+                        bytes = await client.GetBytes(ImageUrl(item, false), stop.Token);
                         if (bytes.Length > 10_000_000) throw new InvalidOperationException("Images must be no larger than 10 MB.");
                         if (!Current()) return;
                         await attach(bytes, item.Name, Current);

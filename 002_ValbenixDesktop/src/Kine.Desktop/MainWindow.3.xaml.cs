@@ -147,6 +147,32 @@ public partial class MainWindow : Window
 		}
 	}
 
+	private FrameworkElement PublicInvestigationContext(PublicModerationReport report, ApiClient client, Func<bool> current)
+	{
+		InvestigationContext context = new InvestigationContext
+		{
+			current = current,
+			window = this,
+			report = report,
+			client = client,
+			status = AdminText("Open the surrounding posts to review this report in context. Viewed posts are recorded in the investigation audit.", false),
+			recent = RoomButton("Recent Posts"),
+			earlier = RoomButton("Earlier Posts"),
+			later = RoomButton("Later Posts"),
+			rows = new StackPanel()
+		};
+		context.earlier.IsEnabled = context.later.IsEnabled = false;
+		context.recent.Click += context.OnRecentClick;
+		context.earlier.Click += context.OnEarlierClick;
+		context.later.Click += context.OnLaterClick;
+		StackPanel panel = new StackPanel();
+		panel.Children.Add(AdminText("Investigation Context", true));
+		panel.Children.Add(new WrapPanel { Children = { context.recent, context.earlier, context.later } });
+		panel.Children.Add(context.status);
+		panel.Children.Add(context.rows);
+		return panel;
+	}
+
 	private sealed class ReactionNotificationScope
 	{
 		public MessageReactionNotificationPage head;
@@ -196,6 +222,12 @@ public partial class MainWindow : Window
 			}
 		}
 	}
+
+	// Brings the conversation holding the reacted-to message on screen.
+	private Task<bool> OpenReactionNotification(MessageReactionNotification item) => OpenConversationNotification(item.Scope, item.ContextId);
+
+	private static string ReactionSeenPath(MessageReactionNotification item) =>
+		item.Scope == "room" ? $"api/rooms/{item.ContextId}/messages/{item.MessageId}/reactions/seen" : $"api/history/{item.MessageId}/reactions/seen";
 
 	private sealed class ReactionNotificationRow
 	{
@@ -529,7 +561,7 @@ public partial class MainWindow : Window
 					Button button = ChatButton(entry.room.Name + " · Left " + entry.room.LeftAtUtc.ToLocalTime().ToString("g"));
 					button.HorizontalAlignment = HorizontalAlignment.Stretch;
 					button.HorizontalContentAlignment = HorizontalAlignment.Left;
-					button.Click += entry.exu;
+					button.Click += entry.OpenClicked;
 					rows.Children.Add(button);
 				}
 				hasMore = page.HasMore && page.NextOffset > offset;
@@ -576,6 +608,11 @@ public partial class MainWindow : Window
 		public RetainedRoomSummary room;
 
 		public RetainedHistoryLoader history;
+
+		internal async void OpenClicked(object sender, RoutedEventArgs e)
+		{
+			if (history.window.RetainedCurrent(history.view)) await history.window.OpenRetainedRoom(room);
+		}
 	}
 }
 }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
     private bool captureRoleBypass;
     private bool captureInitialized;
     private long captureGeneration;
-    private readonly Queue<(PokemonCard Card, bool Message)> revealQueue = [];
+    private readonly Queue<(PokemonCard Pokemon, bool First)> revealQueue = [];
     private readonly HashSet<Guid> tradeRevealedPokemon = [];
     private CatchWindow? currentReveal;
     private Guid? currentRevealPokemon;
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
     private int investigationWritesInFlight;
     private List<PendingInvitation> pendingInvitations = [];
     private int pendingInvitationRefreshGeneration;
-    private readonly Dictionary<Guid, (ConversationAttentionNotification Item, DateTime Seen)> mentionNotificationCache = [];
+    private readonly Dictionary<Guid, (ConversationAttentionNotification Notification, DateTime ReceivedAt)> mentionNotificationCache = [];
     private long mentionNotificationNext, mentionRevalidationCursor;
     private bool mentionNotificationHasMore;
     private int mentionNotificationUnread;
@@ -422,7 +422,7 @@ public partial class MainWindow : Window
     private readonly HashSet<PersonalPostView> personalPostThreadViews = [];
     private readonly Dictionary<string, Task<BitmapImage>> imageRequests = [];
     private readonly SemaphoreSlim imageDownloads = new(Math.Min(2, Math.Max(1, Environment.ProcessorCount)));
-    private readonly PokemonArtworkCache artworkCache = new();
+    private readonly PokemonArtworkCache artworkCache = new(LocalStore.Root);
     private LocalStore? publishedMessengerStore;
     private Guid? publishedMessenger;
     private bool publishingMessenger;
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
     private bool postNotificationHasMore;
     private long postNotificationNext;
     private int postNotificationValidatedPages;
-    private readonly Dictionary<Guid, (PersonalPostNotification Item, DateTime Seen)>
+    private readonly Dictionary<Guid, (PersonalPostNotification Notification, DateTime ReceivedAt)>
         postNotificationCache = [];
     private Guid? postNotificationsOwner;
     private Guid? pendingWindowsPostNotification;
@@ -504,6 +504,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer presenceSaveDelay = new()
         { Interval = TimeSpan.FromMilliseconds(900) };
     private long presenceInput, presenceInputSent;
+    private (int x, int y)? lastPresenceCursor;
     private const string PrivacyVersion = "2026-11-11.2";
     private const string PrivacyNotice = """
         APP ACTIVITY
@@ -632,7 +633,7 @@ public partial class MainWindow : Window
     private readonly CheckBox quietHoursEnabled = new();
     private readonly DispatcherTimer quietHoursTimer;
     private bool quietHoursReady, quietHoursLoading, quietHoursWasActive;
-    private readonly Dictionary<Guid, (MessageReactionNotification item, DateTime seen)> reactionNotificationCache = [];
+    private readonly Dictionary<Guid, (MessageReactionNotification Notification, DateTime ReceivedAt)> reactionNotificationCache = [];
     private readonly HashSet<Guid> submittedReactionAlerts = [];
     private long reactionNotificationNext, reactionDeliveryCursor, reactionRevalidationCursor;
     private bool reactionNotificationHasMore;

@@ -61,7 +61,7 @@ public sealed class LocalStore {
         path = Path.Combine(Root, name + ".vault");
         if (userId is { } protectedOwner) vaultProtection = LocalVaultProtection.Open(path, server, protectedOwner);
         badgeStore = new AdminBadgeStore(path, vaultProtection);
-        Attachments = new LocalAttachments(path + ".images", vaultProtection: vaultProtection);
+        Attachments = new LocalAttachments(path + ".images", null, vaultProtection);
         if (File.Exists(path)) {
             byte[] bytes = ProtectContent(File.ReadAllBytes(path), false, "history");
             try { Data = JsonSerializer.Deserialize<LocalData>(bytes) ?? throw new InvalidDataException("The local history is invalid."); }

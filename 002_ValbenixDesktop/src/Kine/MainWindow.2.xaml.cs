@@ -375,8 +375,8 @@ public partial class MainWindow : Window
                 _=>entry.Source
             };
             card.Children.Add(AdminText(source+" · "+entry.Relationship+" · "+(entry.AtUtc?.ToLocalTime().ToString("g")??"Date unavailable"),true));
-            card.Children.Add(AdminText(ReviewPersonText(entry.Author),true));
-            foreach(var person in entry.Counterparts)card.Children.Add(AdminText(ReviewPersonText(person),false));
+            card.Children.Add(AdminText(InteractionReviewLabel(entry.Author),true));
+            foreach(var person in entry.Counterparts)card.Children.Add(AdminText(InteractionReviewLabel(person),false));
             if(entry.Deleted)card.Children.Add(AdminText("Removed · Retained For Moderation",false));
             card.Children.Add(AdminText(entry.Versions.LastOrDefault()?.Text??"No retained text is available.",false));
             if(entry.Versions.Count>1)

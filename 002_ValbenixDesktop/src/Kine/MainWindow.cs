@@ -19,7 +19,105 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
-  private async Task LoadImageDiscussionAsync()
+  /// <summary>Comments, replies and reactions under one picture of a direct or group chat (created by MountConversationImageDiscussion).</summary>
+  private sealed class ImageDiscussionView
+  {
+  public MainWindow window = null!;
+  public ApiClient client = null!;
+  public LocalStore store = null!;
+  public Guid user;
+  public Guid? room;
+  public Guid friend;
+  public ImageDiscussionContext image = null!;
+  public Panel parent = null!;
+  public Func<bool> valid = null!;
+  public Action? closeUnavailable;
+  public ImageDiscussionDraft saved = null!;
+  public string key = "";
+  public string? token;
+  public string path = "";
+  public readonly CancellationTokenSource cancellation = new();
+  public bool stopped, loading, sending, reacting;
+  public int pages = 1;
+  public string signature = "";
+  public StackPanel rows = null!;
+  public Button older = null!, send = null!;
+  public TextBox input = null!;
+  public TextBlock status = null!, target = null!;
+  public WrapPanel reactions = null!;
+  public List<MessageReaction> reactionValues = [];
+  public MessageReactionSummary? imageReactionSummary;
+  public List<Guid> visibleReactionIds = [];
+  public DateTime reactionVisibleSince = DateTime.MaxValue;
+
+  bool Available => !stopped && valid() && ReferenceEquals(window.api, client) && window.account?.UserId == user;
+
+  // The draft (text and the comment it replies to) stays on this device until it is sent or cleared.
+  internal void SaveDraft()
+  {
+    saved.Text = input.Text;
+    if (!string.IsNullOrWhiteSpace(saved.Text) || saved.Parent != image.MessageId) store.Data.ImageDiscussionDrafts[key] = saved;
+    else store.Data.ImageDiscussionDrafts.Remove(key);
+    store.Save();
+  }
+
+  ImageCommentRow ConversationRow(HistoryRecord item)
+  {
+    var hidden = item.ContentHeld || item.ContentBlocked || item.AuthorBanned;
+    var name = item.From == user ? "You" : window.friends.FirstOrDefault(f => f.UserId == item.From)?.DisplayName ?? item.Person;
+    var text = item.Deleted ? "Comment deleted." : hidden ? "Comment hidden by your settings." : item.Versions.LastOrDefault()?.Text ?? "";
+    return new ImageCommentRow(item.Id, name, text, item.SentAtUtc ?? item.Versions[0].At, item.Reply?.MessageId ?? image.MessageId, item.Revision, !item.Deleted && !hidden);
+  }
+
+  // A sent comment is a message of the chat too: the chat is brought up to date.
+  async Task RefreshConversationAsync()
+  {
+    if (room is Guid roomId) { if (window.roomWindows.TryGetValue(roomId, out var chat)) await window.LoadRoom(chat, false); }
+    else await window.Poll(false);
+  }
+
+  void RenderImageReactions()
+  {
+    reactions.Children.Clear();
+    foreach (var (kind, emoji, name) in MessageReactionChoices)
+    {
+      var value = reactionValues.FirstOrDefault(v => v.Key == kind);
+      var mine = value?.Mine == true;
+      var button = new Button
+      {
+        Content = emoji + (value?.Count > 0 ? " " + value.Count : ""), Margin = new(0, 0, 4, 4), Padding = new(6, 2, 6, 2),
+        IsEnabled = !reacting, Background = ThemePalette.Brush(mine ? "Notice" : "Surface"),
+        ToolTip = ImageReactionLabel(imageReactionSummary!, kind, (mine ? "Remove " : "React ") + "(" + name + ")")
+      };
+      System.Windows.Automation.AutomationProperties.SetName(button, $"({name}){(value?.Count > 0 ? " · " + value.Count : "")}{(mine ? " · Selected" : "")}");
+      button.Click += async (_, _) => await ReactAsync(kind, !mine);
+      reactions.Children.Add(button);
+    }
+  }
+
+  async Task ReactAsync(string kind, bool selected)
+  {
+    if (!Available || reacting) return;
+    reacting = true;
+    RenderImageReactions();
+    try
+    {
+      var summary = await client.Post<MessageReactionSummary>($"{path}/image-reactions", new ImageDiscussionReaction(image, new MessageReactionChange(kind, selected, image.Revision, image)), cancellation.Token);
+      if (!Available) return;
+      reactionValues = summary.Reactions;
+      imageReactionSummary = summary;
+      status.Text = selected ? "Reaction added." : "Reaction removed.";
+    }
+    catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
+    catch (Exception error) { if (Available) status.Text = "Could not update the reaction. " + Friendly(error); }
+    finally
+    {
+      reacting = false;
+      if (Available) RenderImageReactions();
+    }
+  }
+
+  internal async Task LoadImageDiscussionAsync()
   {
     if (!Available || loading || sending) return;
     loading = true;
@@ -59,7 +157,7 @@ public partial class MainWindow : Window
           var author = AdminText(item.Name + " · " + item.At.ToLocalTime().ToString("g"));
           author.FontWeight = FontWeights.SemiBold;
           group.Children.Add(author);
-          group.Children.Add(item.Available ? PostAuthorText(item.Text) : AdminText(item.Text));
+          group.Children.Add(item.Available ? PostAuthorText(item.Text, false) : AdminText(item.Text));
           rows.Children.Add(group);
           if (!item.Available) continue;
           var reply = ChatButton("Reply");
@@ -86,7 +184,7 @@ public partial class MainWindow : Window
             Current = () => Available && reactionPanel.IsLoaded,
             Feedback = text => status.Text = text
           };
-          reactionPanel.Loaded += (_, _) => images.AttachReactionSurface(state);
+          reactionPanel.Loaded += (_, _) => window.AttachReactionSurface(state);
         }
       }
       older.Visibility = hasMore ? Visibility.Visible : Visibility.Collapsed;
@@ -115,7 +213,7 @@ public partial class MainWindow : Window
     finally { loading = false; }
   }
 
-  private async Task SendImageDiscussionAsync()
+  internal async Task SendImageDiscussionAsync()
   {
     if (!Available || sending || !send.IsEnabled || string.IsNullOrWhiteSpace(input.Text)) return;
     var text = input.Text;
@@ -142,7 +240,7 @@ public partial class MainWindow : Window
       target.Text = "";
       await RefreshConversationAsync();
       status.Text = "Comment sent.";
-      images.RequestCollectionAfterSend();
+      window.RequestCollectionAfterSend();
     }
     catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
     catch (Exception error) { if (Available) status.Text = Friendly(error) + " Your comment remains here. Retry sends the same attempt."; }
@@ -155,5 +253,6 @@ public partial class MainWindow : Window
         if (refreshed) await LoadImageDiscussionAsync();
       }
     }
+  }
   }
 }

@@ -144,7 +144,6 @@ public partial class MainWindow : Window
         var key=$"{room?.ToString()??"direct"}/{image.MessageId}/{image.AttachmentId}";
         if(!store.Data.ImageDiscussionDrafts.TryGetValue(key,out var saved))store.Data.ImageDiscussionDrafts[key]=saved=new ImageDiscussionDraft{Parent=image.MessageId};
         var parentNotice=AdminText(saved.Parent==image.MessageId?"":"Replying To A Comment");
-        bool stopped=false,loading=false,sending=false,reacting=false;var pages=1;var signature="";var token=account?.SessionToken;var discussion=new CancellationTokenSource();
         DispatcherTimer timer=new(){Interval=TimeSpan.FromSeconds(5)},saveTimer=new(){Interval=TimeSpan.FromMilliseconds(500)};
         var title=AdminText("Comments And Replies");title.FontWeight=FontWeights.Bold;parent.Children.Add(title);
         var rows=new StackPanel();parent.Children.Add(rows);
@@ -157,17 +156,18 @@ public partial class MainWindow : Window
         parent.Children.Add(ValbenixDialog.Actions(send,clear));
         var status=AdminText("");parent.Children.Add(status);
         parent.Children.Add(AdminText("Picture Reactions"));var reactions=new WrapPanel();parent.Children.Add(reactions);
-        List<MessageReaction> reactionValues=[];MessageReactionCount?imageReactionSummary=null;List<Guid> visibleReactionIds=[];DateTime reactionVisibleSince=DateTime.MaxValue;
         var path=room is null?"api/history":$"api/rooms/{room}";
+        var view=new ImageDiscussionView{window=this,client=client,store=store,user=user,room=room,friend=friend,image=image,parent=parent,valid=valid,closeUnavailable=closeUnavailable,
+            saved=saved,key=key,token=account?.SessionToken,path=path,rows=rows,older=older,send=send,input=input,status=status,target=parentNotice,reactions=reactions};
         void Stop()
         {
-            if(stopped)return;
-            stopped=true;
-            discussion.Cancel();
+            if(view.stopped)return;
+            view.stopped=true;
+            view.cancellation.Cancel();
             timer.Stop();
             saveTimer.Stop();
             saveTimer.Tick-=SaveDraft;
-            if(!string.IsNullOrWhiteSpace(saved.Text)||saved.Parent!=image.MessageId)store.TryRunPersisted(()=>store.Save(),null);else store.Data.ImageDiscussionDrafts.Remove(key);
+            view.SaveDraft();
             input.TextChanged-=InputChanged;
             send.Click-=SendComment;
             input.PreviewKeyDown-=InputPreviewKeyDown;
@@ -178,17 +178,12 @@ public partial class MainWindow : Window
         void SaveDraft(object? s,EventArgs e)
         {
             saveTimer.Stop();
-            if(stopped||!valid())return;
-            var text=input.Text;
-            store.TryRunPersisted(()=>
-            {
-                saved.Text=text;
-                if(!string.IsNullOrWhiteSpace(text)||saved.Parent!=image.MessageId)store.Save();else store.Data.ImageDiscussionDrafts.Remove(key);
-            },s is Button ? "Could not save your public picture comment." : null);
+            if(view.stopped||!valid())return;
+            view.SaveDraft();
         }
         void InputChanged(object s,TextChangedEventArgs e)
         {
-            if(loading)return;
+            if(view.loading)return;
             saveTimer.Stop();saveTimer.Start();status.Text="";
         }
         void InputPreviewKeyDown(object s,KeyEventArgs e)
@@ -205,148 +200,21 @@ public partial class MainWindow : Window
                 SaveDraft(s,EventArgs.Empty);
             }
         }
-        void Render(MessagesResponse page)
-        {
-            if(stopped)return;
-            rows.Children.Clear();
-            foreach(var m in page.Messages.Where(m=>m.PayloadAvailable&&m.ParentMessageId==image.MessageId))
-            {
-                Border bubble=new(){CornerRadius=new CornerRadius(16),Padding=new Thickness(18,14,18,16),BorderThickness=new Thickness(1),Margin=new Thickness(0,8,0,8)};
-                var mine=room is null?m.RecipientUserId==user:m.SenderUserId==user;
-                StackPanel content=new(){Tag=m.Id};var by=new TextBlock{Text=room is null?(mine?"You":page.Friends.FirstOrDefault(f=>f.UserId==m.SenderUserId)?.DisplayName??"Participant"):page.Participants.FirstOrDefault(p=>p.UserId==m.SenderUserId)?.DisplayName??"Participant",FontWeight=FontWeights.Bold};MessengerMarkup.BindSingleLine(by,m.Text);content.Children.Add(by);
-                content.Children.Add(ConsentBadge.Create(m,mine,page.PeerContentAgreed,page.ContentAgreement));
-                bubble.Background=mine?ThemePalette.Brush("OwnMessageBubble"):ThemePalette.Brush("MessageBubble");bubble.BorderBrush=ThemePalette.Brush("MessageBorder");
-                var text=MessengerMarkup.Block(m.Text);content.Children.Add(text);
-                content.Children.Add(AdminText(m.Received.ToLocalTime().ToString("g")+(m.Edited==null?"":" · edited")));
-                if(room is not null)
-                {
-                    var reply=ChatButton("Respond");reply.Tag=m.Id;
-                    reply.Click+= (s,e) =>
-                    {
-                        saved.Parent=(Guid)((Button)s).Tag;
-                        SaveDraft(reply,EventArgs.Empty);
-                        parentNotice.Text="Replying To A Comment";Refresh();
-                    };
-                    content.Children.Add(reply);
-                }
-                if(mine && m.TranscriptEditable)
-                {
-                    var edit=ChatButton("Edit");var del2=ChatButton("Delete");
-                    Task WriteTask(Func<Task> work) => TaskCleanup.RunAsync(this,work,m=>status.Text=m);
-                    edit.Click+=(s,e)=>WriteTask(()=>client.EditMessageAsync(m.Id,input.Text,room is null?(Guid?)null:room));
-                    del2.Click+=(s,e)=>WriteTask(()=>client.DeleteMessageAsync(m.Id,room is null?(Guid?)null:room));
-                    content.Children.Add(ValbenixDialog.Actions(edit,del2));
-                }
-                IEnumerable<MessageReactionCount> summary(OptionalAccessRequest request)=>room is null?client.ReactionsAsync(m.Id,request):client.RoomReactionsAsync(room.Value,m.Id,request);
-                MessengerConversation.AddReactions(content,m.Id,summary,m.ReactionSummary,(id,e)=>ValbenixDialog.ShowTask(this,()=>room is null?client.ReactAsync(id,e,ScreenHelp.Cancellation(valid,s=>status.Text=s)):client.RoomReactAsync(room.Value,id,e,ScreenHelp.Cancellation(valid,s=>status.Text=s))),ScreenHelp.Cancellation(valid,s=>status.Text=s),s=>status.Text=s,stopped: ()=>stopped,expectedRoom: room);
-                bubble.Child=content;rows.Children.Add(bubble);
-            }
-            signature=rows.Children.OfType<StackPanel>().Select(x=>x.Tag).OfType<Guid>().ToHashSet(ComparerGuid.Comparer).OrderBy(x=>x).Select(x=>x.ToString("N")).Aggregate("",(a,b)=>a+"|"+b);
-            older.Visibility=page.Offset>0?Visibility.Visible:Visibility.Collapsed;
-            var images=room is null?page.Attachments.Where(a=>a.MediaType=="image/png"&&page.Messages.Any(m=>m.Id==a.MessageId&&m.PayloadAvailable)):page.Attachments.Where(a=>a.MediaType=="image/png"&&a.MessageId==image.MessageId&&a.Id==image.AttachmentId);
-            imageReactionSummary=images.SingleOrDefault(a=>a.MessageId==image.MessageId&&a.Id==image.AttachmentId)?.ReactionSummary;
-            var reacted=new HashSet<(Guid,Guid,Guid)>();
-            string labelFor(MessageReaction r) => r.OwnerUserId != user && page.Participants.FirstOrDefault(p=>p.UserId==r.OwnerUserId) is { DisplayName: {} name } && !string.IsNullOrWhiteSpace(name) ? $"{name}: {r.EmojiSequence}" : r.EmojiSequence;
-            var visibleReactions=new List<MessageReaction>();
-            foreach(var reactionGroup in images.GroupBy(a=>a.MessageId))
-            {
-                var message=page.Messages.Single(x=>x.Id==reactionGroup.Key);if(reactionGroup.Key!=message.Id||message.MessageKind!="Message"||message.ParentMessageId!=null)throw new ApiException("Server returned a mismatched picture reaction target.","Invalid response",HttpStatusCode.Conflict);
-                visibleReactions.AddRange(reactionGroup.SelectMany(a=>a.Reactions??[]).Where(r=>reacted.Add((r.MessageId,r.ElementId,r.OwnerUserId))));
-            }
-            var previousReactionCount=reactionValues.Count;
-            reactionValues=[.. visibleReactions];
-            var reactionChanges=MessengerConversation.Changes(visibleReactions.Select(r=>$"{r.GlobalOrder}:{r.Id}:{labelFor(r)}"));
-            visibleReactionIds=[.. visibleReactions.Select(r=>r.Id)];
-            foreach(var label in reactionChanges.Appeared) reactions.Children.Add(AdminText(label));
-            MessengerConversation.Announce(room is null?"Disappearing picture comments":"New comments",reactionChanges);
-            if(reactionChanges.Any&&(room==null||previousReactionCount>0))PresentationCue.Play("new-message");
-            if(loading)return;
-            if(room is null&&page.Availability!="Ready")
-            {
-                Stop();closeUnavailable?.Invoke();return;
-            }
-        }
-        async Task Refresh()
-        {
-            if(loading||account!=store.Account||token!=account?.SessionToken||!valid())return;
-            loading=true;try{var requested=pages;var qp=room is null?$"limit=20&offset={(requested-1)*20}":$"conversationVersion={store.Data.ConversationCache[(user,friend)].Version}";var page=await MessagePersistence.AdvanceAsync(client,store,user,friend,$"{path}?{qp}",ScreenHelp.Cancellation(valid,s=>status.Text=s),()=>account!=store.Account||token!=account?.SessionToken||!valid(),requested,history:room is null);loading=false;Render(page);}catch(HttpRequestException ex){status.Text=ScreenHelp.Retry(ex);}finally{loading=false;}
-        }
-        async void Tick(object? s, EventArgs e)
-        {
-            try
-            {
-                ConversationPage conversation=store.Data.ConversationCache[(user,friend)];
-                if(room is null)
-                {
-                    var availability=room is null&&ReferenceEquals(store.Account,account)&&token==account?.SessionToken&&store.TryRunPersisted(()=>{conversation.Availability=AvailableConsent.Merge(conversation.Availability,ConversationStateChanges.Availability(conversation.Availability,conversation.Available,conversation.PeerContentAgreed,conversation.ContentAgreement));},null)?ConversationStateChanges.Availability(conversation.Availability,conversation.Available,conversation.PeerContentAgreed,conversation.ContentAgreement):AvailableConsent.Merge(conversation.Availability,null);
-                    if(room is null&&availability!="Ready"){Stop();parentNotice.Text="";closeUnavailable?.Invoke();return;}
-                    if(token!=account?.SessionToken||!valid())return;
-                    var state=store.Data.ConversationCache[(user,friend)];
-                    if(state.Version>conversation.Version&&room is null)
-                    {
-                        Render(await MessagePersistence.MirrorAndResponseAsync(store,client.HistoryAsync,LocalStorage.EmptyHistory,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))));
-                        return;
-                    }
-                    if(MessageContent.SummarySignature(state)==signature)return;
-                }
-                var visible=room is null?await client.HistoryAsync(new(20,(pages-1)*20)):await client.RoomAsync(room.Value,new(20,conversation.Version));
-                var remoteAvailability=room is null&&ReferenceEquals(store.Account,account)&&token==account?.SessionToken&&store.TryRunPersisted(()=>{conversation.Availability=AvailableConsent.Merge(conversation.Availability,ConversationStateChanges.Availability(conversation.Availability,visible.Available,visible.PeerContentAgreed,visible.ContentAgreement));},null)?ConversationStateChanges.Availability(conversation.Availability,visible.Available,visible.PeerContentAgreed,visible.ContentAgreement):AvailableConsent.Merge(conversation.Availability,null);
-                if(room is null&&remoteAvailability!="Ready"){Stop();closeUnavailable?.Invoke();return;}
-                if (room is null) MessageContent.Mirror(store, account!, visible, friend);
-                else
-                {
-                    conversation.ContentAgreement=visible.ContentAgreement;
-                    conversation.Version=visible.ConversationVersion;
-                    conversation.PeerContentAgreed=visible.PeerContentAgreed;
-                    conversation.CommitSendConsent();
-                }
-                store.Save();
-                await Refresh();
-            }
-            catch(ApiException ex)
-            {
-                if(ReferenceEquals(store.Account,account)&&token==account?.SessionToken&&valid()&&ex.ProblemType=="Historical access required")
-                {
-                    var conversation=store.Data.ConversationCache[(user,friend)];
-                    store.TryRunPersisted(()=>conversation.Availability=room is null&&ConversationStateChanges.ClosedAvailability(conversation.Availability,PostSendFeedback.ActionUnavailable(ex))=="Contact Closed"?"Contact Closed":"Unavailable",null);
-                    Stop();closeUnavailable?.Invoke();
-                    return;
-                }
-                if(ex.Message!=signature) await Refresh();
-            }
-            catch{}
-        }
+        async void Tick(object? s,EventArgs e)=>await view.LoadImageDiscussionAsync();
+        async void SendComment(object s,RoutedEventArgs e)=>await view.SendImageDiscussionAsync();
+        void MoreClick(object s,RoutedEventArgs e){view.pages++;_=view.LoadImageDiscussionAsync();}
         saveTimer.Tick+=SaveDraft;
         input.TextChanged+=InputChanged;
         clear.Click+=ClearComposer;
         send.Click+=SendComment;
-        input.PreviewKeyDown+=InputPreviewKeyDown;void SendComment(object s,RoutedEventArgs e) =>
-            MessageSubmission.TryBegin(ref sending,status,send,()=> valid(),()=>TaskCleanup.RunAsync(this,async()=>{
-            var pictureText=input.Text;
-            var hasText=!string.IsNullOrWhiteSpace(pictureText);
-            var wasLoading=loading;
-            var unsentText=hasText?pictureText:null;
-            try
-            {
-                var parentId=hasText ? saved.Parent : (Guid?)null;
-                client.ValidateMessageVisibility(room is null ? $"/api/messages/{parentId}/comment" : $"/api/rooms/{room}/messages/{parentId}/comment",MessageMarkup.State.FromHistory(MessageMarkup.RichText(pictureText,[],room is null)));
-                var sent=hasText ? room is null ? await client.CommentConversationImageAsync(friend,image.MessageId,friend,image.AttachmentId,pictureText,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))) : await client.RoomCommentAsync(room.Value,image.MessageId,image.AttachmentId,pictureText,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))) : null;
-                if(sent is not null && ReferenceEquals(store.Account,account) && account!=null && store.TryRunPersisted(()=>MessageContent.Mirror(store,account,sent,friend,track:false),"Could not save your public picture comment.")){input.Text="";saved.Text="";if(saved.Parent!=image.MessageId){saved.Parent=image.MessageId;MessageSubmission.ResetParentNotice(parentNotice);}store.Save(false);pages=1;loading=true;try{Render(await MessagePersistence.MirrorAndResponseAsync(store,room is null ? client.HistoryAsync : n=>client.RoomAsync(room.Value,n),room is null ? LocalStorage.EmptyHistory : request=>client.RoomAsync(room.Value,request+ConversationRequestOptions.Default),ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))));PresentationCue.Play("message-sent");status.Text="Sent.";}finally{loading=false;}}
-                else{status.Text=hasText ? MessageSubmission.Unsaved(unsentText) : "Choose a reaction.";}
-            }catch(Exception ex){status.Text=ex is PayloadTooLargeException or PayloadLimitException or InvalidOperationException || ex is HttpRequestException http&&http.StatusCode is null ? ex.Message : ScreenHelp.Retry(ex);
-                if(!wasLoading&&ex is ApiException api&&api.Conflict?.State!=null)if(await MessageConflicts.ResolveAsync(api,client,ScreenHelp.Cancellation(valid,MessengerConversation.Status(status))))await Refresh();}
-            finally{sending=false;}
-        },s=>status.Text=s,()=>sending=false));older.Click+=MoreClick;void MoreClick(object s,RoutedEventArgs e){pages++;_=Refresh();}timer.Tick+=Tick;timer.Start();
-        _=Refresh();
-        return ()=>{TaskCleanup.OnUiThread(()=>{
-        void RemoveMounted(Action stop)
+        input.PreviewKeyDown+=InputPreviewKeyDown;
+        older.Click+=MoreClick;timer.Tick+=Tick;timer.Start();
+        _=view.LoadImageDiscussionAsync();
+        return ()=>
         {
-            if(saveTimer.IsEnabled)saveTimer.Tick-=SaveDraft;
-            stop();
+            Stop();
             parent.Children.Remove(input);parent.Children.Remove(send);parent.Children.Remove(status);parent.Children.Remove(rows);parent.Children.Remove(older);parent.Children.Remove(reactions);parent.Children.Remove(parentNotice);
-        }
-        RemoveMounted(Stop);
-        }).Wait();};
+        };
     }
 
     void ConversationLayout_Loaded(object sender,RoutedEventArgs e)
@@ -389,7 +257,7 @@ public partial class MainWindow : Window
         if(signature==conversationSidebarSignature)return;
         conversationSidebarSignature=signature;var generation=++conversationSidebarGeneration;FriendPokemonImage.Source=theirs is not null&&images.TryGetValue(theirs.ThumbnailPath,out var friendImage)?friendImage:null;OwnPokemonImage.Source=own is not null&&images.TryGetValue(own.ThumbnailPath,out var ownImage)?ownImage:null;
         if(conversation==null||friend==null)return;
-        if(theirs!=null)_=LoadConversationSidebarPicture(theirs,false,generation,conversation.UserId,friend.UserId);if(own!=null)_=LoadConversationSidebarPicture(own,true,generation,conversation.UserId,friend.UserId);
+        if(theirs!=null)_=ShowPokemonImage(theirs,generation,conversation.UserId,friend.UserId,false);if(own!=null)_=ShowPokemonImage(own,generation,conversation.UserId,friend.UserId,true);
     }
 
     void CloseConversationPokemonPicker_Click(object sender,RoutedEventArgs e)

@@ -120,6 +120,21 @@ public partial class MainWindow:Window
         };
     }
 
+    // A moderator works on one public report at a time: choosing another first finishes the open one.
+    async Task<bool> SelectModerationReport(Guid reportId)
+    {
+        if (account is not { } owner || api is not { } client || moderationReportStarting) return false;
+        if (selectedModerationReportId is { } selected && selected != reportId)
+        {
+            moderationReportStarting = true;
+            try { if (!await FinishModerationInvestigation()) return false; }
+            finally { moderationReportStarting = false; }
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return false;
+        }
+        selectedModerationReportId = reportId;
+        return true;
+    }
+
     static Func<AttachmentDraft, bool> NotRetained(List<AttachmentDraft> retained)
     {
         return draft => !retained.Any(item => item.Id == draft.Id);
@@ -142,7 +157,7 @@ public partial class MainWindow:Window
             view.Status.Text = "Privacy choices changed. Save Changes to apply them.";
         }
 
-        return ((_, _) => Apply(ProfileAudience.Public), (_, _) => Apply(ProfileAudience.Private));
+        return ((_, _) => Apply(ProfileAudience.KineMembers), (_, _) => Apply(ProfileAudience.OnlyMe));
     }
 
     (RoutedEventHandler Loaded, SizeChangedEventHandler SizeChanged) PersonalLayoutHandlers(Grid layout, PersonalPostView posts)

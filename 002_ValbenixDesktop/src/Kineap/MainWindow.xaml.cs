@@ -5,6 +5,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using Brushes = System.Windows.Media.Brushes;
 using System.Windows.Threading;
 
 namespace Valbenix.Desktop;
@@ -49,6 +53,577 @@ public partial class MainWindow : System.Windows.Window {
         accessMore = new() { Content = "Load More Attempts", Visibility = Visibility.Collapsed };
         installationMore = new() { Content = "Load More Installations", Visibility = Visibility.Collapsed };
         accessQuerySnapshot = ""; accessUserSnapshot = ""; installationUserSnapshot = "";
+        // The remaining fields are set up as in the direct-chat window's constructor.
+        badgeTabs = [];
+        badgeKnown = [];
+        badgeSnapshotRequests = [];
+        badgeIndicators = [];
+        pendingBadgeSaves = [];
+        pendingBadgeAcknowledgments = [];
+        adminIdentitySelections = [];
+        attachmentDownloads = new(2, 2);
+        attachmentStagingGenerations = [];
+        auditorTab = new TabItem { Header = "Audit", Visibility = Visibility.Collapsed };
+        auditorEvents = new StackPanel();
+        auditorInvestigations = new StackPanel();
+        auditorStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        auditorMore = new Button { Content = "Load More Access Events", Visibility = Visibility.Collapsed };
+        auditorInvestigationsMore = new Button
+        {
+            Content = "Load More Investigations",
+            Visibility = Visibility.Collapsed
+        };
+        grantAuditor = new Button { Content = "Grant Auditor", IsEnabled = false };
+        revokeAuditor = new Button { Content = "Remove Auditor", IsEnabled = false };
+        auditReviewRows = new StackPanel();
+        auditReviewsMore = new Button
+        {
+            Content = "Load More Audit Views",
+            Visibility = Visibility.Collapsed
+        };
+        auditReviewsPanel = new Expander
+        {
+            Header = "Who Viewed The Audit",
+            Visibility = Visibility.Collapsed
+        };
+        captureTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        roomCaptureViews = [];
+        revealQueue = [];
+        tradeRevealedPokemon = [];
+        celebrationMusicEnabled = new CheckBox { Content = "Play Music When I Get A Pokémon", Margin = new Thickness(0, 8, 0, 6) };
+
+        celebrationMusicVolume = new Slider
+        {
+            Minimum = 0,
+            Maximum = 100,
+            Width = 220,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            TickFrequency = 10,
+            SmallChange = 5,
+            LargeChange = 10
+        };
+        allowIncomingFriends = new CheckBox
+        {
+            Content = "Allow New Friend Requests",
+            IsEnabled = false,
+            Margin = new Thickness(0, 4, 0, 8)
+        };
+        allowIncomingGroups = new CheckBox
+        {
+            Content = "Allow Group Invitations From Friends",
+            IsEnabled = false,
+            Margin = new Thickness(0, 0, 0, 8)
+        };
+        contactSettingsStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        contactSettingsRetry = new Button
+        {
+            Content = "Retry",
+            Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        contentAgreementSignature = "";
+        conversationConsentGateText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        contentPreferencesSummary = new TextBlock
+        {
+            Text = "Incoming content stays hidden until your preferences are loaded.",
+            TextWrapping = TextWrapping.Wrap
+        };
+
+        appliedPolicyRevision = -1;
+        contributionActivityTab = new TabItem
+        {
+            Header = "Contributions",
+            Visibility = Visibility.Collapsed
+        };
+        contributionActivityItems = new StackPanel();
+        contributionSummaryItems = new StackPanel();
+        contributionPeriod = new ComboBox
+        {
+            Width = 150,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Margin = new Thickness(8, 0, 0, 0)
+        };
+        contributionActivityStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        contributionActivityProgress = new ProgressBar
+        {
+            Height = 3,
+            IsIndeterminate = true,
+            Visibility = Visibility.Collapsed
+        };
+        contributionActivityTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        contributionActivitySequences = [];
+        conversationSidebarSignature = "";
+        firstUnreadDirect = [];
+        firstUnreadRoomCounts = [];
+        conversationPokemonLoads = [];
+        conversationTiles =[];conversationRooms=[];conversationPronouns="";friends = [];
+        conversationSignature = "";
+        friendListSignature = "";
+        friendTiles = [];
+        friendTileSignatures = [];
+        conversationSearchWindows = [];
+        directChatWindows = [];
+        directRequestsChanging = [];
+        directPermissionError = "";
+        receiptPreferenceGate = new(1, 1);
+        receiptTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+        directReceiptStatuses = [];
+        directDeliveredAcknowledged = [];
+        directReadAcknowledged = [];
+        directExposurePreference = -1;
+        directReceiptExposure = [];
+        shareReadReceipts = new CheckBox
+        {
+            Content = "Share Read Receipts",
+            IsEnabled = false,
+            Margin = new Thickness(0, 6, 0, 6)
+        };
+        receiptPreferenceStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        discoveryChatButtons = new(StringComparer.Ordinal);
+        discoveryChatTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        discoveryChatRange = new ComboBox { MinWidth = 140, HorizontalAlignment = HorizontalAlignment.Left };
+        discoveryChatFrom = new DatePicker { Width = 140, SelectedDate = DateTime.Today.AddDays(-7) };
+        discoveryChatTo = new DatePicker { Width = 140, SelectedDate = DateTime.Today };
+        discoveryChatCustomDates = new WrapPanel { Visibility = Visibility.Collapsed };
+        discoveryChatIds = [];
+        discoveryChatMoreButton = new Button
+        {
+            Content = "Show More Chats",
+            Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        discoveryTab = new TabItem { Header = "Browse Interests", Margin = new Thickness(0, 2, 12, 0) };
+        discoverySearch = new TextBox
+        {
+            MaxLength = 80,
+            ToolTip = "Search Interests",
+            Width = 320,
+            MaxWidth = 320,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        discoveryTags = new WrapPanel
+        {
+            ItemWidth = 220,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Top
+        };
+        discoveryPeople = new StackPanel();
+        discoveryStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        discoveryPeopleStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        discoveryOptIn = new CheckBox
+        {
+            Content = "Let People Discover Me Through My Interests",
+            IsChecked = true,
+            IsEnabled = false
+        };
+        discoveryPrivacyStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 6) };
+        discoveryMorePeople = new Button { Content = "Load More People", Visibility = Visibility.Collapsed };
+        discoverySearchTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+        discoveryTagScroll = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Visible,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            VerticalContentAlignment = VerticalAlignment.Top
+        };
+        discoveryTagLoading = new StackPanel { Visibility = Visibility.Hidden };
+        discoveryTagRetry = new Button
+        {
+            Content = "Retry",
+            Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        discoveryQuery = "";
+        discoverySelectedKey = "";
+        discoverySelectedLabel = "";
+        discoveryInterestButtons = new(StringComparer.Ordinal);
+        discoveryInterestStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        discoveryRecentChats = new StackPanel();
+        discoveryChatsStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        discoveryNewChat = new Button
+        {
+            Content = "New Chat",
+            Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Padding = new Thickness(6, 0, 6, 0),
+            MinHeight = 0
+        };
+        discoveryCountCache = new(StringComparer.Ordinal);
+        discoveryCountWaiters = new(StringComparer.Ordinal);
+        discoveryCountTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
+        discoveryProfilePreviewClosers = [];
+        discoveryMyTags = new WrapPanel { ItemWidth = 220, HorizontalAlignment = HorizontalAlignment.Stretch };
+        discoveryMyEmpty = new TextBlock
+        {
+            Text = "Loading your interests…",
+            Margin = new Thickness(0, 0, 0, 8),
+            TextWrapping = TextWrapping.Wrap
+        };
+        discoveryCards = new(StringComparer.Ordinal);
+        discoveryCatalogKeys = new(StringComparer.Ordinal);
+        discoveryCatalogOrder = [];
+        discoveryDetailTitle = new TextBlock
+        {
+            FontSize = 20,
+            FontWeight = FontWeights.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        discoveryBack = new Button
+        {
+            Content = "<",
+            Style = null,
+            Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            Padding = new Thickness(8, 4, 12, 4),
+            FontSize = 24,
+            MinWidth = 36,
+            MinHeight = 36,
+            ToolTip = "Back To Browse Interests",
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        preferredDistanceUnit = new ComboBox
+        {
+            HorizontalAlignment = HorizontalAlignment.Left,
+            SelectedValuePath = "Tag",
+            MinWidth = 0
+        };
+        distanceUnitStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        distanceUnitRetry = new Button
+        {
+            Content = "Retry Saving",
+            Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        nearbyMetric = RegionalMetricDefault();
+        draftSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        pendingFriends = [];
+        genderSharingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        composerImagePreviews = [];
+        composerPreviewLoads = [];
+        composerPreviewUnavailable = [];
+        attachmentFetches = [];
+        prefetchedAttachments = [];
+        attachmentRetryAfter = [];
+        attachmentFetchCancellation = new();
+        attachmentBackgroundSlot = new SemaphoreSlim(1, 1);
+        mutualInterestSummary = new TextBlock
+        {
+            Text = "Choose a friend to see their interests.",
+            TextWrapping = TextWrapping.Wrap,
+            FontSize = 12,
+            Foreground = ThemePalette.Brush("Link")
+        };
+        interestSaveStatus = "";
+        interestEditorSurfaces = [];
+        moderationContactItems = new StackPanel();
+        moderationContactStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        moderationContactsOlder = new Button
+        {
+            Content = "Older Moderation Messages",
+            Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        moderationContacts = [];
+        finishedModerationReports = [];
+        investigationDrafts = [];
+        moderationInvestigationHost = new Border
+        {
+            Visibility = Visibility.Collapsed,
+            Margin = new Thickness(16, 0, 0, 0)
+        };
+        publicInvestigationHost = new Border
+        {
+            Visibility = Visibility.Collapsed,
+            Margin = new Thickness(16, 0, 0, 0)
+        };
+        investigationImageWindows = [];
+        investigationResponseDrafts = [];
+        pendingInvitations = [];
+        mentionNotificationCache = [];
+        inlineEdits = [];
+        imageConfirmations = [];reactionSurfaces=[];
+        nearbyTab = new TabItem { Header = "Nearby Chats", Margin = new Thickness(0, 2, 12, 0), Visibility = Visibility.Visible }; nearbySearch = new TextBox { MaxLength = 200 }; nearbyRadius = new ComboBox { Width = 140, IsEditable = false, SelectedValuePath = "Tag", HorizontalAlignment = HorizontalAlignment.Left }; nearbyStatus = new TextBlock { TextWrapping = TextWrapping.Wrap }; nearbySelectedLabel = new TextBlock { TextWrapping = TextWrapping.Wrap }; nearbyRooms = new StackPanel(); nearbyPins = new StackPanel(); nearbyPlaces = new ListBox { MaxHeight = 260, BorderThickness = new Thickness(0), Background = ThemePalette.Brush("Surface"), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch }; nearbySuggestions = new Popup { Placement = PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true }; nearbyMore = new Button { Content = "Load More Chats", Visibility = Visibility.Collapsed }; nearbyCreate = new Button { Content = "New Chat", IsEnabled = false };
+        nearbyRange = 1;
+        nearbyLocationListHint = new Button { Content = "ⓘ", Focusable = true, Cursor = Cursors.Hand, FontSize = 16, Padding = new Thickness(4, 0, 4, 0), MinWidth = 0, MinHeight = 0, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = ThemePalette.Brush("Text")
+    };
+    nearbyLocationPopup = new Popup { Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true };
+    nearbyLocationRows = new StackPanel();
+    nearbyLocationNotice = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6) };
+    nearbyLocationMore = new Button { Content = "More Locations", Visibility = Visibility.Collapsed, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+    notificationBell = new Button { Margin = new Thickness(0, 5, 0, 5), HorizontalAlignment = HorizontalAlignment.Right }; notificationPanel = new Border { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Margin = new Thickness(0, 82, 0, 0) };
+            notificationSoundEnabled = new CheckBox { Content = "Play Notification Sounds", Margin = new Thickness(0, 8, 0, 4) };
+
+            notificationSoundChoice = new ComboBox
+            {
+                MinWidth = 160,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                Margin = new Thickness(0, 0, 12, 0)
+            };
+
+            typingSoundEnabled = new CheckBox { Content = "Play A Very Quiet Sound When Someone Starts Typing", Margin = new Thickness(0, 8, 0, 4) };
+        featureDiscussionDrafts = [];
+        officialFeaturesUserTab = new TabItem { Header = "Upcoming Features" };
+        officialFeaturesAdminTab = new TabItem
+        {
+            Header = "Manage Features",
+            Visibility = Visibility.Collapsed
+        };
+        officialFeaturesItems = new StackPanel();
+        officialFeaturesAdminItems = new StackPanel();
+        officialFeaturesStatus = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 8)
+        };
+        officialFeaturesAdminStatus = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 8)
+        };
+        officialFeaturesLoading = new ProgressBar
+        {
+            IsIndeterminate = true,
+            Height = 3,
+            Visibility = Visibility.Collapsed
+        };
+        officialFeaturesAdminLoading = new ProgressBar
+        {
+            IsIndeterminate = true,
+            Height = 3,
+            Visibility = Visibility.Collapsed
+        };
+        officialFeatures = [];
+        officialFeatureCards = [];
+        officialFeatureAdminCards = [];
+        officialFeatureMutations = [];
+        officialFeaturesTimer = new DispatcherTimer
+        {
+            Interval = TimeSpan.FromSeconds(15)
+        };
+        officialFeaturesRevision = -1;
+        outboxGate = new SemaphoreSlim(1, 1);
+        personalPostThreadViews = [];
+        imageRequests = [];
+        imageDownloads = new SemaphoreSlim(3, 3);
+        artworkCache = new PokemonArtworkCache(LocalStore.Root);
+        postFeedTabs = new TabControl();
+        nearbyPostsTab = new TabItem { Header = "Nearby" }; friendsPostsTab = new TabItem { Header = "Feed" }; myPostsTab = new TabItem { Header = "My Posts" };
+        postFeedTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        postImageSlots = new SemaphoreSlim(2, 2);
+        notificationCountText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        notificationCountBadge = new Border
+        {
+            CornerRadius = new CornerRadius(10),
+            MinWidth = 20,
+            Height = 20,
+            Padding = new Thickness(5, 0, 5, 0),
+            Margin = new Thickness(6, 0, 0, 0),
+            Visibility = Visibility.Collapsed
+        };
+        postNotificationRows = new StackPanel();
+        postNotificationStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        postNotificationLoading = new ProgressBar { Height = 4, IsIndeterminate = true, Visibility = Visibility.Collapsed };
+        postNotificationTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        participationNotifications = new CheckBox
+        {
+            Content = new TextBlock
+            {
+                Text = "Notify Me About New Comments On Posts I’ve Participated In",
+                TextWrapping = TextWrapping.Wrap
+            },
+            Margin = new Thickness(0, 12, 0, 8)
+        };
+        postNotificationPages = 1;
+        postNotificationCache = [];
+        pendingWindowsPostPreview = "";
+        presenceChoice = new ComboBox
+        {
+            ItemsSource = new[] { "Online", "Away", "Appear Offline" },
+            SelectedIndex = 0,
+            MinWidth = 170,
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        idleAwayChoice = new CheckBox
+        {
+            Content = "Set me away after",
+            IsChecked = false,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        idleAwayMinutes = new TextBox
+        {
+            Text = "5",
+            Width = 55,
+            Margin = new Thickness(8, 0, 8, 0)
+        };
+        presenceFeedback = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        currentPresenceStatus = "Online";
+        presenceSaveDelay = new DispatcherTimer
+        {
+            Interval = TimeSpan.FromMilliseconds(450)
+        };
+        presenceInput = 1;
+        profileViews = [];
+        myProfileTab = new TabItem { Header = "My Profile", Margin = new Thickness(0, 2, 12, 0) };
+        tradeWindows = [];
+        adminModeratorRole = new Button { Content = "Grant Moderator", IsEnabled = false };
+        publicModerationTab = new TabItem { Header = "Public Moderation", Visibility = Visibility.Collapsed };
+        publicModerationItems = new StackPanel();
+        publicModerationStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        publicModerationOlder = new Button { Content = "Older Reports", Visibility = Visibility.Collapsed, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        publicModerationTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        publicModerationSession = new();
+        publicModerationRows = [];
+        quietHoursEnabled = new CheckBox
+        {
+            Content = "Use Scheduled Quiet Hours",
+            Margin = new Thickness(0, 4, 0, 8)
+        };
+        quietHoursStart = new ComboBox { Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
+        quietHoursEnd = new ComboBox { Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
+        quietHoursStatus = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 6, 0, 8)
+        };
+        quietHoursTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        reactionNotificationCache = [];
+        submittedReactionAlerts = [];
+        releaseNotesTab = new TabItem { Header = "Release Notes" };
+        releaseNotesItems = new StackPanel();
+        releaseNotesStatus = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 8)
+        };
+        releaseNotesLoading = new ProgressBar { IsIndeterminate = true, Height = 3, Visibility = Visibility.Collapsed };
+        myReportsTab = new TabItem
+        {
+            Header = "My Reports",
+            Visibility = Visibility.Collapsed
+        };
+        moderationReportsTab = new TabItem { Header = "Reports" };
+        myReportItems = new StackPanel();
+        moderationReportItems = new StackPanel();
+        myReportStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        moderationReportStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        myReportsOlder = new Button { Content = "Older Reports", Visibility = Visibility.Collapsed };
+        moderationReportsOlder = new Button { Content = "Older Reports", Visibility = Visibility.Collapsed };
+        reportTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        moderationReportRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        moderationReportCards = [];
+        reportWindows = [];
+        myReportsRenderSignature = "";
+        roomHistoryAccessViews = [];
+        roomConsentEpochs = new();
+        roomWindows = [];
+        openingRoomChats = [];
+        activeRoomSends = [];
+        roomNotificationTimes = [];
+        roomPresenceViews = [];
+        roomReplyPreviewSlots = new SemaphoreSlim(2);
+        safetySettingsTabs = [];
+        safetySettingsKnown = [];
+        historySyncGate = new SemaphoreSlim(1, 1);
+        sharedProfanityTab = new TabItem
+        {
+            Header = "Shared Profanity Filter",
+            Visibility = Visibility.Collapsed
+        };
+        sharedProfanityInput = new TextBox { MaxLength = 64, Width = 280, HorizontalAlignment = HorizontalAlignment.Left };
+        sharedProfanityWords = new ListBox { Height = 280, MinWidth = 280, DisplayMemberPath = "Word" };
+        sharedProfanityAudit = new ListBox { Height = 230 };
+        sharedProfanityStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        sharedProfanityDetail = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 8)
+        };
+        sharedProfanityAlerts = new StackPanel
+        {
+            Visibility = Visibility.Collapsed
+        };
+        sharedProfanityAdd = new Button { Content = "Add Word" };
+        sharedProfanityRemove = new Button { Content = "Remove Selected" };
+        sharedProfanityMore = new Button { Content = "Older Changes", Visibility = Visibility.Collapsed };
+        sharedProfanityTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+        sharedProfanityAuditItems = [];
+        retrySignInReadiness = new Button
+        {
+            Content = "Retry Finishing Sign-In",
+            Visibility = Visibility.Collapsed
+        };
+        supportTab = new TabItem
+        {
+            Header = "Support",
+            Visibility = Visibility.Collapsed
+        };
+        supportItems = new StackPanel();
+        supportStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        supportNext = new Button { Content = "Older Tickets", IsEnabled = false };
+        supportDiagnosticsButton = new Button
+        {
+            Content = "Send Diagnostics",
+            Padding = new Thickness(8, 3, 8, 3),
+            Visibility = Visibility.Collapsed
+        };
+        typingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        roomTyping = [];
+        directTypingLabel = TypingLabel();
+        usageTab = new TabItem
+        {
+            Header = "Usage",
+            Visibility = Visibility.Collapsed
+        };
+        usagePeriod = new ComboBox
+        {
+            MinWidth = 150,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Margin = new Thickness(0, 10, 0, 10)
+        };
+        usageReportBody = new StackPanel();
+        usageStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        usageLoading = new ProgressBar
+        {
+            IsIndeterminate = true,
+            Height = 3,
+            Visibility = Visibility.Collapsed
+        };
+        usageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        usagePending = [];
+        usageSealed = [];
+        usageSession = Guid.NewGuid();
+        usageLifetime = new();
+        ownBlockChoices = new();
+        blockedPeopleList = new StackPanel();
+        blockedPeopleStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        blockedPeopleMore = new Button
+        {
+            Content = "Show More",
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Visibility = Visibility.Collapsed
+        };
+        blockChoiceWindows = [];
+        userDevicesList = new StackPanel();
+        userDevicesStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        userDevicesRefresh = new Button
+        {
+            Content = "Refresh Devices",
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        userDevicesOthers = new Button
+        {
+            Content = "Sign Out Other Devices",
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        vaultRecoveryAuditRows = new StackPanel();
+        vaultRecoveryAuditMore = new Button
+        {
+            Content = "Load More Recovery Access",
+            Visibility = Visibility.Collapsed
+        };
+        verifiedLinkHistory = [];
+        closeLinkViews = [];
+        pokemon = []; images = []; popups = [];
+        gate = new SemaphoreSlim(1, 1);
         InitializeComponent();
         InitializeCaptureConsentUI();
         InitializeGenderSharing();
@@ -67,11 +642,13 @@ public partial class MainWindow : System.Windows.Window {
         RegisterAdminBadge(OwnerTab, "pokemon", "Add Pokémon");
         InitializePresenceUI();
         InitializeContactPreferencesUI();
-        InitializeAccountLifecycleUI();
+        InitializeDeletionRequests();
+        InitializeUsageTracking();
         InitializeDirectReceipts();
         NewPokemonBall.ItemsSource = PokemonRewards.Balls; NewPokemonBall.SelectedIndex = 0;
         FanNotice.Text = "Kine is an independent community built around honesty and consent.";
         SourceInitialized += (_, _) => PrivacyWindow.Set(this);
+        ThemePalette.Apply(SignInAppearance());
         try {
             connection = ClientConnection.Load();
             ServerAddress.Text = connection?.Address ?? "";
@@ -108,5 +685,21 @@ public partial class MainWindow : System.Windows.Window {
         Activated += (_, _) => MarkConversationRead();
         Closing += FlushBeforeClose;
         Closed += (_, _) => { CloseDirectChatPopouts(); };
+    }
+
+    // A typed draft is written to the encrypted local store shortly after typing pauses.
+    private void InitializeDraftPersistence() {
+        draftSaveTimer.Tick += (_, _) => { draftSaveTimer.Stop(); local?.Save(); };
+    }
+
+    // The main window reopens where it was last placed, or at its first-open size; moves are remembered.
+    private void InitializeRememberedWindowPlacement() {
+        string[] args = Environment.GetCommandLineArgs();
+        bool? secondary = args.Contains("--secondary-monitor") ? true : args.Contains("--primary-monitor") ? false : null;
+        SourceInitialized += (_, _) => { if (!WindowPlacement.RestoreSaved(this, secondary)) WindowPlacement.ApplyFirstOpenSize(this, secondary); };
+        LocationChanged += (_, _) => WindowPlacement.SaveCurrent(this);
+        SizeChanged += (_, _) => WindowPlacement.SaveCurrent(this);
+        StateChanged += (_, _) => WindowPlacement.SaveCurrent(this);
+        Closing += (_, _) => WindowPlacement.SaveCurrent(this, flush: true);
     }
 }

@@ -57,9 +57,10 @@ public partial class MainWindow : Window
         Expander qrSection = new() { Header = "Show a QR code", Margin = new Thickness(0, 6, 0, 0) };
         string address = ServerAddress.Text;
         Account? signedInAccount = account;
-        Guid? expectedServer = ApiClient.LastSuccessfulServerId;
+        Guid? expectedServer = api?.ServerIdentity?.ServerId;
         ApiClient? signedInClient = api;
-        ApiClient? client = ApiClient.LastSuccessfulContributionOptions == null ? null : api;
+        ApiClient? client = null;
+        int requestOptions = 0;
         TextBlock venmoVerification = new()
         {
             Text = "@examplecreator",
@@ -88,12 +89,37 @@ public partial class MainWindow : Window
             new Expander { Header = "For updates on the project", Content = SupportDeveloper() },
             status
         ]);
+        contributionWindow = dialog;
         paypal.Visibility = venmo.Visibility = patreon.Visibility = continueProvider.Visibility = Visibility.Collapsed;
         status.Text = "Checking Kine’s secure payment setup…";
         requestOptions = 1;
         amount.GotFocus += (_, _) => { if (!amount.IsKeyboardFocused) { amount.Focus(); amount.SelectAll(); } };
         amount.TextChanged += (_, _) => { if (!choosingAmount && amount.IsKeyboardFocused) other.IsChecked = true; };
         bool SameServer() => ServerAddress.Text == address;
+        async Task LoadOptions(int request)
+        {
+            try
+            {
+                var trusted = await TrustedContributionClient();
+                var loaded = await trusted.Get<ContributionOptions>("api/contributions/options", cancellationToken);
+                if (!open || request != requestOptions) return;
+                if (!SameServer()) { dialog.Close(); return; }
+                options = loaded;
+                paypal.Visibility = loaded.PayPalAvailable ? Visibility.Visible : Visibility.Collapsed;
+                venmo.Visibility = loaded.VenmoUsername != null ? Visibility.Visible : Visibility.Collapsed;
+                patreon.Visibility = continueProvider.Visibility = Visibility.Visible;
+                paypal.IsEnabled = loaded.PayPalAvailable;
+                venmo.IsEnabled = loaded.VenmoUsername != null;
+                status.Text = loaded.PayPalAvailable || loaded.VenmoUsername != null ? "" : "One-time contributions are not available right now. Patreon is still available.";
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                if (!open || request != requestOptions) return;
+                patreon.Visibility = Visibility.Visible;
+                status.Text = Friendly(ex) + " Patreon is still available.";
+            }
+        }
         async Task SendEvent(ContributionEvent item)
         {
             bool matchingAccount = account?.UserId == signedInAccount?.UserId && account?.SessionToken == signedInAccount?.SessionToken;
@@ -270,5 +296,51 @@ public partial class MainWindow : Window
             }
         };
         dialog.Loaded += (_, _) => _ = SendEvent(new(Guid.NewGuid(), visitId, "support_opened", null, null));
+        dialog.Loaded += async (_, _) => await LoadOptions(requestOptions);
+        dialog.Show();
+    }
+
+    void SupportValbenix_Click(object sender, RoutedEventArgs e)
+    {
+        if (contributionWindow is not null) { contributionWindow.Activate(); return; }
+        ShowContribution(true);
+    }
+
+    Window Dialog(string title, UIElement[] content, [System.Runtime.CompilerServices.CallerMemberName] string usageCaller = "")
+    {
+        var window = ValbenixDialog.Create(this, title, 560, 640, usageCaller);
+        var panel = new StackPanel { Margin = new Thickness(22) };
+        foreach (var element in content)
+        {
+            if (element is FrameworkElement framework && framework.Margin == default) framework.Margin = new Thickness(0, 0, 0, 10);
+            panel.Children.Add(element);
+        }
+        window.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        return window;
+    }
+
+    static TextBlock MutedText(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = ThemePalette.Brush("Muted") };
+
+    static RadioButton ContributionChoice(string label, bool selected) => new()
+    {
+        Content = label, IsChecked = selected, GroupName = "ContributionAmount",
+        Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center
+    };
+
+    UIElement SupportDeveloper()
+    {
+        var panel = new StackPanel();
+        panel.Children.Add(MutedText("See what is planned next in Upcoming Features. You can vote for the features you want and join the discussion."));
+        var open = ChatButton("Open Upcoming Features");
+        open.HorizontalAlignment = HorizontalAlignment.Left;
+        open.Margin = new Thickness(0, 6, 0, 0);
+        open.Click += (_, _) =>
+        {
+            contributionWindow?.Close();
+            AppView.SelectedItem = officialFeaturesUserTab;
+            Activate();
+        };
+        panel.Children.Add(open);
+        return panel;
     }
 }

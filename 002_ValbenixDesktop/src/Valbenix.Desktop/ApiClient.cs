@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http.Json;
 using Valbenix.Diagnostics;
 
@@ -132,8 +133,11 @@ public sealed class ApiClient : IDisposable
     try { var connection = ClientConnection.Load(); if (connection?.Address.TrimEnd('/') == Server) failureServer = connection.ServerId; }
     catch { }
   }
-  public void Authenticate(Account a) => http.DefaultRequestHeaders.Authorization = new("Bearer", a.SessionToken);
-  public void ClearAuthentication() => http.DefaultRequestHeaders.Authorization = null;
+  static long sessionCounter;
+  // Identifies the signed-in session of this client; null while signed out.
+  public long? SessionGeneration { get; private set; }
+  public void Authenticate(Account a) { http.DefaultRequestHeaders.Authorization = new("Bearer", a.SessionToken); SessionGeneration = Interlocked.Increment(ref sessionCounter); }
+  public void ClearAuthentication() { http.DefaultRequestHeaders.Authorization = null; SessionGeneration = null; }
   public Task<T> Get<T>(string path) => Get<T>(path, CancellationToken.None);
   public async Task<T> Get<T>(string path, CancellationToken cancellation) { using var r = await GetResponse(path, cancellation); await Check(r); return (await r.Content.ReadFromJsonAsync<T>(cancellation))!; }
   public async Task<T> Post<T>(string path, object body) { using var r = await PostJsonResponse(path, body); await Check(r); return (await r.Content.ReadFromJsonAsync<T>())!; }
@@ -145,6 +149,14 @@ public sealed class ApiClient : IDisposable
   public async Task Put(string path, object body) { using var r = await PutJsonResponse(path, body); await Check(r); }
   public async Task<byte[]> GetBytes(string path, CancellationToken cancellation = default)
   { using var r = await GetResponse(path, cancellation); await Check(r); return await r.Content.ReadAsByteArrayAsync(cancellation); }
+  // A picture the host no longer has (404) is null rather than an error.
+  public async Task<byte[]?> GetBytesOrNull(string path, CancellationToken cancellation = default)
+  {
+    using var r = await GetResponse(path, cancellation);
+    if (r.StatusCode == System.Net.HttpStatusCode.NotFound) return null;
+    await Check(r);
+    return await r.Content.ReadAsByteArrayAsync(cancellation);
+  }
   public async Task<byte[]> PostBytes(string path, object body) { using var r = await PostJsonResponse(path, body); await Check(r); return await r.Content.ReadAsByteArrayAsync(); }
   public async Task Delete(string path) { using var r = await DeleteResponse(path); await Check(r); }
   public async Task<T> Put<T>(string path, object body, CancellationToken cancellation)
@@ -179,6 +191,27 @@ public sealed class ApiClient : IDisposable
     using var response = await PostResponse($"api/rooms/{room}/attachments/{id}", content);
     await Check(response);
     return (await response.Content.ReadFromJsonAsync<RoomAttachment>())!;
+  }
+  // A direct-message image is uploaded under its local draft id before the message that carries it.
+  public async Task<AttachmentUpload> UploadAttachment(Guid to, Guid id, byte[] bytes)
+  {
+    if (bytes.Length is < 1 or > LocalAttachments.MaximumBytes) throw new AttachmentRejectedException("Choose an image no larger than 10 MB (10,000,000 bytes).");
+    using var content = new ByteArrayContent(bytes);
+    content.Headers.ContentType = new("application/octet-stream");
+    using var response = await PostResponse($"api/attachments/{id}?to={to}", content);
+    if (response.StatusCode is System.Net.HttpStatusCode.UnprocessableEntity or System.Net.HttpStatusCode.UnsupportedMediaType or System.Net.HttpStatusCode.RequestEntityTooLarge)
+    {
+      var reason = "This image can't be sent.";
+      try
+      {
+        using var json = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        if (json.RootElement.TryGetProperty("error", out var error) || json.RootElement.TryGetProperty("detail", out error)) reason = error.GetString() ?? reason;
+      }
+      catch (System.Text.Json.JsonException) { }
+      throw new AttachmentRejectedException(reason);
+    }
+    await Check(response);
+    return (await response.Content.ReadFromJsonAsync<AttachmentUpload>())!;
   }
 
   public async Task<bool> Ack(string receipt, bool multiDevice = false)

@@ -253,6 +253,8 @@ public partial class MainWindow : Window
 
         var friendItemStyle = new Style(typeof(ListBoxItem));
         friendItemStyle.Setters.Add(new EventSetter(ContextMenuOpeningEvent, new ContextMenuEventHandler(FriendContextMenuOpening)));
+        friendItemStyle.Setters.Add(new EventSetter(MouseEnterEvent, new System.Windows.Input.MouseEventHandler(UserProfileCard.PointerRested)));
+        friendItemStyle.Setters.Add(new EventSetter(MouseLeaveEvent, new System.Windows.Input.MouseEventHandler(UserProfileCard.PointerLeft)));
         FriendsList.ItemContainerStyle = friendItemStyle;
         var friendItem = new FrameworkElementFactory(typeof(DockPanel));
         var friendActions = TemplateButton("...", FriendActions_Click);
@@ -476,6 +478,7 @@ public partial class MainWindow : Window
         SetupAccountSection.Children.Add(StartWithWindows);
         SetupAccountSection.Children.Add(CommandButton("About the community", OpenAboutCommunity_Click));
         SetupAccountSection.Children.Add(CommandButton("Privacy", OpenPrivacy_Click));
+        InitializePokemonFeatureUI(SetupAccountSection);
 
         SetupCategories.Items.Add(new TabItem { Header = "Profile", Content = Scrolling(SetupProfileSection) });
         SetupCategories.Items.Add(new TabItem { Header = "Interests", Content = SetupInterestsSection });
@@ -506,6 +509,16 @@ public partial class MainWindow : Window
         AppView.Items.Add(FriendsTab);
         AppView.Items.Add(SetupTab);
         AppView.Items.Add(OwnerTab);
+        // The tab headers are laid out by GroupedTabPanel: everyday tabs, then the administration group.
+        var tabHeaders = new FrameworkElementFactory(typeof(GroupedTabPanel));
+        tabHeaders.SetValue(Panel.IsItemsHostProperty, true);
+        tabHeaders.SetValue(DockPanel.DockProperty, Dock.Top);
+        var tabContent = new FrameworkElementFactory(typeof(ContentPresenter));
+        tabContent.SetValue(ContentPresenter.ContentSourceProperty, "SelectedContent");
+        var tabRoot = new FrameworkElementFactory(typeof(DockPanel));
+        tabRoot.AppendChild(tabHeaders);
+        tabRoot.AppendChild(tabContent);
+        AppView.Template = new ControlTemplate(typeof(TabControl)) { VisualTree = tabRoot };
 
         PokemonPickerPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         PokemonPickerPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -573,6 +586,69 @@ public partial class MainWindow : Window
         var origin = TemplateButton("Origin", FriendRequestOrigin_Click);
         origin.AddHandler(LoadedEvent, new RoutedEventHandler(FriendRequestOrigin_Loaded));
         return origin;
+    }
+
+    // Enter sends the message; Shift+Enter starts a new line.
+    private void MessageDraft_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    {
+        if (e.Key != System.Windows.Input.Key.Enter
+            || System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift)
+            || !SendButton.IsEnabled || !SendButton.IsVisible) return;
+        e.Handled = true;
+        Poke_Click(sender, new RoutedEventArgs());
+    }
+
+    private async void ContactSupport_Click(object sender, RoutedEventArgs e) => await OpenSupportContact();
+
+    // The Community Agreement can be read again at any time from Setup.
+    private void OpenAboutCommunity_Click(object sender, RoutedEventArgs e) =>
+        ShowCommunityConsent("Close", account?.CanExchangeImages == true);
+
+    // Links in a message the person may see get their safe-open buttons and video previews.
+    private void MessageLinks_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Panel panel || panel.DataContext is not ConversationMessage row || api is not { } client) return;
+        panel.Children.Clear();
+        var entry = row.Entry;
+        if (!row.Sent && !CanDisplayIncoming(entry)) return;
+        var friendId = (FriendsList.SelectedItem as Friend)?.UserId;
+        AddMessageLinks(panel, client, entry.Text, new VideoPreviewRequest(entry.Id, ""), entry.Revision, entry.ContentPolicyRevision, "",
+            () => ReferenceEquals(api, client) && panel.IsLoaded && ReferenceEquals(panel.DataContext, row)
+                && (FriendsList.SelectedItem as Friend)?.UserId == friendId);
+    }
+
+    // A held incoming message is shown only after the person chooses to reveal it; the host projects it again.
+    private async void RevealContent_Click(object sender, RoutedEventArgs e) => await Run(async () =>
+    {
+        if (sender is not FrameworkElement { DataContext: ConversationMessage row } || !CanRevealContent(row.Entry)
+            || api is not { } client || local is not { } cache) return;
+        var page = await client.Post<HistoryPage>($"api/history/messages/{row.Entry.Id}/reveal",
+            new { revision = row.Entry.Revision, policyRevision = row.Entry.ContentPolicyRevision });
+        if (!ReferenceEquals(api, client) || !ReferenceEquals(local, cache)) return;
+        foreach (var item in page.Items) ApplyContentHistoryRow(item, page.ContentPolicyRevision);
+        await cache.SaveAsync();
+        conversationSignature = "";
+        RefreshConversation();
+    }, "RevealContent_Click");
+
+    private void FriendProfile_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: FriendRequest request }) OpenUserProfile(request.UserId, null, false, null);
+    }
+
+    // Where a friend request came from (a group chat, a message, a shared interest) opens with the profile.
+    private void FriendRequestOrigin_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: FriendRequest { Origin: { } origin } request })
+            OpenUserProfile(request.UserId, new FriendRequestOrigin(origin.Kind, origin.RoomId, origin.MessageId, origin.InterestKey), false, null);
+    }
+
+    private void FriendRequestOrigin_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button button) return;
+        var origin = (button.DataContext as FriendRequest)?.Origin;
+        button.Content = origin is null ? "Origin" : "From: " + origin.Label;
+        button.Visibility = origin is null ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private static FrameworkElementFactory TemplateButton(string text, RoutedEventHandler click)

@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         public int LoadedPages;
         public bool RootComplete,ThreadsPrepared;
         public bool Append;
-        public readonly List<PersonalPost> Items=new();
+        public List<PersonalPost> Items=new();
         public readonly Queue<PostFeedThreadBatch> Threads=new();
         public bool HasMore=true;
     }
@@ -222,6 +222,7 @@ public partial class MainWindow : Window
         public PokemonCard? PokemonAvatarDraft;
         public bool PokemonAvatarChanged,RemovePhoto,Editing,Busy,ForceClose,Closed,PhotoChecking,ContentChecking,Embedded;
         public DispatcherTimer? PhotoTimer;
+        public Task? PhotoThumbnailTask;
         public int PhotoEpoch;
         public Image? Photo,OverlayImage;
         public TextBlock? PhotoPlaceholder;

@@ -12,15 +12,31 @@ public partial class MainWindow
 {
     private sealed partial class sm
     {
-        internal void OpenAttachments(object sender, RoutedEventArgs e) => fhf.ManageOwnSupportAttachments();
+        public MainWindow main;
+        public Account? owner;
+        public ApiClient? signedClient;
+        public string address;
+        public string? expectedServer;
+        public Window dialog;
+        public TextBox email;
+        public TextBox subject;
+        public TextBox message;
+        public Button attachment;
+        public TextBlock status;
+        public Button send;
+        public Guid? submissionId;
+        public string? previous;
+        public Guid? savedTicket;
+        public bool active = true;
+        internal void OpenAttachments(object sender, RoutedEventArgs e) => main.ManageOwnSupportAttachments();
         internal void AttachHistory(object sender, RoutedEventArgs e)
         {
-            if (savedTicket is Guid ticket) fhf.AttachSupportVault(ticket);
+            if (savedTicket is Guid ticket) main.AttachSupportVault(ticket);
         }
         internal void CloseClicked(object sender, RoutedEventArgs e) => dialog.Close();
         internal async void SendClicked(object sender, RoutedEventArgs e)
         {
-            if (fhf.account?.UserId != owner?.UserId)
+            if (main.account?.UserId != owner?.UserId)
             {
                 status.Text = "Your account changed. Close this form and open Contact Support again.";
                 return;
@@ -70,7 +86,7 @@ public partial class MainWindow
                     if (target is null) throw new InvalidOperationException("Connect to your Kine host first.");
                     return await target.Post<SupportReceipt>("api/support", request);
                 });
-                if (!active || fhf.account?.UserId != owner?.UserId) return;
+                if (!active || main.account?.UserId != owner?.UserId) return;
                 status.Text = $"Ticket saved · {receipt.CreatedAtUtc.ToLocalTime():g}. Kine Support can now review your request.";
                 savedTicket = receipt.Id;
                 attachment.Visibility = owner != null ? Visibility.Visible : Visibility.Collapsed;
@@ -78,7 +94,7 @@ public partial class MainWindow
                 if (message.Text.Trim() == body) message.Clear();
                 submissionId = null;
                 previous = null;
-                if (IsFeatureRequestOwner(owner)) fhf.RefreshSupportInbox(true);
+                if (IsFeatureRequestOwner(owner)) main.RefreshSupportInbox(true);
             }
             catch (Exception ex)
             {
@@ -94,7 +110,7 @@ public partial class MainWindow
         internal void DialogClosed(object sender, EventArgs e)
         {
             active = false;
-            if (ReferenceEquals(fhf.supportForm, dialog)) fhf.supportForm = null;
+            if (ReferenceEquals(main.supportForm, dialog)) main.supportForm = null;
         }
         internal void FocusSubject(object sender, EventArgs e) => subject.Focus();
     }
@@ -199,6 +215,54 @@ public partial class MainWindow
             {
                 if (active) remove.IsEnabled = true;
             }
+        }
+    }
+    private static string DecodeSupportSnapshot(SupportVaultAttachmentPayload payload, VaultRecoveryMaterial material, Guid ticketId, Guid? serverId)
+    {
+        if (serverId != material.ServerId || payload.VaultId != material.VaultId || payload.AccountId != material.UserId)
+            throw new CryptographicException("This diagnostic copy belongs to a different account or host.");
+        var encrypted = payload.EncryptedSnapshot;
+        if (encrypted.Length < 36 || !encrypted.AsSpan(0, 8).SequenceEqual("KINEVLT2"u8))
+            throw new CryptographicException("This diagnostic copy is not in the expected protected format.");
+        var key = Convert.FromBase64String(material.DataKey);
+        var plaintext = new byte[encrypted.Length - 36];
+        try
+        {
+            using (var gcm = new AesGcm(key, 16))
+                gcm.Decrypt(encrypted.AsSpan(8, 12), encrypted.AsSpan(36), encrypted.AsSpan(20, 16), plaintext,
+                    System.Text.Encoding.UTF8.GetBytes($"Kine.LocalVault.v2:{material.ServerId:N}:{material.UserId:N}:{material.VaultId:N}:support-snapshot:{ticketId:N}"));
+            var snapshot = System.Text.Json.JsonSerializer.Deserialize<LocalStore.SupportSnapshot>(plaintext)
+                ?? throw new System.IO.InvalidDataException("This diagnostic copy is empty.");
+            if (snapshot.TicketId != ticketId || snapshot.VaultId != material.VaultId || snapshot.UserId != material.UserId)
+                throw new CryptographicException("This diagnostic copy belongs to a different support ticket.");
+            var text = new System.Text.StringBuilder();
+            text.AppendLine($"Captured {snapshot.CapturedAtUtc.ToLocalTime():g} · Kine {snapshot.ClientVersion} · {snapshot.Messages.Length} messages");
+            foreach (var item in snapshot.Messages.OrderBy(item => item.At))
+            {
+                text.AppendLine();
+                text.AppendLine($"{item.At.ToLocalTime():g} · {item.Person} · {(item.From == snapshot.UserId ? "Sent" : "Received")} · Revision {item.Revision}"
+                    + (item.PendingSend ? " · Not Sent" : "") + (item.WaitingToRetry ? " · Waiting To Retry" : "") + (item.SendBlocked ? " · Send Blocked" : ""));
+                text.AppendLine(item.Text);
+                if (item.Versions.Length > 1)
+                    foreach (var version in item.Versions)
+                        text.AppendLine($"  Revision {version.Revision} · {version.At.ToLocalTime():g}: {version.Text}");
+            }
+            if (snapshot.Drafts.Count > 0)
+            {
+                text.AppendLine(); text.AppendLine("Unsent Drafts");
+                foreach (var (friend, draft) in snapshot.Drafts) text.AppendLine($"{friend}: {draft}");
+            }
+            if (snapshot.GroupDrafts.Length > 0)
+            {
+                text.AppendLine(); text.AppendLine("Group Drafts");
+                foreach (var draft in snapshot.GroupDrafts) text.AppendLine($"{draft.RoomId}: {draft.Text}");
+            }
+            return text.ToString();
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(plaintext);
+            CryptographicOperations.ZeroMemory(key);
         }
     }
     private sealed class SupportHistoryReview
@@ -360,6 +424,8 @@ public partial class MainWindow
             return false;
         }
     }
+    private bool TypingCurrent(TypingView view) =>
+        !view.Closed && ReferenceEquals(api, view.Client) && ReferenceEquals(local, view.Store) && account?.UserId == view.User;
     private sealed class TypingPublish
     {
         public TypingView view;

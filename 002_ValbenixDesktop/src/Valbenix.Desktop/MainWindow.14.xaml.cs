@@ -8,6 +8,27 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
+    void OpenFeatureCommentReport(Window parent, Guid feature, OfficialFeatureComment comment)
+    {
+        if (account is not { } owner || api is not { } client) return;
+        var report = new FeatureCommentReport { active = true, main = this, owner = owner, client = client, feature = feature, comment = comment, id = Guid.NewGuid(), lifetime = new CancellationTokenSource() };
+        report.window = ValbenixDialog.Create(parent, "Report Comment", 520, 420);
+        var panel = new StackPanel { Margin = new Thickness(22) };
+        panel.Children.Add(new TextBlock { Text = "Tell Moderation What Happened", FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = $"Your reason and a copy of {comment.DisplayName}’s comment will be available to the administrator. The other person is not notified. Look in My Reports for a response.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 6) });
+        report.reason = new TextBox { MaxLength = 2000, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140 };
+        panel.Children.Add(report.reason);
+        report.status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+        panel.Children.Add(report.status);
+        report.send = new Button { Content = "Send Report" }; report.cancel = new Button { Content = "Cancel" };
+        report.send.Click += report.Send; report.cancel.Click += report.Cancel;
+        panel.Children.Add(ValbenixDialog.Actions(report.send, report.cancel));
+        report.window.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        report.window.Closed += report.Closed;
+        report.window.ContentRendered += report.Rendered;
+        ValbenixDialog.ShowTask(report.window);
+    }
+
     sealed class FeatureCommentReport
     {
         public bool active;
@@ -44,7 +65,7 @@ public partial class MainWindow : Window
                     status.Text = "Report received. Look in My Reports for a response.";
                     reason.IsReadOnly = true;
                     cancel.Content = "Close";
-                    main.LoadReports(false, true);
+                    _ = main.LoadReportsAsync(false, true);
                 }
             }
             catch (Exception exception)

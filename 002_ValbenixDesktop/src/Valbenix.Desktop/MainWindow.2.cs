@@ -143,6 +143,32 @@ public partial class MainWindow : Window {
             };
         }
     }
+    private void AddMessageLinks(Panel body, ApiClient client, string text, VideoPreviewRequest request, int revision, long policy, string visibility, Func<bool> current) {
+        foreach (var uri in VideoLinks.Extract(text ?? "")) {
+            var address = VideoLinks.IsYouTube(uri) && VideoLinks.VideoId(uri) is { } id ? VideoLinks.Canonical(id) : uri.AbsoluteUri;
+            var panel = new StackPanel { Margin = new Thickness(0, 4, 0, 4) };
+            var open = ChatButton(address); open.ToolTip = "Open in your browser";
+            var status = AdminText("", false);
+            panel.Children.Add(open); panel.Children.Add(status); body.Children.Add(panel);
+            open.Click += async (_,_) => {
+                if (!current()) return;
+                try { await ScreenHelp.OpenPublicLink(address, CancellationToken.None); }
+                catch (Exception ex) { if (current()) status.Text = Friendly(ex); }
+            };
+            if (address == uri.AbsoluteUri && !VideoLinks.IsYouTube(uri)) continue;
+            status.Text = VideoLinks.Warning;
+            _ = LoadPreview();
+            async Task LoadPreview() {
+                try {
+                    var preview = await client.Post<VideoPreview>("api/videos/preview", request with { Url = address });
+                    if (!current() || preview.MessageRevision != revision || preview.PolicyRevision != policy || preview.VisibilityRevision != visibility) return;
+                    open.Content = preview.Title.Length == 0 ? address : preview.Title;
+                    status.Text = preview.Warning.Length == 0 ? VideoLinks.Warning : preview.Warning;
+                }
+                catch (Exception) { if (current()) status.Text = VideoLinks.Warning; }
+            }
+        }
+    }
     private async Task LoadRoomThumbnail(RoomChat s, RoomMessage message, RoomAttachment attachment, Button button) {
         var key = (attachment.Id, message.Revision, message.PolicyRevision); var epoch = s.VisibilityEpoch;
         await s.ImageSlots.WaitAsync();
@@ -172,46 +198,15 @@ public partial class MainWindow : Window {
         var surfaceParent = s.Window.Content as Panel ?? s.Root;
         UsageSurface.TrackOverlay(overlay, "image-viewer");
         s.ImageOverlay = overlay; s.ImageOverlayHost = surfaceParent; surfaceParent.Children.Add(overlay);
-        var entries = message.Attachments; int index = Math.Max(0, entries.FindIndex(entry => entry.Id == attachment.Id)), navigation = 0;
+        var entries = message.Attachments;
         StackPanel controls = new() { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Top };
         var previous = ChatButton("<"); previous.ToolTip = "Previous Picture";
         var next = ChatButton(">"); next.ToolTip = "Next Picture";
         var count = AdminText("", false); controls.Children.Add(previous); controls.Children.Add(count); controls.Children.Add(next); overlay.Children.Add(controls);
-        previous.Click += (_,_) => { if (!s.Closed && s.VisibilityEpoch != epoch) return; index = (index + entries.Count - 1) % entries.Count; ++navigation; _ = MoveRoomImage(); };
-        next.Click += (_,_) => { if (!s.Closed && s.VisibilityEpoch != epoch) return; index = (index + 1) % entries.Count; ++navigation; _ = MoveRoomImage(); };
-        async Task MoveRoomImage() {
-            int move = ++navigation, target = index;
-            async Task<bool> Current() => !s.Closed && s.ImageOverlay?.Equals(overlay) == true && s.VisibilityEpoch == epoch && move == navigation;
-            async Task<BitmapSource?> Decode() {
-                if (message.ViewerSnapshot is {} snapshot && snapshot.Pictures.Contains(target) && snapshot.Metadata?.Pictures is {Count: > 0} pictures) {
-                    var meta = pictures[target];
-                    var load = meta.MediaType == "video/mp4" || meta.IsAnimated ? meta.PreviewMediaType == "image/gif" ? snapshot.Request($"preview/{target}") : snapshot.Request($"media/{target}") : snapshot.Request($"media/{target}");
-                    var fetched = await s.Client.SendBytes(load.Item1, load.Item2); try {
-                        if (load.Item2.Contains("thumbnail=true")) { return await Task.Run(() => RoomBitmap(fetched)); } return await LocalMedia.ThumbnailAsync(fetched, load.Item1); } finally { CryptographicOperations.ZeroMemory(fetched); } }
-                if (entries[target].MediaType == "video/mp4") return await LocalMedia.ThumbnailAsync(await s.Client.GetBytes($"api/rooms/{s.Room.Id}/messages/{message.Id}/attachments/{entries[target].Id}"), "picture.mp4");
-                if (revealed) return await s.Client.PostBridgedThumbnail($"api/rooms/{s.Room.Id}/messages/{message.Id}/attachments/{entries[target].Id}", "api/rooms/thumbnail-token", message.ViewerGrant is {} grant ? new RevealRequest(message.Revision, message.PolicyRevision, true, message.VisibilityRevision) { ViewerGrant = grant } : new RevealRequest(message.Revision, message.PolicyRevision, true, message.VisibilityRevision));
-                return await s.Client.GetBridgedThumbnail($"api/rooms/{s.Room.Id}/messages/{message.Id}/attachments/{entries[target].Id}?thumbnail=true", "api/rooms/thumbnail-token", message.ViewerGrant is {} viewerGrant ? new MediaTokenRequest(message.Revision, message.PolicyRevision, MediaTokenRequest.Album, message.VisibilityRevision) { ViewerGrant = viewerGrant } : new MediaTokenRequest(message.Revision, message.PolicyRevision, MediaTokenRequest.Album, message.VisibilityRevision)); }
-            try {
-                await layout.Item1.RefreshAsync(Current);
-                if (!await Current()) return;
-                previous.IsEnabled = false; next.IsEnabled = false; for (int second = 0; second < 20 && await Current() && !CanKeepLoadingImageViewer(view); ++second) await Task.Delay(250);
-                if (!await Current()) return;
-                var media = await Decode();
-                if (!await Current()) return;
-                await ReplaceImageViewerPicture(view, media);
-                while (downloads.Children.Count > 0) { if (downloads.Children[0] is Grid row) ClearImageViewerPictures(row); downloads.Children.RemoveAt(0); }
-                AddMessageImageDiscussion(layout.Item2, s.Client, s.Overflow, message.Id, revealed ? "revealed" : message.CanReveal ? "revealable_private" : "published", "none", message.MediaStaleAfter, attachment.Id, message.SenderId, message.Revision, message.VisibilityRevision,
-                    () => !s.Closed && s.ImageOverlay?.Equals(overlay) == true && s.VisibilityEpoch == epoch && move == navigation && entries[index].Id == attachment.Id, () => { s.UnloadFullViews(); ClearImageViewerPictures(overlay); s.ImageOverlayHost?.Children.Remove(overlay); if (ReferenceEquals(s.ImageOverlay, overlay)) { s.Thumbnails.Clear(); s.ImageOverlay = null; s.ImageOverlayHost = null; } s.Input.Focus(); }, null, () => { layout.Item1.Dispose(); CloseImagePreview(() => { s.CloseImageDiscussion = null; s.Input.Focus(); }); }, () => {
-                        _ = UpdateUIAsync(async () => {
-                            if (!await Current()) return;
-                            var refreshed = await Decode();
-                            if (!await Current()) return;
-                            await ReplaceImageViewerPicture(view, refreshed);
-                        }, () => s.Window, () => s.Overflow);
-                    }, downloads);
-            } catch (Exception ex) { if (!await Current()) return; view.Source = null; if (downloads.Children.Count == 0) downloads.Children.Add(AdminText($"⚠️ {Friendly(ex)}", true)); } finally { if (await Current()) { previous.IsEnabled = entries.Count > 1; next.IsEnabled = entries.Count > 1; count.Text = $"{index + 1} of {entries.Count}"; } }
-        }
-        _ = MoveRoomImage();
+        var viewer = new RoomImageViewer { s = s, message = message, epoch = epoch, overlay = overlay, attachment = attachment, layout = layout, downloads = downloads, entries = entries, index = Math.Max(0, entries.FindIndex(entry => entry.Id == attachment.Id)), previous = previous, next = next, count = count, revealed = revealed, owner = this, view = view };
+        previous.Click += viewer.PreviousClicked;
+        next.Click += viewer.NextClicked;
+        viewer.ShowDiscussion();
     }
     private void ShowRoomReveal(RoomChat s, RoomMessage transient) {
         Border overlay = new() { Background = ThemePalette.Brush("Background"), Padding = new Thickness(20) };

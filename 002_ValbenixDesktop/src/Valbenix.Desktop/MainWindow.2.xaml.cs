@@ -35,7 +35,7 @@ public partial class MainWindow
                     : (profile.Privacy?.Interests) switch
                     {
                         ProfileAudience.Friends => "Your default interest audience is Friends. Individual interest overrides also apply.",
-                        ProfileAudience.Standard => "Your default interest audience is Kine Members. Individual interest overrides also apply.",
+                        ProfileAudience.KineMembers => "Your default interest audience is Kine Members. Individual interest overrides also apply.",
                         _ => "Your default interest audience is Only Me. Only interests you explicitly share using an override can appear in discovery."
                     };
         }
@@ -288,8 +288,8 @@ public partial class MainWindow
     {
         var key = InterestLabels.Key(label);
         var chipLabel = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 240 };
-        if (discoveryCountCache.TryGetValue(key, out var cachedCount) && DateTime.UtcNow - cachedCount.CheckedAt < TimeSpan.FromSeconds(30))
-            chipLabel.Text = "#" + label + " · " + DiscoveryOtherCount(cachedCount.OtherUsers);
+        if (discoveryCountCache.TryGetValue(key, out var cachedCount) && DateTime.UtcNow - cachedCount.checkedAt < TimeSpan.FromSeconds(30))
+            chipLabel.Text = "#" + label + " · " + DiscoveryOtherCount(cachedCount.count);
         else
         {
             chipLabel.Text = "#" + label + " · Checking Count…";
@@ -378,6 +378,37 @@ public partial class MainWindow
             }
             cancellation.Dispose();
         }
+    }
+
+    FrameworkElement BuildDiscoveryPersonCard(DiscoveredPerson person, string key, Guid viewer, ApiClient client)
+    {
+        var entry = new DiscoveryPersonRow
+        {
+            window = this, client = client, person = person, viewer = viewer, key = key,
+            row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) },
+            preview = new StackPanel { MaxWidth = 320 },
+            profileWatch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) }
+        };
+        entry.tooltip = new ToolTip { Content = entry.preview };
+        entry.name = RoomButton(person.DisplayName);
+        entry.name.ToolTip = entry.tooltip;
+        entry.routedHandler = entry.PreviewDismissed;
+        entry.name.Click += entry.NameClicked;
+        entry.name.Loaded += entry.NameLoaded;
+        entry.name.Unloaded += entry.NameUnloaded;
+        entry.name.ToolTipOpening += (_, _) => entry.LoadPreview();
+        entry.tooltip.Closed += entry.routedHandler;
+        entry.profileWatch.Tick += entry.ProfileWatchTick;
+        entry.row.Children.Add(entry.name);
+        if (person.IsFriend) entry.row.Children.Add(new TextBlock { Text = "Friend", FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
+        else if (person.RequestPending) entry.row.Children.Add(new TextBlock { Text = "Request Sent", FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
+        else
+        {
+            var request = new FriendRequestButton { entry = entry, add = RoomButton("Add Friend") };
+            request.add.Click += request.OnClick;
+            entry.row.Children.Add(request.add);
+        }
+        return entry.row;
     }
 
     void ResetDiscoveryProfilePreviews()

@@ -168,6 +168,7 @@ namespace Valbenix.Desktop
             chat.Thumbnails.Clear();
             chat.Store.Save();
             roomWindows.Remove(chat.Room.Id);
+            firstUnreadRoomCounts.Remove(chat.Room.Id);
             if (FriendsList.SelectedItem is RoomConversationTile selected && selected.Room.Id == chat.Room.Id)
                 FriendsList.SelectedIndex = -1;
         }
@@ -189,6 +190,25 @@ namespace Valbenix.Desktop
                 StopRoomParticipantWatch(presence);
             PulseRoomView(presence, IsViewingRoom(presence));
         }
+
+        void CloseTyping(TypingView typing)
+        {
+            if (typing.Closed)
+                return;
+            typing.Closed = true;
+            typing.Label.Text = "";
+            if (!typing.Published)
+                return;
+            _ = new TypingPublish { view = typing, pulse = new TypingPulse(typing.ViewId, ++typing.Revision, false), main = this }.PublishAsync();
+            typing.Published = false;
+        }
+
+        bool CurrentDirectContext(ApiClient client, LocalStore store, Account owner) =>
+            ReferenceEquals(api, client) && ReferenceEquals(local, store) && account?.UserId == owner.UserId;
+
+        bool CurrentModeratorContext(Account owner, ApiClient client, LocalStore cache, int epoch) =>
+            epoch == safetySettingsBadgeEpoch && CanReviewSafetySettings() && account?.UserId == owner.UserId
+            && ReferenceEquals(api, client) && ReferenceEquals(local, cache);
 
         void InitializeSafetyManagement()
         {

@@ -34,6 +34,64 @@ namespace Valbenix.Desktop
 			else local.Data.Drafts[friend] = PokeMessage.Text;
 			draftSaveTimer.Stop(); draftSaveTimer.Start();
 		}
+        // Shows the selected friend's saved draft; edits are saved for that friend from here on.
+        private void RestoreFriendDraft()
+        {
+            if (draftSaveTimer.IsEnabled) { draftSaveTimer.Stop(); local?.Save(); }
+            var friend = FriendsList.SelectedItem as Friend;
+            draftFriend = friend?.UserId;
+            loadingDraft = true;
+            try { PokeMessage.Text = friend is null || local == null ? "" : local.Data.Drafts.GetValueOrDefault(friend.UserId) ?? ""; }
+            finally { loadingDraft = false; }
+            PokeMessage.CaretIndex = PokeMessage.Text.Length;
+            newFriendGreetingDismissed = PokeMessage.Text.Length > 0;
+        }
+        // The composer's suggested hello for a new friend, until the user starts typing.
+        private void RefreshNewFriendGreeting()
+        {
+            var show = !newFriendGreetingDismissed && FriendsList.SelectedItem is Friend friend && IsNewFriend(friend.UserId);
+            NewFriendGreeting.Text = show ? NewFriendGreetingText : "";
+            NewFriendGreeting.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        }
+        // Shown above the conversation list while there is nobody to talk to yet.
+        private void UpdateNoConversationsLabel()
+        {
+            var empty = account != null && friends.Count == 0 && conversationRooms.Count == 0;
+            NoFriendsLabel.Text = !empty ? "" : incomingFriendRequestCount > 0
+                ? $"No conversations yet. You have {incomingFriendRequestCount} friend request{(incomingFriendRequestCount == 1 ? "" : "s")} waiting in Add Friends."
+                : "No conversations yet. Add a friend by username in Add Friends, or invite them by e-mail.";
+            NoFriendsLabel.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
+        }
+        // E-mail invitations that have not been used or expired yet, listed under the invitation form.
+        private async Task RefreshPendingInvitations()
+        {
+            ApiClient? client = api; Account? owner = account;
+            if (client == null || owner == null) return;
+            List<PendingInvitation> invitations = await client.Get<List<PendingInvitation>>("api/invitations");
+            if (!ReferenceEquals(api, client) || account != owner) return;
+            invitations = invitations.Where(invitation => invitation.ExpiresAt > DateTime.UtcNow).OrderBy(invitation => invitation.ExpiresAt).ToList();
+            if (invitations.SequenceEqual(pendingInvitations)) return;
+            ClearPendingInvitations();
+            pendingInvitations = invitations;
+            foreach (PendingInvitation invitation in invitations)
+                PendingEmailInvitations.Children.Add(new TextBlock { Tag = invitation, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0),
+                    Text = $"Invited {invitation.Email} · expires {invitation.ExpiresAt.ToLocalTime():g}" });
+        }
+        private void ClearPendingInvitations()
+        {
+            pendingInvitations = [];
+            foreach (FrameworkElement row in PendingEmailInvitations.Children.OfType<FrameworkElement>().Where(row => row.Tag is PendingInvitation).ToList())
+                PendingEmailInvitations.Children.Remove(row);
+        }
+        private async Task SendFriendInvitation()
+        {
+            string email = FriendEmail.Text.Trim();
+            if (email.Length == 0 || !email.Contains('@')) throw new InvalidOperationException("Enter your friend's e-mail address.");
+            PendingInvitation invitation = await api!.Post<PendingInvitation>("api/invitations", new EmailInvitationInput(email));
+            FriendEmail.Clear();
+            Status($"Invitation sent to {invitation.Email}. It expires {invitation.ExpiresAt.ToLocalTime():g}.");
+            await RefreshPendingInvitations();
+        }
         private static bool IsFeatureRequestOwner(Account? user)
             => user?.IsAdministrator is true;
         private void FormattingComposer_Loaded(object sender, RoutedEventArgs e)
@@ -66,67 +124,73 @@ namespace Valbenix.Desktop
             TextBlock heading = ScreenHelp.Heading(friend.DisplayName + " · Interests", "Shared interests appear first, followed by their other interests. Interests never grant permission or replace Mutual Consent.");
             DockPanel.SetDock(heading, Dock.Top); root.Children.Add(heading);
             Button refresh = new() { Content = "Refresh" }; Button close = new() { Content = "Close" };
-            Button profile = RoomButton("View Profile"); profile.Click += (_, _) => OpenUserProfile(friend.UserId, null, false, null);
+            Button profile = RoomButton("View Profile");
             DockPanel actions = ValbenixDialog.Actions(profile, close, refresh);
             DockPanel.SetDock(actions, Dock.Bottom); root.Children.Add(actions);
             StackPanel content = new() { Margin = new Thickness(0, 12, 0, 0) };
             TextBlock freshness = AdminText("", false); content.Children.Add(freshness);
             StackPanel labels = new(); content.Children.Add(labels);
             root.Children.Add(new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-            IReadOnlyList<MutualInterestTerm>? renderedInterests = null;
-            void render()
-            {
-                renderedInterests = cache.MutualInterestTerms(friend.UserId);
-                IReadOnlyList<string> shared = cache.Data.MutualInterests.GetValueOrDefault(friend.UserId)?.Shared ?? Array.Empty<string>();
-                freshness.Text = cache.CachedMutualInterests(friend.UserId, account!.UserId) ? "Showing saved interests while the latest values refresh."
-                    : shared.Count == 0 ? "No shared interests are available right now." : "";
-                labels.Children.Clear();
-                IEnumerable<MutualInterestTerm> orderedRecords = cache.OrderedMutualInterestRecords(friend.UserId);
-                IReadOnlyList<string> orderedLabels = orderedRecords.Select(item => item.DisplayLabel).ToArray();
-                IReadOnlyList<BeaconPublicInterestRisk> orderedRisks = orderedRecords
-                    .Zip(cache.OrderedMutualInterestRisks(friend.UserId), (_, risk) => risk).ToArray();
-                IReadOnlyList<bool> protectedLabels = orderedRecords.Select(item => item.Shared).ToArray();
-                BeaconPublicFieldRisk orderedRiskState =
-                    cache.EvaluatedConstrainedListRisk(friend.UserId, "Interests") switch {
-                        BeaconPublicFieldRisk.Known => BeaconPublicFieldRisk.Known,
-                        BeaconPublicFieldRisk.Unknown => BeaconPublicFieldRisk.Unknown,
-                        BeaconPublicFieldRisk.Absent => BeaconPublicFieldRisk.Absent,
-                        _ => cache.LegacyInterests(friend.UserId) is null ? BeaconPublicFieldRisk.Unavailable
-                            : BeaconPublicFieldRisk.Known
-                    };
-                foreach (UIElement element in PublicEvidenceSurface.InterestView(
-                    string.Join(", ", cache.LegacyInterests(friend.UserId) ?? Array.Empty<string>()),
-                    orderedLabels, protectedLabels, orderedRisks, orderedRiskState,
-                    "No interests are shared with this account.", false,
-                    value => Clipboard.SetText(value), "Copy",
-                    (term, risk, reason) => PublicEvidenceSurface.Explain(this, term, risk, reason),
-                    (item, surfaceOwner, mode) => InlinePublicEvidenceScanner?.Invoke(
-                        item, surfaceOwner, mode))) labels.Children.Add(element);
-            }
-            renderMutualInterestsWindow = render; render();
-            refresh.Click += async (_, _) => {
-                refresh.IsEnabled = false; freshness.Text = "Refreshing interests…";
-                try {
-                    MutualInterests interests = await client.Get<MutualInterests>($"api/profiles/people/{friend.UserId}/mutual-interests");
-                    if (ReferenceEquals(local, cache) && account?.UserId == owner.UserId) {
-                        BeaconPublicInterestRisk[] isolatedRisks = await Task.WhenAll(interests.Interests.Select(term =>
-                            InlineMarkupSafety.AssessBeaconPublicInterestAsync(cache, term, BeaconPublicInterestContext.ConstrainedListItem,
-                                BeaconPublicFieldRisk.Known, friend.UserId, "Interests", null,
-                            new BeaconPublicRiskMode(allowUnknownPreviewScan: false))));
-                        IReadOnlyList<string> sourceOrder = MutualInterestOwnerPreferences.SourceOrder(cache, friend.UserId, interests.Shared);
-                        cache.CacheMutualInterests(friend.UserId, interests, isolatedRisks, sourceOrder);
-                        cache.CacheLegacyInterests(friend.UserId, await client.Get<PublicInterests>($"api/profiles/people/{friend.UserId}/interests"));
-                        await cache.SaveAsync(); render();
-                    }
-                    freshness.Text = "";
-                } catch (Exception error) when (ReferenceEquals(local, cache)) { freshness.Text = Friendly(error); }
-                finally { refresh.IsEnabled = true; }
-            };
-            close.Click += (_, _) => dialog.Close();
-            dialog.Closed += (_, _) => { if (ReferenceEquals(mutualInterestsWindow, dialog)) { mutualInterestsWindow = null; friendDetailsId = null; renderMutualInterestsWindow = null; } };
+            MutualInterestsDialog state = new() { window = this, owner = owner, client = client, cache = cache, friend = friend, dialog = dialog, freshness = freshness, labels = labels };
+            renderMutualInterestsWindow = state.Render; state.Render();
+            profile.Click += state.OnOpenProfile;
+            refresh.Click += state.OnRefresh;
+            close.Click += state.OnClose;
+            dialog.Closed += state.OnClosed;
             dialog.Content = root;
             dialog.Loaded += (_, _) => FocusRenderedDialog(dialog, actions);
             ValbenixDialog.ShowTask(dialog);
+        }
+        private enum FriendRosterFailure { None, UpdateRequired, TermsRequired, TeenSafetyRequired }
+        private bool StillCurrent(Account owner, LocalStore store, ApiClient client)
+            => account?.UserId == owner.UserId && ReferenceEquals(local, store) && ReferenceEquals(api, client);
+        // On a private test host only its allowlisted accounts are shown; elsewhere everyone is.
+        private bool IsUsableTestAccount(Guid userId) => allowedTestAccounts is not { Count: > 0 } allowed || allowed.Contains(userId);
+        // Keyboard focus starts on the dialog's actions once its content has been laid out.
+        private static void FocusRenderedDialog(Window dialog, FrameworkElement actions)
+            => dialog.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+            {
+                if (dialog.IsVisible) actions.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
+            });
+        // Merges one server history row into this device's history: a newer server revision replaces the
+        // local copy (and its cached pictures); a message this device deleted or removed is left alone.
+        private HistoryEntry? ApplyContentHistoryRow(HistoryRecord row, long policyRevision)
+        {
+            if (local == null || row.Deleted || local.Data.Removed.Contains(row.Id)) return null;
+            HistoryEntry? entry = local.Data.History.FirstOrDefault(x => x.Id == row.Id);
+            if (entry is { DeletePending: true }) return entry;
+            if (entry != null && entry.ServerHistory && !entry.PendingSend && entry.Revision > row.Revision) return entry;
+            if (entry == null) local.Data.History.Add(entry = new HistoryEntry { Id = row.Id });
+            else if (entry.Revision != row.Revision || entry.ContentPolicyRevision != policyRevision) local.Attachments.ClearMessageCaches(row.Id);
+            entry.From = row.From;
+            entry.To = row.To;
+            entry.Person = row.Person;
+            entry.Pokemon = row.Pokemon;
+            entry.Versions = [.. row.Versions];
+            entry.Text = row.Versions.LastOrDefault()?.Text ?? "";
+            entry.Revision = row.Revision;
+            entry.At = row.SentAtUtc ?? row.Versions.FirstOrDefault()?.At ?? entry.At;
+            entry.TradeId = row.TradeId;
+            entry.TradeStatus = row.TradeStatus;
+            entry.Reply = row.Reply;
+            entry.ReplyToId = row.Reply?.MessageId;
+            entry.ContentHeld = row.ContentHeld;
+            entry.ContentBlocked = row.ContentBlocked;
+            entry.ContentCategories = row.ContentCategories ?? [];
+            entry.ContentPolicyRevision = policyRevision;
+            entry.Attachment = row.Attachment;
+            entry.ImagesHeld = row.ImagesHeld;
+            entry.ImagesBlocked = row.ImagesBlocked;
+            entry.AuthorBanned = row.AuthorBanned;
+            entry.SuppressNotification = row.SuppressNotification;
+            entry.NotificationPreferenceSuppressed = row.NotificationPreferenceSuppressed;
+            entry.ProfanityStamp = row.ProfanityStamp;
+            entry.ServerHistory = true;
+            entry.PendingSend = false;
+            entry.WaitingToRetry = false;
+            entry.SendBlocked = false;
+            entry.NormalizeTradeTime();
+            return entry;
         }
         private void RestoreCachedFriendRoster()
         {
@@ -389,7 +453,7 @@ namespace Valbenix.Desktop
                     await RefreshConversation();
                     if (!Current() || FriendsList.SelectedItem is not Friend selected || selected.UserId != friendId) return;
                     ConversationMessage? opened = ConversationList.Items.OfType<ConversationMessage>()
-                        .FirstOrDefault(m => m.From == 0 && m.Id == origin.Id);
+                        .FirstOrDefault(m => m.Entry.From == viewer && m.Entry.Id == origin.Id);
                     if (opened != null)
                     {
                         ConversationList.SelectedItem = opened; ConversationList.ScrollIntoView(opened);

@@ -104,17 +104,20 @@ public partial class MainWindow
         var menu = new ContextMenu { DataContext = friend };
         menu.Opened += static (_, _) => UserProfileCard.HideWarmFlyout();
         menu.Closed += static (_, _) => UserProfileCard.ReleaseDataContextAfterMenu();
+        var handlers = new FriendMenu { owner = this, friend = friend, notificationClient = api! };
+        menu.Opened += handlers.Menu_Opened;
+        menu.Closed += handlers.Menu_Closed;
         DateTime? mutedUntil = local != null && local.Data.FriendMutedUntil.TryGetValue(friend.UserId, out var u) ? u : null;
         menu.Items.Add(new MenuItem { Header = $"{friend.DisplayName} — {UntilLabel(mutedUntil)}", IsEnabled = false });
         menu.Items.Add(ConversationPinAction(friend));
         AddConversationOrganizationActions(menu, friend);
         menu.Items.Add(UserBlockMenuItem(friend.UserId, friend.DisplayName));
         var openInWindow = new MenuItem { Header = "Open In New Window" };
-        openInWindow.Click += (_, _) => OpenFriendChatWindow(friend);
+        openInWindow.Click += handlers.OpenChat_Click;
         menu.Items.Add(openInWindow);
 
         var contentPreferences = new MenuItem { Header = "Content Preferences" };
-        contentPreferences.Click += (_, _) => ShowContentPreferences(friend);
+        contentPreferences.Click += handlers.ContentPreferences_Click;
         menu.Items.Add(contentPreferences);
 
         var muteMenu = new MenuItem { Header = "Mute Notifications" };
@@ -171,6 +174,107 @@ public partial class MainWindow
         remove.Click += async (_, _) => await RemoveFriend(friend);
         menu.Items.Add(remove);
         return menu;
+    }
+
+    private static string FriendConversationKey(Friend friend) => "friend:" + friend.UserId.ToString("N");
+
+    // Pinned conversations stay at the top of the list on this PC.
+    private MenuItem ConversationPinAction(Friend friend)
+    {
+        var key = FriendConversationKey(friend);
+        var pinned = ConversationPinned(key);
+        var item = new MenuItem { Header = pinned ? "Unpin Conversation" : "Pin Conversation" };
+        item.Click += async (_, _) =>
+        {
+            if (local == null)
+            {
+                return;
+            }
+            if (pinned) local.Data.PinnedConversations.Remove(key);
+            else local.Data.PinnedConversations.Add(key);
+            RefreshFriends(true);
+            await SaveNotificationChange();
+        };
+        return item;
+    }
+
+    // A conversation can be marked unread again, as a reminder on this PC.
+    private void AddConversationOrganizationActions(ContextMenu menu, Friend friend)
+    {
+        var key = FriendConversationKey(friend);
+        var markedUnread = ConversationMarkedUnread(key);
+        var item = new MenuItem { Header = markedUnread ? "Mark As Read" : "Mark As Unread" };
+        item.Click += async (_, _) =>
+        {
+            if (local == null)
+            {
+                return;
+            }
+            if (markedUnread) local.Data.ManuallyUnreadConversations.Remove(key);
+            else local.Data.ManuallyUnreadConversations.Add(key);
+            RefreshFriends(true);
+            await SaveNotificationChange();
+        };
+        menu.Items.Add(item);
+    }
+
+    // Which messages of one conversation notify: all, only mentions and replies, or none. Saved on the host.
+    private FrameworkElement BuildConversationNotificationPreferences(string kind, Guid id, ApiClient client, Func<bool> current, Action<string> status)
+    {
+        var panel = new StackPanel { Margin = new Thickness(4) };
+        var path = $"api/conversations/{kind}/{id}/notifications";
+        var choices = new Dictionary<string, RadioButton>();
+        var loading = true;
+        foreach (var (mode, label) in new[] { ("All", "All Messages"), ("Mentions", "Only Mentions And Replies"), ("None", "No Notifications") })
+        {
+            var button = new RadioButton { Content = label, GroupName = "notifications-" + kind + id, IsEnabled = false, Margin = new Thickness(0, 2, 0, 2) };
+            button.Checked += async (_, _) =>
+            {
+                if (loading || !current())
+                {
+                    return;
+                }
+                foreach (var choice in choices.Values) choice.IsEnabled = false;
+                try
+                {
+                    await client.Put<ConversationNotificationChoice>(path, new ConversationNotificationChoice(mode), CancellationToken.None);
+                    if (current()) status("Notification choice saved.");
+                }
+                catch (Exception ex)
+                {
+                    if (current()) status("Could not save the notification choice. " + Friendly(ex));
+                }
+                finally
+                {
+                    foreach (var choice in choices.Values) choice.IsEnabled = true;
+                }
+            };
+            choices[mode] = button;
+            panel.Children.Add(button);
+        }
+        panel.Loaded += async (_, _) =>
+        {
+            try
+            {
+                var saved = await client.Get<ConversationNotificationChoice>(path);
+                if (!current())
+                {
+                    return;
+                }
+                loading = true;
+                if (choices.TryGetValue(saved.Mode, out var chosen)) chosen.IsChecked = true;
+                foreach (var choice in choices.Values) choice.IsEnabled = true;
+            }
+            catch (Exception ex)
+            {
+                if (current()) status("Notification choices could not be loaded. " + Friendly(ex));
+            }
+            finally
+            {
+                loading = false;
+            }
+        };
+        return panel;
     }
 
     private void FriendContextMenuOpening(object sender, ContextMenuEventArgs e)
@@ -334,6 +438,10 @@ public partial class MainWindow
         UpdateNotificationCount();
     }
 
+    // A desktop notification about post activity opens the notification panel, like the bell does.
+    private void TogglePostNotificationPanel() =>
+        notificationBell.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, notificationBell));
+
     private static bool IsNotificationDescendant(DependencyObject target, DependencyObject ancestor)
     {
         for (var current = target; current != null; current = current is Visual or System.Windows.Media.Media3D.Visual3D
@@ -437,6 +545,100 @@ public partial class MainWindow
         {
             loadingNotificationSound = false;
         }
+    }
+
+    // Sounds and desktop notifications that Kine starts by itself (not a preview the person asked for).
+    internal bool AutomaticNotificationsAllowed =>
+        account is not null && local is { } store && store.Data.NotificationsEnabled &&
+        !(store.Data.NotificationsMutedUntil is { } mutedUntil && mutedUntil > DateTime.UtcNow) &&
+        !NotificationPolicy.QuietHoursActive(store.Data, DateTime.UtcNow);
+
+    // A desktop notification for a newly delivered message, unless its conversation is already in front of the person.
+    private async Task NotifyMessage(HistoryEntry entry)
+    {
+        var owner = account;
+        var cache = local;
+        if (owner is null || cache is null || entry.From == owner.UserId || !NotificationPolicy.Allows(cache.Data, entry.From, DateTime.UtcNow)) return;
+        if (IsActive && ReferenceEquals(AppView.SelectedItem, ConversationTab) && (FriendsList.SelectedItem as Friend)?.UserId == entry.From) return;
+        await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+        if (account != owner || !ReferenceEquals(local, cache)) return;
+        var body = entry.Attachment is not null && entry.Text.Length == 0 ? "Sent you an image." : "Sent you a message.";
+        try
+        {
+            notifications ??= new WindowsNotifications(this);
+            notifications.Show("Kine · " + entry.Person, body,
+                () => account == owner && ReferenceEquals(local, cache) && NotificationPolicy.Allows(cache.Data, entry.From, DateTime.UtcNow),
+                () =>
+                {
+                    if (account != owner) return;
+                    AppView.SelectedItem = ConversationTab;
+                    if (FriendsList.Items.OfType<Friend>().FirstOrDefault(friend => friend.UserId == entry.From) is { } sender)
+                        FriendsList.SelectedItem = sender;
+                },
+                "friend:" + entry.From.ToString("N"));
+        }
+        catch (InvalidOperationException) { /* Windows refused the notification; the message is in the conversation list. */ }
+    }
+
+    private sealed record QuietHourOption(int Minute)
+    {
+        public override string ToString() => DateTime.Today.AddMinutes(Minute).ToString("t");
+    }
+
+    // Quiet hours silence sounds, the celebration music and desktop notifications between two local times.
+    private void LoadQuietHoursPreferences()
+    {
+        if (!quietHoursReady)
+        {
+            quietHoursReady = true;
+            var options = Enumerable.Range(0, 48).Select(half => new QuietHourOption(half * 30)).ToArray();
+            quietHoursStart.ItemsSource = options;
+            quietHoursEnd.ItemsSource = options;
+            quietHoursEnabled.Content = "Quiet hours: no sounds or desktop notifications";
+            var times = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
+            times.Children.Add(new TextBlock { Text = "From", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
+            times.Children.Add(quietHoursStart);
+            times.Children.Add(new TextBlock { Text = "to", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) });
+            times.Children.Add(quietHoursEnd);
+            SetupNotificationsSection.Children.Add(quietHoursEnabled);
+            SetupNotificationsSection.Children.Add(times);
+            SetupNotificationsSection.Children.Add(quietHoursStatus);
+            quietHoursEnabled.Click += async (_, _) => await SaveQuietHours();
+            quietHoursStart.SelectionChanged += async (_, _) => await SaveQuietHours();
+            quietHoursEnd.SelectionChanged += async (_, _) => await SaveQuietHours();
+            quietHoursTimer.Tick += (_, _) => QuietHoursTick();
+            quietHoursTimer.Start();
+        }
+        quietHoursLoading = true;
+        try
+        {
+            var options = (QuietHourOption[])quietHoursStart.ItemsSource;
+            quietHoursEnabled.IsChecked = local?.Data.QuietHoursEnabled == true;
+            quietHoursStart.SelectedItem = options.FirstOrDefault(option => option.Minute == local?.Data.QuietHoursStartMinute);
+            quietHoursEnd.SelectedItem = options.FirstOrDefault(option => option.Minute == local?.Data.QuietHoursEndMinute);
+        }
+        finally { quietHoursLoading = false; }
+        quietHoursWasActive = false;
+        QuietHoursTick();
+    }
+
+    private async Task SaveQuietHours()
+    {
+        if (quietHoursLoading || local is null) return;
+        local.Data.QuietHoursEnabled = quietHoursEnabled.IsChecked == true;
+        if (quietHoursStart.SelectedItem is QuietHourOption start) local.Data.QuietHoursStartMinute = start.Minute;
+        if (quietHoursEnd.SelectedItem is QuietHourOption end) local.Data.QuietHoursEndMinute = end.Minute;
+        QuietHoursTick();
+        await SaveNotificationChange();
+    }
+
+    private void QuietHoursTick()
+    {
+        var active = local is not null && NotificationPolicy.QuietHoursActive(local.Data, DateTime.UtcNow);
+        if (active && !quietHoursWasActive) CatchCelebrationSound.Stop();
+        quietHoursWasActive = active;
+        quietHoursStatus.Text = local?.Data.QuietHoursEnabled != true ? "Quiet hours are off."
+            : active ? "Quiet hours are on now." : "Quiet hours are set; notifications are on right now.";
     }
 
     private void PreviewNotificationSound()

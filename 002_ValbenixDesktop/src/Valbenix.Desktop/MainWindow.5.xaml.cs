@@ -364,6 +364,41 @@ public partial class MainWindow : Window
         });
     }
 
+    private FrameworkElement PostFeedDiscussionCard(PostFeedDiscussion item)
+    {
+        var panel = new StackPanel();
+        var title = AdminText(string.IsNullOrWhiteSpace(item.Subject) ? item.Chat.Name : item.Subject, true);
+        panel.Children.Add(title);
+        panel.Children.Add(AdminText("Discussion in " + item.Chat.Name + (item.Chat.LastMessageAt is { } last ? " · " + last.ToLocalTime().ToString("g") : ""), false));
+        if (!string.IsNullOrWhiteSpace(item.Chat.Preview)) panel.Children.Add(AdminText(item.Chat.Preview, false));
+        var open = RoomButton(item.Chat.UnreadCount > 0 ? $"Open Discussion ({item.Chat.UnreadCount} New)" : "Open Discussion");
+        open.HorizontalAlignment = HorizontalAlignment.Left;
+        open.Click += async (_, _) => await OpenRoom(item.Chat);
+        panel.Children.Add(open);
+        return new Border
+        {
+            Child = panel,
+            Background = ThemePalette.Brush("Surface"),
+            BorderBrush = ThemePalette.Brush("Border"),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(12),
+            Margin = new Thickness(0, 0, 0, 10)
+        };
+    }
+
+    // After the feed shows new rows or marks them read, re-checks the sources' new-post dots once the rows are laid out.
+    private void QueueFeedSeen(PostFeedSurface feed)
+    {
+        if (feed.SeenQueued || feed.UnreadIndicators.Count == 0) return;
+        feed.SeenQueued = true;
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, async () =>
+        {
+            feed.SeenQueued = false;
+            if (PostFeedActive(feed)) await RefreshFeedUnread(feed);
+        });
+    }
+
     private void MergePostFeedRows(PostFeedSurface feed)
     {
         if (feed.View is not { } state || feed.Scope != "friends") return;

@@ -34,6 +34,42 @@ public partial class MainWindow
         catch (Exception exception) { if (PostDraftCurrent(draft)) status.Text = Friendly(exception); }
         finally { CryptographicOperations.ZeroMemory(bytes); draft.Busy = false; }
     }
+    private PostImageComposer CreatePostImageComposer(ProfileView view, TextBox input, Panel panel, TextBlock status)
+    {
+        var draft = new PostImageComposer { View = view, Store = local! };
+        draft.Root.Children.Add(draft.Previews);
+        panel.Children.Add(draft.Root);
+        var browse = ChatButton("Add Pictures"); browse.ToolTip = "Add up to four pictures";
+        draft.Browse = browse;
+        var handler = new PostPictureBrowse { browse = browse, owner = this, draft = draft, status = status, view = view, input = input };
+        browse.Click += handler.OnBrowseClick;
+        view.Window.Closed += handler.OnDiscard;
+        DataObject.AddPastingHandler(input, (_, e) =>
+        {
+            if (!e.DataObject.GetDataPresent(DataFormats.Bitmap) || e.DataObject.GetData(DataFormats.Bitmap) is not BitmapSource bitmap) return;
+            e.CancelCommand();
+            _ = PastePostImage(draft, bitmap, status);
+        });
+        return draft;
+    }
+    private async Task StagePostFiles(PostImageComposer draft, string[] files, TextBlock status)
+    {
+        if (draft.Busy || !PostDraftCurrent(draft)) return;
+        draft.Busy = true;
+        try
+        {
+            foreach (var file in files)
+            {
+                if (draft.Drafts.Count >= 4) { status.Text = "You can attach up to four pictures to a post."; break; }
+                var staged = await draft.Store.Attachments.Stage(file);
+                if (!PostDraftCurrent(draft)) { draft.Store.Attachments.RemoveDraft(staged.Id); return; }
+                draft.Drafts.Add(staged);
+                await PreparePostImage(draft, staged, status);
+            }
+        }
+        catch (Exception exception) { if (PostDraftCurrent(draft)) status.Text = Friendly(exception); }
+        finally { draft.Busy = false; }
+    }
     private async Task PreparePostImage(PostImageComposer draft, AttachmentDraft entry, TextBlock status)
     {
         status.Text = "Preparing picture…"; RenderPostImageDrafts(draft, status);
@@ -92,6 +128,7 @@ public partial class MainWindow
             draft.Previews.Children.Add(card);
         }
     }
+    private bool PostDraftCurrent(PostImageComposer draft) => !draft.Closed && ProfileCurrent(draft.View) && ReferenceEquals(local, draft.Store);
     private static Dictionary<Guid, string> PostImageCaptions(PostImageComposer? draft) => draft?.Captions.ToDictionary(pair => pair.Key, pair => pair.Value) ?? new();
     private static List<Guid> PostImageIds(PostImageComposer? draft)
     {
@@ -188,7 +225,7 @@ public partial class MainWindow
         var layout = ImageDiscussionLayout(overlay, true);
         var images = new StackPanel();
         var imageScroll = new ScrollViewer { Content = images, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        layout.Pictures.Children.Add(imageScroll);
+        layout.Image.Children.Add(imageScroll);
         var close = ChatButton("Close Pictures");
         close.HorizontalAlignment = HorizontalAlignment.Left; close.VerticalAlignment = VerticalAlignment.Top; overlay.Children.Add(close);
         UsageSurface.TrackOverlay(overlay, "image-viewer");
@@ -244,8 +281,8 @@ public partial class MainWindow
                 images.Children.Clear();
                 images.Children.Add(new Image { Source = bitmap, MaxHeight = Math.Max(180, state.Profile.Window.ActualHeight - (string.IsNullOrWhiteSpace(attachment.Caption) ? 180 : 260)), Stretch = Stretch.Uniform });
                 if (!string.IsNullOrWhiteSpace(attachment.Caption)) images.Children.Add(AdminText(attachment.Caption, false));
-                state.CloseImageDiscussion?.Invoke(true);
-                state.CloseImageDiscussion = MountImageDiscussion(state, post, attachment.Id, layout.Discussion, () => state.PostImageOverlay != overlay, reveal);
+                state.CloseImageDiscussion?.Invoke();
+                state.CloseImageDiscussion = MountImageDiscussion(state, post, attachment.Id, layout.Discussion, () => state.PostImageOverlay == overlay, reveal);
             }
             catch (Exception exception) { if (PersonalCurrent(state)) state.Status.Text = Friendly(exception); ClosePostImageGallery(state); return; }
             finally { CryptographicOperations.ZeroMemory(bytes); }
@@ -318,7 +355,7 @@ public partial class MainWindow
         var layout = ImageDiscussionLayout(overlay, true);
         var pictures = new StackPanel();
         var scroll = new ScrollViewer { Content = pictures };
-        layout.Pictures.Children.Add(scroll);
+        layout.Image.Children.Add(scroll);
         var close = ChatButton("Close Picture");
         close.HorizontalAlignment = HorizontalAlignment.Left; close.VerticalAlignment = VerticalAlignment.Top; overlay.Children.Add(close);
         close.Click += (_, _) => ClosePostImageGallery(state);
@@ -346,7 +383,7 @@ public partial class MainWindow
             pictures.Children.Clear();
             pictures.Children.Add(new Image { Source = bitmap, MaxHeight = Math.Max(180, state.Profile.Window.ActualHeight - 200), Stretch = Stretch.Uniform });
             if (!string.IsNullOrWhiteSpace(post.Text)) pictures.Children.Add(AdminText(post.Text, false));
-            state.CloseImageDiscussion = MountImageDiscussion(state, post, post.Id, layout.Discussion, () => state.PostImageOverlay != overlay, reveal);
+            state.CloseImageDiscussion = MountImageDiscussion(state, post, post.Id, layout.Discussion, () => state.PostImageOverlay == overlay, reveal);
         }
         catch (Exception exception)
         {

@@ -85,6 +85,6 @@ public partial class MainWindow
         dialog.Content = PokemonPickerPanel;
         RefreshPokemon();
         dialog.Closed += (_, _) => ConversationPokemonPickerClosed(dialog);
-        dialog.ShowTask();
+        ValbenixDialog.ShowTask(dialog);
     }
 }

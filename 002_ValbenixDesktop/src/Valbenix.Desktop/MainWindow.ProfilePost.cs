@@ -5,9 +5,9 @@ namespace Valbenix.Desktop;
 
 partial class MainWindow
 {
-    sealed partial class PostAudienceChoice
+    sealed partial class PostAudienceState
     {
-        async void Load()
+        internal async void Load()
         {
             try
             {
@@ -16,7 +16,7 @@ partial class MainWindow
                     current = defaults.Audience;
                 people = await view.Client.Get<List<Friend>>("api/friends", dialogCancellation.Token);
                 groups = await view.Client.Get<List<PostAudienceGroup>>("api/post-audience-groups", dialogCancellation.Token);
-                if (!window.ProfileCurrent(view) || !dialog.IsVisible)
+                if (!main.ProfileCurrent(view) || !dialog.IsVisible)
                     return;
                 foreach (var friend in people.OrderBy(friend => friend.DisplayName, StringComparer.CurrentCultureIgnoreCase))
                 {
@@ -31,7 +31,7 @@ partial class MainWindow
                 mode.SelectedValue = current?.Mode;
                 ready = true;
                 status.Text = "";
-                UpdateChoice();
+                RenderChoices();
                 mode.Focus();
             }
             catch (Exception ex)

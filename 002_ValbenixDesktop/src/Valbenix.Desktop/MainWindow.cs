@@ -30,7 +30,7 @@ public partial class MainWindow {
             panel.Children.Add(admin ? moderationReportStatus : myReportStatus);
             panel.Children.Add(admin ? moderationReportItems : myReportItems);
             var older = admin ? moderationReportsOlder : myReportsOlder;
-            older.Click += async (_, _) => await LoadReports(admin, false);
+            older.Click += async (_, _) => await LoadReportsAsync(admin, false);
             if (!admin) {
                 panel.Children.Add(older);
                 AddModerationContactInbox(panel);
@@ -43,7 +43,7 @@ public partial class MainWindow {
             if (!admin) scroll.ScrollChanged += async (_, _) => await MarkVisibleModerationNoticesRead();
             if (admin) scroll.ScrollChanged += async (_, e) => {
                 if (e.VerticalChange > 0 && scroll.ScrollableHeight - scroll.VerticalOffset < 220
-                    && moderationReportsHaveOlder) await LoadReports(true, false);
+                    && moderationReportsHaveOlder) await LoadReportsAsync(true, false);
             };
             tab.AddHandler(Selector.SelectedEvent, new RoutedEventHandler(async (_, e) => {
                 if (!ReferenceEquals(e.OriginalSource, tab)) return;
@@ -55,7 +55,7 @@ public partial class MainWindow {
                     // activity poll brings forward a changed overview.
                     if (DateTime.UtcNow - myReportsCheckedAt < TimeSpan.FromSeconds(30)) return;
                 }
-                await LoadReports(admin, true);
+                await LoadReportsAsync(admin, true);
             }));
         }
         adminSections.Items.Add(moderationReportsTab);
@@ -64,7 +64,7 @@ public partial class MainWindow {
         reportTimer.Tick += async (_, _) => await RefreshReportActivity();
         moderationReportRefreshTimer.Tick += async (_, _) => {
             if (adminModerationTab.IsSelected && moderationReportsTab.IsSelected)
-                await LoadReports(true, true);
+                await LoadReportsAsync(true, true);
         };
         Closed += (_, _) => {
             reportTimer.Stop();
@@ -106,7 +106,7 @@ public partial class MainWindow {
             RenderCachedMyReports();
             reportTimer.Start();
             if (IsFeatureRequestOwner(account)) moderationReportRefreshTimer.Start();
-            _ = LoadReports(false, true);
+            _ = LoadReportsAsync(false, true);
             _ = RefreshReportActivity();
         }
     }
@@ -139,18 +139,18 @@ public partial class MainWindow {
                     } catch { }
                 }
                 // A pushed notification may identify the report; refresh only this person's cache.
-                _ = LoadReports(false, true);
+                _ = LoadReportsAsync(false, true);
             }
             var changed = activity.Latest;
             if (changed != null && changed.Sequence > reportCacheResponseSequence && activity.ReportId is { } changedReport) {
-                await RefreshCachedReport(changedReport, owner, client, cache, generation);
+                await RefreshMyReportAsync(changedReport, owner, cache, client, generation);
                 if (generation == reportGeneration && ReferenceEquals(local, cache)
                     && account?.UserId == owner.UserId)
                     reportCacheResponseSequence = changed.Sequence;
             }
             LoadModerationContacts(true);
             if (DateTime.UtcNow - myReportsCheckedAt >= TimeSpan.FromMinutes(1))
-                _ = LoadReports(false, true);
+                _ = LoadReportsAsync(false, true);
         } catch (Exception ex) {
             // The overview is only a reminder. Manual refresh and opening the tab retain access.
             if (generation == reportGeneration && account?.UserId == owner.UserId
@@ -177,10 +177,10 @@ public partial class MainWindow {
         var window = ContentDialog("Report Message"); reportWindows.Add(window);
         var panel = new StackPanel { Margin = new Thickness(22) };
         panel.Children.Add(AdminText("Tell Moderation What Happened", true));
-        panel.Children.Add(AdminText("Your reason and a protected copy of this message and its edit history will be available to Rowan Hale as the administrator. The other person is not notified. Look in My Reports for a response.", foreground: false));
-        panel.Children.Add(AdminText("Reason · Required", foreground: false));
+        panel.Children.Add(AdminText("Your reason and a protected copy of this message and its edit history will be available to Rowan Hale as the administrator. The other person is not notified. Look in My Reports for a response.", bold: false));
+        panel.Children.Add(AdminText("Reason · Required", bold: false));
         var reason = new TextBox { MaxLength = 2000, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 160 }; panel.Children.Add(reason);
-        var status = AdminText("", foreground: false); panel.Children.Add(status);
+        var status = AdminText("", bold: false); panel.Children.Add(status);
         var send = new Button { Content = "Send Report" }; var cancel = new Button { Content = "Cancel" };
         cancel.Click += (_, _) => window.Close();
         panel.Children.Add(ValbenixDialog.Actions(send, cancel));
@@ -197,7 +197,7 @@ public partial class MainWindow {
                 if (!active || account?.UserId != owner.UserId || api != client) return;
                 status.Text = "Report received. A moderation response will appear in My Reports.";
                 reason.IsReadOnly = true; cancel.Content = "Close";
-                LoadReports(false, true);
+                LoadReportsAsync(false, true);
             } catch (Exception ex) { if (active) { status.Text = "Your reason is still here. " + Friendly(ex); send.IsEnabled = true; } }
         };
         window.Closed += (_, _) => { active = false; reportWindows.Remove(window); };
@@ -227,13 +227,13 @@ public partial class MainWindow {
         if (admin) {
             var panel = new StackPanel();
             panel.Children.Add(AdminText((report.Responded ? "Responded" : "Awaiting Response")
-                + " · " + report.CreatedAtUtc.ToLocalTime().ToString("g"), foreground: true));
-            panel.Children.Add(AdminText("Reported by @" + report.ReporterName, foreground: false));
-            panel.Children.Add(AdminText(report.Reason, foreground: false));
+                + " · " + report.CreatedAtUtc.ToLocalTime().ToString("g"), bold: true));
+            panel.Children.Add(AdminText("Reported by @" + report.ReporterName, bold: false));
+            panel.Children.Add(AdminText(report.Reason, bold: false));
             var open = new Button { Content = "Start Investigation", HorizontalAlignment = HorizontalAlignment.Left };
             panel.Children.Add(open);
-            var feedback = AdminText("", foreground: false); panel.Children.Add(feedback);
-            open.Click += async (_, _) => await LoadModerationReport(report.Id);
+            var feedback = AdminText("", bold: false); panel.Children.Add(feedback);
+            open.Click += async (_, _) => await OpenInvestigationWorkspace(report.Id, false);
             return AdminCard(panel);
         }
         var outer = new StackPanel();
@@ -247,13 +247,13 @@ public partial class MainWindow {
         header.Children.Add(dismiss);
         header.Children.Add(AdminText($"Reported {report.CreatedAtUtc.ToLocalTime():g}", true));
         outer.Children.Add(AdminText("Your Reason", true));
-        outer.Children.Add(AdminText(report.Reason, foreground: false));
+        outer.Children.Add(AdminText(report.Reason, bold: false));
         foreach (var reply in report.Replies.OrderBy(r => r.CreatedAtUtc)) {
             outer.Children.Add(AdminText($"{reply.AdminName} responded {reply.CreatedAtUtc.ToLocalTime():g}", true));
-            outer.Children.Add(AdminText(reply.Message, foreground: false));
+            outer.Children.Add(AdminText(reply.Message, bold: false));
         }
-        if (report.Replies.Count == 0) outer.Children.Add(AdminText("Awaiting A Moderator Response", foreground: false));
-        var status = AdminText("", foreground: false); outer.Children.Add(status);
+        if (report.Replies.Count == 0) outer.Children.Add(AdminText("Awaiting A Moderator Response", bold: false));
+        var status = AdminText("", bold: false); outer.Children.Add(status);
         var card = AdminCard(outer);
         dismiss.Click += async (_, _) => {
             dismiss.IsEnabled = false;
@@ -267,16 +267,20 @@ public partial class MainWindow {
                     cache.Data.MyReports.RemoveAt(index);
                 if (cache != null && account?.UserId == owner.UserId) await cache.SaveReportsAsync(owner.UserId);
                 RenderCachedMyReports();
-                _ = LoadReports(false, true);
+                _ = LoadReportsAsync(false, true);
             } catch { status.Text = "Could not file this report away. It is still open for another moderator."; Restore(); }
         };
         card.Tag = report;
         card.Loaded += async (_, _) => {
-            if (report.Evidence.Length == 0) return;
+            if (report.AttachmentIds is not { Count: > 0 } attachments) return;
             int generation = reportGeneration;
             var stack = new StackPanel();
             card.Child = stack;
             async Task Capture(Guid attachment) {
+                Button Button(string text, RoutedEventHandler click) {
+                    var button = new Button { Content = text, Tag = attachment, HorizontalAlignment = HorizontalAlignment.Left };
+                    button.Click += click; return button;
+                }
                 try { await client.GetBytes($"api/reports/{report.Id}/post-images/{attachment}"); }
                 catch { stack.Children.Add(Button("Retained image", async (_, _) => await ShowReportedRoomImage(attachment, owner, client, report.Id))); return; }
                 if (!ReferenceEquals(card.Child, stack) || generation != reportGeneration
@@ -285,7 +289,7 @@ public partial class MainWindow {
                 var button = Button("Retained image", async (_, _) => await ShowReportedRoomImage(attachment, owner, client, report.Id));
                 stack.Children.Add(button);
             }
-            foreach (var id in report.Evidence) _ = Capture(id);
+            foreach (var id in attachments) _ = Capture(id);
         };
         return card;
     }
@@ -297,7 +301,7 @@ public partial class MainWindow {
         var panel = new DockPanel { Margin = new Thickness(18) };
         var close = new Button { Content = "Close", HorizontalAlignment = HorizontalAlignment.Left };
         close.Click += (_, _) => dialog.Close(); DockPanel.SetDock(close, Dock.Bottom); panel.Children.Add(close);
-        var status = AdminText("Loading retained image…", foreground: false); DockPanel.SetDock(status, Dock.Top); panel.Children.Add(status);
+        var status = AdminText("Loading retained image…", bold: false); DockPanel.SetDock(status, Dock.Top); panel.Children.Add(status);
         var image = new Image { Stretch = Stretch.Uniform }; panel.Children.Add(image);
         bool active = true; dialog.Closed += (_, _) => { active = false; image.Source = null; reportWindows.Remove(dialog);
             investigationImageWindows.Remove(dialog); }; dialog.Content = panel; dialog.Show();

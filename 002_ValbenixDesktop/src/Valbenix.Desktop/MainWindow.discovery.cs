@@ -239,7 +239,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class ProfilePreviewHover
+    private sealed partial class DiscoveryPersonRow
     {
         public bool watching;
 
@@ -294,7 +294,7 @@ public partial class MainWindow
                 UserProfile userProfile = await client.Get<UserProfile>($"api/profiles/{person.UserId}", cancellation.Token);
                 if (generation == previewGeneration)
                 {
-                    if (!IsCurrent() || !bsc(prior, userProfile))
+                    if (!IsCurrent() || !SameUser(prior, userProfile))
                     {
                         Close();
                     }

@@ -63,7 +63,7 @@ public partial class MainWindow
         if (sender is not Button b) return;
         var menu = new ContextMenu();
         void Add(string text, Action action) { var i = new MenuItem { Header = text }; i.Click += (_, _) => action(); menu.Items.Add(i); }
-        Add("Create Group", () => GroupComposer_Click(b, new RoutedEventArgs()));
+        Add("Create Group", () => ShowGroupComposer(null));
         Add("Discover Groups", ShowOpenGroups);
         Add("Group Invitations", ShowRoomInvitations);
         menu.PlacementTarget = b; menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
@@ -121,6 +121,99 @@ public partial class MainWindow
                 nextConversationPronounsCheck = DateTime.UtcNow.AddSeconds(5);
             }
         }
+    }
+    /// The roster key of a conversation row: a friend or a group/public chat.
+    private static string? ConversationKey(object? item) => item switch
+    {
+        Friend friend => "friend:" + friend.UserId.ToString("N"),
+        RoomConversationTile room => "room:" + room.Room.Id.ToString("N"),
+        _ => null
+    };
+    private bool ConversationPinned(string key) => local?.Data.PinnedConversations.Contains(key) == true;
+    private bool ConversationMarkedUnread(string key) => local?.Data.ManuallyUnreadConversations.Contains(key) == true;
+    /// A friend who arrived after the roster baseline and with whom no message has been exchanged yet.
+    private bool IsNewFriend(Guid friend) => local is { } store
+        && store.Data.FriendFirstAppearedAtUtc.ContainsKey(friend) && !store.Data.WelcomedFriends.Contains(friend);
+    /// Once a message has been exchanged with a new friend, the friend stops being shown as new.
+    private void RememberWelcomedFriends()
+    {
+        if (local is null || account is null) return;
+        var changed = false;
+        foreach (var e in local.Data.History)
+        {
+            var friend = e.From == account.UserId ? e.To : e.From;
+            if (local.Data.FriendFirstAppearedAtUtc.ContainsKey(friend) && local.Data.WelcomedFriends.Add(friend)) changed = true;
+        }
+        if (changed) local.Save();
+    }
+    /// A friend pinned by default (per the host's pin revision) is pinned once for each new revision,
+    /// unless the user has unpinned that conversation.
+    private void ApplyDefaultConversationPins()
+    {
+        if (local is null) return;
+        var changed = false;
+        foreach (var friend in friends.Where(f => f.DefaultPinRevision > 0))
+        {
+            var key = ConversationKey(friend)!;
+            if (local.Data.AppliedDefaultPinRevisions.GetValueOrDefault(key) >= friend.DefaultPinRevision) continue;
+            local.Data.AppliedDefaultPinRevisions[key] = friend.DefaultPinRevision;
+            if (!local.Data.UnpinnedDefaultConversations.Contains(key)) local.Data.PinnedConversations.Add(key);
+            changed = true;
+        }
+        if (changed) local.Save();
+    }
+    /// Opening a conversation clears its "marked unread on this device" mark.
+    private void RememberConversationOpening(string? previous, string? opened)
+    {
+        if (local is null || opened is null || opened == previous) return;
+        if (!local.Data.ManuallyUnreadConversations.Remove(opened)) return;
+        local.Save();
+        friendListSignature = "";
+        // The list is redrawn once the conversation has been activated.
+        Dispatcher.BeginInvoke(() => RefreshFriends(true));
+    }
+    /// Friends and joined group chats share one list: pinned first, then by latest activity. Rows are
+    /// updated in place and the selection is kept by conversation key.
+    private void RenderConversationRoster(string? previousSelection)
+    {
+        if (account is null || local is null) return;
+        var selection = previousSelection ?? ConversationKey(FriendsList.SelectedItem);
+        if (conversationRosterOwner != account.UserId) { conversationTiles.Clear(); conversationRosterOwner = account.UserId; }
+        var rooms = conversationRooms.Select(room =>
+        {
+            var key = "room:" + room.Id.ToString("N");
+            return new RoomConversationTile(room, ConversationPinned(key), ConversationMarkedUnread(key));
+        });
+        var ordered = friendTiles.Select(t => (Tile: (object)t, t.IsPinned, t.LatestActivity, t.DisplayName))
+            .Concat(rooms.Select(t => (Tile: (object)t, t.IsPinned, t.LatestActivity, t.DisplayName)))
+            .OrderByDescending(t => t.IsPinned).ThenByDescending(t => t.LatestActivity)
+            .ThenBy(t => t.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+            .Select(t => t.Tile).ToList();
+        var keys = ordered.Select(ConversationKey).ToHashSet();
+        var wasUpdating = updatingFriends;
+        updatingFriends = true;
+        try
+        {
+            for (var i = conversationTiles.Count - 1; i >= 0; i--)
+                if (!keys.Contains(ConversationKey(conversationTiles[i]))) conversationTiles.RemoveAt(i);
+            for (var target = 0; target < ordered.Count; target++)
+            {
+                var key = ConversationKey(ordered[target]);
+                var current = -1;
+                for (var i = 0; i < conversationTiles.Count; i++)
+                    if (ConversationKey(conversationTiles[i]) == key) { current = i; break; }
+                if (current < 0) { conversationTiles.Insert(target, ordered[target]); continue; }
+                if (current != target) conversationTiles.Move(current, target);
+                if (!ReferenceEquals(conversationTiles[target], ordered[target]) && !Equals(conversationTiles[target], ordered[target]))
+                    conversationTiles[target] = ordered[target];
+            }
+            if (!ReferenceEquals(FriendsList.ItemsSource, conversationTiles)) FriendsList.ItemsSource = conversationTiles;
+            var selected = selection is null ? null : conversationTiles.FirstOrDefault(t => ConversationKey(t) == selection);
+            if (!ReferenceEquals(FriendsList.SelectedItem, selected)) FriendsList.SelectedItem = selected;
+        }
+        finally { updatingFriends = wasUpdating; }
+        UpdateNoConversationsLabel();
+        if (!activatingConversation) ReconcileConversationSelection();
     }
     private static DateTime Activity(HistoryEntry e)
     {
@@ -260,6 +353,19 @@ public partial class MainWindow
         if (FriendsList.SelectedItem is RoomConversationTile roomTile)
             _ = OpenConversationRoom(roomTile);
         else if (api is not null && account is not null) _ = RefreshSelectedFriendTrade();
+    }
+    /// Link previews opened from messages belong to the conversation they were opened in.
+    private void CloseMessageLinkViews()
+    {
+        foreach (var close in closeLinkViews.ToArray()) close();
+        closeLinkViews.Clear();
+    }
+    /// The content labels the next message to the selected friend will carry, when the user chose any.
+    private void RefreshSenderContentLabel()
+    {
+        var labels = FriendsList.SelectedItem is Friend friend ? local?.Data.ContentLabelDrafts.GetValueOrDefault(friend.UserId) : null;
+        SenderContentLabel.Text = labels is { Count: > 0 } ? "Labels for your next message: " + string.Join(", ", labels) : "";
+        SenderContentLabel.Visibility = SenderContentLabel.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
     private void AppView_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

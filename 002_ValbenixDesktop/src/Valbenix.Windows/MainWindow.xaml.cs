@@ -108,8 +108,6 @@ public partial class MainWindow : Window
         var message = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 230, MaxLength = 4000, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         panel.Children.Add(message);
         var attachment = new Button { Content = "Attach Local History", Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left };
-        Guid? savedTicket = null;
-        attachment.Click += (_, _) => { if (savedTicket is { } savedId) AttachSupportVault(savedId); };
         panel.Children.Add(attachment);
         var status = AdminText("");
         panel.Children.Add(status);
@@ -118,65 +116,23 @@ public partial class MainWindow : Window
         close.Click += (_, _) => dialog.Close();
         panel.Children.Add(ValbenixDialog.Actions(send, close));
 
-        Guid? submissionId = null;
-        SupportDraftPayload? previous = null;
-        var active = true;
-        send.Click += async (_, _) =>
-        {
-            if (!active) return;
-            status.Text = "";
-            Guid idempotencyKey;
-            SupportTicketPayload payload;
-            try
-            {
-                var body = message.Text.Trim();
-                if (email.Text.Trim().Length == 0) throw new HttpRequestException(owner is null ? "Enter your username or email address." : "Enter a reply email address.");
-                if (subject.Text.Trim().Length == 0) throw new HttpRequestException("Enter a subject.");
-                if (body.Length == 0) throw new HttpRequestException("Describe the problem.");
-                var draft = new SupportDraftPayload(
-                    email.Text.Trim(),
-                    subject.Text.Trim(),
-                    message.Text);
-                if (submissionId is not Guid retryId || previous != draft)
-                {
-                    retryId = Guid.NewGuid();
-                    submissionId = retryId;
-                    previous = draft;
-                }
-                idempotencyKey = retryId;
-                payload = new(
-                    expectedServer,
-                    draft.Email,
-                    draft.Subject,
-                    draft.Message);
-            }
-            catch (Exception ex)
-            {
-                status.Text = ex.Message;
-                return;
-            }
-            send.IsEnabled = false;
-            try
-            {
-                var result = await PostSupportTicket(payload, signedClient, address, owner, idempotencyKey);
-                if (!active) return;
-                savedTicket = result.Id;
-                attachment.Visibility = Visibility.Visible;
-                status.Text = owner is null
-                    ? "Your support ticket was saved. Mara Quill will review it in Admin Settings."
-                    : "Your support ticket was saved and shown in Support. Mara Quill is notified if she is online.";
-                await RefreshSupportInbox();
-            }
-            catch (Exception ex)
-            {
-                if (active) status.Text = Friendly(ex);
-            }
-            finally { if (active) send.IsEnabled = true; }
-        };
-        dialog.Closed += (_, _) => active = false;
+        var form = new sm { main = this, owner = owner, signedClient = signedClient, address = address, expectedServer = expectedServer, dialog = dialog, email = email, subject = subject, message = message, attachment = attachment, status = status, send = send };
+        attachment.Click += form.AttachHistory;
+        send.Click += form.SendClicked;
+        dialog.Closed += form.DialogClosed;
+        dialog.ContentRendered += form.FocusSubject;
         dialog.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         dialog.ContentRendered += (_, _) => SetMinimumHeightToContent(dialog);
         ValbenixDialog.ShowTask(dialog);
+    }
+
+    // Keeps the whole form visible: the dialog may grow, but not shrink below its content (within the work area).
+    private static void SetMinimumHeightToContent(Window dialog)
+    {
+        if (dialog.Content is not FrameworkElement content) return;
+        var chrome = Math.Max(0, dialog.ActualHeight - content.ActualHeight);
+        content.Measure(new Size(content.ActualWidth, double.PositiveInfinity));
+        dialog.MinHeight = Math.Min(SystemParameters.WorkArea.Height, content.DesiredSize.Height + chrome);
     }
 
     private void ResetSupportContactNavigation()
@@ -231,13 +187,13 @@ public partial class MainWindow : Window
                 Status("The support conversation is unavailable. You can send a support request instead.");
                 return;
             }
-            var friend = friends.FirstOrDefault(item => item.Id == contactId);
+            var friend = friends.FirstOrDefault(item => item.UserId == contactId);
             if (friend is null)
             {
                 var loaded = await client.Get<List<Friend>>("api/friends", deadline.Token);
                 if (!Current()) return;
                 ApplyFriendRoster(loaded);
-                friend = friends.FirstOrDefault(item => item.Id == contactId);
+                friend = friends.FirstOrDefault(item => item.UserId == contactId);
             }
             if (friend is null)
             {
@@ -248,7 +204,7 @@ public partial class MainWindow : Window
 
             AppView.SelectedItem = ConversationTab;
             RefreshFriends(true);
-            var tile = friendTiles.FirstOrDefault(item => item.Friend.Id == contactId);
+            var tile = friendTiles.FirstOrDefault(item => item.Friend.UserId == contactId);
             if (tile is null)
             {
                 OpenSupportForm();
@@ -353,40 +309,11 @@ public partial class MainWindow : Window
         panel.Children.Add(remove);
         panel.Children.Add(ValbenixDialog.Actions(confirm, cancel));
         window.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        var lifetime = new CancellationTokenSource(); var active = true;
-        cancel.Click += (_, _) => window.Close();
-        window.Closed += (_, _) => { active = false; lifetime.Cancel(); };
-        confirm.Click += async (_, _) =>
-        {
-            confirm.IsEnabled = remove.IsEnabled = false; status.Text = "Preparing a diagnostic copy on this PC…";
-            try
-            {
-                await client.RefreshCaptcha("create_support_attachment_vault", owner.UserId, ticket, lifetime.Token);
-                if (string.IsNullOrEmpty(owner.SupportVaultRecipientPublicKey))
-                    throw new HttpRequestException("Support’s encryption identity is unavailable. Do not attach a copy.");
-                var sender = ProtectedKey.GenerateRsa();
-                var prepared = await StatelessCloudVault.BuildSupportAttachmentVault(client, owner, sender.PrivateKeyPem, store);
-                status.Text = "Encrypting the copy on this PC…";
-                var protectedSenderIdentity = ProtectedKey.EncryptMessage(sender.PrivateKeyPem, owner.SupportVaultRecipientPublicKey!);
-                var attachment = prepared.Attachment with { SenderPublicKey = sender.PublicKeyPem };
-                status.Text = "Uploading the encrypted copy…";
-                await client.Post($"api/support/{ticket}/vault-attachment", new { protectedSenderIdentity, attachment }, lifetime.Token);
-                if (active) { status.Text = "Attached for 24 hours. Support can only decrypt it during that period."; confirm.IsEnabled = remove.IsEnabled = true; }
-            }
-            catch (Exception exception) { if (active) { status.Text = Friendly(exception); confirm.IsEnabled = remove.IsEnabled = true; } }
-            finally { if (active && confirm.IsEnabled != true) confirm.IsEnabled = remove.IsEnabled = true; }
-        };
-        remove.Click += async (_, _) =>
-        {
-            confirm.IsEnabled = remove.IsEnabled = false;
-            status.Text = "Removing the copy and revoking support access…";
-            try
-            {
-                await client.Delete($"api/support/{ticket}/vault-attachment", lifetime.Token);
-                if (active) { status.Text = "Attachment removed and support access revoked."; confirm.IsEnabled = remove.IsEnabled = true; }
-            }
-            catch (Exception exception) { if (active) { status.Text = Friendly(exception); confirm.IsEnabled = remove.IsEnabled = true; } }
-        };
+        var form = new VaultAttachmentForm { active = true, main = this, owner = owner, client = client, store = store, window = window, lifetime = new CancellationTokenSource(), confirm = confirm, status = status, ticket = ticket, cancel = cancel, remove = remove };
+        cancel.Click += form.CloseClicked;
+        window.Closed += form.WindowClosed;
+        confirm.Click += form.AttachClicked;
+        remove.Click += form.RemoveClicked;
         ValbenixDialog.ShowTask(window);
     }
 
@@ -411,5 +338,38 @@ public partial class MainWindow : Window
             finally { button.IsEnabled = true; }
         };
         card.Children.Add(button);
+    }
+
+    private void OpenSupportVaultReview(SupportTicket ticket, List<SupportVaultAttachmentInfo> rows, Account owner, ApiClient client)
+    {
+        var window = ContentDialog("Diagnostic Attachments", nameof(OpenSupportVaultReview));
+        window.Width = 820; window.Height = 700;
+        var panel = new DockPanel { Margin = new Thickness(20) };
+        var header = new StackPanel(); DockPanel.SetDock(header, Dock.Top); panel.Children.Add(header);
+        header.Children.Add(AdminText(ticket.Subject, true));
+        header.Children.Add(AdminText("Reviewing a diagnostic copy decrypts this person’s local message history for this support ticket. Your reason and each review are recorded in the audit."));
+        var options = new ComboBox { ItemsSource = rows, DisplayMemberPath = nameof(SupportVaultAttachmentInfo.CreatedAtUtc), SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 260 };
+        header.Children.Add(AdminText("Diagnostic Copy")); header.Children.Add(options);
+        header.Children.Add(AdminText("Support Reason · Required"));
+        var reason = new TextBox { MaxLength = 500 }; header.Children.Add(reason);
+        var read = new Button { Content = "Review Diagnostic Copy", HorizontalAlignment = HorizontalAlignment.Left }; header.Children.Add(read);
+        var status = AdminText(""); header.Children.Add(status);
+        var footer = new StackPanel { Orientation = Orientation.Horizontal }; DockPanel.SetDock(footer, Dock.Bottom); panel.Children.Add(footer);
+        var previous = new Button { Content = "Previous Page", IsEnabled = false }; var next = new Button { Content = "Next Page", IsEnabled = false };
+        var close = new Button { Content = "Close" };
+        footer.Children.Add(previous); footer.Children.Add(next); footer.Children.Add(close);
+        var text = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        panel.Children.Add(text);
+        window.Content = panel;
+        var review = new SupportHistoryReview { active = true, main = this, owner = owner, client = client, text = text, previous = previous, next = next, window = window, lifetime = new CancellationTokenSource(), ticket = ticket, status = status, read = read, options = options, reason = reason, accessTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) } };
+        previous.Click += review.PreviousClicked;
+        next.Click += review.NextClicked;
+        close.Click += review.CloseClicked;
+        read.Click += review.ReadClicked;
+        review.accessTimer.Tick += review.CheckAccess;
+        window.Closed += review.StopAccessTimer;
+        window.Closed += review.WindowClosed;
+        review.accessTimer.Start();
+        ValbenixDialog.ShowTask(window);
     }
 }

@@ -172,6 +172,17 @@ public partial class MainWindow
                 new DoubleAnimation(0, -8, TimeSpan.FromSeconds(1.2)) { RepeatBehavior = RepeatBehavior.Forever });
     }
 
+    private async Task RefreshSelectedFriendTrade()
+    {
+        var friend = FriendsList.SelectedItem as Friend;
+        try { await RefreshTrade(); }
+        catch (Exception ex)
+        {
+            if (friend is not null && (FriendsList.SelectedItem as Friend)?.UserId == friend.UserId)
+                TradeStatus.Text = "Could not load this friend’s trade. " + Friendly(ex);
+        }
+    }
+
     private async Task RefreshTrade()
     {
         if (!PokemonEnabled) return;
@@ -202,6 +213,8 @@ public partial class MainWindow
             : currentTrade.YourPokemon is not null ? $"You offered {CardById(currentTrade.YourPokemon.Value).Name}. Waiting for {friend.DisplayName}."
             : "Exchange Pokémon with this friend.");
     }
+
+    private PokemonCard CardById(Guid id) => (tradeCatalog ?? []).First(card => card.Id == id);
 
     private async Task LoadProfilePreferences()
     {
@@ -384,7 +397,7 @@ public partial class MainWindow
             if (token.IsCancellationRequested || generation != publicModerationGeneration || !ReferenceEquals(api, client) || account?.UserId != owner.UserId
                 || scoped != investigationScope?.UserId || !Equals(scopedGeneration, investigationScope?.Generation)) return;
             foreach (PublicModerationReport report in reports) publicModerationItems.Children.Add(PublicReportCard(report, client, owner.UserId, generation));
-            if (reports.Count > 0) publicModerationBefore = reports[^1].CreatedAtUtc.ToUnixTimeMilliseconds();
+            if (reports.Count > 0) publicModerationBefore = new DateTimeOffset(DateTime.SpecifyKind(reports[^1].CreatedAtUtc, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
             if (scoped is Guid target)
             {
                 PublicModerationReport? main = reports.FirstOrDefault(report => report.Id == target || report.Replies.Any(reply => reply.Id == target));
@@ -401,6 +414,75 @@ public partial class MainWindow
         }
         catch (Exception error) { if (!token.IsCancellationRequested && generation == publicModerationGeneration) publicModerationStatus.Text = Friendly(error); }
         finally { if (generation == publicModerationGeneration) publicModerationBusy = false; if (token.IsCancellationRequested && generation == publicModerationGeneration) EnforcePrivacyInterface(); }
+    }
+
+    /// The investigation the operator surfaces are scoped to: the open report and its workspace generation.
+    /// Public moderation stays on the open public report until it is finished.
+    private sealed record InvestigationScope(string Scope, Guid? UserId, int Generation);
+
+    private InvestigationScope? investigationScope => selectedModerationReportId is { } report
+        ? new InvestigationScope(publicInvestigationHost.Child is not null ? "public" : "private", report, investigationWorkspaceGeneration)
+        : null;
+
+    /// Access to public moderation changed: the visible surfaces changed, so usage is captured again.
+    private void RememberNavigation() => CaptureUsage();
+
+    /// Once the moderation session ends, nothing from public reports stays on screen unless access is confirmed.
+    private void EnforcePrivacyInterface()
+    {
+        if (publicCanModerate && account is not null) return;
+        publicModerationTab.Visibility = Visibility.Collapsed;
+        if (publicModerationTab.IsSelected) AppView.SelectedIndex = 0;
+        publicModerationRows.Clear();
+        publicModerationItems.Children.Clear();
+        publicInvestigationHost.Child = null;
+        publicInvestigationHost.Visibility = Visibility.Collapsed;
+    }
+
+    /// Shows the investigation workspace beside the report list and names it for screen readers.
+    private void FocusInvestigation(string title)
+    {
+        publicInvestigationHost.Visibility = Visibility.Visible;
+        System.Windows.Automation.AutomationProperties.SetName(publicInvestigationHost, title);
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
+            () => publicInvestigationHost.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.First)));
+    }
+
+    private async Task ChooseInvestigation(PublicModerationReport report, ApiClient client, Guid user, int generation, object sender, Border host)
+    {
+        if (generation != publicModerationGeneration || !ReferenceEquals(api, client) || account is not { } owner || owner.UserId != user) return;
+        if (selectedModerationReportId is { } selected && selected != report.Id && !await FinishModerationInvestigation()) return;
+        if (generation != publicModerationGeneration || !ReferenceEquals(api, client) || account?.UserId != user) return;
+        var choice = sender as UIElement;
+        if (choice is not null) choice.IsEnabled = false;
+        try
+        {
+            await OpenPublicInvestigation(report, client, owner, generation, report.Id);
+            if (generation == publicModerationGeneration) host.Visibility = host.Child is null ? Visibility.Collapsed : Visibility.Visible;
+        }
+        catch (Exception error) { if (generation == publicModerationGeneration) publicModerationStatus.Text = Friendly(error); }
+        finally { if (choice is not null) choice.IsEnabled = true; }
+    }
+
+    /// Opens a public report in the investigation workspace: the full workspace for the administrator,
+    /// the report with its evidence and response controls for a moderator.
+    private async Task OpenPublicInvestigation(PublicModerationReport report, ApiClient client, Account owner, int generation, Guid target)
+    {
+        if (generation != publicModerationGeneration || !ReferenceEquals(api, client) || account?.UserId != owner.UserId) return;
+        if (selectedModerationReportId == report.Id && publicInvestigationHost.Child is not null) return;
+        if (owner.IsAdministrator)
+        {
+            await OpenInvestigationWorkspace(report.Id, true);
+            return;
+        }
+        selectedModerationReportId = report.Id;
+        publicInvestigationHost.Child = new ScrollViewer
+        {
+            Content = PublicReportCard(report, client, owner.UserId, generation, true),
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+        publicInvestigationHost.Visibility = Visibility.Visible;
+        publicModerationStatus.Text = target == report.Id ? "" : "Showing the public report that contains the selected response.";
     }
 
     private static string PublicReportSummary(PublicModerationReport report) => $"{(report.Responded ? "Responded" : "Awaiting Response")} · {report.CreatedAtUtc.ToLocalTime():g} · {report.ReporterName}";
@@ -461,7 +543,7 @@ public partial class MainWindow
             if (publicModerationGeneration != generation || token.IsCancellationRequested) return;
             if (string.IsNullOrWhiteSpace(response.Text)) throw new InvalidOperationException("Write a response before sending it to the reporter.");
             Guid requestId = responseId;
-            await client.Put($"api/admin/public-moderation/{report.Id}/response", new ModerationResponseRequest(response.Text, requestId));
+            await client.Put($"api/admin/public-moderation/{report.Id}/response", new ModerationReplySubmission(requestId, response.Text));
             if (publicModerationGeneration != generation || token.IsCancellationRequested || account?.UserId != user || !ReferenceEquals(api, client)) return;
             response.Clear(); responseId = Guid.NewGuid(); status.Text = "Response sent to the reporter."; await LoadPublicModeration(true);
         }, "PublicModerationResponse_" + report.Id);

@@ -20,6 +20,7 @@ public partial class MainWindow : Window
         var epoch = ++state.Epoch;
         var cancellation = CancellationTokenSource.CreateLinkedTokenSource(view.Cancellation.Token);
         state.LoadingCancellation = cancellation;
+        bool Current() => PersonalCurrent(state) && state.Epoch == epoch && !cancellation.IsCancellationRequested;
         state.Loading = true;
         state.More.IsEnabled = false;
         var succeeded = false;

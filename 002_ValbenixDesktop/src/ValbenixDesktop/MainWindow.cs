@@ -213,10 +213,86 @@ public partial class MainWindow
             {
                 officialFeatureMutations.Remove(feature.Id);
                 RenderOfficialFeatures();
-                await LoadOfficialFeatures(force: true, preserveScroll: true);
+                await LoadOfficialFeatures(true, false);
             }
         }
     }
+
+    // Upcoming Features: everyone can read and vote; managers also get the Manage Features tab.
+    void InitializeOfficialFeaturesUI()
+    {
+        System.Windows.Controls.ScrollViewer FeatureScroll(System.Windows.Controls.StackPanel items)
+        {
+            var scroll = new System.Windows.Controls.ScrollViewer { Content = items, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
+            scroll.ScrollChanged += (_, e) =>
+            {
+                if (e.VerticalOffset + e.ViewportHeight >= e.ExtentHeight - 200 && officialFeaturesNext != null && !officialFeaturesBusy)
+                    _ = LoadOfficialFeatures(false, false);
+            };
+            return scroll;
+        }
+        System.Windows.Controls.DockPanel FeaturePage(string title, string help, TextBlock status, ProgressBar loading, System.Windows.Controls.ScrollViewer scroll, UIElement? action)
+        {
+            var page = new System.Windows.Controls.DockPanel { Margin = new Thickness(16) };
+            var header = new System.Windows.Controls.StackPanel();
+            header.Children.Add(ScreenHelp.Heading(title, help));
+            if (action is not null) header.Children.Add(action);
+            header.Children.Add(loading);
+            header.Children.Add(status);
+            DockPanel.SetDock(header, Dock.Top);
+            page.Children.Add(header);
+            page.Children.Add(scroll);
+            return page;
+        }
+        officialFeaturesScroll = FeatureScroll(officialFeaturesItems);
+        officialFeaturesAdminScroll = FeatureScroll(officialFeaturesAdminItems);
+        officialFeaturesUserTab.Content = FeaturePage("Upcoming Features",
+            "Vote for the features you would like to see in Kine, and open a feature to discuss it.",
+            officialFeaturesStatus, officialFeaturesLoading, officialFeaturesScroll, null);
+        WMButton add = new() { Content = "Add Upcoming Feature", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 8) };
+        add.Click += (_, _) => OpenOfficialFeatureEditor(null);
+        officialFeaturesAdminTab.Content = FeaturePage("Manage Features",
+            "Add, edit or delete the upcoming features people can vote for.",
+            officialFeaturesAdminStatus, officialFeaturesAdminLoading, officialFeaturesAdminScroll, add);
+        AppView.Items.Add(officialFeaturesUserTab);
+        AppView.Items.Add(officialFeaturesAdminTab);
+        bool Shown() => account is not null && (officialFeaturesUserTab.IsSelected || officialFeaturesAdminTab.IsSelected);
+        AppView.SelectionChanged += (_, e) =>
+        {
+            if (ReferenceEquals(e.Source, AppView) && Shown()) _ = LoadOfficialFeatures(!officialFeaturesLoaded, officialFeaturesLoaded);
+        };
+        // While the list is on screen, a cheap probe notices changes made by others.
+        officialFeaturesTimer.Tick += (_, _) => { if (Shown() && IsActive) _ = LoadOfficialFeatures(false, true); };
+        officialFeaturesTimer.Start();
+        Closed += (_, _) => officialFeaturesTimer.Stop();
+    }
+
+    void ResetOfficialFeatures()
+    {
+        officialFeaturesGeneration++;
+        officialFeaturesCancellation?.Cancel();
+        officialFeaturesCancellation = null;
+        officialFeatureEditor?.Close();
+        officialFeatureEditor = null;
+        ResetFeatureDiscussion();
+        officialFeatures.Clear();
+        officialFeatureCards.Clear();
+        officialFeatureAdminCards.Clear();
+        officialFeatureMutations.Clear();
+        officialFeaturesItems.Children.Clear();
+        officialFeaturesAdminItems.Children.Clear();
+        officialFeaturesNext = null;
+        officialFeaturesRevision = -1;
+        officialFeaturesAutoPages = 0;
+        officialFeaturesBusy = officialFeaturesLoaded = officialFeaturesCanManage = officialFeaturesRefreshPending = false;
+        officialFeaturesAdminTab.Visibility = Visibility.Collapsed;
+        officialFeaturesLoading.Visibility = officialFeaturesAdminLoading.Visibility = Visibility.Collapsed;
+        OfficialFeaturesSetStatus("");
+    }
+
+    // A vote answer applies only to the session and feature list it was sent from.
+    bool IsCurrentSession(ApiClient? client, Guid? user, int generation) =>
+        client is not null && ReferenceEquals(api, client) && user is not null && account?.UserId == user && generation == officialFeaturesGeneration;
 
     void OpenOfficialFeatureEditor(OfficialFeature? feature)
     {
@@ -241,83 +317,12 @@ public partial class MainWindow
         panel.Children.Add(ValbenixDialog.Actions(save, cancel));
         WMButton remove = new() { Content = "Delete Feature", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Visibility = feature == null ? Visibility.Collapsed : Visibility.Visible, Margin = new Thickness(0, 12, 0, 0) };
         panel.Children.Add(remove);
-        bool confirmed = false; bool busy = false;
         window.Closed += (_, _) => { if (ReferenceEquals(officialFeatureEditor, window)) officialFeatureEditor = null; };
         window.Content = new System.Windows.Controls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
         window.ContentRendered += (_, _) => { title.Focus(); title.SelectAll(); };
-        void setBusy(bool value)
-        {
-            busy = value;
-            title.IsEnabled = description.IsEnabled = !value;
-            save.IsEnabled = !value;
-            cancel.IsEnabled = !value;
-            remove.IsEnabled = !value && feature is not null;
-        }
-        save.Click += async (_, _) =>
-        {
-            if (busy) return;
-            if (string.IsNullOrWhiteSpace(title.Text))
-            {
-                editorStatus.Text = "Enter a title.";
-                title.Focus();
-                return;
-            }
-            if (string.IsNullOrWhiteSpace(description.Text))
-            {
-                editorStatus.Text = "Enter a description.";
-                description.Focus();
-                return;
-            }
-            setBusy(true);
-            officialFeaturesMutationEpoch++;
-            try
-            {
-                HttpResponseMessage response = await api.Send(feature == null ? HttpMethod.Post : HttpMethod.Patch, feature == null ? "api/official-features" : "api/official-features/" + feature.Id, new OfficialFeatureWrite(title.Text, description.Text));
-                if (!IsCurrentSession(api, account?.UserId, generation)) return;
-                if (!response.IsSuccessStatusCode) throw new ValbenixApiException("The request failed. Please try again.", (int)response.StatusCode);
-                ValbenixDialog.Close(window, true);
-                await LoadOfficialFeatures(force: true);
-                OfficialFeaturesSetStatus(feature == null ? "Added upcoming feature." : "Saved upcoming feature.");
-            }
-            catch (Exception ex)
-            {
-                if (IsCurrentSession(api, account?.UserId, generation)) editorStatus.Text = Friendly(ex);
-            }
-            finally
-            {
-                if (IsCurrentSession(api, account?.UserId, generation) && window.IsVisible) setBusy(false);
-            }
-        };
-        remove.Click += async (_, _) =>
-        {
-            if (!confirmed)
-            {
-                confirmed = true;
-                remove.Content = "Click again to delete";
-                remove.ToolTip = "This cannot be undone";
-                editorStatus.Text = "Click delete again to remove this upcoming feature permanently.";
-                return;
-            }
-            setBusy(true);
-            officialFeaturesMutationEpoch++;
-            try
-            {
-                HttpResponseMessage response = await api.Send(HttpMethod.Delete, "api/official-features/" + feature!.Id, new object());
-                if (!IsCurrentSession(api, account?.UserId, generation)) return;
-                if (!response.IsSuccessStatusCode) throw new ValbenixApiException("The request failed. Please try again.", (int)response.StatusCode);
-                ValbenixDialog.Close(window, true);
-                await LoadOfficialFeatures(force: true);
-                OfficialFeaturesSetStatus("Deleted upcoming feature.");
-            }
-            catch (Exception ex)
-            {
-                if (IsCurrentSession(api, account?.UserId, generation)) editorStatus.Text = Friendly(ex);
-            }
-            finally
-            {
-                if (IsCurrentSession(api, account?.UserId, generation) && window.IsVisible) setBusy(false);
-            }
-        };
+        var editor = new OfficialFeatureEditorState { main = this, client = api, user = account, generation = generation, window = window, title = title, description = description, status = editorStatus, save = save, remove = remove, cancel = cancel, id = id, feature = feature };
+        save.Click += editor.Save_Click;
+        remove.Click += editor.Remove_Click;
         ValbenixDialog.ShowTask(window);
     }
 
@@ -341,7 +346,6 @@ public partial class MainWindow
         bool OwnerIsCurrent() => ReferenceEquals(account, owner) && ReferenceEquals(api, client) && ReferenceEquals(local, cache);
         if (owner.AgeSetupRequired)
         {
-            bool completed = false;
             Window dialog = CompactOnboardingDialog("Private Age Setup", 500);
             var root = new System.Windows.Controls.DockPanel { Margin = new Thickness(22) };
             var panel = new System.Windows.Controls.StackPanel();
@@ -360,15 +364,10 @@ public partial class MainWindow
             root.Children.Add(actions);
             root.Children.Add(new System.Windows.Controls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto });
             dialog.Content = root;
-            save.Click += async (_, _) =>
-            {
-                if (date.SelectedDate is null) { feedback.Text = "Select your birth date."; return; }
-                save.IsEnabled = false;
-                try { AgeVerificationStatus status = await api.Post<AgeVerificationStatus>("api/age-verification", new AgeVerificationWrite(date.SelectedDate.Value.ToString("yyyy-MM-dd"))); account.AgeSetupRequired = status.SetupRequired; account.BirthDateDay = status.BirthDateDay; account.IsAdult = status.IsAdult; account.AllowsSharedExplicitContent = false; local.Write(account); completed = true; ValbenixDialog.Close(dialog); }
-                catch (Exception ex) { feedback.Text = Friendly(ex); save.IsEnabled = true; }
-            };
+            var ageSetup = new AgeSetupState { dialog = dialog, date = date, feedback = feedback, save = save, scope = new AccountScope { main = this, owner = owner, client = client, cache = cache } };
+            save.Click += ageSetup.Save_Click;
             dialog.ShowDialog();
-            if (!completed || !OwnerIsCurrent()) return false;
+            if (!ageSetup.completed || !OwnerIsCurrent()) return false;
         }
         return OwnerIsCurrent();
     }
@@ -447,7 +446,6 @@ public partial class MainWindow
         var safety = await client.Get<TeenSafetyStatus>("api/teen-safety");
         if (!OwnerIsCurrent()) return false;
         if (!safety.Required) return true;
-        bool accepted = false;
         Window dialog = CompactOnboardingDialog("Staying Safe On Kine", 700);
         var root = new System.Windows.Controls.DockPanel { Margin = new Thickness(22) };
         var panel = new System.Windows.Controls.StackPanel();
@@ -461,20 +459,16 @@ public partial class MainWindow
         WMButton accept = new() { Content = "Accept And Continue", IsEnabled = false }, later = new() { Content = "Finish Later" };
         later.Click += (_, _) => ValbenixDialog.Close(dialog);
         guidanceActions.Children.Add(ValbenixDialog.Actions(accept, later));
-        read.Checked += (_, _) => accept.IsEnabled = true;
-        read.Unchecked += (_, _) => accept.IsEnabled = false;
-        accept.Click += async (_, _) =>
-        {
-            accept.IsEnabled = false; later.IsEnabled = false;
-            try { await api.Post("api/teen-safety", new { acknowledged = true, version = safety.Version }); account.TeenSafetyAcknowledgementRequired = false; account.TeenSafetyVersion = safety.Version; local.Write(account); accepted = true; ValbenixDialog.Close(dialog); }
-            catch (Exception ex) { feedback.Text = Friendly(ex); accept.IsEnabled = read.IsChecked == true; later.IsEnabled = true; }
-        };
+        var teenSafety = new TeenSafetyState { main = this, owner = owner, client = client, cache = cache, dialog = dialog, accept = accept, read = read, feedback = feedback, safety = safety };
+        read.Checked += teenSafety.Read_Checked;
+        read.Unchecked += teenSafety.Read_Unchecked;
+        accept.Click += teenSafety.Accept_Click;
         System.Windows.Controls.DockPanel.SetDock(guidanceActions, Dock.Bottom);
         root.Children.Add(guidanceActions);
         root.Children.Add(new System.Windows.Controls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto });
         dialog.Content = root;
         dialog.ShowDialog();
-        return accepted && OwnerIsCurrent();
+        return teenSafety.accepted && OwnerIsCurrent();
     }
 
     void ReportSaveFailure(Exception ex)

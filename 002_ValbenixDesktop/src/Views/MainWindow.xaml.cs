@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -9,8 +10,81 @@ namespace Valbenix.Desktop
 {
     public partial class MainWindow : System.Windows.Window
     {
+        private Action MountImageDiscussion(PersonalPostView owner, PersonalPost source, Guid imageId, Panel parent, Func<bool> valid, bool reveal)
+        {
+            ky discussion = new ky();
+            discussion.ele = this;
+            discussion.owner = owner;
+            discussion.source = source;
+            discussion.imageId = imageId;
+            discussion.valid = valid;
+            discussion.reveal = reveal;
+            discussion.rootId = source.RootPostId == Guid.Empty ? source.Id : source.RootPostId;
+            discussion.parent = source.Id;
+            discussion.imageAccess = new PersonalPostImageOpen(source.Revision, source.ImageVisibility, reveal, false);
+            discussion.imageContext = new PersonalPostImageContext(source.Id, imageId, discussion.imageAccess);
+            discussion.cancellation = CancellationTokenSource.CreateLinkedTokenSource(owner.Profile.Cancellation.Token);
+            discussion.state = new PersonalPostView { Profile = owner.Profile };
+            discussion.state.Timer.Interval = TimeSpan.FromSeconds(5);
+            StackPanel host = new StackPanel();
+            TextBlock title = MainWindow.AdminText("Comments And Replies", false);
+            title.FontWeight = FontWeights.Bold;
+            host.Children.Add(title);
+            host.Children.Add(discussion.state.Rows);
+            discussion.more = MainWindow.ChatButton("Older Comments");
+            discussion.more.Visibility = Visibility.Collapsed;
+            discussion.more.Click += async (_, _) => { discussion.pageCount++; await discussion.LoadAsync(); };
+            host.Children.Add(discussion.more);
+            discussion.draft = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 75, MaxHeight = 180, MaxLength = IdentityLimits.PostBodyMaximum, Margin = new Thickness(0, 8, 0, 8), IsEnabled = false };
+            System.Windows.Automation.AutomationProperties.SetName(discussion.draft, "Comment on this picture");
+            host.Children.Add(discussion.draft);
+            discussion.send = MainWindow.ChatButton("Comment");
+            discussion.send.IsEnabled = false;
+            discussion.send.Click += async (_, _) => await discussion.SendAsync();
+            host.Children.Add(discussion.send);
+            host.Children.Add(discussion.state.Status);
+            discussion.rootReactions = new StackPanel();
+            host.Children.Add(discussion.rootReactions);
+            parent.Children.Add(host);
+            discussion.state.Timer.Tick += async (_, _) => await discussion.LoadAsync();
+            discussion.state.Timer.Start();
+            _ = discussion.LoadAsync();
+            return () =>
+            {
+                discussion.cancellation.Cancel();
+                discussion.state.Timer.Stop();
+                parent.Children.Remove(host);
+            };
+        }
+
         private sealed partial class ky
         {
+            public MainWindow ele;
+            public PersonalPostView owner, state;
+            public PersonalPost source;
+            public Guid imageId, rootId, parent, attemptId;
+            public PersonalPostImageOpen imageAccess;
+            public PersonalPostImageContext imageContext;
+            public Func<bool> valid;
+            public bool reveal, loading, sending;
+            public int pageCount = 1;
+            public System.Threading.CancellationTokenSource cancellation;
+            public StackPanel rootReactions;
+            public Button send, more;
+            public TextBox draft;
+            public string attemptText = "";
+
+            internal bool elg() => !cancellation.IsCancellationRequested && valid() && ele.PersonalCurrent(owner);
+
+            internal Task eli() => LoadAsync();
+
+            internal void elh(PersonalPost item)
+            {
+                parent = item.Id;
+                state.Status.Text = "Replying to " + item.DisplayName + ".";
+                draft.Focus();
+            }
+
             internal async Task LoadAsync()
             {
                 if (loading | sending || !elg())
@@ -353,6 +427,8 @@ namespace Valbenix.Desktop
             public lm()
             {
             }
+
+            internal Task enh() => owner.ShowPostImageAsync(state, post, overlay, images, count, previous, next, layout, entries, index, reveal, epoch, this);
 
             internal void Close()
             {

@@ -8,6 +8,284 @@ public partial class MainWindow : Window
 {
     private sealed partial class SafetyManagementPanel
     {
+        // Safety Signals (guidance == false) edits the phrases that flag messages for review; Community Guidance edits
+        // long documents one section at a time. Both list a page of items and show the recorded changes of the open one.
+        internal SafetyManagementPanel(MainWindow owner, bool guidance)
+        {
+            this.owner = owner;
+            this.guidance = guidance;
+            Tab = new TabItem { Header = guidance ? "Community Guidance" : "Safety Signals", Visibility = Visibility.Collapsed };
+            rows = new ListBox { DisplayMemberPath = nameof(Row.Label), MinHeight = 220, Margin = new(0, 8, 0, 8) };
+            history = new ListBox { DisplayMemberPath = nameof(Row.Label), MinHeight = 120, Margin = new(0, 8, 0, 8) };
+            status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new(0, 8, 0, 8) };
+            section = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 8, 0) };
+            title = Input(guidance ? CommunityGuidanceLimits.TitleCharacters : 160);
+            body = Input(SectionSize, 320);
+            rationale = Input(1000, 80);
+            benign = Input(1000, 80);
+            note = Input(CommunityGuidanceLimits.NoteCharacters, 60);
+            category = new ComboBox { ItemsSource = SafetySignalMatching.Categories, SelectedIndex = 0, Margin = new(0, 4, 0, 10) };
+            enabled = new CheckBox { Content = "Enabled", IsChecked = true, Margin = new(0, 4, 0, 10) };
+            archived = new CheckBox { Content = "Archived", Margin = new(0, 4, 0, 10) };
+            nextPage = Button("Load More", LoadMore);
+            nextPage.Visibility = Visibility.Collapsed;
+            previousSection = Button("Previous Section", PreviousSection);
+            nextSection = Button("Next Section", NextSection);
+            appendSection = Button("Add Section", AddSection);
+            actions = new StackPanel { Orientation = Orientation.Horizontal };
+            actions.Children.Add(Button(guidance ? "New Document" : "New Signal", StartNewDocument));
+            actions.Children.Add(Button("Reload", Reload));
+            editor = new StackPanel();
+            sections = new StackPanel { Orientation = Orientation.Horizontal, Visibility = guidance ? Visibility.Visible : Visibility.Collapsed };
+            sections.Children.Add(section);
+            sections.Children.Add(previousSection);
+            sections.Children.Add(nextSection);
+            sections.Children.Add(appendSection);
+            Field(guidance ? "Title" : "Phrase", title);
+            if (guidance)
+            {
+                editor.Children.Add(sections);
+                Field("Text", body);
+                editor.Children.Add(archived);
+            }
+            else
+            {
+                Field("Category", category);
+                Field("Why This Phrase Is Flagged", rationale);
+                Field("Harmless Uses To Keep In Mind", benign);
+                editor.Children.Add(enabled);
+            }
+            Field("Change Note", note);
+            var editorActions = new StackPanel { Orientation = Orientation.Horizontal };
+            editorActions.Children.Add(Button("Save", Save));
+            editorActions.Children.Add(Button("Discard Draft", DiscardDraft));
+            editor.Children.Add(editorActions);
+            editor.Children.Add(status);
+            editor.Children.Add(new TextBlock { Text = "Recorded Changes", FontWeight = FontWeights.SemiBold, Margin = new(0, 12, 0, 0) });
+            var historyActions = new StackPanel { Orientation = Orientation.Horizontal };
+            historyActions.Children.Add(Button("Recent Changes", LoadRecentHistory));
+            historyActions.Children.Add(Button("Older Changes", LoadOlderHistory));
+            if (guidance) historyActions.Children.Add(Button("Read Selected Version", ReadVersion));
+            editor.Children.Add(historyActions);
+            editor.Children.Add(history);
+            var list = new StackPanel { Margin = new(0, 0, 16, 0) };
+            list.Children.Add(ScreenHelp.Heading(guidance ? "Community Guidance" : "Safety Signals", guidance
+                ? "Documents shown to members. Long documents are edited one section at a time; every saved change is recorded."
+                : "Literal phrases that flag a message for review. A signal never blocks a message on its own; every change is recorded."));
+            list.Children.Add(actions);
+            list.Children.Add(rows);
+            list.Children.Add(nextPage);
+            var layout = new Grid { Margin = new(16) };
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+            Grid.SetColumn(editor, 1);
+            layout.Children.Add(list);
+            layout.Children.Add(editor);
+            Tab.Content = new ScrollViewer { Content = layout, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            rows.MouseDoubleClick += DocumentDoubleClick;
+            DataObject.AddPastingHandler(body, BodyPasting);
+            foreach (var box in new[] { title, body, rationale, benign, note }) box.TextChanged += EditorTextChanged;
+            category.SelectionChanged += EditorSelectionChanged;
+            foreach (var option in new[] { enabled, archived }) { option.Checked += OptionChecked; option.Unchecked += OptionUnchecked; }
+            ClearDraft();
+        }
+
+        private string ListPath => guidance ? "api/moderation/community-guidance" : "api/moderation/safety-signals";
+
+        // Shown to administrators and moderators; the first visit loads the list.
+        internal async Task Visit()
+        {
+            Tab.Visibility = Allowed ? Visibility.Visible : Visibility.Collapsed;
+            if (!Allowed || loaded) return;
+            await Load(false);
+        }
+
+        // Signing out or closing forgets everything shown, including an unsaved draft.
+        internal void Reset()
+        {
+            epoch++;
+            operation?.Cancel();
+            operation = null;
+            busy = false;
+            loaded = false;
+            next = 0;
+            rows.ItemsSource = null;
+            nextPage.Visibility = Visibility.Collapsed;
+            ClearDraft();
+            status.Text = "";
+            Tab.Visibility = Allowed ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        // One request at a time, for the signed-in moderator who started it; a newer request or a reset makes it stale.
+        private async Task Run(Func<ApiClient, CancellationToken, Func<bool>, Task> work)
+        {
+            if (busy || !Allowed || owner.api is not { } client) return;
+            var user = owner.account?.UserId;
+            var mine = ++epoch;
+            var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            operation = cancellation;
+            bool Current() => mine == epoch && ReferenceEquals(owner.api, client) && owner.account?.UserId == user && Allowed;
+            busy = true;
+            try { await work(client, cancellation.Token, Current); }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+            {
+                if (Current()) status.Text = "The host took too long to answer. Please try again.";
+            }
+            catch (Exception error) { if (Current()) status.Text = Friendly(error); }
+            finally
+            {
+                if (mine == epoch) busy = false;
+                if (ReferenceEquals(operation, cancellation)) operation = null;
+                cancellation.Dispose();
+            }
+        }
+
+        // True when there is nothing unsaved, or the moderator agrees to lose it.
+        private bool Discard() => !dirty || ValbenixDialog.Confirm(owner, "Discard your unsaved changes?", "Unsaved Changes",
+            MessageBoxButton.YesNo, MessageBoxImage.Warning, "safety-management-discard") == MessageBoxResult.Yes;
+
+        private void ClearDraft()
+        {
+            filling = true;
+            id = null;
+            revision = 0;
+            auditNext = 0;
+            title.Clear(); rationale.Clear(); benign.Clear(); note.Clear();
+            category.SelectedIndex = 0;
+            enabled.IsChecked = true;
+            archived.IsChecked = false;
+            chunks = [""];
+            chunkIndex = 0;
+            history.ItemsSource = null;
+            filling = false;
+            ShowSection();
+            dirty = false;
+        }
+
+        private Task Load(bool more) => Run(async (client, ct, current) =>
+        {
+            var before = more ? next : 0L;
+            List<Row> page;
+            bool hasMore;
+            if (guidance)
+            {
+                var result = await client.Get<CommunityGuidancePage>($"{ListPath}?before={before}", ct);
+                if (!current()) return;
+                page = result.Items.Select(x => new Row($"{x.Title} · r{x.Revision}{(x.Archived ? " · archived" : "")}", x)).ToList();
+                next = result.Next; hasMore = result.HasMore;
+            }
+            else
+            {
+                var result = await client.Get<SafetySignalPage>($"{ListPath}?before={before}", ct);
+                if (!current()) return;
+                page = result.Items.Select(x => new Row($"{x.Phrase} · {x.Category}{(x.Enabled ? "" : " · off")}", x)).ToList();
+                next = result.Next; hasMore = result.HasMore;
+            }
+            rows.ItemsSource = more && rows.ItemsSource is IEnumerable<Row> shown ? shown.Concat(page).ToList() : page;
+            nextPage.Visibility = hasMore ? Visibility.Visible : Visibility.Collapsed;
+            loaded = true;
+            status.Text = page.Count == 0 && !more ? (guidance ? "No documents yet." : "No safety signals yet.") : "";
+        });
+
+        private async Task OpenSelected()
+        {
+            if (busy || rows.SelectedItem is not Row { Value: var value } || !Discard()) return;
+            if (value is CommunityGuidanceSummary summary) { await OpenDocument(summary.Id, summary.Revision, false); return; }
+            if (value is not SafetySignal signal) return;
+            filling = true;
+            id = signal.Id; revision = signal.Revision;
+            title.Text = signal.Phrase; rationale.Text = signal.Rationale; benign.Text = signal.BenignContext; note.Clear();
+            category.SelectedItem = signal.Category;
+            enabled.IsChecked = signal.Enabled;
+            history.ItemsSource = null; auditNext = 0;
+            filling = false;
+            dirty = false;
+            status.Text = $"Editing “{signal.Phrase}”, changed by {signal.ChangedByName} on {signal.ChangedAtUtc.ToLocalTime():g}.";
+        }
+
+        // Opens a document (or one of its recorded versions, to read or restore) into the editor.
+        private Task OpenDocument(Guid documentId, long at, bool version) => Run(async (client, ct, current) =>
+        {
+            var document = await client.Get<CommunityGuidanceDocument>(version
+                ? $"{ListPath}/{documentId}/versions/{at}" : $"{ListPath}/{documentId}", ct);
+            if (!current()) return;
+            filling = true;
+            id = document.Summary.Id;
+            // Saving a version read from the history restores it over the current text.
+            revision = version && rows.ItemsSource is IEnumerable<Row> shown
+                && shown.Select(x => x.Value).OfType<CommunityGuidanceSummary>().FirstOrDefault(x => x.Id == documentId) is { } head
+                ? head.Revision : document.Summary.Revision;
+            title.Text = document.Summary.Title;
+            archived.IsChecked = document.Summary.Archived;
+            note.Clear();
+            chunks = document.Body.Length == 0 ? [""]
+                : Enumerable.Range(0, (document.Body.Length + SectionSize - 1) / SectionSize)
+                    .Select(i => document.Body.Substring(i * SectionSize, Math.Min(SectionSize, document.Body.Length - i * SectionSize))).ToList();
+            chunkIndex = 0;
+            filling = false;
+            ShowSection();
+            dirty = version;
+            status.Text = version
+                ? $"Showing version {document.Summary.Revision}. Saving makes it the current text."
+                : $"Revision {document.Summary.Revision} · {document.Summary.ChangedByName} · {document.Summary.ChangedAtUtc.ToLocalTime():g}";
+        });
+
+        private async Task Save()
+        {
+            var savedNow = false;
+            await Run(async (client, ct, current) =>
+        {
+            CaptureSection();
+            var changeNote = string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim();
+            if (guidance)
+            {
+                var saved = await client.Post<CommunityGuidanceDocument>(ListPath,
+                    new CommunityGuidanceChange(id, title.Text.Trim(), string.Concat(chunks), changeNote, archived.IsChecked == true, revision), ct);
+                if (!current()) return;
+                id = saved.Summary.Id; revision = saved.Summary.Revision;
+            }
+            else
+            {
+                var phrase = SafetySignalMatching.ValidatePhrase(title.Text);
+                var saved = await client.Post<SafetySignal>(ListPath, new SafetySignalChange(id, phrase,
+                    category.SelectedItem as string ?? SafetySignalMatching.Categories[0], rationale.Text.Trim(), benign.Text.Trim(),
+                    enabled.IsChecked == true, revision), ct);
+                if (!current()) return;
+                id = saved.Id; revision = saved.Revision;
+            }
+            dirty = false;
+            filling = true; note.Clear(); filling = false;
+            status.Text = "Saved. The change is recorded with your name.";
+            savedNow = true;
+        });
+            // The list shows the saved title, phrase or state.
+            if (savedNow) await Load(false);
+        }
+
+        private Task MoveSection(int direction)
+        {
+            CaptureSection();
+            chunkIndex = Math.Clamp(chunkIndex + direction, 0, chunks.Count - 1);
+            ShowSection();
+            return Task.CompletedTask;
+        }
+
+        private void CaptureSection()
+        {
+            if (chunkIndex < chunks.Count) chunks[chunkIndex] = body.Text;
+        }
+
+        private void ShowSection()
+        {
+            var wasFilling = filling;
+            filling = true;
+            body.Text = chunks[chunkIndex];
+            filling = wasFilling;
+            section.Text = $"Section {chunkIndex + 1} of {chunks.Count}";
+            previousSection.IsEnabled = chunkIndex > 0;
+            nextSection.IsEnabled = chunkIndex < chunks.Count - 1;
+        }
+
         private Task LoadHistory(bool older) =>
             Run(async (client, ct, current) =>
             {

@@ -6,7 +6,8 @@ public record GenderSharingState(
   string OutgoingState,
   long IncomingRevision,
   long OutgoingRevision,
-  string FriendGender
+  string FriendGender,
+  int ExpiresInSeconds = 0
 );
 
 public record GenderSharingChange(long ExpectedRevision);

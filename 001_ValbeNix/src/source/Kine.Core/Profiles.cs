@@ -4,7 +4,7 @@ using System;
 
 public record ProfileUpdate(string AboutMe, long ExpectedRevision, string? Headline = null, ProfilePrivacy? Privacy = null);
 
-public record ProfilePhotoOpen(long Revision, bool Reveal = false);
+public record ProfilePhotoOpen(long Revision, bool Reveal = false, bool Thumbnail = false);
 
 public record ProfileFriendRequest(Guid UserId, FriendRequestOrigin? Origin = null);
 public record FriendRequestOrigin(string Kind, Guid? RoomId = null, Guid? MessageId = null, string? InterestKey = null);

@@ -117,6 +117,13 @@ public partial class MainWindow : Window
         }
     }
 
+    private void ApplyReportBadgeSnapshot(string key, long value, long generation)
+    {
+        if (badgeSnapshotRequests.GetValueOrDefault(key) != generation) return;
+        badgeSnapshotRequests.Remove(key);
+        UpdateAdminBadge(key, value);
+    }
+
     private async Task LoadUsageReportAsync()
     {
         ApiClient? client = api;
@@ -190,7 +197,7 @@ public partial class MainWindow : Window
                 string title = available ? $"{message.DisplayName} · {room.Name}" : $"New Kine · {room.Name}";
                 string preview = available ? string.IsNullOrEmpty(message.Text) ? "Sent an image." : message.Text : message.ContentState == "pending" ? "A new post is available." : "A new post is hidden by your content settings or this chat’s age rules.";
                 notifications ??= new(this);
-                notifications.Show(title, preview, () => roomWindows.TryGetValue(room.Id, out RoomChat? conversation) && conversation.IsActive, null, $"room:{recipient:N}:{room.Id:N}");
+                notifications.Show(title, preview, () => roomWindows.TryGetValue(room.Id, out RoomChat? conversation) && RoomSurfaceActive(conversation), null, $"room:{recipient:N}:{room.Id:N}");
             }
             catch { continue; }
         }

@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         /// <summary>Loads the hover preview of the person's profile.</summary>
         internal async void LoadPreview()
         {
-            if (!IsAlive() || loading != null)
+            if (!IsCurrent() || loading != null)
                 return;
             var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             loading = cancellation;
@@ -29,7 +29,7 @@ public partial class MainWindow : Window
             try
             {
                 var profile = await client.Get<UserProfile>($"api/profiles/{person.UserId}", cancellation.Token);
-                if (!IsCurrentLoad(cancellation))
+                if (!IsLoadCurrent(cancellation))
                     return;
                 preview.Children.Clear();
                 preview.Children.Add(new TextBlock { Text = profile.DisplayName, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
@@ -48,14 +48,14 @@ public partial class MainWindow : Window
                 var shared = profile.SharedInterests.ToHashSet(StringComparer.OrdinalIgnoreCase);
                 if (profile.VisibleSections?.Interests ?? false)
                 {
-                    AddInterestGroup("Shared Interests", profile.SharedInterests);
-                    AddInterestGroup("Other Interests", profile.Interests.Where(label => !shared.Contains(label)));
+                    AddPreviewSection("Shared Interests", profile.SharedInterests);
+                    AddPreviewSection("Other Interests", profile.Interests.Where(label => !shared.Contains(label)));
                 }
                 watchedProfile = profile;
                 profileWatch.Start();
                 var open = RoomButton("Show Full Profile");
                 open.Margin = new Thickness(0, 6, 0, 0);
-                open.Click += OpenFullProfile;
+                open.Click += OpenProfileClicked;
                 preview.Children.Add(open);
                 if ((profile.VisibleSections?.Photo ?? false) && profile.HasPhoto && !profile.PhotoVisible)
                     preview.Children.Add(new TextBlock { Text = "Profile photo hidden by your image settings or age rules.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
@@ -79,9 +79,9 @@ public partial class MainWindow : Window
                         CryptographicOperations.ZeroMemory(bytes);
                     }
                     var status = await client.Get<ProfilePhotoStatus>($"api/profiles/{person.UserId}/photo/status", cancellation.Token);
-                    if (IsCurrentLoad(cancellation) && status.HasPhoto && status.Visible && status.Revision == profile.PhotoRevision)
+                    if (IsLoadCurrent(cancellation) && status.HasPhoto && status.Visible && status.Revision == profile.PhotoRevision)
                         photo.Source = bitmap;
-                    else if (IsCurrentLoad(cancellation))
+                    else if (IsLoadCurrent(cancellation))
                         HidePhoto();
                 }
                 catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
@@ -89,13 +89,13 @@ public partial class MainWindow : Window
                 }
                 catch (Exception)
                 {
-                    if (IsCurrentLoad(cancellation))
+                    if (IsLoadCurrent(cancellation))
                         HidePhoto();
                 }
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {
-                if (IsAlive() && loading == cancellation && tooltip.IsOpen)
+                if (IsCurrent() && loading == cancellation && tooltip.IsOpen)
                 {
                     preview.Children.Clear();
                     preview.Children.Add(new TextBlock { Text = "Profile preview timed out. Click the name to open the profile.", TextWrapping = TextWrapping.Wrap });
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             }
             catch (Exception)
             {
-                if (IsCurrentLoad(cancellation))
+                if (IsLoadCurrent(cancellation))
                 {
                     preview.Children.Clear();
                     preview.Children.Add(new TextBlock { Text = "Profile preview unavailable. Click the name to try the full profile.", TextWrapping = TextWrapping.Wrap });
@@ -116,6 +116,17 @@ public partial class MainWindow : Window
                 cancellation.Dispose();
             }
         }
+
+        /// <summary>Removes the preview photo once it may no longer be shown.</summary>
+        internal void HidePhoto()
+        {
+            foreach (var image in preview.Children.OfType<Image>().ToList())
+            {
+                image.Source = null;
+                preview.Children.Remove(image);
+            }
+            preview.Children.Add(new TextBlock { Text = "Profile photo hidden by your image settings or age rules.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
+        }
     }
 
     private sealed class FriendRequestButton
@@ -126,13 +137,13 @@ public partial class MainWindow : Window
         /// <summary>Sends a friend request to the discovered person.</summary>
         internal async void OnClick(object sender, RoutedEventArgs e)
         {
-            if (!entry.IsAlive())
+            if (!entry.IsCurrent())
                 return;
             add.IsEnabled = false;
             try
             {
                 await entry.client.Post("api/discovery/friend-requests", new DiscoveryFriendRequest(entry.person.UserId, entry.key));
-                if (!entry.IsAlive())
+                if (!entry.IsCurrent())
                     return;
                 entry.row.Children.Remove(add);
                 entry.row.Children.Add(new TextBlock { Text = "Request Sent", FontSize = 12 });
@@ -140,7 +151,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                if (entry.IsAlive())
+                if (entry.IsCurrent())
                 {
                     add.IsEnabled = true;
                     entry.window.discoveryPeopleStatus.Text = Friendly(ex);

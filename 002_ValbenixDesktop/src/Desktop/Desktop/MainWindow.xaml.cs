@@ -16,6 +16,8 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow
 {
+    private Task PumpOutbox() => FlushOutboxAsync();
+
     private async Task FlushOutboxAsync()
     {
         var local=this.local; var uploaded=api; var owner=account; if(local is null || uploaded is null || owner is null || DateTime.UtcNow<nextOutboxAttempt || !await outboxGate.WaitAsync(0)) return;
@@ -141,26 +143,5 @@ public partial class MainWindow
         if(!current.Dismissed)cache.Data.MyReports.Add(current with{Evidence=null,SenderId=null,RecipientId=null,AttachmentId=null,AttachmentIds=null});
         RenderCachedMyReports();
         await cache.SaveReportsAsync(owner.UserId);
-    }
-
-    private async Task RefreshCaptureConsentStateAsync(CaptureView view)
-    {
-        var reader=this.api;
-        if(reader is null)return;
-        var friend=view==CaptureView.Messages?conversationFriendId:selectedMeetupFriendId;
-        var owner=account?.UserId;
-        var generation=captureConsentGeneration;
-        if(friend is null){captureConsentState=null;captureConsentValidUntil=default;ComposerCaptureCoveredNotice.Visibility=Visibility.Collapsed;MeetupCaptureCoveredNotice.Visibility=Visibility.Collapsed;MeetupConsentButton.Visibility=Visibility.Collapsed;return;}
-        captureConsentBusy=true;nextCaptureConsentRead=DateTime.UtcNow.AddSeconds(5);
-        try
-        {
-            var state=await reader.Get<CaptureConsentState>("api/capture-consent/"+friend.Value+"?view="+view);
-            if(!ReferenceEquals(api,reader)||account?.UserId!=owner||captureConsentGeneration!=generation||(view==CaptureView.Messages?conversationFriendId:selectedMeetupFriendId)!=friend)return;
-            captureConsentState=state;
-            captureConsentValidUntil=DateTime.UtcNow.AddSeconds(8);
-            RenderCaptureConsent();
-        }
-        catch{if(ReferenceEquals(api,reader)&&account?.UserId==owner&&captureConsentGeneration==generation){captureConsentState=null;captureConsentValidUntil=default;}}
-        finally{captureConsentBusy=false;}
     }
 }

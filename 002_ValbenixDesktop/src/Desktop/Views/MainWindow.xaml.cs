@@ -94,7 +94,7 @@ public partial class MainWindow : Window
                 }
                 if (active) window.Close();
                 if (ReferenceEquals(api, client) && ReferenceEquals(local, store))
-                    await PollRoomsSafely(recoverPending: true);
+                    await PollRoomsSafely(force: true);
             }
             catch (Exception exception) when (active)
             {
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
                     var row = new StackPanel();
                     row.Children.Add(RoomText(GroupAccessLabel(group.AccessMode)));
                     row.Children.Add(RoomText(GroupAccessDescription(group.AccessMode)));
-                    row.Children.Add(RoomText($"{ActiveMemberCount(group)} active members"));
+                    row.Children.Add(RoomText($"{group.MemberCount} active members"));
                     var use = RoomButton("Use Name");
                     use.Click += (_, _) => search.Text = group.Name;
                     row.Children.Add(use);
@@ -313,6 +313,17 @@ public partial class MainWindow : Window
         window.Loaded += async (_, _) => await fill(false);
         ValbenixDialog.ShowTask(window);
     }
+    private sealed class PendingOpenGroupQuery(string query)
+    {
+        public int NextOffset;
+        public OpenGroupQuery SnapshotQuery => new(query, NextOffset);
+    }
+
+    private static class GroupDirectoryCursor
+    {
+        internal static int On(OpenGroupDirectoryPage page) => page.HasMore && page.NextOffset > 0 ? page.NextOffset : 0;
+    }
+
     private void ShowRoomInvitations()
     {
         if (api is null || local is null) return;
@@ -344,16 +355,15 @@ public partial class MainWindow : Window
                     var border = new Border { BorderBrush = Brushes.Black, BorderThickness = new Thickness(1), Margin = new Thickness(4), Padding = new Thickness(10) };
                     var row = new StackPanel();
                     row.Children.Add(RoomText(invitation.RoomName));
-                    row.Children.Add(RoomText(invitation.SenderEmail is null ? "Group invitation" : "From " + invitation.SenderEmail));
+                    row.Children.Add(RoomText(invitation.InviterName is null ? "Group invitation" : "From " + invitation.InviterName));
                     row.Children.Add(RoomText(GroupAccessLabel(invitation.AccessMode) + " group · " +
                         GroupAccessDescription(invitation.AccessMode)));
-                    var actions = ChatActions();
                     var accept = ChatButton("Join Group");
                     accept.IsDefault = true;
                     accept.Click += async (_, _) => await Respond(invitation.Id, true);
                     var decline = ChatButton("Don't Join");
                     decline.Click += async (_, _) => await Respond(invitation.Id, false);
-                    actions.Children.Add(accept); actions.Children.Add(decline);
+                    var actions = ChatActions(accept, decline);
                     row.Children.Add(actions);
                     border.Child = row; results.Children.Add(border);
                 }
@@ -368,8 +378,8 @@ public partial class MainWindow : Window
             status.Text = accept ? "Joining…" : "Declining…";
             try
             {
-                await client.Post($"api/rooms/invitations/{id}/{(accept ? "accept" : "decline")}");
-                await PollRoomCatchUp();
+                await client.Post($"api/rooms/invitations/{id}/{(accept ? "accept" : "decline")}", new { });
+                await PollRoomsSafely(force: true);
                 await fill();
             }
             catch (Exception exception) { if (active) status.Text = Friendly(exception); }
@@ -448,7 +458,7 @@ public partial class MainWindow : Window
             }
             if (s.Closed) return;
             RenderRoomConsentGate(s);
-            s.Window.ResumeDraftPersistence();
+            s.DraftSaveTimer?.Start();
         }
     }
 
@@ -479,214 +489,25 @@ public partial class MainWindow : Window
         var refresh = RoomButton("Refresh");
         var cancel = RoomButton("Cancel");
         footer.Children.Add(ValbenixDialog.Actions(agree, cancel, refresh));
-        System.Action<RoomConsent>? renderIfOpen = null;
-        System.Action? unavailableIfOpen = null;
         var shown = loaded;
-        var version = "";
-        var submitting = false;
-        renderIfOpen = consent =>
+        var review = new RoomConsentReview { owner = this, s = s, shown = shown, dialog = dialog, reviewed = reviewed, agree = agree, refresh = refresh, status = status, feedback = feedback };
+        void Render(RoomConsent consent)
         {
             if (s.Closed) return;
-            status.Text = reviewed.IsChecked == true && shown?.Version == version
-                ? "The agreement changed while you were reviewing it. Review the current terms before chatting."
-                : s.ConsentError;
-            introduction.Text = $"{s.Room.Name} is {(consent.UsesVersion2Agreement ? "" : "not ")}ready for shared boundaries. Review the current version, type your agreement exactly if required, then continue.";
-            if (consent.RequiresAgreement && consent.UsesVersion2Agreement && consent.Version is { } current)
-            {
-                shown = consent;
-                version = current;
-                reviewed.Content = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = "I have read Agreement " + current + " for " + consent.Groups.Aggregate(1, (a, g) => a * g.Categories.Count + 1) + " possible combinations and agree to keep that many commitments to " + consent.Groups.Select(g => g.Audience + " " + string.Join(" and ", g.Categories.Select(c => c.Name).OrderBy(x => x))).Order().Chain("; and ") + "." };
-                table.Content = new StackPanel { Children = { BuildRoomConsentGroups(consent.Version2), RoomText("Finding the behavior from this table is your responsibility. Changes in either live capacity do not change this reviewed version.") } };
-                reviewed.ToolTip = "Required before chatting with this audience";
-            }
-            else
-            {
-                shown = null;
-                version = "";
-                table.Content = null;
-                reviewed.Content = "I reviewed the current agreement and understand this chat is not ready for shared-boundary agreement.";
-            }
-            AutomationProperties.SetName(reviewed, reviewed.Content as string ?? (reviewed.Content as TextBlock)?.Text ?? "");
-            agree.IsEnabled = refresh.IsEnabled = reviewed.Visibility == Visibility.Visible;
-            agree.Content = reviewed.IsChecked == true ? "I’m Sure, Continue To Chat" : "Continue To Chat";
-        };
-        unavailableIfOpen = () =>
-        {
-            if (s.Closed) return;
-            shown = null;
-            version = "";
-            submitting = false;
-            introduction.Text = "Version-2 group agreement is not ready yet.";
-            table.Content = null;
-            reviewed.Content = "I reviewed the current agreement and understand this chat is not ready for shared-boundary agreement.";
-            reviewed.IsChecked = false;
-            AutomationProperties.SetName(reviewed, (string)reviewed.Content);
-            feedback.Text = "";
-            agree.Content = "Continue To Chat";
-            agree.IsEnabled = true;
-            refresh.IsEnabled = true;
-            status.Text = s.ConsentError;
-        };
-        s.RenderConsent = renderIfOpen;
-        s.ConsentUnavailable = unavailableIfOpen;
-        renderIfOpen(shown);
-        reviewed.Checked += (_, _) => renderIfOpen!(s.Consent!);
-        reviewed.Unchecked += (_, _) => renderIfOpen!(s.Consent!);
-        agree.Click += async (_, _) =>
-        {
-            if (s.Closed || dialog.DialogResult == true || submitting || shown is null || shown.Version != version ||
-                shown.AgreementVersion != 2 || s.Client.Includes.Length == 0 || reviewed.IsChecked != true) return;
-            var expected = shown.Version;
-            var reviewedSnapshot = shown;
-            try
-            {
-                var terms = s.Client.PrepareContentConsentCommit(expected);
-                submitting = true;
-                agree.IsEnabled = refresh.IsEnabled = false;
-                reviewed.IsEnabled = false;
-                agree.Content = "Recording Agreement…";
-                status.Text = "Recording the agreement…";
-                table.Content = new StackPanel { Margin = new Thickness(16), VerticalAlignment = VerticalAlignment.Center, Children = { new ProgressBar { IsIndeterminate = true, Height = 4 }, new TextBlock { Text = "Waiting for the group consent service. Your choices stay unchanged. Cancel closes this window.", TextWrapping = TextWrapping.Wrap } } };
-                var result = await s.Client.RecordConsent(s.Room.Id, reviewedSnapshot);
-                if (s.Closed) return;
-                submitting = false;
-                agree.IsEnabled = refresh.IsEnabled = reviewed.IsEnabled = true;
-                agree.Content = "Continue To Chat";
-                status.Text = "";
-                if (result == RoomConsentSubmission.Stale)
-                {
-                    feedback.Text = "The group agreement changed while you were deciding. Review the current group choices, then continue.";
-                    if (!s.Closed) await RefreshRoomConsent(s);
-                    return;
-                }
-                if (result == RoomConsentSubmission.Failed)
-                {
-                    feedback.Text = "Nothing changed. Retry when dortador is connected; your current effective choices still apply.";
-                    return;
-                }
-                if (result == RoomConsentSubmission.Recorded) await LoadRoom(s);
-                dialog.DialogResult = true;
-                dialog.Close();
-            }
-            catch when (s.Closed)
-            {
-            }
-            catch (ContentPolicyHeldException)
-            {
-                submitting = false;
-                agree.Content = "Continue To Chat";
-                var held = s.Client.ClearPendingContentConsentCommit();
-                s.Window.DiscardComposedDraftState($"room.{s.Room.Id:D}");
-                if (held.TryToExtract(out _)) throw new InvalidOperationException("A held example table did not clear its pending proposition.");
-                s.Input.Text = "";
-                dialog.DialogResult = false;
-                dialog.Close();
-                if (!s.Closed) await RefreshRoomConsent(s);
-                return;
-            }
-            catch (ContentDayPurposeRequiredException)
-            {
-                submitting = false;
-                agree.IsEnabled = refresh.IsEnabled = reviewed.IsEnabled = true;
-                agree.Content = "Continue To Chat";
-                status.Text = "Choose the purpose for this day decision.";
-                var purpose = new ComboBox
-                {
-                    Margin = new Thickness(0, 0, 0, 12),
-                    ItemsSource = ContentPolicy.DayPurposes,
-                    SelectedItem = "Any reason",
-                    MinWidth = 240,
-                };
-                var holder = new StackPanel { Children = { purpose } };
-                var continueDialog = ValbenixDialog.Create(dialog,
-                    "Add Day Details · Before You Chat", 520, 360,
-                    "OpenRoomConsentDayDetails");
-                continueDialog.Content = new StackPanel
-                {
-                    Margin = new Thickness(16),
-                    Children =
-                    {
-                        RoomText("Every disclosed day decision needs a purpose before acceptance."),
-                        holder,
-                        ValbenixDialog.Actions(null, "Add Details", "Cancel"),
-                    },
-                };
-                continueDialog.FocusFirstInteractiveElement(new NodeFocusRequest(NodeFocusSource.Parent,
-                    ActionValidationState.Invalid));
-                ValbenixDialog.ConfigureDefaultAction(continueDialog, "Add Details");
-                var choice = await ValbenixDialog.ShowResult(continueDialog, "Add Details");
-                if (s.Closed) return;
-                if (choice != "Add Details")
-                {
-                    status.Text = "Choose Continue To Chat when ready. Your current effective choices still apply.";
-                    return;
-                }
-                agree.IsEnabled = false;
-                agree.Content = "Adding Details…";
-                s.Client.SetContentDayHandling(expected, (string)purpose.SelectedItem!);
-                await RefreshRoomConsent(s);
-                s.Client.DiscardContentDayHandling(expected);
-                if (s.Closed) return;
-                if (reviewed.IsChecked == true && !s.Closed) s.RenderConsent?.Invoke(s.Consent!);
-                return;
-            }
-            catch (Exception exception)
-            {
-                if (s.Closed) return;
-                submitting = false;
-                agree.IsEnabled = refresh.IsEnabled = reviewed.IsEnabled = true;
-                agree.Content = "Continue To Chat";
-                feedback.Text = Friendly(exception) + " Nothing changed.";
-                status.Text = "";
-                if (reviewed.IsChecked == true && !s.Closed) s.RenderConsent?.Invoke(s.Consent!);
-            }
-        };
-        refresh.Click += async (_, _) =>
-        {
-            refresh.IsEnabled = false;
-            status.Text = "Loading the current agreement…";
-            var current = s.Client.HasAmbiguousContentConsentCommit;
-            if (!current)
-            {
-                try
-                {
-                    current = await s.Client.RefreshContentConsentCommitAuthority();
-                }
-                catch (Exception exception)
-                {
-                    if (!s.Closed)
-                    {
-                        feedback.Text = Friendly(exception) + " Nothing changed. Retry when dortador is connected.";
-                        status.Text = "";
-                        refresh.IsEnabled = true;
-                    }
-                    return;
-                }
-            }
-            submitting = false;
-            agree.Content = "Continue To Chat";
-            if (s.Closed) return;
-            if (current)
-            {
-                await RefreshRoomConsent(s);
-                return;
-            }
-            try
-            {
-                var consent = await s.Client.Get<RoomConsent>($"api/rooms/{s.Room.Id}/agreement");
-                s.Consent = consent; s.ConsentError = ""; status.Text = "";
-                RenderRoomConsentGate(s); s.Window.ResumeDraftPersistence(); renderIfOpen(consent);
-            }
-            catch (Exception exception)
-            {
-                if (!s.Closed)
-                {
-                    feedback.Text = Friendly(exception) + " Nothing changed.";
-                    status.Text = "";
-                    refresh.IsEnabled = true;
-                }
-            }
-        };
+            introduction.Text = consent.AdultTalkingToTeen
+                ? (consent.PublicTeenAudience ? "Teenagers and adults may participate in this public chat. " : "This chat includes someone aged 13–17. ") + "Keep conversation appropriate for teenagers. Do not send sexual content, ask for intimate images, pressure anyone to meet or leave home, or encourage unsafe behavior. Use Report if something concerns you."
+                : "These shared choices come from everyone’s defaults and any existing friend choices. Review the matches; no changes are required.";
+            table.Content = consent.RequiresAgreement && !consent.AgeSetupRequired ? BuildRoomConsentGroups(consent.Shared) : null;
+            reviewed.Visibility = agree.Visibility = (consent.RequiresAgreement || consent.AdultTalkingToTeen) && !consent.AgeSetupRequired ? Visibility.Visible : Visibility.Collapsed;
+            review.ShowConsent(consent);
+        }
+        s.RenderConsent = Render;
+        s.ConsentUnavailable = () => { if (s.Closed) return; reviewed.IsChecked = false; feedback.Text = s.ConsentError; review.UpdateControls(); };
+        Render(shown);
+        reviewed.Checked += (_, _) => review.UpdateControls();
+        reviewed.Unchecked += (_, _) => review.UpdateControls();
+        agree.Click += review.Acknowledge;
+        refresh.Click += review.RefreshConsent;
         cancel.Click += (_, _) => { dialog.DialogResult = false; dialog.Close(); };
         dialog.Closed += (_, _) =>
         {
@@ -721,15 +542,15 @@ public partial class MainWindow : Window
     private static IEnumerable<(RoomMessage Message, int Depth)> PublicRoomThreadOrder(IEnumerable<RoomMessage> source)
     {
         var messages = source
-            .Where(message => message.DeletedAt is null && message.Transport != ChatTransport.Pending)
+            .Where(message => !message.Deleted)
             .GroupBy(message => message.Id).Select(group => group.First())
             .ToList();
         var ids = messages.Select(message => message.Id).ToHashSet();
-        var children = messages.Where(message => message.ReplyToMessageId is { } reply && ids.Contains(reply))
-            .GroupBy(message => message.ReplyToMessageId!.Value)
-            .ToDictionary(group => group.Key, group => group.OrderBy(message => message.SentAt).ThenBy(message => message.Id).ToList());
-        foreach (var root in messages.Where(message => message.ReplyToMessageId is not { } reply || !ids.Contains(reply))
-            .OrderBy(message => message.SentAt).ThenBy(message => message.Id))
+        var children = messages.Where(message => message.ReplyToId is { } reply && ids.Contains(reply))
+            .GroupBy(message => message.ReplyToId!.Value)
+            .ToDictionary(group => group.Key, group => group.OrderBy(message => message.CreatedAt).ThenBy(message => message.Id).ToList());
+        foreach (var root in messages.Where(message => message.ReplyToId is not { } reply || !ids.Contains(reply))
+            .OrderBy(message => message.CreatedAt).ThenBy(message => message.Id))
         {
             var stack = new Stack<(RoomMessage Message, int Depth)>();
             stack.Push((root, 0));

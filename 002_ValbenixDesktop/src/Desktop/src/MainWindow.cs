@@ -32,6 +32,46 @@ public partial class MainWindow : Window
         Margin = new Thickness(0, 0, 0, 10)
     };
 
+    private Guid? SelectedAdminIdentity(TextBox box) =>
+        adminIdentitySelections.TryGetValue(box, out var userId) ? userId : null;
+
+    private void AddAdminIdentityLookup(Panel panel, TextBox box, Func<Task> reload, bool allowOnlyCurrentHostUsers)
+    {
+        var matches = new ListBox { MaxHeight = 180, MinWidth = 280, HorizontalAlignment = HorizontalAlignment.Left, Visibility = Visibility.Collapsed };
+        System.Windows.Automation.AutomationProperties.SetName(matches, "Matching accounts");
+        panel.Children.Insert(panel.Children.IndexOf(box) + 1, matches);
+        var lookup = 0; var selecting = false;
+        box.TextChanged += async (_, _) =>
+        {
+            if (selecting) return;
+            adminIdentitySelections.Remove(box);
+            var text = box.Text.Trim(); var generation = ++lookup;
+            matches.Items.Clear(); matches.Visibility = Visibility.Collapsed;
+            var owner = account; var client = api;
+            if (text.Length < 2 || owner is null || !IsFeatureRequestOwner(owner) || client is null) return;
+            try
+            {
+                await Task.Delay(300);
+                if (generation != lookup) return;
+                var page = await client.Get<AdminPage<AdminUser>>($"api/admin/users?query={Uri.EscapeDataString(text)}&after=0&limit=8&includeCopied={(!allowOnlyCurrentHostUsers).ToString().ToLowerInvariant()}");
+                if (generation != lookup || account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return;
+                foreach (var user in page.Items.Where(user => !allowOnlyCurrentHostUsers || !user.IsCopiedSnapshot))
+                    matches.Items.Add(new ListBoxItem { Content = $"{user.DisplayName} (@{user.Username}) · {user.Email}", Tag = user });
+                matches.Visibility = matches.Items.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            }
+            catch (Exception) { if (generation == lookup) matches.Visibility = Visibility.Collapsed; }
+        };
+        matches.SelectionChanged += async (_, _) =>
+        {
+            if (matches.SelectedItem is not ListBoxItem { Tag: AdminUser user }) return;
+            lookup++;
+            selecting = true; box.Text = "@" + user.Username; selecting = false;
+            adminIdentitySelections[box] = user.UserId;
+            matches.Items.Clear(); matches.Visibility = Visibility.Collapsed;
+            await reload();
+        };
+    }
+
     private void InitializeAccountAdminUI()
     {
         var settings = new StackPanel();
@@ -77,6 +117,16 @@ public partial class MainWindow : Window
         AddAdminIdentityLookup(users, adminUserQuery, () => LoadAdminUsers(true), allowOnlyCurrentHostUsers: false);
         users.Children.Add(AdminText("Newest Members First · Welcome members who still have a reminder, then mark them welcomed or dismiss the reminder."));
         users.Children.Add(AdditionalModeratorAccountForm());
+        var manage = new StackPanel { Margin = new Thickness(0, 8, 0, 12) };
+        manage.Children.Add(adminSelectedUser);
+        manage.Children.Add(AdminText("Ban Reason · Required To Ban"));
+        manage.Children.Add(adminBanReason);
+        manage.Children.Add(adminBlockInstallations);
+        manage.Children.Add(new WrapPanel { Children = { adminBan, adminUnban, adminModeratorRole, grantAuditor, revokeAuditor } });
+        users.Children.Add(AdminCard(manage));
+        adminBan.Click += async (_, _) => await SetSelectedUserBan(true);
+        adminUnban.Click += async (_, _) => await SetSelectedUserBan(false);
+        adminModeratorRole.Click += async (_, _) => await ChangeModeratorRole();
         users.Children.Add(adminUsers);
         users.Children.Add(adminUsersMore);
         adminUsersMore.Click += async (_, _) => await LoadAdminUsers(false);
@@ -283,6 +333,58 @@ public partial class MainWindow : Window
         finally { if (generation == usersGeneration) { usersLoading = false; adminUsersMore.IsEnabled = true; } }
     }
 
+    private async Task LoadAdminMessages(bool reset)
+    {
+        var owner = account; var client = api;
+        if (!IsFeatureRequestOwner(owner) || client is null || !reset && messagesLoading) return;
+        if (adminMessageQuery.Text.Trim() != messageQuerySnapshot || adminMessageUser.Text.Trim() != messageUserSnapshot) reset = true;
+        int generation = ++messagesGeneration;
+        if (reset) { messageQuerySnapshot = adminMessageQuery.Text.Trim(); messageUserSnapshot = adminMessageUser.Text.Trim(); messagesAfter = 0; adminMessages.Children.Clear(); }
+        messagesLoading = true; adminMessagesMore.IsEnabled = false; adminStatus.Text = "Loading messages…";
+        try
+        {
+            var person = SelectedAdminIdentity(adminMessageUser);
+            var page = await client.Get<AdminPage<AdminMessage>>($"api/admin/messages?query={Uri.EscapeDataString(messageQuerySnapshot)}&person={Uri.EscapeDataString(person is null ? messageUserSnapshot : "")}&after={messagesAfter}&limit=50" + (person is { } userId ? "&userId=" + userId : ""));
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) || generation != messagesGeneration) return;
+            foreach (var message in page.Items)
+            {
+                var stack = new StackPanel();
+                stack.Children.Add(AdminText($"{message.SenderDisplayName} (@{message.SenderUsername}) → {message.RecipientDisplayName} (@{message.RecipientUsername}) · {message.CreatedAtUtc?.ToLocalTime().ToString("g") ?? "Date unavailable"}", true));
+                if (message.Deleted) stack.Children.Add(AdminText("Deleted" + (message.DeletedAtUtc is { } deletedAt ? $" {deletedAt.ToLocalTime():g}" : "") + " · Retained For Moderation"));
+                stack.Children.Add(AdminText(!message.PayloadAvailable ? "The retained text is unavailable." : message.Versions.LastOrDefault()?.Text ?? ""));
+                if (message.Versions.Count > 1)
+                {
+                    var history = new StackPanel();
+                    foreach (var version in message.Versions)
+                    {
+                        history.Children.Add(AdminText($"Revision {version.Revision} · {version.At.ToLocalTime():g}", true));
+                        history.Children.Add(AdminText(version.Text));
+                    }
+                    stack.Children.Add(new Expander { Header = $"Edit History ({message.Versions.Count})", Content = history });
+                }
+                if (message.Attachment is not null && owner.CanExchangeImages)
+                {
+                    var view = new Button { Content = "View Image", HorizontalAlignment = HorizontalAlignment.Left };
+                    view.Click += async (_, _) => await ShowAdminAttachmentViewer(message);
+                    stack.Children.Add(view);
+                }
+                adminMessages.Children.Add(AdminCard(stack));
+            }
+            messagesAfter = page.Next; adminMessagesMore.Visibility = page.HasMore ? Visibility.Visible : Visibility.Collapsed;
+            adminStatus.Text = adminMessages.Children.Count == 0 ? "No matching messages." : $"Showing {adminMessages.Children.Count} messages. Viewing this history is audited.";
+        }
+        catch (Exception ex) { if (generation == messagesGeneration && account?.UserId == owner.UserId) adminStatus.Text = Friendly(ex); }
+        finally { if (generation == messagesGeneration) { messagesLoading = false; adminMessagesMore.IsEnabled = true; } }
+    }
+
+    private void ResetAdminBadges()
+    {
+        badgeKnown.Clear();
+        badgeSnapshotRequests.Clear();
+        pendingBadgeAcknowledgments.Clear();
+        foreach (var key in badgeIndicators.Keys.ToArray()) RenderAdminBadge(key);
+    }
+
     private void SelectAdminUser(AdminUser user)
     {
         if (user.IsCopiedSnapshot) return;
@@ -293,5 +395,92 @@ public partial class MainWindow : Window
         selectedAdminUser = user;
         adminSelectedUser.Text = $"Selected: {user.DisplayName} (@{user.Username})\nAccount ID: {user.UserId} · {(user.Banned ? "Banned" : "Active")}";
         adminBanReason.Clear(); adminBan.IsEnabled = !user.Banned && user.UserId != account?.UserId; adminUnban.IsEnabled = user.Banned;
+    }
+
+    private UIElement MemberWelcomeActions(AdminUser user)
+    {
+        var panel = new StackPanel();
+        if (user.IsCopiedSnapshot || user.WelcomeState is not { } state) return panel;
+        var card = new MemberWelcomeCard
+        {
+            window = this, member = user, status = AdminText(""),
+            open = new Button { Content = "Open Conversation" },
+            done = new Button { Content = "Mark Welcomed", Margin = new Thickness(8, 0, 0, 0) },
+            dismiss = new Button { Content = "Dismiss Reminder", Margin = new Thickness(8, 0, 0, 0) }
+        };
+        card.open.Click += card.OpenConversation;
+        card.done.Click += card.MarkWelcomed;
+        card.dismiss.Click += card.DismissWelcome;
+        panel.Children.Add(card.status);
+        panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { card.open, card.done, card.dismiss } });
+        card.ShowState(state);
+        return panel;
+    }
+
+    private UIElement AdminUserActions(AdminUser user)
+    {
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+        if (user.IsCopiedSnapshot) return actions;
+        var select = new Button { Content = "Manage Account" };
+        select.Click += (_, _) => SelectAdminUser(user);
+        actions.Children.Add(select);
+        return actions;
+    }
+
+    private async Task SetSelectedUserBan(bool banned)
+    {
+        var owner = account; var client = api; var target = selectedAdminUser;
+        if (!IsFeatureRequestOwner(owner) || owner is null || client is null || target is null) return;
+        var reason = adminBanReason.Text.Trim();
+        if (banned && reason.Length == 0) { adminStatus.Text = "Enter a ban reason first."; adminBanReason.Focus(); return; }
+        adminBan.IsEnabled = adminUnban.IsEnabled = false;
+        adminStatus.Text = banned ? "Banning user…" : "Unbanning user…";
+        try
+        {
+            await client.Post($"api/admin/users/{target.UserId}/{(banned ? "ban" : "unban")}", new BanRequest(reason, banned && adminBlockInstallations.IsChecked == true, selectedModerationReportId));
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return;
+            if (selectedAdminUser?.UserId == target.UserId) SelectAdminUser(target with { Banned = banned, BanReason = banned ? reason : null });
+            adminStatus.Text = banned ? "User banned and signed out. The action was recorded in the audit." : "User unbanned. The action was recorded in the audit.";
+            await LoadAdminUsers(true);
+        }
+        catch (Exception error)
+        {
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return;
+            adminStatus.Text = Friendly(error);
+            if (selectedAdminUser is { } user) { adminBan.IsEnabled = !user.Banned && user.UserId != owner.UserId; adminUnban.IsEnabled = user.Banned; }
+        }
+    }
+
+    private async void ShowUserBanDialog(AdminUser user)
+    {
+        var owner = account; var client = api;
+        if (!IsFeatureRequestOwner(owner) || owner is null || client is null) return;
+        var dialog = ValbenixDialog.Create(this, user.Banned ? "Unban User" : "Ban User", 520, 380, nameof(ShowUserBanDialog));
+        var panel = new DockPanel { Margin = new Thickness(20) };
+        var reason = new TextBox { MaxLength = 500, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var blockInstallations = new CheckBox { Content = "Also block this person’s known app installations", Margin = new Thickness(0, 8, 0, 0), Visibility = user.Banned ? Visibility.Collapsed : Visibility.Visible };
+        var confirm = new Button { Content = user.Banned ? "Unban User" : "Ban And Sign Out User", IsEnabled = false };
+        var cancel = new Button { Content = "Cancel", IsCancel = true };
+        var actions = ValbenixDialog.Actions(confirm, cancel);
+        DockPanel.SetDock(actions, Dock.Bottom);
+        panel.Children.Add(actions);
+        var field = new StackPanel();
+        field.Children.Add(AdminText($"{user.DisplayName} (@{user.Username})", true));
+        field.Children.Add(AdminText("Account ID: " + user.UserId));
+        field.Children.Add(AdminText("Reason · Required"));
+        field.Children.Add(reason);
+        field.Children.Add(blockInstallations);
+        panel.Children.Add(field);
+        reason.TextChanged += (_, _) => confirm.IsEnabled = !string.IsNullOrWhiteSpace(reason.Text);
+        confirm.Click += (_, _) => { if (!string.IsNullOrWhiteSpace(reason.Text)) dialog.DialogResult = true; };
+        cancel.Click += (_, _) => dialog.DialogResult = false;
+        dialog.Content = panel;
+        dialog.Loaded += (_, _) => reason.Focus();
+        if (dialog.ShowDialog() != true || account?.UserId != owner.UserId || !ReferenceEquals(api, client)) return;
+        SelectAdminUser(user);
+        if (selectedAdminUser?.UserId != user.UserId) return;
+        adminBanReason.Text = reason.Text.Trim();
+        adminBlockInstallations.IsChecked = blockInstallations.IsChecked == true;
+        await SetSelectedUserBan(!user.Banned);
     }
 }

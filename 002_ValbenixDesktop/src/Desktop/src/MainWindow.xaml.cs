@@ -13,9 +13,12 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : System.Windows.Window
 {
-    private sealed partial class InteractionSearch
+    private sealed partial class InteractionReviewDialog
     {
-        internal async Task SearchAsync(bool reset)
+        internal void ShowSurroundingContext(InteractionReviewEntry entry) =>
+            new InteractionResultLink { entry = entry, search = this }.Open_Click(this, new RoutedEventArgs());
+
+        internal async Task LoadAsync(bool reset)
         {
             if (!IsCurrent()) return;
             if (loading && !reset) return;
@@ -47,8 +50,8 @@ public partial class MainWindow : System.Windows.Window
                 secondSnapshot = second.Text.Trim();
                 querySnapshot = phrase.Text.Trim();
                 sourceSnapshot = (sources.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
-                firstId = owner.SelectedAdminIdentity(first);
-                secondId = owner.SelectedAdminIdentity(second);
+                firstId = window.SelectedAdminIdentity(first);
+                secondId = window.SelectedAdminIdentity(second);
                 if (through.SelectedDate?.Date == DateTime.MaxValue.Date)
                 {
                     status.Text = "Choose a through date before December 31, 9999.";
@@ -100,7 +103,7 @@ public partial class MainWindow : System.Windows.Window
                     var index = orderedResults.FindIndex(existing => Nullable.Compare(existing.AtUtc, entry.AtUtc) < 0);
                     if (index < 0) index = orderedResults.Count;
                     orderedResults.Insert(index, entry);
-                    rows.Children.Insert(index, ResultCard(entry));
+                    rows.Children.Insert(index, CreateEntryCard(entry));
                 }
                 if (anchor != null)
                 {
@@ -147,12 +150,12 @@ public partial class MainWindow : System.Windows.Window
     private sealed class InteractionResultLink
     {
         public InteractionReviewEntry entry = null!;
-        public InteractionSearch search = null!;
+        public InteractionReviewDialog search = null!;
 
         internal async void Open_Click(object sender, RoutedEventArgs e)
         {
             if (!search.IsCurrent()) return;
-            await search.owner.ShowInteractionContext(search.reportId, entry, search.client, search.IsCurrent, search.dialog);
+            await search.window.ShowInteractionContext(search.reportId, entry, search.client, search.IsCurrent, search.dialog);
         }
     }
 

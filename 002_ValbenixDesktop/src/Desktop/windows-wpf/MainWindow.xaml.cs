@@ -327,6 +327,42 @@ public partial class MainWindow
         RefreshConversationConsentGate();
     }
 
+    // Accepts, declines, cancels, revokes or asks through the permission route shown on the button; no draft is sent.
+    private async Task ChangeDirectConversationPermission(Guid friend, string route, long? revision)
+    {
+        var owner = account;
+        var client = api;
+        if (owner is null || client is null || directPermissionChanging) return;
+        directPermissionChanging = true;
+        directPermissionError = "";
+        RenderDirectConversationPermission();
+        try
+        {
+            var permission = await client.Post<DirectConversationPermission>(route, new DirectConversationRevision(revision ?? 0));
+            if (account?.UserId != owner.UserId || api != client) return;
+            if (permission.FriendUserId == friend && (FriendsList.SelectedItem as Friend)?.UserId == friend)
+            {
+                directConversationPermission = permission;
+                directPermissionOwner = owner.UserId;
+            }
+            Status("Chat permission updated. No saved draft was sent.");
+        }
+        catch (Exception ex)
+        {
+            if (account?.UserId == owner.UserId && api == client) directPermissionError = Friendly(ex);
+        }
+        finally
+        {
+            directPermissionChanging = false;
+            if (account?.UserId == owner.UserId && api == client)
+            {
+                RefreshConversationConsentGate();
+                nextDirectRequestsPoll = default;
+                await RefreshDirectConversationRequests();
+            }
+        }
+    }
+
     private void RenderDirectConversationPermission()
     {
         if (directPermissionPanel is null) return;

@@ -98,7 +98,7 @@ public partial class MainWindow
         long selectionGeneration = genderGeneration;
         try
         {
-            var state = await client.GetGenderSharingAsync(friend.ToString());
+            var state = await client.Get<GenderSharingState>("api/gender-sharing/" + friend);
             if (genderGeneration != selectionGeneration ||
                 !ReferenceEquals(api, client) || api?.SessionGeneration != generation ||
                 SelectedGenderFriend() != friend)
@@ -122,6 +122,14 @@ public partial class MainWindow
             nextGenderRead = DateTime.UtcNow.AddSeconds(18);
             genderReadBusy = false;
         }
+    }
+
+    // A background read failed: the connection line says so; the details stay in its tooltip.
+    private void NoteNetworkFailure(string message)
+    {
+        if (account is null) return;
+        ConnectionStatus.Text = "Reconnecting…";
+        ConnectionStatus.ToolTip = message;
     }
 
     private static TextBlock GenderText(string text) => new()
@@ -162,6 +170,90 @@ public partial class MainWindow
         bool busy = false;
         bool closed = false;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+
+        bool Current() => !closed && ReferenceEquals(api, client) && account?.UserId == user;
+
+        void AddAction(string label, string? action)
+        {
+            var button = new Button { Content = label, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 4) };
+            button.Click += async (_, _) => await RefreshAsync(action);
+            controls.Children.Add(button);
+        }
+
+        // Each person approves sharing their own gender (incoming requests); asking to see the
+        // friend's gender is the outgoing side.
+        void Render()
+        {
+            controls.Children.Clear();
+            if (state is null) return;
+            controls.Children.Add(GenderText(state.OutgoingState switch
+            {
+                "approved" => string.IsNullOrWhiteSpace(state.FriendGender)
+                    ? friend.DisplayName + " allows you to see their gender but has not entered one."
+                    : friend.DisplayName + "'s gender: " + state.FriendGender,
+                "pending" => "You asked to see " + friend.DisplayName + "'s gender. They have not answered yet.",
+                "declined" or "revoked" => friend.DisplayName + " is keeping their gender private.",
+                _ => "You have not asked to see " + friend.DisplayName + "'s gender."
+            }));
+            if (state.OutgoingState is not ("pending" or "approved" or "declined" or "revoked")) AddAction("Ask To See Their Gender", "request");
+            if (state.IncomingState == "pending")
+            {
+                controls.Children.Add(GenderText(friend.DisplayName + " asks to see your gender."));
+                AddAction("Keep My Gender Private", "decline");
+                AddAction("Allow Revealing My Gender", "approve");
+            }
+            else if (state.IncomingState == "approved")
+            {
+                controls.Children.Add(GenderText("You have approved revealing your gender to " + friend.DisplayName + "."));
+                AddAction("Stop Revealing My Gender", "revoke");
+            }
+            else AddAction("Allow Revealing My Gender", "approve");
+        }
+
+        async Task RefreshAsync(string? action = null)
+        {
+            if (!Current() || busy || client is null) return;
+            busy = true;
+            foreach (var button in controls.Children.OfType<Button>()) button.IsEnabled = false;
+            try
+            {
+                var updated = action is not null && state is not null
+                    ? await client.Post<GenderSharingState>("api/gender-sharing/" + friend.UserId + "/" + action,
+                        new GenderSharingChange(action is "approve" or "decline" or "revoke" ? state.IncomingRevision : state.OutgoingRevision))
+                    : await client.Get<GenderSharingState>("api/gender-sharing/" + friend.UserId);
+                if (!Current()) return;
+                var changed = updated != state;
+                state = updated;
+                if (changed) Render();
+                else foreach (var button in controls.Children.OfType<Button>()) button.IsEnabled = true;
+                await SetOutgoingStateAsync(false);
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                if (!Current()) return;
+                state = null;
+                controls.Children.Clear();
+                controls.Children.Add(GenderText("Gender remains private until sharing permission is confirmed. " + Friendly(error)));
+                AddAction("Check Sharing Permission", null);
+            }
+            finally { busy = false; }
+        }
+
+        // The conversation header shows the friend's gender only while sharing is approved. On closing
+        // (refresh: true) the final state is read once more so the header matches what was decided.
+        async Task SetOutgoingStateAsync(bool refresh)
+        {
+            if (refresh && client is not null)
+            {
+                try { state = await client.Get<GenderSharingState>("api/gender-sharing/" + friend.UserId); }
+                catch (Exception error) when (error is not OperationCanceledException) { state = null; }
+            }
+            if (!ReferenceEquals(api, client) || account?.UserId != user || genderFriend != friend.UserId) return;
+            genderGeneration++;
+            genderSharingState = state;
+            genderValidUntil = state is null ? DateTime.MinValue : DateTime.UtcNow.AddSeconds(8);
+            RenderGenderSharing();
+        }
 
         controls.Children.Add(GenderText("Checking gender-sharing permission…"));
         timer.Tick += async (_, _) => await RefreshAsync();

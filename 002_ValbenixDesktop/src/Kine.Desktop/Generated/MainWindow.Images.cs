@@ -52,6 +52,7 @@ public partial class MainWindow
         var store = local;
         var owner = account;
         if (store is null || owner is null || FriendsList.SelectedItem is not Friend friend) return;
+        var removal = new AttachmentRemovalScope { window = this, store = store, owner = owner, friend = friend };
         foreach (var draft in store.Data.AttachmentBatches.GetValueOrDefault(friend.UserId) ?? [])
         {
             var card = new StackPanel { Width = 125, Margin = new Thickness(3) };
@@ -66,21 +67,7 @@ public partial class MainWindow
             if (composerPreviewUnavailable.Contains(draft.Id))
                 card.Children.Insert(1, new TextBlock { Text = "Preview unavailable on this PC. The image will be checked when sent.", TextWrapping = TextWrapping.Wrap });
             var remove = new Button { Content = "Remove", Padding = new Thickness(5, 2, 5, 2) };
-            remove.Click += (_, _) =>
-            {
-                if (store != local || account?.UserId != owner.UserId || FriendsList.SelectedItem is not Friend selected || selected.UserId != friend.UserId)
-                {
-                    return;
-                }
-                if (store.Attachments.TryRemoveDraft(draft.Id) && store.Data.AttachmentBatches.TryGetValue(friend.UserId, out var drafts))
-                {
-                    drafts.RemoveAll(item => item.Id == draft.Id);
-                    if (drafts.Count == 0) store.Data.AttachmentBatches.Remove(friend.UserId);
-                    composerImagePreviews.Remove(draft.Id);
-                    _ = store.SaveAsync();
-                }
-                RefreshAttachmentComposer();
-            };
+            remove.Click += new AttachmentRemoval { draft = draft, scope = removal }.Remove;
             card.Children.Add(remove);
             composerImageTray.Children.Add(card);
             if (image.Source is null && !composerPreviewUnavailable.Contains(draft.Id) && composerPreviewLoads.Add(draft.Id))
@@ -94,11 +81,12 @@ public partial class MainWindow
     {
         try
         {
-            var bytes = draft.Data;
-            bytes ??= await File.ReadAllBytesAsync(draft.Path);
-            var image = await DecodeAttachment(bytes, true);
+            var bytes = await store.Attachments.ReadDraft(draft.Id);
+            BitmapImage image;
+            try { image = await DecodeAttachment(bytes, true); }
+            finally { CryptographicOperations.ZeroMemory(bytes); }
             if (store == local && account?.UserId == owner && FriendsList.SelectedItem is Friend selected &&
-                selected.UserId == friend && store.Attachments.ContainsDraft(draft))
+                selected.UserId == friend && BatchHoldsAttachment(store.Data.AttachmentBatches.GetValueOrDefault(friend) ?? [], draft))
             {
                 composerImagePreviews[draft.Id] = image;
                 RefreshAttachmentComposer();
@@ -106,7 +94,7 @@ public partial class MainWindow
         }
         catch
         {
-            if (store == local && account?.UserId == owner && store.Attachments.ContainsDraft(draft))
+            if (store == local && account?.UserId == owner && BatchHoldsAttachment(store.Data.AttachmentBatches.GetValueOrDefault(friend) ?? [], draft))
             {
                 composerPreviewUnavailable.Add(draft.Id);
                 RefreshAttachmentComposer();
@@ -202,6 +190,24 @@ public partial class MainWindow
             if (store == local && account?.UserId == owner.UserId)
                 Status("Could not attach the pasted image. " + Friendly(error));
         }
+    }
+
+    // Bumped when the chat's staged pictures are discarded, so that pictures still being prepared are dropped.
+    private long AttachmentStagingGeneration(Guid account, Guid friend) => attachmentStagingGenerations.GetValueOrDefault((account, friend));
+
+    private bool AttachmentStagingIsCurrent(Guid owner, Guid friend, long generation)
+        => IsCurrentComposer(owner, friend) && AttachmentStagingGeneration(owner, friend) == generation;
+
+    // The labels a message to this friend carries ("general" unless the user chose others); a label outside
+    // the boundaries shared with this friend stops the send.
+    private IEnumerable<string> CaptureSenderContentLabels(Guid friendId)
+    {
+        List<string> labels = local?.Data.ContentLabelDrafts.GetValueOrDefault(friendId) is { Count: > 0 } chosen ? [.. chosen] : ["general"];
+        if (currentContentAgreement is { } agreement && agreement.FriendId == friendId)
+            foreach (var label in labels)
+                if (agreement.Shared.Categories.TryGetValue(label, out var mode) && mode is not ("show" or "ask"))
+                    throw new InvalidOperationException($"Your shared boundaries with this friend do not include “{label}”. Change the message's labels to send it.");
+        return labels;
     }
 
     private bool CanComposeImages(out Guid friend)
@@ -317,7 +323,8 @@ public partial class MainWindow
                 ServerHistory = true, PendingSend = true, SendAttempted = false,
                 ContentCategories = contentCategories.ToList(), ReplyToId = entryReply?.MessageId, Reply = entryReply,
                 LocalAttachmentId = draft?.Id, AttachmentName = draft?.Name ?? "",
-                Attachment = draft is null ? null : new MessageAttachment(draft.Id)
+                Attachment = draft is null ? null : new MessageAttachment(draft.Id,
+                    composerImagePreviews.GetValueOrDefault(draft.Id)?.PixelWidth ?? 0, composerImagePreviews.GetValueOrDefault(draft.Id)?.PixelHeight ?? 0)
             });
         }
         store.Data.AttachmentBatches.Remove(friend.UserId);
@@ -363,182 +370,18 @@ public partial class MainWindow
         panel.Children.Add(choice);
         panel.Children.Add(save);
         panel.Children.Add(status);
-        HistoryEntry? consent = null;
-        bool busy = false, changing = false, rendering = false, detached = false;
-        var refresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-        int generation = 0;
-
-        choice.Click += async (_, _) =>
+        var state = new ImageDownloadPanel
         {
-            if (busy || !StillCurrent() || consent is null || choice.IsChecked == consent.ImageDownloadAllowed) return;
-            changing = true;
-            busy = true;
-            choice.IsEnabled = false;
-            try
-            {
-                await client.SetImageDownloadConsentAsync(consent.Id.ToString(), choice.IsChecked == true);
-                consent.ImageDownloadAllowed = choice.IsChecked == true;
-                await local!.SaveAsync();
-            }
-            catch (Exception error) { status.Text = Friendly(error); }
-            finally { busy = false; choice.IsEnabled = StillCurrent(); changing = false; _ = RefreshAsync(); }
+            window = this, panel = panel, status = status, choice = choice, save = save, client = client, policyPath = policyPath,
+            freshDownload = async () => await freshDownload() ?? throw new InvalidOperationException("This image is no longer available to download."),
+            current = () => current() && ReferenceEquals(client, api),
+            refresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) }
         };
-        save.Click += async (_, _) => await SaveAsync();
-        refresh.Tick += async (_, _) => await RefreshAsync();
-        panel.Loaded += async (_, _) => { refresh.Start(); await RefreshAsync(); };
-        panel.Unloaded += (_, _) =>
-        {
-            detached = true;
-            refresh.Stop();
-        };
-
-        bool StillCurrent() => current() && ReferenceEquals(client, api);
-
-        void SetOutgoingVisibility(bool outgoing)
-        {
-            choice.Visibility = outgoing ? Visibility.Visible : Visibility.Collapsed;
-            save.Visibility = outgoing ? Visibility.Collapsed : Visibility.Visible;
-            choice.ToolTip = "Only you can allow downloads of your image. Turning this off stops future downloads; copies already saved cannot be recalled. Screenshot consent is separate.";
-        }
-
-        async Task RefreshAsync()
-        {
-            if (detached || rendering) return;
-            rendering = true;
-            try
-            {
-                var owner = account;
-                if (owner is null || !StillCurrent()) return;
-                var text = FriendsList.SelectedItem is Friend selected
-                    ? await client.GetPrivateConversationAsync(selected.UserId.ToString())
-                    : await client.GetConversationAsync();
-                if (detached || !StillCurrent()) return;
-                var shared = AccountCrypto.OpenChat(owner, text, out consent, policyPath);
-                if (detached || !StillCurrent()) return;
-                if (consent is null)
-                {
-                    status.Text = !shared ? "The participants do not currently share this conversation." :
-                        "No verified image is currently available. This encrypted record may not be an image or its current policy metadata could not be verified.";
-                    return;
-                }
-                if (CurrentScreenshotConsent is not true)
-                {
-                    if (detached || !StillCurrent()) return;
-                    status.Text = "Downloads are unavailable because you have not explicitly authorized screenshots for this conversation. This blocks in-app saving, not an independent Windows or camera capture.";
-                    return;
-                }
-                if (consent.AuthorUserId == owner.UserId)
-                {
-                    if (detached || !StillCurrent()) return;
-                    SetOutgoingVisibility(true);
-                    if (!changing)
-                    {
-                        choice.IsChecked = consent.ImageDownloadAllowed;
-                        status.Text = consent.ImageDownloadAllowed ? "Your friends may save this image. Turning this off stops future downloads; saved copies cannot be remotely recalled." : "Downloads are off. Copies some devices saved earlier may already exist.";
-                        choice.IsEnabled = StillCurrent();
-                    }
-                    return;
-                }
-                if (consent.PersonalContentState != "confirmed" || linkedContentPolicySessionId != null)
-                {
-                    if (detached || !StillCurrent()) return;
-                    status.Text = "Downloads are unavailable while inbound content permission is generating or cross-sender links are unresolved.";
-                    return;
-                }
-                if (consent.ImageDownloadAllowed)
-                {
-                    if (detached || !StillCurrent()) return;
-                    SetOutgoingVisibility(false);
-                    save.IsEnabled = true;
-                    status.Text = "The author has enabled downloads. Respect their copyright and privacy limits.";
-                    return;
-                }
-                if (!consent.CanRequestImageDownload || !consent.RequestedUntil.HasValue ||
-                    !consent.RequestDurationMinutes.HasValue ||
-                    consent.RequestedUntil.Value <= DateTime.UtcNow)
-                {
-                    if (detached || !StillCurrent()) return;
-                    SetOutgoingVisibility(false);
-                    save.IsEnabled = false;
-                    status.Text = "The author has not allowed downloading this image.";
-                    return;
-                }
-                if (consent.RequestedUntil.Value - DateTime.UtcNow > TimeSpan.FromMinutes(5))
-                {
-                    if (detached || !StillCurrent()) return;
-                    SetOutgoingVisibility(false);
-                    status.Text = $"The author requested download access for {downloadDurationNames.GetValueOrDefault(consent.RequestDurationMinutes.Value.ToString(), consent.RequestDurationMinutes.Value + " minutes")}.";
-                    if (!consent.RequestPending)
-                    {
-                        var request = ChatButton("Request Download Access");
-                        request.Click += async (_, _) =>
-                        {
-                            request.IsEnabled = false;
-                            try { await client.RequestImageDownloadAsync(consent.Id.ToString()); }
-                            catch (Exception error) { status.Text = Friendly(error); }
-                            finally { _ = RefreshAsync(); }
-                        };
-                        panel.Children.Add(request);
-                    }
-                    return;
-                }
-                if (detached || !StillCurrent()) return;
-                SetOutgoingVisibility(false);
-                status.Text = "The author has not allowed downloading this image.";
-            }
-            catch (Exception error)
-            {
-                try { status.Text = Friendly(error); }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
-            }
-            finally { rendering = false; }
-        }
-
-        async Task SaveAsync()
-        {
-            if (busy || consent is null || !StillCurrent() || !consent.ImageDownloadAllowed ||
-                consent.PersonalContentState != "confirmed" || linkedContentPolicySessionId != null ||
-                CurrentScreenshotConsent is not true)
-                return;
-            busy = true;
-            save.IsEnabled = false;
-            try
-            {
-                var history = await client.GetConversationAsync();
-                var fresh = AccountCrypto.OpenChat(account!, history, out var freshConsent, policyPath);
-                if (!StillCurrent() || !fresh || freshConsent is null || freshConsent.Id != consent.Id || freshConsent.Version != consent.Version || freshConsent.Attachment != consent.Attachment ||
-                    !freshConsent.ImageDownloadAllowed || freshConsent.PersonalContentState != "confirmed" || linkedContentPolicySessionId != null)
-                {
-                    generation++;
-                    status.Text = "The image changed. Refresh and verify the current item before saving.";
-                    return;
-                }
-                const long maximumImageSize = LimitConfiguration.MaximumAttachmentBytes;
-                if (freshConsent.Attachment!.Size is 0 or > maximumImageSize || freshConsent.Attachment.EncryptedSize is 0 or > maximumImageSize * 2)
-                    throw new InvalidDataException("The image exceeds this app's 20MB limit.");
-                var bytes = freshDownload is null
-                    ? await client.DownloadAndDecryptVerifiedAsync(account!, freshConsent.Attachment)
-                    : await freshDownload();
-                if (bytes is null)
-                    return;
-                try
-                {
-                    if (bytes.Length < 8 || bytes[0] != 0x89 || bytes[1] != 0x50 || bytes[2] != 0x4E || bytes[3] != 0x47)
-                        throw new InvalidDataException("The verified attachment is not a PNG image.");
-                    if (!StillCurrent()) return;
-                    var value = new SaveFileDialog { FileName = "Valbenix Image.png", DefaultExt = ".png", Filter = "PNG image|*.png" };
-                    if (value.ShowDialog(this) != true) { status.Text = "Save cancelled."; return; }
-                    await File.WriteAllBytesAsync(value.FileName, bytes);
-                    status.Text = "Image saved.";
-                }
-                finally { CryptographicOperations.ZeroMemory(bytes); }
-            }
-            catch (Exception error) { status.Text = Friendly(error); }
-            finally { busy = false; save.IsEnabled = true; }
-        }
+        choice.Click += state.OnChoiceChanged;
+        save.Click += state.OnSaveClick;
+        state.refresh.Tick += state.OnRefreshTick;
+        panel.Loaded += state.OnLoaded;
+        panel.Unloaded += state.OnUnloaded;
     }
 
     private void ResetAttachmentFetches()

@@ -139,155 +139,24 @@ public partial class MainWindow
         retry.Visibility = Visibility.Collapsed;
         retry.HorizontalAlignment = HorizontalAlignment.Left;
         row.Children.Add(retry);
-        var buttons = new Dictionary<string, (Button Button, TextBlock Count)>();
-        var values = new List<MessageReaction>();
-        MessageReactionsSummary? imageSummary = null;
-        List<Guid> visibleAttention = [];
-        var imageSeenSince = DateTime.MaxValue;
-        var busy = false; var known = false; var nextRefresh = DateTime.MinValue; CancellationTokenSource? pending = null; ProfileView? viewer = null; int epoch = 0;
+        var bar = new PostReactionBar { row = row, owner = this, state = state, post = post, values = [], buttons = new(), imageId = imageId, imageAccess = imageAccess, imageContext = imageContext, feedback = feedback, retry = retry, visibleAttention = [], imageSeenSince = DateTime.MaxValue, nextRefresh = DateTime.MinValue };
+        bar.tick = bar.OnTick; bar.activated = bar.OnActivated; bar.scrolled = bar.OnScrolled;
         foreach (var choice in MessageReactionChoices)
         {
             var button = SmallPostAction("", strip);
             button.MinHeight = 26;
             var content = new StackPanel { Orientation = Orientation.Horizontal };
-            content.Children.Add(ReactionIcon(choice.Kind, choice.Icon));
+            content.Children.Add(ReactionIcon(choice.Kind, choice.Emoji));
             var count = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             content.Children.Add(count);
             button.Content = content;
-            buttons[choice.Kind] = (button, count);
-            button.Click += async (_, _) =>
-            {
-                if (busy || viewer is not { } view || !ProfileCurrent(view) || !PersonalCurrent(state)) return;
-                var token = view.Cancellation.Token;
-                busy = true;
-                row.IsEnabled = false;
-                retry.Visibility = Visibility.Collapsed;
-                var message = values.FirstOrDefault(value => value.MessengerId == account?.UserId);
-                var toggledOn = message is null || message.Kind != choice.Kind;
-                try
-                {
-                    var response = await view.Client.Post<MessageReactionsSummary>(
-                        imageId is Guid selectedImage
-                            ? $"api/posts/{post.Id}/images/{selectedImage}/reactions"
-                            : $"api/posts/{post.Id}/reactions",
-                        toggledOn ? new MessageReactionChoice(choice.Kind) : null, token);
-                    if (!ProfileCurrent(view) || !PersonalCurrent(state))
-                    {
-                        feedback.Text = "Reaction saved. Open the post again to see it.";
-                        feedback.Visibility = Visibility.Visible;
-                        return;
-                    }
-                    feedback.Text = "";
-                    feedback.Visibility = Visibility.Collapsed;
-                    if (imageId is not null)
-                    {
-                        visibleAttention.Clear();
-                        imageSummary = response;
-                    }
-                    values = response.Items.ToList();
-                    Render();
-                    state.ReactionUpdated?.Invoke(post.Id, imageId, response);
-                }
-                catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
-                catch (Exception error)
-                {
-                    if (!ProfileCurrent(view)) return;
-                    feedback.Text = ReactionFailureMessage(error);
-                    feedback.Visibility = Visibility.Visible;
-                }
-                finally { busy = false; if (PersonalCurrent(state)) row.IsEnabled = PokemonEnabled; }
-            };
+            bar.buttons[choice.Kind] = (button, count);
+            button.Click += new iy { bar = bar, choice = choice }.ToggleReaction;
         }
-        Render();
-        EventHandler tick = async (_, _) =>
-        {
-            retry.Visibility = Visibility.Collapsed;
-            if (!known)
-            {
-                feedback.Text = "Checking reactions…";
-                feedback.Visibility = Visibility.Visible;
-            }
-            await Load(false);
-        };
-        EventHandler activated = (_, _) => { if (state.Timer.IsEnabled && DateTime.UtcNow >= nextRefresh) _ = Load(false); };
-        ScrollChangedEventHandler scrolled = (_, _) => { if (state.Timer.IsEnabled && DateTime.UtcNow >= nextRefresh) _ = Load(false); };
-        row.Loaded += (_, _) =>
-        {
-            if (!PersonalCurrent(state)) return;
-            viewer = state.Profile; epoch = state.Epoch;
-            viewer.Window.Activated += activated;
-            if (viewer.Scroll is { } scroll) scroll.ScrollChanged += scrolled;
-            state.Timer.Tick += tick;
-            _ = Load(false);
-        };
-        row.Unloaded += (_, _) =>
-        {
-            epoch++;
-            if (viewer is not null) { viewer.Window.Activated -= activated; if (viewer.Scroll is { } scroll) scroll.ScrollChanged -= scrolled; }
-            state.Timer.Tick -= tick;
-            pending?.Cancel();
-            viewer = null;
-        };
-        retry.Click += (_, _) => _ = Load();
-
-        void Render()
-        {
-            foreach (var entry in buttons)
-            {
-                var current = values.FirstOrDefault(value => value.MessengerId == account?.UserId);
-                var active = current?.Kind == entry.Key;
-                entry.Value.Button.FontWeight = active ? FontWeights.Bold : FontWeights.Normal;
-                entry.Value.Button.Background = active ? new SolidColorBrush(Color.FromRgb(220, 235, 253)) : null;
-                entry.Value.Button.BorderBrush = active ? new SolidColorBrush(Color.FromRgb(100, 154, 202)) : null;
-                entry.Value.Count.Text = values.Count(value => value.Kind == entry.Key).ToString();
-            }
-        }
-
-        async Task Load(bool showError = true)
-        {
-            if (viewer is not { } view || !PersonalCurrent(state)) return;
-            var loadEpoch = epoch;
-            var selectedImage = imageAccess?.MessengerId ?? imageId;
-            var client = imageContext?.Client ?? view.Client;
-            pending?.Cancel(); pending?.Dispose(); var requestCancellation = CancellationTokenSource.CreateLinkedTokenSource(view.Cancellation.Token); pending = requestCancellation; var token = requestCancellation.Token;
-            try
-            {
-                var reactionPath = selectedImage is Guid selected
-                    ? $"api/posts/{post.Id}/images/{selected}/reactions"
-                    : $"api/posts/{post.Id}/reactions";
-                var reactions = await client.Get<MessageReactionsSummary>(reactionPath, token);
-                if (epoch != loadEpoch || !ProfileCurrent(view) || !PersonalCurrent(state)) return;
-                if (selectedImage is not null)
-                {
-                    if (!known) imageSeenSince = DateTime.UtcNow;
-                    visibleAttention = reactions.Attention.ToList();
-                    imageSummary = reactions;
-                }
-                values = reactions.Items.ToList();
-                Render();
-                state.ReactionUpdated?.Invoke(post.Id, selectedImage, reactions);
-                known = true;
-                feedback.Visibility = Visibility.Collapsed;
-                retry.Visibility = Visibility.Collapsed;
-            }
-            catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
-            catch (Exception error)
-            {
-                if (!ProfileCurrent(view)) return;
-                if (!known || showError)
-                {
-                    feedback.Text = showError ? ReactionFailureMessage(error) : "Reactions are temporarily unavailable.";
-                    feedback.Visibility = Visibility.Visible;
-                    retry.Visibility = showError ? Visibility.Visible : Visibility.Collapsed;
-                }
-            }
-            finally
-            {
-                requestCancellation.Dispose();
-                if (ReferenceEquals(pending, requestCancellation)) pending = null;
-                nextRefresh = DateTime.UtcNow.AddMilliseconds(FreshDataPolicy.ReactionRefreshIntervalMilliseconds);
-            }
-        }
+        bar.Render();
+        row.Loaded += bar.OnLoaded;
+        row.Unloaded += bar.OnUnloaded;
+        retry.Click += bar.OnRetry;
     }
 
     private event Action<Guid>? personalPostAuthorMuted;
@@ -297,48 +166,9 @@ public partial class MainWindow
         var family = RoomButton("Checking Family List…");
         family.IsEnabled = false;
         view.Body.Children.Add(family);
-        bool? current = null;
-        family.Click += async (_, _) =>
-        {
-            if (current is not bool on || !ProfileCurrent(view)) return;
-            family.IsEnabled = false;
-            try
-            {
-                await Refresh();
-                if (!ProfileCurrent(view)) return;
-                var still = friends.Any(friend => friend.UserId == view.Target);
-                if (on != still)
-                {
-                    current = still; view.Family = still; family.Content = still ? "Return to Withering Hills" : "Send to Family List";
-                    view.Writing.Visibility = still ? Visibility.Visible : Visibility.Collapsed;
-                    foreach (var state in ProfilePostStates(view)) _ = LoadPersonalPosts(state);
-                    return;
-                }
-                await view.Client.Post($"api/profile/{view.Target}/family", new FamilyChange(!on), view.Cancellation.Token);
-                if (!ProfileCurrent(view)) return;
-                current = !on; view.Family = null;
-                ApplyFamilyPreference(view, on);
-                family.IsEnabled = true;
-                await Refresh();
-                if (!ProfileCurrent(view)) return;
-                var actual = friends.Any(friend => friend.UserId == view.Target);
-                family.Content = actual ? "Return to Withering Hills" : "Send to Family List";
-                view.Writing.Visibility = actual ? Visibility.Visible : Visibility.Collapsed;
-                foreach (var state in ProfilePostStates(view)) _ = LoadPersonalPosts(state);
-            }
-            catch (Exception error) { if (!ProfileCurrent(view)) return; family.IsEnabled = true; Info(Friendly(error)); }
-        };
-        family.Loaded += async (_, _) =>
-        {
-            try
-            {
-                var preference = await view.Client.Get<FamilyStatus>($"api/profile/{view.Target}/family", view.Cancellation.Token);
-                if (!ProfileCurrent(view)) return;
-                current = preference.IsFriend; view.Family = preference.IsFriend; family.Content = preference.IsFriend ? "Return to Withering Hills" : "Send to Family List"; family.IsEnabled = true;
-                view.Writing.Visibility = preference.IsFriend ? Visibility.Visible : Visibility.Collapsed;
-            }
-            catch (Exception error) { if (ProfileCurrent(view)) { family.Content = "Family List unavailable"; Info(Friendly(error)); } }
-        };
+        var preference = new FamilyPreference { family = family, view = view, window = this };
+        family.Click += preference.ToggleFamily;
+        family.Loaded += async (_, _) => await preference.LoadFamily();
     }
 
     private void AddPostMuteMenu(PersonalPostView state, PersonalPost post, Panel parent)
@@ -346,28 +176,15 @@ public partial class MainWindow
         var mute = SmallPostAction("Mute Posts", parent);
         var menu = new ContextMenu();
         mute.ContextMenu = menu;
+        var target = new MuteMenu { window = this, state = state, button = mute, post = post, menu = menu };
         (string Label, string Duration)[] choices = [("1 Hour", "1Hour"), ("8 Hours", "8Hours"), ("24 Hours", "24Hours"), ("7 Days", "7Days"), ("Until I Unmute", "Forever"), ("Unmute Posts", "None")];
         foreach (var pair in choices)
         {
             var item = new MenuItem { Header = pair.Label };
             menu.Items.Add(item);
-            item.Click += async (_, _) =>
-            {
-                if (!PersonalCurrent(state)) return;
-                var client = state.Profile.Client; var token = state.Profile.Cancellation.Token;
-                try
-                {
-                    await client.Post($"api/profile/{post.MessengerId}/mute", new PostMuteChoice(pair.Duration), token);
-                    if (!PersonalCurrent(state) || state.Profile.Cancellation.IsCancellationRequested) return;
-                    personalPostAuthorMuted?.Invoke(post.MessengerId);
-                    state.Items.RemoveAll(item => item.MessengerId == post.MessengerId);
-                    state.Status.Text = pair.Duration == "None" ? "" : $"Posts from {post.DisplayName} are hidden for {pair.Label.ToLowerInvariant()}. Comments remain visible.";
-                    await LoadPersonalPosts(state);
-                }
-                catch (Exception error) { if (PersonalCurrent(state)) state.Status.Text = Friendly(error); }
-            };
+            item.Click += new MuteChoice { pair = pair, target = target }.Mute;
         }
-        mute.Click += (_, _) => { menu.PlacementTarget = mute; menu.IsOpen = true; };
+        mute.Click += target.Open;
     }
 
     private async Task RefreshPersonalPostThreads(PersonalPostView state, CancellationToken cancellation = default)
@@ -424,51 +241,12 @@ public partial class MainWindow
         panel.Children.Add(state.Status);
         panel.Children.Add(new ScrollViewer { Content = state.Rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         window.Content = root;
-        var highlightInitially = true;
-        state.LoadOverride = async silent =>
-        {
-            await LoadPersonalPosts(state, silent);
-            if (!PersonalCurrent(state)) return;
-            state.Threads.Clear();
-            state.Rows.Children.Clear();
-            state.Items.Clear();
-            await LoadPersonalPosts(state);
-            if (!PersonalCurrent(state)) return;
-            var post = state.Items.FirstOrDefault(item => item.Id == postId);
-            if (post is null) { state.Status.Text = "This post is no longer available."; return; }
-            state.Threads[post.Id] = new PersonalThreadView();
-            // Put a deep link's thread on screen in-line, rather than leaving the
-            // reader to discover a "Show Comments" toggle they could not have known about.
-            if (highlightInitially) await ExpandPersonalPostComments(state, post);
-            if (highlightInitially && FindPostCard(state.Rows, postId) is { } card)
-            {
-                highlightInitially = false;
-                card.Effect = new DropShadowEffect { Color = Color.FromRgb(255, 213, 74), Direction = 0,
-                    ShadowDepth = 0, BlurRadius = 28, Opacity = 0.55 };
-                card.BringIntoView();
-                var fade = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-                fade.Tick += (_, _) => { card.Effect = null; fade.Stop(); };
-                fade.Start();
-            }
-            await LoadPersonalPosts(state, true);
-        };
-        state.Timer.Tick += async (_, _) => { await LoadPersonalPosts(state, true); if (state.Timer.IsEnabled) await RefreshPersonalPostThreads(state); };
-        window.Activated += (_, _) =>
-        {
-            if (state.Threads.Any(pair => pair.Value.Visible))
-            {
-                _ = state.Timer.Dispatcher.BeginInvoke(DispatcherPriority.Background, async () =>
-                {
-                    await LoadPersonalPosts(state, true);
-                    if (state.Timer.IsEnabled) await RefreshPersonalPostThreads(state);
-                });
-                return;
-            }
-            state.Timer.Start();
-            _ = state.Timer.Dispatcher.BeginInvoke(DispatcherPriority.Background, async () => { if (state.Timer.IsEnabled) await LoadPersonalPosts(state, true); });
-        };
-        window.Deactivated += (_, _) => state.Timer.Stop();
-        window.Closed += (_, _) => { state.Timer.Stop(); personalPostThreadViews.Remove(state); ClearPersonalPostContent(state); };
+        var loader = new PostThreadLoader { owner = this, state = state, window = window, view = view, client = client, postId = postId, highlightInitially = true };
+        state.LoadOverride = loader.Load;
+        state.Timer.Tick += loader.Refresh;
+        window.Activated += loader.Resume;
+        window.Deactivated += loader.Clear;
+        window.Closed += loader.Close;
         window.Show();
         await Task.CompletedTask;
     }
@@ -486,30 +264,39 @@ public partial class MainWindow
         var store = local;
         if (api is not { } client || account is not { } owner || store is null || !current()) return;
         var generation = AttachmentStagingGeneration(owner.UserId, friend);
-        await ShowPictureLibrary(this, client, () => AttachmentStagingCurrent(owner.UserId, friend, store, current, generation), async (bytes, name, galleryCurrent) =>
+        await ShowPictureLibrary(this, client, () => current() && AttachmentStagingCurrent(store, owner, friend, generation), async (bytes, name, galleryCurrent) =>
         {
             if (!galleryCurrent()) return;
             var draft = await store.Attachments.StageBytes(bytes, name);
-            if (!AttachmentStagingCurrent(owner.UserId, friend, store, current, generation) || !galleryCurrent()) { store.Attachments.RemoveDraft(draft.Id); return; }
+            if (!current() || !AttachmentStagingCurrent(store, owner, friend, generation) || !galleryCurrent()) { store.Attachments.RemoveDraft(draft.Id); return; }
             ReplaceStagedAttachment(owner.UserId, friend, draft, current, generation);
         });
+    }
+
+    // Adds a picture chosen from the library to this chat's staged images while the chat is still the one it was chosen for.
+    private void ReplaceStagedAttachment(Guid owner, Guid friend, AttachmentDraft draft, Func<bool> current, long generation)
+    {
+        if (local is not { } store || !current() || !AttachmentStagingIsCurrent(owner, friend, generation)) { local?.Attachments.RemoveDraft(draft.Id); return; }
+        if (!store.Data.AttachmentBatches.TryGetValue(friend, out var drafts)) store.Data.AttachmentBatches[friend] = drafts = [];
+        drafts.Add(draft);
+        store.Save();
+        RefreshAttachmentComposer();
+        Status("Picture added. Review it below before sending.");
     }
 
     private async Task ChooseRoomLibrary(RoomChat s)
     {
         var cancelVersion = s.Draft.CancelVersion;
-        await ShowPictureLibrary(s.Window, s.Client, () => s.Root.IsVisible && s.Begin.Visibility != Visibility.Visible && s.Draft.CancelVersion == cancelVersion,
+        await ShowPictureLibrary(s.Window, s.Client, () => s.Root.IsVisible && !s.Closed && s.Draft.CancelVersion == cancelVersion,
             async (bytes, name, galleryCurrent) =>
             {
                 if (!galleryCurrent()) return;
+                if (s.Draft.Attachments.Count >= 10) throw new InvalidOperationException("You can attach up to 10 images to one message.");
                 var draft = await s.Store.Attachments.StageBytes(bytes, name);
                 if (s.Draft.CancelVersion != cancelVersion || !galleryCurrent()) { s.Store.Attachments.RemoveDraft(draft.Id); return; }
-                s.Store.Attachments.RemoveDraft(s.Draft.ClearUnsent());
-                s.Draft.Attachment = draft;
-                s.DraftText.Focus(); s.DraftText.CaretIndex = s.DraftText.Text.Length; s.Draft.Dirty = true;
-                var editing = s.EditingMessageIndex is int index && index >= 0 && index < s.Messages.Count ? s.Messages[index] : null;
-                if (editing is not null) s.Store.Drafts.SetEdit(s.Item.MessengerId, editing.Item.MessengerId, s.Draft.Text, draft.Id);
-                RenderMessages(s);
+                s.Draft.Attachments.Add(draft);
+                await s.Store.SaveAsync();
+                await RenderRoomDraftImages(s);
             });
     }
 
@@ -657,7 +444,7 @@ public partial class MainWindow
     {
         if (!PokemonEnabled) return;
         await Task.WhenAll(friends.Where(friend => friend.Messenger is not null
-            && activeContentPreferences?.Evaluate(friend.UserId, ["images"], "") is { Allowed: true, Held: false }).Select(async friend =>
+            && activeContentPreferences is { } preferences && ContentPolicy.Evaluate(preferences, friend.UserId, ["images"], "") is { Allowed: true, Held: false }).Select(async friend =>
         {
             try { await Picture(friend.Messenger!); } catch (Exception) { }
         }));

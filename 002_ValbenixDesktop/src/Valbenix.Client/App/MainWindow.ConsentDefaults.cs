@@ -100,6 +100,9 @@ public partial class MainWindow
         }
     }
 
+    private Window ContentDialog(string title, [System.Runtime.CompilerServices.CallerMemberName] string usageCaller = "") =>
+        ValbenixDialog.Create(this, title, 650, 740, usageCaller);
+
     private void ResetContentAgreement()
     {
         ResetDirectConversationPermission();
@@ -269,271 +272,19 @@ public partial class MainWindow
         var refresh = new Button { Content = "Refresh" };
         var close = new Button { Content = "Close" };
         actions.Children.Add(ValbenixDialog.Actions(edit, close, baseline, refresh));
-        var shown = initialAgreement;
-        var shownRevision = "";
-        var submitting = false;
-
-        void RenderAgreement(ContentAgreement agreement)
-        {
-            shown = agreement;
-            var revision = AgreementReviewRevision(agreement);
-            var changed = revision != shownRevision;
-            if (changed) reviewed.IsChecked = false;
-            shownRevision = revision;
-            introduction.Text = agreement.AdultTalkingToTeen
-                ? "This person is under 18. Keep this conversation age-appropriate. Do not send sexual content or proposals, request private images, pressure them to keep secrets, arrange unsafe meetings, or encourage them to leave home. Teen safety restrictions always apply."
-                : agreement.RequiresAgreement
-                    ? "Your defaults are in place. Review the matches before chatting; decisions can be changed any time."
-                    : "No choice change is needed right now. Basic chat stays available; consents matter if a conversation includes a teen.";
-            table.Content = BuildContentReview(agreement);
-            var adultMutual = agreement.RequiresAgreement && !agreement.AdultTalkingToTeen;
-            reviewed.Visibility = adultMutual ? Visibility.Visible : Visibility.Collapsed;
-            edit.Visibility = baseline.Visibility = adultMutual ? Visibility.Visible : Visibility.Collapsed;
-            edit.Content = scrollableContentReviewBody is not null
-                ? "Setup Open"
-                : "Edit Choices" + (workspaceWindow is null ? "" : " (Setup Open)");
-            baseline.Content = agreement.BasicMessagesMode == "ask"
-                ? "Discuss The Match"
-                : agreement.BasicMessagesMode == "block" ? "Basic Chat Blocked" : "Change Defaults";
-            reviewed.Content = new TextBlock
-            {
-                Text = scrollableContentReviewBody is not null
-                    ? "Setup is open beside this screen. Come back here after changing them."
-                    : adultMutual
-                        ? "I have reviewed our mutual choices and agree to respect these boundaries."
-                        : "I have reviewed our teen-safety notice and understand these protections always apply.",
-                TextWrapping = TextWrapping.Wrap
-            };
-            accept.Content = adultMutual ? "Agree And Start Chatting" : "Understood And Start Chatting";
-            accept.IsEnabled = reviewed.IsChecked == true && !submitting;
-        }
-        renderContentAgreement = RenderAgreement;
-        RenderAgreement(initialAgreement);
-        reviewed.Checked += (_, _) => accept.IsEnabled = !submitting;
-        reviewed.Unchecked += (_, _) => accept.IsEnabled = false;
-
-        accept.Click += async (_, _) =>
-        {
-            var submittedRevision = shownRevision;
-            submitting = true;
-            accept.IsEnabled = false;
-            edit.IsEnabled = false;
-            baseline.IsEnabled = false;
-            reviewed.IsEnabled = false;
-            feedback.Text = shown.BasicMessagesMode == "ask"
-                ? ""
-                : "Starting secure chat…";
-            try
-            {
-                if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                    (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId || shownRevision != submittedRevision ||
-                    shown.FriendId != friend.UserId)
-                    throw new InvalidOperationException(Account.BadProfile);
-                var updated = await client.Post<ContentAgreement>($"api/content/friends/{friend.UserId}/agree", BuildTemporaryAgreement(shown, ""));
-                if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                    (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId)
-                    throw new InvalidOperationException(Account.BadProfile);
-                currentContentAgreement = updated;
-                RenderAgreement(updated);
-                reviewed.IsChecked = false;
-                conversationSignature = "";
-                RefreshFriends(true);
-                await SyncServerHistory();
-                RefreshConversation();
-                if (scrollableContentReviewBody is not null)
-                {
-                    setupNeedsContentAgreementDecision = true;
-                    ContentAgreementStatus!.Text = AgreementStatusText(updated);
-                    RefreshConversationConsentGate();
-                    CloseDialog(dialog);
-                    Status("Ready to chat. Setup is open for any rule changes you want.");
-                    if (SetupContentDecisionPanel is not null)
-                    {
-                        await Dispatcher.InvokeAsync(() =>
-                        {
-                            SetupTab.IsSelected = true;
-                            SetupContentDecisionPanel.BringIntoView();
-                        });
-                    }
-                    return;
-                }
-                contentAgreementSignature = "";
-                ContentAgreementStatus!.Text = AgreementStatusText(updated);
-                RefreshConversationConsentGate();
-                if (updated.RequiresAgreement) await RefreshContentAgreement();
-                CloseDialog(dialog);
-                Status(updated.RequiresAgreement ? "Ready to chat." : "Basic messages are ready.");
-            }
-            catch (Exception ex)
-            {
-                if (account?.UserId == owner.UserId && ReferenceEquals(api, client))
-                {
-                    feedback.Text = "Could not update chat settings: " + Friendly(ex);
-                    accept.IsEnabled = reviewed.IsChecked == true;
-                }
-            }
-            finally
-            {
-                if (account?.UserId == owner.UserId && ReferenceEquals(api, client))
-                {
-                    submitting = false;
-                    edit.IsEnabled = true;
-                    baseline.IsEnabled = true;
-                    reviewed.IsEnabled = true;
-                }
-            }
-        };
-
-        baseline.Click += async (_, _) =>
-        {
-            if (shown.BasicMessagesMode != "ask") { NavigateToConsentDefaults(); return; }
-            var interests = currentContentPreferences is { } preferences
-                ? preferences.Categories.Where(pair => pair.Value is "show" or "ask" &&
-                        pair.Key is not ("general" or "gender-sharing"))
-                    .Select(pair => ContentCategories.All.FirstOrDefault(category => category.Id == pair.Key))
-                    .OfType<ContentCategory>().ToArray()
-                : [];
-            var safetyTopics = interests.Where(category => category.Id is "eating-disorder" or "self-harm" or "substance-abuse").ToArray();
-            foreach (var row in table.Content is UIElement review
-                         ? LogicalTreeHelper.GetChildren(review).OfType<StackPanel>().Where(candidate => candidate.Tag is not null)
-                         : [])
-                if (row.Tag is ContentCategory category) UpdateReviewShare(row, category.SharedRestriction(shown.OwnShared));
-
-            var generation = ++requestGeneration;
-            baseline.IsEnabled = false;
-            edit.IsEnabled = false;
-            accept.IsEnabled = false;
-            Status("Checking your settings…");
-            try
-            {
-                if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                    (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
-                var agreement = await client.Post<ContentAgreement>($"api/content/friends/{friend.UserId}/basic-messages-suggestion",
-                    BuildTemporaryAgreement(shown, ""));
-                if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                    generation != requestGeneration || shown.FriendId != friend.UserId ||
-                    (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
-                currentContentAgreement = agreement;
-                RenderAgreement(agreement);
-                ContentAgreementStatus!.Text = AgreementStatusText(agreement);
-                Status("Showing the matches.");
-                if (interests.Length > 0)
-                {
-                    CloseDialog(dialog);
-                    Status("Showing suggestions for your Discover choices now. They wait for your next basic message.");
-                    await OpenAgreementReview(friend, agreement, () => Task.CompletedTask,
-                        interests.Select((category, index) =>
-                        {
-                            var outgoing = agreement.AttributeAllows(friend.UserId, true, agreement.OwnShared, category.Id);
-                            var incoming = agreement.AttributeAllows(friend.UserId, false, agreement.TheirShared, category.Id);
-                            return new ContentMatchSuggestion(category.Id, category.Label,
-                                outgoing && incoming ? "show" :
-                                outgoing && incoming == false ? "friend-off" :
-                                outgoing == false && incoming ? "you-off" : "both-off",
-                                index);
-                        }));
-                }
-                else if (safetyTopics.Length > 0)
-                {
-                    CloseDialog(dialog);
-                    var names = string.Join(", ", safetyTopics.Select(category => category.Label.ToLowerInvariant()));
-                    Status("Showing gentle safety-topic suggestions before you change basic chat.");
-                    await OpenAgreementReview(friend, agreement, () => Task.CompletedTask,
-                        safetyTopics.Select(category => new ContentMatchSuggestion(category.Id, category.Label,
-                            "tighten-pending", safetyTopics.Length))
-                        .Append(new ContentMatchSuggestion("basic-messages", "Basic Chat Policy",
-                            "ask", safetyTopics.Length + 1)));
-                    feedback.Text = "Before changing basic chat, choose how you both want " + names +
-                        " discussed. Teen safety protections remain automatic.";
-                }
-                else
-                {
-                    await OpenBasicMessagesWorkspace(() => Task.CompletedTask, friend);
-                    Status("Basic-chat settings are open.");
-                }
-            }
-            catch (Exception ex)
-            {
-                if (account?.UserId == owner.UserId && ReferenceEquals(api, client))
-                {
-                    feedback.Text = "Could not check consent matches: " + Friendly(ex);
-                    Status("Could not check consent matches.");
-                }
-            }
-            finally
-            {
-                if (account?.UserId == owner.UserId && ReferenceEquals(api, client))
-                {
-                    baseline.IsEnabled = true;
-                    edit.IsEnabled = true;
-                    accept.IsEnabled = reviewed.IsChecked == true && !submitting;
-                }
-            }
-        };
-
-        edit.Click += async (_, _) =>
-        {
-            CloseDialog(dialog);
-            var agreement = shown;
-            await OpenContentPreferences(async () =>
-            {
-                if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                    (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
-                var updated = await client.Post<ContentAgreement>($"api/content/friends/{friend.UserId}/agree",
-                    BuildTemporaryAgreement(agreement, ""));
-                if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                    (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
-                currentContentAgreement = updated;
-                contentAgreementSignature = "";
-                RefreshConversationConsentGate();
-                await SyncServerHistory();
-            }, friend, "Changes are only for chats with " + friend.DisplayName + ".",
-                agreement, allowPrivateSave: false,
-                updateUnderstanding: d => nearbyChatPolicyControl?.UpdateSelectedUnderstanding(d));
-            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
-            await OpenAgreementReview(friend);
-        };
-        refresh.Click += async (_, _) =>
-        {
-            var generation = ++requestGeneration;
-            baseline.IsEnabled = edit.IsEnabled = false;
-            accept.IsEnabled = false;
-            if (scrollableContentReviewBody is not null) ContentAgreementStatus!.Text = "Refreshing consent setup…";
-            try
-            {
-                await RefreshContentAgreement();
-                var latest = currentContentAgreement;
-                if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) ||
-                    generation != requestGeneration || latest?.FriendId != friend.UserId ||
-                    (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
-                if (scrollableContentReviewBody is not null)
-                {
-                    feedback.Text = "The latest consent setup is open again.";
-                    CloseDialog(dialog);
-                    await OpenAgreementReview(friend);
-                }
-                else RenderAgreement(latest);
-            }
-            finally
-            {
-                if (account?.UserId == owner.UserId && ReferenceEquals(api, client))
-                {
-                    baseline.IsEnabled = edit.IsEnabled = true;
-                    accept.IsEnabled = reviewed.IsChecked == true && !submitting;
-                }
-            }
-        };
-        close.Click += (_, _) => CloseDialog(dialog);
-        dialog.Closed += (_, _) =>
-        {
-            contentAgreementWindow = null;
-            contentAgreementWindowFriend = null;
-            renderContentAgreement = null;
-            scrollableContentReviewHost = null;
-            shown = null!;
-            shownRevision = "";
-        };
+        // The dialog's state and handlers live in vb: rendering, agreeing, editing and refreshing.
+        var review = new vb { foh = this, owner = owner, client = client, friend = friend, dialog = dialog, panel = panel, table = table,
+            introduction = introduction, feedback = feedback, reviewed = reviewed, accept = accept, edit = edit, baseline = baseline };
+        renderContentAgreement = review.foi;
+        review.foi(initialAgreement);
+        reviewed.Checked += review.foj;
+        reviewed.Unchecked += review.fok;
+        accept.Click += review.fol;
+        baseline.Click += review.fom;
+        edit.Click += review.fon;
+        refresh.Click += review.foo;
+        close.Click += review.fop;
+        dialog.Closed += review.foq;
         DockPanel.SetDock(actions, Dock.Bottom);
         root.Children.Add(actions);
         root.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
@@ -552,6 +303,96 @@ public partial class MainWindow
         consentButton.Click += async (_, _) => await OpenContentPreferences(null, false);
         consentSection.Children.Add(consentButton);
         SetupConsentsSection.Children.Add(consentSection);
+    }
+
+    // The consent editor: your defaults for everyone, or your extra choices for one friend. Its state and
+    // handlers live in ve. Returns whether the choices were saved.
+    private async Task<bool> OpenContentPreferences(Friend? friend, bool onboarding)
+    {
+        var owner = account;
+        var client = api;
+        var cache = local;
+        if (owner is null || client is null || cache is null) return false;
+        ContentPreferences current;
+        try { current = await client.Get<ContentPreferences>("api/content/preferences"); }
+        catch (Exception ex)
+        {
+            if (account?.UserId == owner.UserId && ReferenceEquals(api, client)) Status("Your consents could not be loaded. " + Friendly(ex));
+            return false;
+        }
+        if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) || !ReferenceEquals(local, cache)) return false;
+        var dialog = ContentDialog(friend is null ? onboarding ? "Set Your Consent Defaults" : "Consent Defaults" : "Consents With " + friend.DisplayName);
+        var editor = new ve
+        {
+            fou = this, owner = owner, client = client, cache = cache, friend = friend, dialog = dialog, current = current,
+            categoryRows = [], selections = [], basicModes = [],
+            phrases = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxLength = 4000 },
+            strict = new CheckBox { Content = "Ask me before showing every permitted incoming message" },
+            profanity = new CheckBox { Content = "Hide obvious profanity" },
+            save = new Button { Content = onboarding ? "Save And Continue" : "Save Consents" },
+            error = AdminText("")
+        };
+        var own = friend is null ? null : current.FriendOverrides.GetValueOrDefault(friend.UserId);
+        var modes = own?.Categories ?? current.Categories;
+        editor.phrases.Text = string.Join(Environment.NewLine, own?.BlockedPhrases ?? current.BlockedPhrases);
+        editor.strict.IsChecked = own?.StrictRevealOverride ?? own?.StrictReveal ?? current.StrictReveal;
+        editor.profanity.IsChecked = current.FilterProfanity;
+        var panel = new StackPanel();
+        panel.Children.Add(AdminText(friend is null
+            ? "Choose what you are open to receiving and discussing. Yes and Ask Me First apply to all friends; No keeps a topic closed. Nothing here is shared unless it matches a friend's choices."
+            : "These choices apply only to chats with " + friend.DisplayName + ". Use My Default keeps your everyday choice."));
+        if (friend is null)
+        {
+            panel.Children.Add(AdminText("Basic Messages", true));
+            var basic = new WrapPanel();
+            foreach (var (mode, label) in new[] { ("show", "Yes"), ("ask", "Ask Me First"), ("block", "No") })
+            {
+                var button = new RadioButton { Content = label, GroupName = "basic-messages", Margin = new(0, 2, 14, 2), IsChecked = current.BasicMessagesMode == mode };
+                editor.basicModes[mode] = button;
+                basic.Children.Add(button);
+            }
+            panel.Children.Add(basic);
+        }
+        foreach (var category in ContentPolicy.Categories)
+        {
+            var row = new StackPanel { Margin = new(category.Parents.Count > 0 ? 18 : 0, 8, 0, 0) };
+            row.Children.Add(AdminText(category.Name, true));
+            var choices = new WrapPanel();
+            var buttons = new Dictionary<string, RadioButton>();
+            var options = friend is null
+                ? new[] { ("show", "Yes"), ("ask", "Ask Me First"), ("block", "No") }
+                : new[] { ("inherit", "Use My Default"), ("show", "Yes"), ("ask", "Ask Me First"), ("block", "No") };
+            var selected = modes.TryGetValue(category.Id, out var chosen) ? chosen : friend is null ? "block" : "inherit";
+            foreach (var (mode, label) in options)
+            {
+                var button = new RadioButton { Content = label, GroupName = "category-" + category.Id, Margin = new(0, 2, 14, 2), IsChecked = mode == selected };
+                button.Checked += editor.fpb;
+                buttons[mode] = button;
+                choices.Children.Add(button);
+            }
+            row.Children.Add(choices);
+            editor.selections[category.Id] = buttons;
+            editor.categoryRows[category.Id] = row;
+            panel.Children.Add(row);
+        }
+        panel.Children.Add(AdminText("Blocked Words And Phrases · One Per Line", true));
+        panel.Children.Add(editor.phrases);
+        panel.Children.Add(editor.strict);
+        if (friend is null) panel.Children.Add(editor.profanity);
+        var cancel = new Button { Content = onboarding ? "Finish Later" : "Cancel" };
+        cancel.Click += editor.fpc;
+        editor.save.Click += editor.fpd;
+        var actions = new StackPanel();
+        actions.Children.Add(editor.error);
+        actions.Children.Add(ValbenixDialog.Actions(editor.save, cancel));
+        var root = new DockPanel { Margin = new(22) };
+        DockPanel.SetDock(actions, Dock.Bottom);
+        root.Children.Add(actions);
+        root.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        dialog.Content = root;
+        editor.foy();
+        ValbenixDialog.ShowTask(dialog);
+        return editor.saved && account?.UserId == owner.UserId && ReferenceEquals(api, client);
     }
 
     private void NavigateToConsentDefaults()
@@ -638,6 +479,25 @@ public partial class MainWindow
         RefreshConversation();
         RefreshComposerReply();
     }
+
+    // Messages projected under an older preference revision are fetched again under the new one.
+    private void ApplyContentPolicyRevision(long revision)
+    {
+        if (local is not { } cache || (ReferenceEquals(appliedPolicyStore, cache) && appliedPolicyRevision == revision)) return;
+        appliedPolicyStore = cache;
+        appliedPolicyRevision = revision;
+        var stale = cache.Data.History.Where(entry => entry.ServerHistory && entry.From != account?.UserId && entry.ContentPolicyRevision != revision).ToList();
+        if (stale.Count == 0) return;
+        foreach (var entry in stale) cache.Attachments.ClearMessageCaches(entry.Id);
+        cache.Data.HistoryCursor = 0;
+        conversationSignature = "";
+    }
+
+    // Incoming video links are shown only from a projection the host made under the current preferences.
+    private bool IncomingVideoCacheTrusted(HistoryEntry entry) =>
+        entry.From == account?.UserId ||
+        (VideoLinks.Extract(entry.Text).Count == 0 && entry.Versions.All(version => VideoLinks.Extract(version.Text).Count == 0)) ||
+        (entry.ServerHistory && activeContentPreferences is { } preferences && entry.ContentPolicyRevision == preferences.Revision);
 
     private bool CanDisplayIncoming(HistoryEntry entry)
     {

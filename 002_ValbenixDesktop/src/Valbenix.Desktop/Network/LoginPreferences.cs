@@ -15,7 +15,7 @@ public sealed record LoginPreferences(
     public static LoginPreferences? Load()
     {
         if (!File.Exists(PathName)) return null;
-        byte[] bytes = LocalStore.Protect(File.ReadAllBytes(PathName), protect: false);
+        byte[] bytes = LocalStore.Protect(File.ReadAllBytes(PathName), encrypt: false);
         try { return JsonSerializer.Deserialize<LoginPreferences>(bytes); }
         finally { CryptographicOperations.ZeroMemory(bytes); }
     }
@@ -39,7 +39,7 @@ public sealed record LoginPreferences(
         try
         {
             string tmp = PathName + ".tmp";
-            File.WriteAllBytes(tmp, LocalStore.Protect(bytes, protect: true));
+            File.WriteAllBytes(tmp, LocalStore.Protect(bytes, encrypt: true));
             File.Move(tmp, PathName, overwrite: true);
         }
         finally { CryptographicOperations.ZeroMemory(bytes); }

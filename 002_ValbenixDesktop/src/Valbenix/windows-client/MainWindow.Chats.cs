@@ -7,19 +7,39 @@ using System.Windows.Controls;
 namespace Valbenix.Desktop;
 
 public partial class MainWindow {
-  private async Task LoadUsageReport() {
-    if (api == null)
-      return;
-    try {
-      var r = await api.Get<UsageReport>("api/action-usage?window=" + Uri.EscapeDataString(((ComboBoxItem)usageWindow.SelectedItem).Content.ToString() ?? "Last 30 Days"));
-      if (r.Truncated)
-        usageReport.Text = "Showing the configured " + r.RetentionDays.ToString() + "-day report limit.";
-      RenderUsageReport(r);
-    } catch (Exception e) {
-      usageReportBody.Children.Clear();
-      usageReportBody.Children.Add(AdminText(StatusText(e), false));
-      usageReport.Text = StatusText(e);
-    }
+  private void InitializeUsageDashboard() {
+    foreach (var (label, period) in new[] { ("Last 24 Hours", "24h"), ("Last 7 Days", "7d"), ("Last 30 Days", "30d"), ("Last 90 Days", "90d") })
+      usagePeriod.Items.Add(new ComboBoxItem { Content = label, Tag = period });
+    usagePeriod.SelectedIndex = 0;
+    AutomationProperties.SetName(usagePeriod, "Usage period");
+    AutomationProperties.SetLiveSetting(usageStatus, AutomationLiveSetting.Polite);
+    var panel = new StackPanel { Margin = new Thickness(20), MaxWidth = 1000, HorizontalAlignment = HorizontalAlignment.Left };
+    panel.Children.Add(ScreenHelp.Heading("Usage", "Aggregated activity across all accounts: messages sent, active time, and the tabs, sections, and dialogs people use. Message content and typing are not recorded.", 16));
+    panel.Children.Add(usagePeriod);
+    panel.Children.Add(usageLoading);
+    panel.Children.Add(usageStatus);
+    panel.Children.Add(usageReportBody);
+    usageTab.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    AppView.Items.Add(usageTab);
+    usagePeriod.SelectionChanged += async (_, _) => { if (usageTab.IsSelected) await LoadUsageReportAsync(); };
+    AppView.SelectionChanged += async (_, e) => { if (ReferenceEquals(e.Source, AppView) && usageTab.IsSelected && !usageReportLoaded) await LoadUsageReportAsync(); };
+    var refresh = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+    refresh.Tick += async (_, _) => { if (usageTab.IsSelected) await LoadUsageReportAsync(); };
+    refresh.Start();
+    Closed += (_, _) => { refresh.Stop(); usageReportCancellation?.Cancel(); };
+  }
+
+  private void ResetUsageDashboard() {
+    usageReportGeneration++;
+    usageReportCancellation?.Cancel();
+    usageReportCancellation?.Dispose();
+    usageReportCancellation = null;
+    usageReportLoaded = false;
+    usageReportBody.Children.Clear();
+    usageStatus.Text = "";
+    usageLoading.Visibility = Visibility.Collapsed;
+    usageTab.Visibility = account is { } user && (user.IsAdministrator || user.IsModerator) ? Visibility.Visible : Visibility.Collapsed;
+    if (usageTab.IsSelected && usageTab.Visibility != Visibility.Visible) AppView.SelectedItem = ConversationTab;
   }
 
   private static string UsageDuration(long seconds)
@@ -209,7 +229,7 @@ public partial class MainWindow {
           if (generation?.IsCancellationRequested != false || token.IsCancellationRequested) return;
           owner ??= account?.UserId;
           foreach (var item in batch) usageSealed.Add(item.EventId);
-          await api!.Post<Account>("api/action-usage", token, new { client = "kine-windows", clientVersion = new Version(VersionInfo.FileVersion), events = batch }, owner);
+          await api!.Post("api/action-usage", new { client = "kine-windows", clientVersion = UpdateManager.Current, events = batch }, token);
           if (generation?.IsCancellationRequested == false && !token.IsCancellationRequested)
             foreach (var item in batch) { usagePending.Remove(item); usageSealed.Remove(item.EventId); }
         } catch (OperationCanceledException) when (token.IsCancellationRequested || generation?.IsCancellationRequested == true) {
@@ -290,45 +310,43 @@ public partial class MainWindow {
     var save = new Button { Content = "Block Person", IsEnabled = false };
     panel.Children.Add(ValbenixDialog.Actions(save, cancel));
     window.Content = panel;
-    var generation = blockedPeopleGeneration; var active = true; var loading = false; UserBlockState? state = null;
-    cancel.Click += (_, _) => window.Close();
-    retry.Click += async (_, _) => await Load();
-    window.Loaded += async (_, _) => await Load();
-    window.Closed += (_, _) => { active = false; blockChoiceWindows.Remove(window); };
+    var generation = blockedPeopleGeneration;
+    var form = new ti { active = true, main = this, owner = owner, client = client, save = save, retry = retry, status = status, person = person, explanation = explanation, dialog = window, displayName = displayName };
+    cancel.Click += form.CloseClicked;
+    retry.Click += form.RetryClicked;
+    window.Loaded += form.DialogLoaded;
+    window.Closed += form.DialogClosed;
     save.Click += async (_, _) => {
-      save.IsEnabled = false; status.Text = state?.Blocked == true ? "Unblocking…" : "Blocking…";
+      save.IsEnabled = false; status.Text = form.state?.Blocked == true ? "Unblocking…" : "Blocking…";
       try {
-        if (state?.Blocked == true) {
+        if (form.state?.Blocked == true) {
           await client.Delete("api/blocks/" + person);
           ownBlockChoices[person] = false; RemoveBlockedPersonRow(person);
-          await RefreshGroupsAfterBlocking(person, client, owner.UserId, generation, active);
+          await RefreshGroupsAfterBlocking(person, client, owner.UserId, generation, form.active);
           window.Close();
         } else {
           await client.Post<BlockedPerson>("api/blocks/" + person, null);
           ownBlockChoices[person] = true; RemoveBlockedPersonRow(person);
-          await RefreshGroupsAfterBlocking(person, client, owner.UserId, generation, active);
+          await RefreshGroupsAfterBlocking(person, client, owner.UserId, generation, form.active);
           window.Close();
         }
-      } catch (Exception ex) { status.Text = "The server did not save that." + Environment.NewLine + StatusText(ex) + Environment.NewLine + "Nothing changed."; save.IsEnabled = true; }
+      } catch (Exception ex) { status.Text = "The server did not save that." + Environment.NewLine + Friendly(ex) + Environment.NewLine + "Nothing changed."; save.IsEnabled = true; }
     };
     ValbenixDialog.ShowTask(window);
-    async Task Load() {
-      if (loading) return;
-      loading = true; cancel.IsEnabled = false; retry.Visibility = Visibility.Collapsed;
-      status.Text = "Loading your choice…"; save.IsEnabled = false;
-      try {
-        state = await client.Get<UserBlockState>("api/blocks/" + person);
-        if (!active || account?.UserId != owner.UserId || api != client || generation != blockedPeopleGeneration) return;
-        ownBlockChoices[person] = state.Blocked;
-        explanation.Text = "Before making this choice, the app checked which groups you both belong to and whether your shared moderators may change group permissions." + Environment.NewLine +
-                           "The Moderators change needs your own separate consent. Blocking never changes it.";
-        status.Text = (state.Blocked ? "You have blocked this person." : "You have not blocked this person.") +
-                      Environment.NewLine + "Moderators consent: " + state.ModeratorConsent + ".";
-        save.Content = state.Blocked ? "Unblock Person" : "Block Person";
-        save.IsEnabled = true;
-      } catch (Exception ex) {
-        if (active) { status.Text = "Choice could not be loaded. " + StatusText(ex) + Environment.NewLine + "You have not changed anything."; retry.Visibility = Visibility.Visible; }
-      } finally { loading = false; cancel.IsEnabled = true; }
+  }
+
+  private void RemoveBlockedPersonRow(Guid person) {
+    foreach (var row in blockedPeopleList.Children.OfType<FrameworkElement>().Where(row => row.Tag is Guid id && id == person).ToArray())
+      blockedPeopleList.Children.Remove(row);
+    blockedPeopleStatus.Text = blockedPeopleList.Children.Count == 0 ? "You have not blocked anyone." : "Showing " + blockedPeopleList.Children.Count + " blocked people.";
+  }
+
+  private async Task RefreshGroupsAfterBlocking(Guid person, ApiClient client, Guid owner, int generation, bool active) {
+    if (local is not { } store || account?.UserId != owner || api != client || generation != blockedPeopleGeneration) return;
+    try {
+      await RefreshGroupSummaries(client, store);
+    } catch (Exception ex) {
+      if (active && account?.UserId == owner && api == client) Status("Your choice about " + (friends.FirstOrDefault(friend => friend.UserId == person)?.DisplayName ?? "this person") + " was saved. Group lists will refresh later. " + Friendly(ex));
     }
   }
 }

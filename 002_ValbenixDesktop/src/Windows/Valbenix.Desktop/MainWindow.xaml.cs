@@ -152,7 +152,7 @@ internal static class MessageMarkup
             if (part.Style.HasFlag(MessageTextStyle.Code)) run.FontFamily = new("Consolas");
             var decorations = new TextDecorationCollection();
             if (part.Style.HasFlag(MessageTextStyle.Underline)) decorations.Add(TextDecorations.Underline[0]);
-            if (part.Style.HasFlag(MessageTextStyle.Strikethrough)) decorations.Add(TextDecorations.Strikethrough[0]);
+            if (part.Style.HasFlag(MessageTextStyle.Strike)) decorations.Add(TextDecorations.Strikethrough[0]);
             if (decorations.Count > 0) run.TextDecorations = decorations;
             inlines.Add(run);
         }

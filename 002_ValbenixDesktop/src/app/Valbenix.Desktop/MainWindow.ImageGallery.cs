@@ -8,9 +8,9 @@ using System.Security.Cryptography;
 namespace Valbenix.Desktop;
 public partial class MainWindow
 {
-    async Task ShowPostImageAsync(PersonalPostView state, PersonalPost post, Grid overlay,StackPanel images, TextBlock count, Button previous, Button next,(Border backgroundLayer, Border surface, StackPanel layout) layout,List<PersonalPostAttachment> entries, int index, bool reveal, int epoch)
+    async Task ShowPostImageAsync(PersonalPostView state, PersonalPost post, Grid overlay,StackPanel images, TextBlock count, Button previous, Button next,(Grid, Grid, StackPanel layout) layout,List<PersonalPostAttachment> entries, int index, bool reveal, int epoch, lm gallery)
     {
-        var request=++navigationEpoch;
+        var request=++gallery.navigationEpoch;
         state.CloseImageDiscussion?.Invoke();state.CloseImageDiscussion=null;layout.layout.Children.Clear();
         images.Children.Clear();previous.IsEnabled=index>0;next.IsEnabled=index<entries.Count-1;count.Text=$"{index+1} / {entries.Count}";
         var attachment=entries[index];
@@ -20,21 +20,22 @@ public partial class MainWindow
             images.Children.Add(AdminText("Loading picture…"));
             bytes=await state.Profile.Client.PostBytes($"api/posts/{post.Id}/images/{attachment.Id}/open",new PersonalPostImageOpen(post.Revision,post.ImageVisibility,reveal,false),state.Profile.Cancellation.Token);
             bitmap=await Task.Run(()=>ProfileBitmap(bytes));
-            if(request!=navigationEpoch||state.PostImageOverlay!=overlay)return;
+            if(request!=gallery.navigationEpoch||state.PostImageOverlay!=overlay)return;
             if(!await PostImageStillCurrent(state,post,reveal,epoch)){ClosePostImageGallery(state);return;}
-            if(request!=navigationEpoch||state.PostImageOverlay!=overlay)return;
+            if(request!=gallery.navigationEpoch||state.PostImageOverlay!=overlay)return;
             images.Children.Clear();
             images.Children.Add(new Image{Source=bitmap,Stretch=System.Windows.Media.Stretch.Uniform,MaxHeight=Math.Max(180,state.Profile.Window.ActualHeight-250),Margin=new(4)});
             if(!string.IsNullOrWhiteSpace(attachment.Caption))images.Children.Add(AdminText(attachment.Caption!));
-            state.CloseImageDiscussion=MountImageDiscussion(state,post,attachment.Id,layout.layout,()=>request==navigationEpoch&&state.PostImageOverlay==overlay,reveal);
+            state.CloseImageDiscussion=MountImageDiscussion(state,post,attachment.Id,layout.layout,()=>request==gallery.navigationEpoch&&state.PostImageOverlay==overlay,reveal);
             ImageDownloadControls(images,state.Profile.Client,$"api/posts/{post.Id}/images/{attachment.Id}/download-consent",
                 ()=>state.Profile.Client.PostBytes($"api/posts/{post.Id}/images/{attachment.Id}/download",new PersonalPostImageOpen(post.Revision,post.ImageVisibility,reveal,false),state.Profile.Cancellation.Token),
-                ()=>PersonalCurrent(state)&&state.ImageEpoch==epoch&&request==navigationEpoch&&state.PostImageOverlay==overlay);
+                ()=>PersonalCurrent(state)&&state.ImageEpoch==epoch&&request==gallery.navigationEpoch&&state.PostImageOverlay==overlay);
             bitmap=null;
         }
-        catch(Exception exception){if(request==navigationEpoch&&state.PostImageOverlay==overlay){images.Children.Clear();images.Children.Add(AdminText(Friendly(exception)));}}
+        catch(Exception exception){if(request==gallery.navigationEpoch&&state.PostImageOverlay==overlay){images.Children.Clear();images.Children.Add(AdminText(Friendly(exception)));}}
         finally{CryptographicOperations.ZeroMemory(bytes);}
     }
+    static Button DownloadButton(string? label,string? toolTip,bool enabled){var button=ChatButton(label??"Download");button.ToolTip=toolTip;button.IsEnabled=enabled;return button;}
     async Task AppendProfilePicture(PersonalPostView state,PersonalPost post,Panel panel,int epoch){
         var note=AdminText("Checking picture…");note.FontSize=13;panel.Children.Add(note);
         var picture=new Image{Width=210,Height=210,Stretch=System.Windows.Media.Stretch.UniformToFill,Margin=new(0,12,0,8),IsHitTestVisible=false,Clip=new EllipseGeometry(new(105,105),105,105)};panel.Children.Add(picture);

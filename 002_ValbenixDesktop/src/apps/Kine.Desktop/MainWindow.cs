@@ -680,4 +680,19 @@ public partial class MainWindow : Window
         Closing += FlushDetachedChatBeforeClose;
         Closed += (_, _) => FinishDetachedChatClose(host,friend.UserId);
     }
+
+    /// The line under a composer that says who is typing.
+    private static TextBlock TypingLabel() => new()
+    {
+        FontSize = 12, FontStyle = FontStyles.Italic, TextWrapping = TextWrapping.Wrap,
+        Foreground = ThemePalette.Brush("Muted"), Margin = new Thickness(0, 2, 0, 2)
+    };
+
+    /// The mutual interests follow the selected friend: a window opened for another friend closes.
+    private void SelectMutualInterests()
+    {
+        var friend = FriendsList.SelectedItem as Friend;
+        if (mutualInterestsWindow is not null && friendDetailsId != friend?.UserId) mutualInterestsWindow.Close();
+        _ = RefreshFriendDetails();
+    }
 }

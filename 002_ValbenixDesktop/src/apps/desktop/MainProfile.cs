@@ -129,6 +129,9 @@ public partial class MainWindow
         myProfileTab.Content = new TextBlock { Text = "Sign in to view your profile.", Margin = new Thickness(24) };
     }
 
+    /// The same person is still signed in with the same session.
+    private bool LoginIsCurrent(Account owner) => account?.UserId == owner.UserId && account.SessionToken == owner.SessionToken;
+
     private async Task<bool> RunProfileOnboarding()
     {
         var owner = account; var client = api;

@@ -62,8 +62,9 @@ public partial class MainWindow
 
     private async void CopySignupLink_Click(object sender, RoutedEventArgs e) => await Run(async () =>
     {
-        (string username, _, _) = await api.CreateSignupLink();
-        Clipboard.SetText(api.ServerUrl + "/invite/" + username);
+        SignupLink link = await api.Post<SignupLink>("api/invitations/signup-link", new { });
+        SignupLinkText.Text = link.Url; SignupLinkText.Visibility = Visibility.Visible;
+        Clipboard.SetText(link.Url);
         Status("Copied a private signup link.");
     }, nameof(CopySignupLink_Click));
 

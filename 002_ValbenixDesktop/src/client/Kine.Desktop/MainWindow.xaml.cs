@@ -28,7 +28,7 @@ public partial class MainWindow
                 owner.ShowRoomComposer(key);
                 await LoadAsync();
             }
-            catch (Exception exception) { status.Text = owner.Friendly(exception); }
+            catch (Exception exception) { status.Text = Friendly(exception); }
         }
 
         public async Task LoadAsync()
@@ -93,7 +93,7 @@ public partial class MainWindow
                 {
                     Width = GridLength.Auto
                 });
-                TextBlock label = RoomText(item.DisplayName + "\n" +item.Kind + "\x00b7" + item.SubscriberCount + " online\n" + item.Status + " · " + item.ActiveMembers + " member" + (item.ActiveMembers == 1 ? "" : "s") + (item.Muted ? " · Muted" : ""));
+                TextBlock label = RoomText(item.Name + "\n" +item.Kind + "\x00b7" + item.SubscriberCount + " online\n" + item.Status + " · " + item.ActiveMembers + " member" + (item.ActiveMembers == 1 ? "" : "s") + (item.Muted ? " · Muted" : ""));
                 label.IsHitTestVisible = false;
                 row.Children.Add(label);
                 Button action = RoomButton(item.Joined ? "Open" : "Join");
@@ -121,7 +121,7 @@ public partial class MainWindow
                     }
                     catch (Exception exception)
                     {
-                        status.Text = owner.Friendly(exception);
+                        status.Text = Friendly(exception);
                     }
                 };
             }
@@ -671,6 +671,23 @@ public partial class MainWindow
         return button;
     }
 
+    private ContextMenu RoomConversationMenu(RoomConversationTile tile)
+    {
+        ContextMenu menu = new() { DataContext = tile };
+        menu.Items.Add(new MenuItem { Header = tile.AccessibleName, IsEnabled = false });
+        MenuItem open = new() { Header = "Open Chat" };
+        open.Click += async (_, _) => await OpenConversationRoom(tile);
+        menu.Items.Add(open);
+        MenuItem popOut = new() { Header = "Open In New Window" };
+        popOut.Click += async (_, _) =>
+        {
+            try { await OpenRoom(tile.Room, true); }
+            catch (Exception exception) { Status(Friendly(exception)); }
+        };
+        menu.Items.Add(popOut);
+        return menu;
+    }
+
     private void InitializeRoomsUI()
     {
         FriendsList.PreviewMouseLeftButtonUp += ActivateSelectedRoom;
@@ -701,6 +718,49 @@ public partial class MainWindow
         conversationRooms = rooms.Where(room =>
             room.Joined && room.Kind != "location").ToList();
         RenderConversationRoster(null);
+    }
+
+    private readonly Dictionary<Guid, long> roomArrivalCounts = [];
+    private LocalStore? roomArrivalStore;
+
+    private async Task NotifyRoomArrivals(ApiClient client, LocalStore store, List<RoomSummary> rooms)
+    {
+        if (!ReferenceEquals(api, client) || !ReferenceEquals(local, store))
+        {
+            return;
+        }
+        bool baseline = !ReferenceEquals(roomArrivalStore, store);
+        roomArrivalStore = store;
+        List<RoomSummary> arrived = rooms.Where(room => room.Joined && room.UnreadCount > roomArrivalCounts.GetValueOrDefault(room.Id)
+            && !(roomWindows.TryGetValue(room.Id, out RoomChat? open) && RoomSurfaceVisible(open))).ToList();
+        roomArrivalCounts.Clear();
+        foreach (RoomSummary room in rooms)
+        {
+            roomArrivalCounts[room.Id] = room.UnreadCount;
+        }
+        if (baseline || arrived.Count == 0)
+        {
+            return;
+        }
+        Status(arrived.Count == 1 ? $"New message in {arrived[0].Name}." : $"New messages in {arrived.Count} chats.");
+        await Task.CompletedTask;
+    }
+
+    private void RefreshNearbyRoomCards(List<RoomSummary> rooms, int nearbyEpoch)
+    {
+        Dictionary<Guid, RoomSummary> latest = rooms.ToDictionary(room => room.Id);
+        bool previews = nearbyEpoch == nearbyPreviewEpoch && NearbyPreviewAllowed;
+        foreach (FrameworkElement element in nearbyRooms.Children.OfType<FrameworkElement>().Concat(nearbyPins.Children.OfType<FrameworkElement>()).ToList())
+        {
+            if (element.Tag is NearbyRoomCard card && latest.TryGetValue(card.room.Id, out RoomSummary? room))
+            {
+                card.Update(previews ? room : room with { Preview = null });
+            }
+            else if (element.Tag is NearbyRoomCardView view && latest.TryGetValue(view.RoomId, out RoomSummary? summary))
+            {
+                view.Refresh(previews ? summary : summary with { Preview = null });
+            }
+        }
     }
 
     private async Task PollRoomsSafely(bool force = false)

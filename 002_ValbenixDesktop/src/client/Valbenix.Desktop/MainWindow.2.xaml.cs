@@ -116,99 +116,10 @@ public partial class MainWindow:Window {
   DockPanel.SetDock(more,Dock.Bottom);
   view.Root.Children.Add(more);
   view.Root.Children.Add(scroll);
-  int offset=0;bool busy=false,hasMore=true;
-  async Task LoadPage(bool reset)
-  {
-   if(!RetainedCurrent(view)||busy||(!reset&&!hasMore))return;
-   int epoch=view.Epoch;busy=true;more.IsEnabled=false;
-   try{
-    if(reset){rows.Children.Clear();offset=0;hasMore=true;}
-    var page=await view.Client.Get<RetainedRoomPage>($"api/rooms/retained-history?offset={offset}&limit=50",view.Cancellation.Token);
-    if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-    foreach(var room in page.Rooms)
-    {
-     var row=new StackPanel{Margin=new Thickness(6)};
-     row.Children.Add(RoomText(room.Name));
-     var visibility=room.Visibility();
-     var open=ChatButton(visibility.Label+"   cached "+room.MessageCount);
-     row.Children.Add(open);
-     var status=RoomText(visibility.Description);
-     row.Children.Add(status);
-     var visible=ChatButton(room.OwnerVisible?"Hide From Creator":"Allow Creator To See");
-     row.Children.Add(visible);
-     var selector=new ComboBox{Margin=new Thickness(4),MinWidth=240,HorizontalAlignment=HorizontalAlignment.Left};
-     foreach(var option in RoomVisibilityPolicy.Options)selector.Items.Add(new ComboBoxItem{Content=option.Label,ToolTip=option.Description,Tag=option.Mode});
-     selector.SelectedIndex=System.Array.IndexOf(RoomVisibilityPolicy.Options.Select(o=>o.Mode).ToArray(),visibility.Mode);
-     var save=ChatButton("Save Discovery Setting");
-     var visibilityRow=ValbenixDialog.Actions(save);
-     row.Children.Add(selector);
-     row.Children.Add(visibilityRow);
-     void RefreshVisibilityState(long? known=null)
-     {
-      if(known is >=0 and<long.MaxValue)save.Tag=known.Value;
-      int revision=(int)(long)(save.Tag??room.VisibilityRevision);
-      bool needs=revision<RoomVisibilityPolicy.CurrentRevision;
-      save.IsEnabled=needs;
-      visible.IsEnabled=!needs;
-     }
-     RefreshVisibilityState();
-     open.Click+=async(_,_)=>await OpenRetainedRoom(room);
-     visible.Click+=async(_,_)=>{
-      if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-      visible.IsEnabled=false;
-      try{
-       bool next=!room.OwnerVisible;
-       await view.Client.Put($"api/rooms/retained-history/{room.Id}/owner-visibility",new{value=next});
-       if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-       status.Text=RetainedCurrent(view)?"Creator visibility updated.":status.Text;
-       await LoadPage(true);
-      }catch(OperationCanceledException){}
-      catch(Exception exception){
-       if(RetainedCurrent(view)&&epoch==view.Epoch)status.Text=Friendly(exception);
-      }
-      finally{if(RetainedCurrent(view)&&epoch==view.Epoch)visible.IsEnabled=true;}
-     };
-     save.Click+=async(_,_)=>{
-      if(!RetainedCurrent(view)||epoch!=view.Epoch||selector.SelectedItem is not ComboBoxItem item)return;
-      if(!RoomVisibilityPolicy.IsCurrent((int)(long)(save.Tag??room.VisibilityRevision))){RefreshVisibilityState();return;}
-      var option=RoomVisibilityPolicy.Find((string)item.Tag);
-      if(option.Requirement==ConfirmationRequirement.Significant&&!await ConfirmSignificantChange("Room Discovery","Update discovery for "+room.Name,room.Name+" becomes "+option.Label+". "+option.Description,"Update Discovery"))return;
-      if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-      save.IsEnabled=false;
-      try{
-       long expected=(int)(long)(save.Tag??room.VisibilityRevision);
-       var response=await view.Client.Put<RoomVisibilityResponse>($"api/rooms/retained-history/{room.Id}/visibility",new{mode=option.Mode,expectedRevision=expected});
-       if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-       status.Text=RetainedCurrent(view)?"Discovery updated.":status.Text;
-       RefreshVisibilityState(response.Revision);
-       await LoadPage(true);
-      }catch(OperationCanceledException){}
-      catch(Exception exception){
-       if(RetainedCurrent(view)&&epoch==view.Epoch)status.Text=Friendly(exception);
-       try{await LoadPage(true);}catch{}finally{if(RetainedCurrent(view)&&epoch==view.Epoch)RefreshVisibilityState();}
-      }
-      finally{if(RetainedCurrent(view)&&epoch==view.Epoch)RefreshVisibilityState();}
-     };
-     rows.Children.Add(new Border{BorderBrush=Brushes.Gainsboro,BorderThickness=new Thickness(0,0,0,1),Child=row});
-    }
-    hasMore=page.Rooms.Count==50;
-    offset+=page.Rooms.Count;
-    more.Visibility=hasMore?Visibility.Visible:Visibility.Collapsed;
-    if(rows.Children.Count==0)rows.Children.Add(RoomText("Left chats keep read-only access unless you remove them. Enable discovery to make your own retained chat findable."));
-   }catch(OperationCanceledException){}
-   catch(Exception exception){
-    if(RetainedCurrent(view)&&epoch==view.Epoch)view.Status.Text=Friendly(exception);
-   }
-   finally{
-    busy=false;
-    if(RetainedCurrent(view)&&epoch==view.Epoch)more.IsEnabled=hasMore;
-   }
-  }
-  more.Click+=async(_,_)=>await LoadPage(false);
-  scroll.ScrollChanged+=async(_,e)=>{
-   if(e.VerticalOffset+e.ViewportHeight>=e.ExtentHeight-60)await LoadPage(false);
-  };
-  await LoadPage(true);
+  var loader=new RetainedHistoryLoader{window=this,view=view,rows=rows,scroll=scroll,more=more,hasMore=true};
+  more.Click+=loader.OnMoreClick;
+  scroll.ScrollChanged+=loader.OnScrollChanged;
+  await loader.LoadMoreAsync();
  }
  private async Task OpenRetainedRoom(RetainedRoomSummary room)
  {
@@ -220,7 +131,6 @@ public partial class MainWindow:Window {
   toolbar.Children.Add(forget);
   DockPanel.SetDock(toolbar,Dock.Top);
   view.Root.Children.Add(toolbar);
-  back.Click+=async(_,_)=>await ShowRetainedRoomList();
   var gate=new StackPanel();
   var content=new StackPanel();
   var scroll=new ScrollViewer{Content=content,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
@@ -231,128 +141,14 @@ public partial class MainWindow:Window {
   DockPanel.SetDock(older,Dock.Top);
   newer.Children.Insert(0,older);
   older.Visibility=Visibility.Collapsed;
-  Guid? reviewedVersion=null,displayedReviewVersion=null;long before=0,change=0,policy=-1;string visibility="";
-  bool loading=false,consentBusy=false,more=false;
-  var messages=new SortedDictionary<long,RoomMessage>();
-  void UpdateOlderControl()=>older.Visibility=messages.Count==0&&more&&(reviewedVersion is null||displayedReviewVersion is not null)?Visibility.Visible:Visibility.Collapsed;
-  void RenderHistoryPanel()
-  {
-   content.Children.Clear();
-   gate.Children.Clear();
-   if(reviewedVersion is null)
-   {
-    var notice=RoomText("This imported history was removed from active room moderation. Review it separately before display. Visiting your profile, accepting private content, or updating profile searchability does not make this imported history readable.");
-    var show=ChatButton("Review Removed History");
-    gate.Children.Add(notice);
-    gate.Children.Add(show);
-    content.Children.Add(gate);
-    show.Click+=async(_,_)=>await LoadMessages(true);
-   }
-   else displayedReviewVersion=reviewedVersion;
-   foreach(var message in messages.Values.OrderByDescending(m=>m.CreatedAt))
-    RenderRetainedMessage(view,room.Id,message,content,false);
-   UpdateOlderControl();
-  }
-  async Task LoadMessages(bool reset,bool auditConsent=true)
-  {
-   if(!RetainedCurrent(view)||loading||consentBusy)return;
-   bool beginsReview=reset&&auditConsent;
-   if(reviewedVersion is not null&&!beginsReview&&displayedReviewVersion!=reviewedVersion)
-   {
-    reviewedVersion=null;displayedReviewVersion=null;
-    RenderHistoryPanel();
-    return;
-   }
-   int epoch=view.Epoch;
-   loading=true;consentBusy=beginsReview;UpdateOlderControl();
-   if(beginsReview)
-   {
-    reviewedVersion=null;displayedReviewVersion=null;
-    RenderHistoryPanel();
-   }
-   try
-   {
-    if(beginsReview)
-    {
-     await view.Client.Post($"api/rooms/retained-history/visibility-events/{room.VisibilityChangeId}/review",new{});
-     if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-     reviewedVersion=room.VisibilityChangeId;
-     await local.MarkRetainedRoomHistoryPolicyVisibleAsync(view.User,room.Id);
-     return;
-    }
-    if(reset)
-    {
-     messages.Clear();before=0;change=0;policy=-1;visibility="";more=false;
-    }
-    var page=await view.Client.Get<RetainedRoomMessagesPage>($"api/rooms/retained-history/{room.Id}/messages?beforeSequence={before}&limit=50",view.Cancellation.Token);
-    if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-    before=page.BeforeSequence;change=page.ChangeSequence;policy=page.ContentPolicyRevision;visibility=page.RoomVisibility;more=page.HasMore;
-    foreach(var message in page.Messages)messages[message.Sequence]=message;
-    displayedReviewVersion=reviewedVersion;
-    RenderHistoryPanel();
-   }
-   catch(OperationCanceledException){}
-   catch(Exception exception){
-    if(RetainedCurrent(view)&&epoch==view.Epoch)
-    {
-     view.Status.Text=Friendly(exception);
-     displayedReviewVersion=null;
-     RenderHistoryPanel();
-    }
-   }
-   finally
-   {
-    loading=false;consentBusy=false;
-    if(RetainedCurrent(view)&&epoch==view.Epoch)UpdateOlderControl();
-   }
-  }
-  forget.Click+=async(_,_)=>{
-   if(!RetainedCurrent(view))return;
-   int epoch=view.Epoch;
-   var decision=ValbenixDialog.Create(this,"Remove Retained History",520,190);
-   var stack=new StackPanel{Margin=new Thickness(18)};
-   stack.Children.Add(RoomText("This removes this history from this device and from your account. It cannot be undone."));
-   var confirm=ChatButton("Remove History");
-   var cancel=ChatButton("Keep History");
-   var decisionActions=ValbenixDialog.Actions(confirm,cancel);
-   stack.Children.Add(decisionActions);
-   decision.Content=stack;
-   cancel.Click+=(_,_)=>decision.Close();
-   confirm.Click+=async(_,_)=>{
-    if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-    confirm.IsEnabled=false;
-    try
-    {
-     await view.Client.Delete($"api/rooms/retained-history/{room.Id}");
-     if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-     await ClearRetainedRoomCache(local,room.Id);
-     if(!RetainedCurrent(view)||epoch!=view.Epoch)return;
-     decision.Close();
-     await ShowRetainedRoomList();
-    }catch(OperationCanceledException){}
-    catch(Exception exception){
-     if(RetainedCurrent(view)&&epoch==view.Epoch)view.Status.Text=Friendly(exception);
-    }
-   };
-   await ValbenixDialog.ShowTask(decision);
-  };
-  older.Click+=async(_,_)=>await LoadMessages(false,false);
+  var retained=new RetainedRoomView{Owner=this,View=view,Room=room,Messages=new SortedDictionary<long,RoomMessage>(),Content=content,Gate=gate,Scroll=scroll,Older=older,Toolbar=toolbar,Forget=forget,Policy=-1,VisibilityRevision=""};
+  back.Click+=retained.BackClicked;
+  forget.Click+=retained.ForgetClicked;
+  older.Click+=retained.OlderClicked;
   view.Timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(15)};
-  view.Timer.Tick+=async(_,_)=>{
-   if(!RetainedCurrent(view))return;
-   try
-   {
-    var state=await view.Client.Get<RetainedRoomChangesPage>($"api/rooms/retained-history/{room.Id}/changes?afterSequence={change}&beforeSequence={before}&limit=100",view.Cancellation.Token);
-    if(!RetainedCurrent(view)||loading)return;
-    if(state.ChangeSequence!=change||state.ContentPolicyRevision!=policy||state.RoomVisibility!=visibility)
-    {
-     reviewedVersion=null;displayedReviewVersion=null;await LoadMessages(true,false);return;
-    }
-   }
-   catch(Exception exception){if(RetainedCurrent(view))view.Status.Text=Friendly(exception);}
-  };
+  view.Timer.Tick+=retained.RefreshIfVisible;
   view.Timer.Start();
-  await LoadMessages(true);
+  await retained.RefreshConsent();
  }
  private void RenderRetainedMessage(RetainedHistoryView s,Guid room,RoomMessage message,Panel parent,bool revealed)
  {

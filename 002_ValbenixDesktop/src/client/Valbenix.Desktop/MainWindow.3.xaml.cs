@@ -11,7 +11,236 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class zo
+    static List<string> PendingInterestSelection(LocalStore cache)
+    {
+        Dictionary<string, string> selected = new(StringComparer.Ordinal);
+        foreach (string label in cache.Data.Interests?.Labels ?? []) selected[InterestLabels.Key(label)] = label;
+        foreach (KeyValuePair<string, string> change in cache.Data.PendingInterestChanges)
+        {
+            if (change.Value is null) selected.Remove(change.Key);
+            else selected[change.Key] = change.Value;
+        }
+        return selected.Values.OrderBy(InterestLabels.Key, StringComparer.Ordinal).ToList();
+    }
+
+    static void MergeInterestVocabulary(LocalStore cache, IEnumerable<string> labels, bool settlePending)
+    {
+        List<string> saved = labels.ToList();
+        cache.Data.InterestVocabulary = cache.Data.InterestVocabulary
+            .Concat(saved)
+            .Select(InterestLabels.Display)
+            .Where(label => label.Length > 0)
+            .DistinctBy(InterestLabels.Key)
+            .OrderBy(InterestLabels.Key, StringComparer.Ordinal)
+            .ToList();
+        if (!settlePending) return;
+        foreach (string key in saved.Select(InterestLabels.Key))
+            if (cache.Data.PendingInterestChanges.GetValueOrDefault(key) is not null) cache.Data.PendingInterestChanges.Remove(key);
+    }
+
+    void RenderInterestEditors()
+    {
+        foreach (InterestEditorSurface surface in interestEditorSurfaces.ToArray())
+            if (surface.Active) surface.Render?.Invoke();
+    }
+
+    void PersistInterestIntent(LocalStore cache, ApiClient client, Guid ownerId)
+    {
+        _ = SaveIntent();
+        async Task SaveIntent()
+        {
+            try { await cache.SaveAsync(); }
+            catch (Exception ex)
+            {
+                if (account?.UserId != ownerId || !ReferenceEquals(api, client) || !ReferenceEquals(local, cache)) return;
+                interestSaveStatus = "Your interest changes could not be kept on this device. " + Friendly(ex);
+                RenderInterestEditors();
+            }
+        }
+    }
+
+    Task FlushInterestChanges()
+    {
+        if (interestAutosaveTask is { IsCompleted: false } running) return running;
+        return interestAutosaveTask = SendPendingInterests();
+    }
+
+    async Task SendPendingInterests()
+    {
+        Account? owner = account;
+        ApiClient? client = api;
+        LocalStore? cache = local;
+        if (owner is null || client is null || cache is null) return;
+        bool Current() => account?.UserId == owner.UserId && ReferenceEquals(api, client) && ReferenceEquals(local, cache);
+        try
+        {
+            while (cache.Data.PendingInterestChanges.Count > 0)
+            {
+                Dictionary<string, string> sent = new(cache.Data.PendingInterestChanges, StringComparer.Ordinal);
+                InterestProfile profile = await client.Put<InterestProfile>("api/interests", new InterestProfile(PendingInterestSelection(cache), cache.Data.Interests?.Revision ?? 0), CancellationToken.None);
+                if (!Current()) return;
+                cache.Data.Interests = profile;
+                foreach (KeyValuePair<string, string> change in sent)
+                    if (cache.Data.PendingInterestChanges.TryGetValue(change.Key, out string? now) && now == change.Value) cache.Data.PendingInterestChanges.Remove(change.Key);
+                MergeInterestVocabulary(cache, profile.Labels, false);
+                await cache.SaveAsync();
+                if (!Current()) return;
+            }
+            interestSaveFailed = false;
+            interestSaveStatus = "Interests saved.";
+            interestsGeneration++;
+            interestsCheckedAt = default;
+            discoveryOwnInterests = cache.Data.Interests;
+            discoveryCountCache.Clear();
+            RefreshOwnProfileAfterChange();
+            RefreshMutualInterests();
+        }
+        catch (Exception ex)
+        {
+            if (!Current()) return;
+            interestSaveFailed = true;
+            interestSaveStatus = "Your interest changes are kept on this device and were not saved yet. " + Friendly(ex);
+        }
+        finally
+        {
+            if (Current()) RenderInterestEditors();
+        }
+    }
+
+    InterestEditor CreateInterestEditor(Window? dialog, bool onboarding)
+    {
+        InterestEditor editor = new()
+        {
+            window = this, owner = account!, client = api!, cache = local!, onboarding = onboarding, dialog = dialog!, saveOwner = this, renderedAvailable = [], renderedSelected = [],
+            feedback = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) },
+            suggestions = new ListBox { Height = 220, AllowDrop = true },
+            availableStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) },
+            list = new ListBox { Height = 220, AllowDrop = true },
+            count = new TextBlock { Margin = new Thickness(0, 4, 0, 0) },
+            addInterest = new Button { Content = "Add Interest", IsEnabled = false, Margin = new Thickness(8, 0, 0, 0) },
+            entry = new TextBox { MaxLength = 80 },
+            retry = new Button { Content = "Retry Saving", Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left },
+            addSelectedInterest = new Button { Content = "Add →", IsEnabled = false, Margin = new Thickness(8, 0, 8, 8) },
+            removeSelectedInterest = new Button { Content = "← Remove", IsEnabled = false, Margin = new Thickness(8, 0, 8, 0) }
+        };
+        StackPanel root = new() { Margin = new Thickness(16) };
+        root.Children.Add(ScreenHelp.Heading("My Interests", "Choose up to 100 interests. Changes save automatically. Drag interests between the lists or double-click one to move it."));
+        DockPanel entryRow = new() { Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(editor.addInterest, Dock.Right);
+        entryRow.Children.Add(editor.addInterest);
+        entryRow.Children.Add(editor.entry);
+        root.Children.Add(entryRow);
+        Grid lists = new();
+        lists.ColumnDefinitions.Add(new ColumnDefinition());
+        lists.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        lists.ColumnDefinitions.Add(new ColumnDefinition());
+        StackPanel available = new();
+        available.Children.Add(new TextBlock { Text = "Available Interests", FontWeight = FontWeights.SemiBold });
+        available.Children.Add(editor.suggestions);
+        available.Children.Add(editor.availableStatus);
+        StackPanel moves = new() { VerticalAlignment = VerticalAlignment.Center };
+        moves.Children.Add(editor.addSelectedInterest);
+        moves.Children.Add(editor.removeSelectedInterest);
+        Grid.SetColumn(moves, 1);
+        StackPanel mine = new();
+        mine.Children.Add(new TextBlock { Text = "My Interests", FontWeight = FontWeights.SemiBold });
+        mine.Children.Add(editor.list);
+        mine.Children.Add(editor.count);
+        Grid.SetColumn(mine, 2);
+        lists.Children.Add(available);
+        lists.Children.Add(moves);
+        lists.Children.Add(mine);
+        root.Children.Add(lists);
+        root.Children.Add(editor.feedback);
+        root.Children.Add(editor.retry);
+        editor.state = new InterestEditorSurface { Root = root, OwnerId = editor.owner.UserId, Cache = editor.cache, Refresh = editor.RefreshInterests, Render = editor.RenderInterests };
+        editor.entry.TextChanged += editor.OnEntryChanged;
+        editor.entry.KeyDown += editor.OnEntryKeyDown;
+        editor.addInterest.Click += editor.OnAddInterestClick;
+        editor.suggestions.SelectionChanged += editor.OnSuggestionSelectionChanged;
+        editor.list.SelectionChanged += editor.OnSelectedInterestChanged;
+        editor.addSelectedInterest.Click += editor.AddSelectedSuggestion;
+        editor.removeSelectedInterest.Click += editor.RemoveSelectedInterest;
+        editor.suggestions.MouseDoubleClick += editor.AddClickedSuggestion;
+        editor.list.MouseDoubleClick += editor.RemoveClickedInterest;
+        editor.suggestions.KeyDown += editor.OnSuggestionsKeyDown;
+        editor.list.KeyDown += editor.OnSelectedKeyDown;
+        editor.EnableInterestDrag(editor.suggestions, false);
+        editor.EnableInterestDrag(editor.list, true);
+        editor.retry.Click += editor.Retry_Click;
+        interestEditorSurfaces.Add(editor.state);
+        return editor;
+    }
+
+    async Task<bool> EditInterests(bool onboarding)
+    {
+        if (account is null || api is null || local is null) return false;
+        if (interestsEditor is { } open)
+        {
+            open.Activate();
+            return false;
+        }
+        Window dialog = new() { Title = "Edit My Interests", Owner = this, Width = 760, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        InterestEditor editor = CreateInterestEditor(dialog, onboarding);
+        Button done = new() { Content = "Done", IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(16, 4, 16, 4) };
+        done.Click += editor.Done_Click;
+        ((StackPanel)editor.state.Root).Children.Add(done);
+        dialog.Content = editor.state.Root;
+        dialog.PreviewKeyDown += editor.CloseOnEscape;
+        dialog.Closed += (_, _) =>
+        {
+            editor.state.Active = false;
+            interestEditorSurfaces.Remove(editor.state);
+            if (interestsEditor == dialog) interestsEditor = null;
+        };
+        interestsEditor = dialog;
+        editor.RenderInterests();
+        dialog.Loaded += async (_, _) => { editor.entry.Focus(); await editor.RefreshInterests(); };
+        dialog.ShowDialog();
+        if (editor.cache.Data.PendingInterestChanges.Count > 0) await FlushInterestChanges();
+        return editor.state.Saved;
+    }
+
+    void ResetInterestsUI()
+    {
+        interestsGeneration++;
+        interestsRefreshing = false;
+        interestVocabularyRefreshing = false;
+        interestsCheckedAt = default;
+        interestAutosaveTask = null;
+        interestSaveStatus = "";
+        interestSaveFailed = false;
+        foreach (InterestEditorSurface surface in interestEditorSurfaces.ToArray()) surface.Active = false;
+        interestEditorSurfaces.Clear();
+        setupInterestEditor = null;
+        SetupInterestsSection.Children.Clear();
+        interestsEditor?.Close();
+        mutualInterestsWindow?.Close();
+        mutualInterestSummary.Text = "Choose a friend to see their interests.";
+    }
+
+    void EnsureSetupInterestEditor()
+    {
+        if (account is null || api is null || local is null) return;
+        if (setupInterestEditor is { Active: true } current && current.OwnerId == account.UserId && ReferenceEquals(current.Cache, local))
+        {
+            _ = current.Refresh?.Invoke();
+            return;
+        }
+        if (setupInterestEditor is { } stale)
+        {
+            stale.Active = false;
+            interestEditorSurfaces.Remove(stale);
+        }
+        InterestEditor editor = CreateInterestEditor(null, true);
+        setupInterestEditor = editor.state;
+        SetupInterestsSection.Children.Clear();
+        SetupInterestsSection.Children.Add(new ScrollViewer { Content = editor.state.Root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        editor.RenderInterests();
+        _ = editor.RefreshInterests();
+    }
+
+    private sealed partial class InterestEditor
     {
         internal void CloseOnEscape(object sender, KeyEventArgs e)
         {
@@ -32,7 +261,7 @@ public partial class MainWindow : Window
                                     (key.Length == 0 || InterestLabels.Key(label).StartsWith(key, StringComparison.Ordinal)))
                     .ToArray();
             });
-            if (!gce() || generation != availableRenderGeneration) return;
+            if (!IsCurrent() || generation != availableRenderGeneration) return;
             if (!renderedAvailable.SequenceEqual(available, StringComparer.Ordinal))
             {
                 string? previous = suggestions.SelectedItem as string;
@@ -47,7 +276,7 @@ public partial class MainWindow : Window
 
         internal void RenderInterests()
         {
-            if (!gce()) return;
+            if (!IsCurrent()) return;
             List<string> selected = PendingInterestSelection(cache);
             if (!renderedSelected.SequenceEqual(selected, StringComparer.Ordinal))
             {
@@ -73,7 +302,7 @@ public partial class MainWindow : Window
 
         internal bool SetInterest(string raw, bool included)
         {
-            if (!gce()) return false;
+            if (!IsCurrent()) return false;
             try
             {
                 string label = InterestLabels.Display(cache.Data.InterestVocabulary.FirstOrDefault(existing => InterestLabels.Key(existing) == InterestLabels.Key(raw)) ?? raw);
@@ -95,9 +324,9 @@ public partial class MainWindow : Window
                     .ToList();
                 saveOwner.interestSaveStatus = "Saving interests…";
                 saveOwner.interestSaveFailed = false;
-                gcd.RenderInterestEditors();
+                window.RenderInterestEditors();
                 saveOwner.PersistInterestIntent(cache, client, owner.UserId);
-                gcd.FlushInterestChanges();
+                window.FlushInterestChanges();
                 return true;
             }
             catch (Exception ex)
@@ -109,7 +338,7 @@ public partial class MainWindow : Window
 
         internal async Task AddEnteredInterest()
         {
-            if (!gce() || addingEnteredInterest || string.IsNullOrWhiteSpace(entry.Text)) return;
+            if (!IsCurrent() || addingEnteredInterest || string.IsNullOrWhiteSpace(entry.Text)) return;
             string raw = entry.Text;
             string key = InterestLabels.Key(raw);
             addingEnteredInterest = true;
@@ -117,8 +346,8 @@ public partial class MainWindow : Window
             try
             {
                 if (!SetInterest(raw, true)) return;
-                await gcd.FlushInterestChanges();
-                if (gce() && !cache.Data.PendingInterestChanges.ContainsKey(key))
+                await window.FlushInterestChanges();
+                if (IsCurrent() && !cache.Data.PendingInterestChanges.ContainsKey(key))
                 {
                     bool saved = cache.Data.Interests?.Labels.Any(label => InterestLabels.Key(label) == key) ?? false;
                     if (saved && entry.Text == raw) entry.Clear();
@@ -127,7 +356,7 @@ public partial class MainWindow : Window
             finally
             {
                 addingEnteredInterest = false;
-                if (gce()) addInterest.IsEnabled = !string.IsNullOrWhiteSpace(entry.Text);
+                if (IsCurrent()) addInterest.IsEnabled = !string.IsNullOrWhiteSpace(entry.Text);
             }
         }
 
@@ -244,34 +473,34 @@ public partial class MainWindow : Window
 
         internal async Task RefreshInterests()
         {
-            if (!gce() || refreshing) return;
+            if (!IsCurrent() || refreshing) return;
             refreshing = true;
-            Task vocabulary = gcd.RefreshInterestVocabulary();
+            Task vocabulary = window.RefreshInterestVocabulary();
             try
             {
                 if (cache.Data.PendingInterestChanges.Count > 0)
                 {
-                    await gcd.FlushInterestChanges();
+                    await window.FlushInterestChanges();
                 }
                 else
                 {
                     InterestProfile profile = await client.Get<InterestProfile>("api/interests");
-                    if (!gce()) return;
+                    if (!IsCurrent()) return;
                     if (cache.Data.Interests is null || profile.Revision > cache.Data.Interests.Revision)
                     {
                         cache.Data.Interests = profile;
                         MergeInterestVocabulary(cache, profile.Labels, false);
                         await cache.SaveAsync();
-                        if (!gce()) return;
+                        if (!IsCurrent()) return;
                     }
                 }
-                if (gce()) RenderInterests();
+                if (IsCurrent()) RenderInterests();
                 await vocabulary;
-                if (gce()) RenderInterests();
+                if (IsCurrent()) RenderInterests();
             }
             catch (Exception ex)
             {
-                if (gce()) feedback.Text = "Showing cached interests. " + Friendly(ex);
+                if (IsCurrent()) feedback.Text = "Showing cached interests. " + Friendly(ex);
             }
             finally
             {

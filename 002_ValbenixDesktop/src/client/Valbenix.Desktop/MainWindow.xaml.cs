@@ -14,7 +14,18 @@ namespace Valbenix.Desktop;
 public partial class MainWindow : Window
 {
 
-    private FrameworkElement PersonalPostCard(PersonalPostView state, PersonalPost post, bool reply)
+    private void MountReplyPostImages(PersonalPostView state, Guid postId, TextBox input, Panel panel)
+    {
+        if (state.ReplyImageDrafts.TryGetValue(postId, out var draft) && !draft.Closed)
+        {
+            (draft.Root.Parent as Panel)?.Children.Remove(draft.Root);
+            panel.Children.Add(draft.Root);
+            return;
+        }
+        state.ReplyImageDrafts[postId] = CreatePostImageComposer(state.Profile, input, panel, state.Status);
+    }
+
+    private FrameworkElement PersonalPostCard(PersonalPostView state, PersonalPost post, bool reply = false)
     {
         var outer = new StackPanel();
         var header = new WrapPanel();
@@ -81,7 +92,7 @@ public partial class MainWindow : Window
         else if (post.Held)
         {
             outer.Children.Add(post.AuthorBanned && (post.Attachments?.Count ?? 0) > 0
-                ? BannedImageCover() : HiddenContentIcon());
+                ? BannedImageCover() : HiddenContentIcon(true));
             if (post.AuthorBanned && (post.Attachments?.Count ?? 0) > 0)
             {
                 outer.Children.Add(AdminText("Image from a banned user", false));
@@ -130,7 +141,7 @@ public partial class MainWindow : Window
             {
                 var input = new TextBox
                 {
-                    Text = draft.Text,
+                    Text = draft.Body,
                     MaxLength = 5000,
                     AcceptsReturn = true,
                     TextWrapping = TextWrapping.Wrap,
@@ -138,7 +149,7 @@ public partial class MainWindow : Window
                 };
                 MessageMarkup.EnableComposer(input);
                 input.TextChanged += (_, _) =>
-                    state.Edits[post.Id] = (draft.Revision, input.Text);
+                    state.Edits[post.Id] = (draft.Version, input.Text);
                 outer.Children.Add(input);
                 var allowComments = new CheckBox
                 {
@@ -177,7 +188,7 @@ public partial class MainWindow : Window
                     try
                     {
                         await state.Profile.Client.Post<PersonalPost>($"api/posts/{post.Id}/edit",
-                            new PersonalPostEdit(draft.Revision, input.Text, reply ? null : allowComments.IsChecked == true, captions),
+                            new PersonalPostEdit(draft.Version, input.Text, reply ? null : allowComments.IsChecked == true, captions),
                             state.Profile.Cancellation.Token);
                         if (PersonalCurrent(state))
                         {
@@ -265,7 +276,7 @@ public partial class MainWindow : Window
             if (!reply && post.ProfilePhotoRevision is not null && post.AuthorId == state.Profile.Viewer)
             {
                 SmallPostAction("Photo Privacy", actions).Click += (_, _) =>
-                    OpenUserProfile(post.ProfileOwnerId, photoSettings: true);
+                    OpenUserProfile(post.ProfileOwnerId, edit: true);
             }
             if (!reply && post.ProfilePhotoRevision is null &&
                 post.AuthorId == state.Profile.Viewer && post.Audience is not null)
@@ -375,7 +386,7 @@ public partial class MainWindow : Window
                         imageCaptions = PostImageCaptions(imageDraft)
                     });
                     var attempt = state.ReplyAttempts.GetValueOrDefault(targetId);
-                    if (attempt.Fingerprint != fingerprint)
+                    if (attempt.Payload != fingerprint)
                     {
                         attempt = (fingerprint, Guid.NewGuid());
                         state.ReplyAttempts[targetId] = attempt;

@@ -377,7 +377,7 @@ public partial class MainWindow : Window
                 status.Text = Friendly(error);
                 return;
             }
-            var payload = JsonSerializer.Serialize(new { body = text.Text, audience, whisperTo = placeId, images = mediaIds, allowComments = allowComments.IsChecked.GetValueOrDefault() });
+            var payload = JsonSerializer.Serialize(new { body = text.Text, audience, whisperTo = placeId, images = mediaIds, allowComments = allowComments.IsChecked.GetValueOrDefault(), captions = PostImageCaptions(images) });
             if (payload != attemptPayload)
             {
                 attemptPayload = payload;
@@ -389,7 +389,7 @@ public partial class MainWindow : Window
             status.Text = "Posting…";
             try
             {
-                await client.Post<PersonalPost>("api/posts", new PersonalPostCreate(attemptId, text.Text, audience, null, placeId, mediaIds, allowComments.IsChecked.GetValueOrDefault()), view.Cancellation.Token);
+                await client.Post<PersonalPost>("api/posts", new PersonalPostCreate(attemptId, text.Text, audience, null, placeId, mediaIds, allowComments.IsChecked.GetValueOrDefault(), PostImageCaptions(images)), view.Cancellation.Token);
                 if (owner.ProfileCurrent(view))
                 {
                     owner.CommitPostImages(images); dialog.Close();

@@ -43,6 +43,17 @@ public static class ValbenixDialog
             return MessageBox.Show(owner, text, caption, buttons, image);
     }
     
+    /// <summary>Closes a dialog, giving its result when it was shown modally.</summary>
+    public static void Close(Window window, bool? result = null)
+    {
+        if (result is { } value && System.Windows.Interop.ComponentDispatcher.IsThreadModal)
+        {
+            try { window.DialogResult = value; return; }
+            catch (InvalidOperationException) { }
+        }
+        window.Close();
+    }
+
     public static bool? ShowTask(Window window)
     {
         var logicalOwner = window.Owner;

@@ -191,44 +191,12 @@ private async Task RefreshPostNotifications(bool more)
             {
                 if (DateTime.UtcNow - retainedItem.ReceivedAt > TimeSpan.FromSeconds(15))
                     views.Add((retainedItem.Notification.CreatedAtUtc, new TextBlock { Text = "Refreshing older notification…", Margin = new(10, 8, 10, 6), Foreground = ThemePalette.Brush("Muted") })); else
-                {
-                    var notification = retainedItem.Notification;
-                    var fallbackMedia = PostMediaInspector.ContainsImage(notification.Preview);
-                    MediaAvailability? availability = null;
-                    if (notification.MediaAttachmentCount > 0 || fallbackMedia)
-                        availability = notification.MediaAvailability ?? new MediaAvailability(
-                            fallbackMedia ? MediaPreviewDisplay.OfflinePlaceholder : MediaPreviewDisplay.NoLongerAvailable,
-                            fallbackMedia ? MediaPreviewReason.CachedMetadata : MediaPreviewReason.SourceUnavailable,
-                            notification.MediaAttachmentCount,
-                            fallbackMedia ? 1 : 0,
-                            0, null, null, false);
-                    var row = PreviewRow(notification.AuthorId, notification.DisplayName,
-                        PostNotificationPreview(
-                            notification.Preview, notification.Snippet, notification.HasText,
-                            notification.MediaAttachmentCount, notification.MediaAvailability),
-                        PostNotificationContext(notification),
-                        notification.AvatarThumbnail, notification.AvatarThumbnailUpdatedAtUtc,
-                        notification.AvatarHash, notification.AvatarUpdatedAtUtc, notification.AvatarFocusX, notification.AvatarFocusY,
-                        notification.Read,
-                        async () => await RefreshPostNotifications(false), notification.ConversationId,
-                        attention: null, postId: notification.PostId, availability: availability);
-                    ((ToolTip)row.ToolTip!).Content = new StackPanel
-                    {
-                        Children =
-                        {
-                            new TextBlock { Text = AuthorBadges(notification.AuthorId, notification.AuthorAssessmentDecision, notification.AuthorAssessmentReason, notification.AuthorIsFriend, notification.AuthorRiskTier, notification.AuthorAccountPermanent, notification.AuthorPersonalBlockedMe, notification.AuthorServerAdmin, notification.AuthorModerationAction, notification.AuthorModerationUntilUtc, notification.AuthorBanned, notification.CreatedAtUtc).Prepend("★ ").Aggregate(new StringBuilder(), (s, v) => s.Length == 0 ? s.Append(v) : s.Append(" · ").Append(v)).ToString(), Foreground = ThemePalette.Brush("SecondaryText"), FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 5) },
-                            new TextBlock { Text = "Seen from your allowed Community circles.", Foreground = ThemePalette.Brush("Muted"), TextWrapping = TextWrapping.Wrap },
-                            new TextBlock { Text = PostNotificationPreview(notification.Preview, notification.Snippet, notification.HasText, notification.MediaAttachmentCount, notification.MediaAvailability), Foreground = ThemePalette.Brush("Text"), TextWrapping = TextWrapping.Wrap, Margin = new(0, 7, 0, 0) },
-                            new TextBlock { Text = notification.Read ? "Already opened." : "Open to read in context.", Foreground = ThemePalette.Brush("Muted"), Margin = new(0, 7, 0, 0) }
-                        }
-                    };
-                    views.Add((notification.CreatedAtUtc, row));
-                }
+                    AddNotificationView(retainedItem.Notification, views, Current);
             }
             foreach (var retainedReaction in reactionNotificationCache.Values)
                 views.Add((retainedReaction.Notification.CreatedAtUtc,
                     DateTime.UtcNow - retainedReaction.ReceivedAt <= TimeSpan.FromSeconds(15)
-                        ? ReactionNotificationRow(retainedReaction.Notification, Current)
+                        ? ReactionNotificationView(retainedReaction.Notification, Current)
                         : new TextBlock { Text = "Refreshing older reaction…", Margin = new(10, 8, 10, 6), Foreground = ThemePalette.Brush("Muted") }));
             foreach (var retainedMention in mentionNotificationCache.Values)
                 views.Add((retainedMention.Notification.Attention.CreatedAtUtc,

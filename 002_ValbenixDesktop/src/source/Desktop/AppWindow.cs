@@ -79,6 +79,8 @@ static class ContributionServiceIcon
 
 public record FriendTile : Friend, INotifyPropertyChanged
 {
+    public FriendTile(Friend friend, int unreadCount, DateTime latestActivity, string preview, bool isPinned, bool isNewFriend, bool isMarkedUnread) : base(friend)
+    { Friend = friend; UnreadCount = unreadCount; LatestActivity = latestActivity; Preview = preview; IsPinned = isPinned; IsNewFriend = isNewFriend; IsMarkedUnread = isMarkedUnread; }
     public Friend Friend { get; init; } = null!; public int UnreadCount { get; init; } = 0; public DateTime LatestActivity { get; init; }
     public string Preview { get; init; } = ""; public bool IsPinned { get; init; } public bool IsNewFriend { get; init; } public bool IsMarkedUnread { get; init; }
     public string DisplayName => IsDeveloper ? Friend.DisplayName + " · Developer" : Friend.DisplayName;

@@ -118,7 +118,7 @@ public partial class MainWindow : Window
             var view=new CaptureView{Path=path,Panel=panel,Visible=visible,Host=host,Notice=notice,Choice=button,Group=group};
             panel.Children.Add(notice);panel.Children.Add(button);button.Click+=async(_,_)=>
             {
-                if(ChooseCaptureConsent(view) is bool allow)await ChangeCaptureConsent(view,allow);
+                if(ChooseCaptureConsent(view) is bool allow)await SaveCaptureConsent(view,allow);
             };
             return view;
         }
@@ -141,17 +141,9 @@ public partial class MainWindow : Window
             {
                 if(!view.Visible())continue;
                 if(DateTime.UtcNow>=view.ValidUntil&&view.State!=null)RenderCaptureView(view);
-                if(!view.Busy&&!view.Saving&&DateTime.UtcNow>=view.NextRead)_=RefreshCaptureConsent(view);
+                if(!view.Busy&&!view.Saving&&DateTime.UtcNow>=view.NextRead)_=RefreshCaptureConsentView(view);
             }
             ApplyCaptureWindows();
-        }
-        async Task RefreshCaptureConsent(CaptureView view)
-        {
-            var generation=captureGeneration;if(captureClient is not ApiClient client||view.Busy)return;view.Busy=true;
-            try
-            {var state=await client.Get<CaptureConsentState>(view.Path);if(generation!=captureGeneration||captureClient!=client||view.Disposed)return;view.State=state;view.Error=null;view.ValidUntil=DateTime.UtcNow.AddSeconds(Math.Min(TimeSpan.FromMinutes(2).TotalSeconds,Math.Max(5,state.RefreshSeconds)));view.NextRead=DateTime.UtcNow.AddSeconds(Math.Max(5,state.RefreshSeconds));}
-            catch(Exception ex){if(generation==captureGeneration){view.Error="Could not refresh screenshot consent. Screenshots and recording remain unavailable.";view.ValidUntil=DateTime.UtcNow.AddSeconds(10);view.NextRead=DateTime.UtcNow.AddSeconds(10);Status("Could not check screenshot consent. The current conversation blocks screenshots and recording."+Friendly(ex));}}
-            finally{view.Busy=false;if(generation==captureGeneration){RenderCaptureView(view);ApplyCaptureWindows();}}
         }
         bool? ChooseCaptureConsent(CaptureView view)
         {
@@ -162,20 +154,6 @@ public partial class MainWindow : Window
             var cancel=new Button{Content="Cancel",IsCancel=true};var dont=new Button{Content="Don’t Allow",Margin=new Thickness(0,4,12,4)};var allow=new Button{Content="Allow",Margin=new Thickness(0,4,0,4)};
             cancel.Click+=(_,_)=>dialog.Close();dont.Click+=(_,_)=>{choice=false;dialog.DialogResult=true;};allow.Click+=(_,_)=>{choice=true;dialog.DialogResult=true;};
             panel.Children.Add(ValbenixDialog.Actions(allow,cancel,dont));dialog.Content=panel;dialog.Loaded+=(_,_)=>cancel.Focus();ValbenixDialog.ShowTask(dialog);return choice;
-        }
-        async Task ChangeCaptureConsent(CaptureView view,bool allow)
-        {
-            var generation=captureGeneration;if(captureClient is not ApiClient client||view.Saving)return;
-            view.Saving=true;RenderCaptureView(view);
-            try
-            {
-                var state=view.Path.StartsWith("api/capture/rooms/",StringComparison.Ordinal)?await client.Put<CaptureConsentState,RoomCaptureConsentUpdate>(view.Path,new RoomCaptureConsentUpdate(allow)):await client.Put<CaptureConsentState,CaptureConsentUpdate>(view.Path,new CaptureConsentUpdate(allow));
-                if(generation!=captureGeneration||captureClient!=client||view.Disposed)return;
-                view.State=state;view.Error=null;view.ValidUntil=DateTime.UtcNow.AddSeconds(Math.Min(TimeSpan.FromMinutes(2).TotalSeconds,Math.Max(5,state.RefreshSeconds)));
-                Status(state.Allowed?"Screenshots and recording are allowed.":allow?"Your choice is saved. Waiting for everyone in this conversation.":"You do not allow screenshots and recording now.");
-            }
-            catch(Exception ex){if(generation==captureGeneration)Status(Friendly(ex));}
-            finally{view.Saving=false;if(generation==captureGeneration){RenderCaptureView(view);ApplyCaptureWindows();}}
         }
         static bool CaptureAllowed(CaptureView view)=>!view.Disposed&&view.State?.Allowed==true&&DateTime.UtcNow<view.ValidUntil;
         void RenderCaptureView(CaptureView view)

@@ -8,6 +8,25 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow
 {
+    // A message removed from the local store also leaves the composer previews and the shown conversation.
+    void OnLocalMessageRemoved(Guid id, IReadOnlyList<Guid> removedDrafts) => Dispatcher.BeginInvoke(() =>
+    {
+        foreach (var draft in removedDrafts)
+        {
+            composerImagePreviews.Remove(draft);
+            composerPreviewUnavailable.Remove(draft);
+        }
+        if (removedDrafts.Count > 0) RefreshImagePreviews();
+        conversationSignature = "";
+        RefreshConversation();
+    });
+
+    void ResetDirectMentionComposer()
+    {
+        directMentionComposer?.Dispose();
+        directMentionComposer = null;
+    }
+
     async Task<bool> SignedIn(Account result)
     {
         CancelVaultRecoveryRegistration();
@@ -85,6 +104,59 @@ public partial class MainWindow
         return await CompleteSignInReadiness();
     }
 
+    // The theme chosen last is also used by the sign-in screen of this PC, before any account store is open.
+    static string SignInAppearancePath => System.IO.Path.Combine(LocalStore.Root, "sign-in-appearance.vault");
+
+    static async Task RememberAppearanceForSignIn(string theme)
+    {
+        try
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(theme);
+            await Task.Run(() =>
+            {
+                System.IO.Directory.CreateDirectory(LocalStore.Root);
+                System.IO.File.WriteAllBytes(SignInAppearancePath, LocalStore.Protect(bytes, true));
+            });
+        }
+        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException or CryptographicException) { }
+    }
+
+    static string SignInAppearance()
+    {
+        try
+        {
+            return System.IO.File.Exists(SignInAppearancePath)
+                ? System.Text.Encoding.UTF8.GetString(LocalStore.Protect(System.IO.File.ReadAllBytes(SignInAppearancePath), false))
+                : "Kine";
+        }
+        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException or CryptographicException) { return "Kine"; }
+    }
+
+    void Appearance_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (appearanceGallery is not null || sender is not Panel panel) return;
+        appearanceGallery = new ThemeGallery();
+        appearanceGallery.ThemeChosen += async name =>
+        {
+            ThemePalette.Apply(name);
+            appearanceGallery.SetSelected(ThemePalette.Selected);
+            await RememberAppearanceForSignIn(ThemePalette.Selected);
+            if (local is null) return;
+            local.Data.AppearanceTheme = ThemePalette.Selected;
+            try { await local.SaveAsync(); }
+            catch (Exception ex) { Status("Could not save your theme: " + Friendly(ex)); }
+        };
+        panel.Children.Add(ScreenHelp.Heading("Appearance", "Choose a theme for Kine on this PC. Your choice is kept with your account's local data.", 18));
+        panel.Children.Add(appearanceGallery);
+        LoadAppearancePreferences();
+    }
+
+    void LoadAppearancePreferences()
+    {
+        appearanceGallery?.SetSelected(ThemePalette.Selected);
+        appearanceGallery?.RefreshCatalog(PokemonEnabled);
+    }
+
     void SignedOut()
     {
         CancelVaultRecoveryRegistration();
@@ -138,6 +210,7 @@ public partial class MainWindow
         ResetInterestsUI();
         ResetProfilesUI();
         ResetSupportUI();
+        ResetDeletionRequests();
         ResetDirectMentionComposer();
         draftFriend = null;
         loadingDraft = true;

@@ -114,6 +114,65 @@ public partial class MainWindow
         finally { ancillaryRefreshing = false; }
     }
 
+    // Moderation responses to the person's own reports are checked from the poll, at most twice a minute.
+    void RefreshReportAttentionSafely()
+    {
+        var owner = account?.UserId;
+        var client = api;
+        if (owner is null || client is null) return;
+        var sameSession = reportAttentionOwner == owner && ReferenceEquals(reportAttentionClient, client);
+        if (sameSession && (reportAttentionTask is { IsCompleted: false } || DateTime.UtcNow < nextReportAttention)) return;
+        nextReportAttention = DateTime.UtcNow.AddSeconds(30);
+        reportAttentionOwner = owner;
+        reportAttentionClient = client;
+        reportAttentionTask = Refresh();
+
+        async Task Refresh()
+        {
+            try { await RefreshReportActivity(); }
+            catch { /* The next poll retries; the reports tab keeps what it showed. */ }
+        }
+    }
+
+    // Letters still waiting in the older envelope relay (for this account, and for this device) are opened
+    // into local history and then acknowledged through CompleteReceipt.
+    async Task SyncLegacyRelay(Account owner, LocalStore store, ApiClient client)
+    {
+        bool StillCurrent() => ReferenceEquals(account, owner) && ReferenceEquals(local, store) && ReferenceEquals(api, client);
+        var shared = await client.Get<List<Delivery>>("api/envelopes");
+        var device = await client.Get<List<Delivery>>($"api/device/envelopes?deviceId={store.Data.DeviceId}");
+        if (!StillCurrent()) return;
+        foreach (var (delivery, multiDevice) in shared.Select(item => (item, false)).Concat(device.Select(item => (item, true))))
+        {
+            var envelope = delivery.Envelope;
+            if (store.Data.Removed.Contains(envelope.Id))
+            {
+                await client.Ack(delivery.Receipt, multiDevice);
+                if (!StillCurrent()) return;
+                continue;
+            }
+            var entry = store.Data.History.FirstOrDefault(item => item.Id == envelope.Id);
+            if (entry is null)
+            {
+                string text;
+                try { text = MessageCrypto.Decrypt(envelope, store.Data.PrivateKey); }
+                catch (System.Security.Cryptography.CryptographicException) { continue; }
+                entry = new HistoryEntry
+                {
+                    Id = envelope.Id, From = envelope.From, To = envelope.To, Person = delivery.FromName, Pokemon = delivery.Pokemon,
+                    Text = text, At = DateTime.UtcNow, Revision = envelope.Revision, Unread = envelope.From != owner.UserId,
+                    PendingAck = true, Receipt = delivery.Receipt, MultiDevice = multiDevice, Envelope = envelope
+                };
+                store.Data.History.Add(entry);
+                store.Save();
+            }
+            if (!entry.PendingAck) continue;
+            await CompleteReceipt(entry);
+            if (!StillCurrent()) return;
+        }
+        RefreshHistory();
+    }
+
     async Task RefreshLegacy(Account owner, LocalStore store, ApiClient client)
     {
         legacyRefreshing = true;

@@ -426,4 +426,58 @@ public partial class MainWindow : Window
 
         private long BeginReportBadgeSnapshot(string key)
             => badgeSnapshotRequests[key] = ++badgeSnapshotRequestSequence;
+
+        private bool BadgeUnread(string key) =>
+            account is not null && local is not null &&
+            ActivityCursor.Unread(badgeKnown.GetValueOrDefault(key), local.Data.AdminBadgeSeen.GetValueOrDefault(key));
+
+        // The Moderation tab also lights up while one of its own sections has new information.
+        private void RenderAdminBadge(string key)
+        {
+            if (!badgeIndicators.TryGetValue(key, out var dot)) return;
+            var unread = BadgeUnread(key) || key == "admin" && badgeTabs.Any(pair =>
+                pair.Key != "admin" && ReferenceEquals(pair.Value.tab.Parent, adminSections) && BadgeUnread(pair.Key));
+            dot.Visibility = unread ? Visibility.Visible : Visibility.Collapsed;
+            if (badgeTabs.TryGetValue(key, out var registered))
+                System.Windows.Automation.AutomationProperties.SetName(registered.tab, registered.title + (unread ? " · New information" : ""));
+        }
+
+        private void MarkBadgeSeen(string key)
+        {
+            var cache = local;
+            if (account is null || cache is null) return;
+            var latest = badgeKnown.GetValueOrDefault(key);
+            if (latest <= cache.Data.AdminBadgeSeen.GetValueOrDefault(key)) return;
+            ActivityCursor.MarkSeen(cache.Data.AdminBadgeSeen, key, latest);
+            PersistBadgeSeen(cache);
+            RenderAdminBadge(key);
+            RenderAdminBadge("admin");
+        }
+
+        // Seen cursors are written to the account's badge vault once per burst of changes.
+        private async void PersistBadgeSeen(LocalStore cache)
+        {
+            if (!pendingBadgeSaves.Add(cache)) return;
+            try
+            {
+                await System.Windows.Threading.Dispatcher.Yield(DispatcherPriority.Background);
+                await cache.SaveBadgeSeenAsync();
+            }
+            catch (Exception ex) { if (ReferenceEquals(local, cache)) Status("Could not save which updates you have seen. " + Friendly(ex)); }
+            finally { pendingBadgeSaves.Remove(cache); }
+        }
+
+        // Operators learn the newest access and installation failures with each ancillary poll.
+        private async Task RefreshAdminBadges()
+        {
+            var client = api;
+            var owner = account;
+            if (!IsFeatureRequestOwner(owner) || client is null) return;
+            var access = BeginReportBadgeSnapshot("access-failures-v2");
+            var installations = BeginReportBadgeSnapshot("installation-failures-v2");
+            var activity = await client.Get<Dictionary<string, long>>("api/admin/activity");
+            if (!ReferenceEquals(api, client) || account?.UserId != owner!.UserId) return;
+            ApplyReportBadgeSnapshot("access-failures-v2", activity.GetValueOrDefault("access-failures-v2"), access);
+            ApplyReportBadgeSnapshot("installation-failures-v2", activity.GetValueOrDefault("installation-failures-v2"), installations);
+        }
     }

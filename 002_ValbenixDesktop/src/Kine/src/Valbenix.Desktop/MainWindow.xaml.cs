@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
+using Valbenix.Diagnostics;
 
 namespace Valbenix.Desktop;
 
@@ -141,5 +142,214 @@ public partial class MainWindow
         RetypeRegisterPassword.Clear();
         await SignedIn(result);
     });
+
+    async void Recover_Click(object sender, RoutedEventArgs e) => await Run(async () =>
+    {
+        if (string.IsNullOrWhiteSpace(RecoveryEmail.Text))
+        {
+            Status("Enter the e-mail address of your account.");
+            RecoveryEmail.Focus();
+            return;
+        }
+        await Connect();
+        await api!.Post("api/auth/recover", new PasswordRecoveryRequest(RecoveryEmail.Text.Trim()));
+        Status("If an account uses this address, a reset code is on its way. Enter it below with your new password.");
+        ResetCode.Focus();
+    });
+
+    async void Reset_Click(object sender, RoutedEventArgs e) => await Run(async () =>
+    {
+        if (ResetPassword.Password != RetypeResetPassword.Password)
+        {
+            Status("The passwords do not match. Retype your new password to try again.");
+            RetypeResetPassword.Focus();
+            return;
+        }
+        if (string.IsNullOrWhiteSpace(RecoveryEmail.Text) || string.IsNullOrWhiteSpace(ResetCode.Text))
+        {
+            Status("Enter your account e-mail and the reset code you received.");
+            return;
+        }
+        await Connect();
+        await api!.Post("api/auth/reset", new PasswordReset(RecoveryEmail.Text.Trim(), ResetCode.Text.Trim(), ResetPassword.Password));
+        ResetPassword.Clear();
+        RetypeResetPassword.Clear();
+        ResetCode.Clear();
+        ShowSignIn_Click(sender, e);
+        Status("Your password was changed. Sign in with your new password.");
+    });
+
+    // The TEST ENVIRONMENT marking follows the installation and the host's own identity.
+    string environmentBaseTitle = "";
+    bool IsPrivateTestEnvironment => Resources["Valbenix.IsPrivateTest"] is true;
+
+    void InitializeEnvironmentIdentity()
+    {
+        environmentBaseTitle = Title;
+        Resources["Valbenix.IsPrivateTest"] = PrivateTestInstall.Enabled;
+        if (PrivateTestInstall.Enabled) Title = environmentBaseTitle + " — TEST ENVIRONMENT";
+    }
+
+    void ApplyEnvironmentIdentity(ServerInfo identity)
+    {
+        var test = identity.IsPrivateTest == true || PrivateTestInstall.Enabled;
+        Resources["Valbenix.IsPrivateTest"] = test;
+        Title = test ? environmentBaseTitle + " — TEST ENVIRONMENT" : environmentBaseTitle;
+    }
+
+    // A private test host admits only its allowlisted accounts.
+    async Task RefreshTestAccountScope(ApiClient client, Account owner)
+    {
+        var generation = ++environmentCheckGeneration;
+        if (!IsPrivateTestEnvironment && client.ServerIdentity?.IsPrivateTest != true)
+        {
+            allowedTestAccounts = [];
+            return;
+        }
+        var status = await client.Get<TestEnvironmentStatus>("api/test-environment");
+        if (generation != environmentCheckGeneration || !ReferenceEquals(api, client) || account?.UserId != owner.UserId) return;
+        if (status.IsPrivateTest && !status.AllowedUserIds.Contains(owner.UserId))
+            throw new UnauthorizedAccessException("This test environment is open only to its allowlisted test accounts.");
+        allowedTestAccounts = status.IsPrivateTest ? [.. status.AllowedUserIds] : [];
+    }
+
+    // Release notes: the features each released version of Kine brought.
+    void InitializeReleaseNotesUI()
+    {
+        var page = new DockPanel { Margin = new Thickness(16) };
+        var header = new StackPanel();
+        header.Children.Add(ScreenHelp.Heading("Release Notes", $"What each version of Kine brought. This PC runs Kine {UpdateManager.Current}."));
+        header.Children.Add(releaseNotesLoading);
+        header.Children.Add(releaseNotesStatus);
+        DockPanel.SetDock(header, Dock.Top);
+        page.Children.Add(header);
+        page.Children.Add(new ScrollViewer { Content = releaseNotesItems, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        releaseNotesTab.Content = page;
+        AppView.Items.Add(releaseNotesTab);
+        AppView.SelectionChanged += async (_, e) =>
+        {
+            if (ReferenceEquals(e.Source, AppView) && releaseNotesTab.IsSelected && !releaseNotesLoaded) await LoadReleaseNotes();
+        };
+    }
+
+    void ResetReleaseNotes()
+    {
+        releaseNotesGeneration++;
+        releaseNotesLoaded = releaseNotesBusy = false;
+        releaseNotesItems.Children.Clear();
+        releaseNotesStatus.Text = "";
+        releaseNotesLoading.Visibility = Visibility.Collapsed;
+    }
+
+    async Task LoadReleaseNotes()
+    {
+        var client = api;
+        var owner = account;
+        if (client is null || owner is null || releaseNotesBusy) return;
+        var generation = ++releaseNotesGeneration;
+        bool Current() => generation == releaseNotesGeneration && ReferenceEquals(api, client) && account?.UserId == owner.UserId;
+        releaseNotesBusy = true;
+        releaseNotesLoading.Visibility = Visibility.Visible;
+        releaseNotesStatus.Text = "Loading release notes…";
+        try
+        {
+            var released = new List<OfficialFeature>();
+            string? cursor = null;
+            do
+            {
+                var page = await client.Get<OfficialFeaturePage>("api/official-features/released" + (cursor is null ? "" : "?cursor=" + Uri.EscapeDataString(cursor)));
+                if (!Current()) return;
+                released.AddRange(page.Items);
+                cursor = page.NextCursor;
+            } while (cursor is not null && released.Count < 1000);
+            releaseNotesItems.Children.Clear();
+            foreach (var version in released.Where(feature => feature.ReleasedVersion is not null)
+                         .GroupBy(feature => feature.ReleasedVersion!)
+                         .OrderByDescending(group => group.Max(feature => feature.ReleasedAtUtc)))
+            {
+                var first = version.First();
+                releaseNotesItems.Children.Add(new TextBlock
+                {
+                    Text = "Kine " + (first.ReleaseLabel ?? version.Key) + (first.ReleasedAtUtc is { } at ? " · " + at.ToLocalTime().ToString("d") : ""),
+                    FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 14, 0, 4), TextWrapping = TextWrapping.Wrap
+                });
+                foreach (var feature in version.OrderBy(feature => feature.SortSequence))
+                {
+                    releaseNotesItems.Children.Add(new TextBlock { Text = feature.Title, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) });
+                    releaseNotesItems.Children.Add(new TextBlock { Text = feature.Description, TextWrapping = TextWrapping.Wrap });
+                }
+            }
+            releaseNotesStatus.Text = releaseNotesItems.Children.Count == 0 ? "No release notes yet." : "";
+            releaseNotesLoaded = true;
+        }
+        catch (Exception ex)
+        {
+            if (Current()) releaseNotesStatus.Text = "Could not load release notes. " + Friendly(ex);
+        }
+        finally
+        {
+            if (generation == releaseNotesGeneration)
+            {
+                releaseNotesBusy = false;
+                releaseNotesLoading.Visibility = Visibility.Collapsed;
+            }
+        }
+    }
+
+    // The host refuses this version: the update it publishes is downloaded, verified and installed.
+    async Task InstallRequiredUpdate()
+    {
+        var client = api;
+        if (client is null || installingRequiredUpdate) return;
+        installingRequiredUpdate = true;
+        timer.Stop();
+        Status("Your host requires a newer version of Kine. Downloading the update…");
+        try
+        {
+            var manifest = await UpdateManager.Check(client);
+            if (manifest is null)
+            {
+                Status("Your host requires a newer version of Kine, but it has not published one yet. Please ask your host.");
+                return;
+            }
+            await InstallUpdate(client, manifest);
+        }
+        catch (Exception ex)
+        {
+            if (client.ServerIdentity is { } server)
+                InstallationFailureQueue.Record(server.ServerId, "UpdateFailed", ex.HResult, UpdateManager.Current.ToString());
+            Status("The required update could not be installed. " + Friendly(ex));
+        }
+        finally { installingRequiredUpdate = false; }
+    }
+
+    async void UpdateNow_Click(object sender, RoutedEventArgs e) => await Run(async () =>
+    {
+        if (api is null) await Connect();
+        var client = api!;
+        var manifest = await UpdateManager.Check(client);
+        if (manifest is null)
+        {
+            Status($"Kine {UpdateManager.Current} is up to date.");
+            return;
+        }
+        try { await InstallUpdate(client, manifest); }
+        catch (Exception ex)
+        {
+            if (client.ServerIdentity is { } server)
+                InstallationFailureQueue.Record(server.ServerId, "UpdateFailed", ex.HResult, UpdateManager.Current.ToString());
+            throw;
+        }
+    });
+
+    async Task InstallUpdate(ApiClient client, ReleaseManifest manifest)
+    {
+        Status($"Downloading Kine {manifest.PublicVersion ?? manifest.Version}…");
+        var installer = await UpdateManager.Download(client, manifest);
+        Status("Starting the installer. Kine will close and your messages stay saved.");
+        local?.Save();
+        UpdateManager.Launch(installer);
+        Application.Current.Shutdown();
+    }
 
 }

@@ -13,39 +13,42 @@ namespace Valbenix.Desktop
     {
         private sealed partial class iy
         {
+            public PostReactionBar bar;
+            public (string Kind, string Emoji, string Name) choice;
+
             internal async void ToggleReaction(object a, RoutedEventArgs b)
             {
-                if(!eeu.eej() || eeu.busy || !eeu.known) return;
-                bool add = eeu.values.Any(value => value.Key == choice.Item1 && value.Mine) == false;
-                eeu.busy = true;eeu.eel();int request = eeu.epoch;var token = eeu.pending.Token;
+                if(!bar.IsCurrent() || bar.busy || !bar.known) return;
+                bool add = bar.values.Any(value => value.Key == choice.Item1 && value.Mine) == false;
+                bar.busy = true;bar.Render();int request = bar.epoch;var token = bar.pending.Token;
                 try
                 {
-                    var body = new MessageReactionChange(choice.Item1, add, eeu.post.Revision, null, eeu.imageContext);
-                    MessageReactionSummary summary = eeu.imageId is Guid imageId && eeu.imageAccess is not null
-                        ? await eeu.state.Profile.Client.Put<MessageReactionSummary>($"api/posts/{eeu.post.Id}/images/{imageId}/reactions", new PersonalPostImageReaction(eeu.imageAccess, body, null), token)
-                        : await eeu.state.Profile.Client.Put<MessageReactionSummary>($"api/posts/{eeu.post.Id}/reactions", body, token);
-                    if(eeu.eej() && request == eeu.epoch && summary.MessageId == eeu.post.Id && summary.MessageRevision == eeu.post.Revision)
+                    var body = new MessageReactionChange(choice.Item1, add, bar.post.Revision, null, bar.imageContext);
+                    MessageReactionSummary summary = bar.imageId is Guid imageId && bar.imageAccess is not null
+                        ? await bar.state.Profile.Client.Put<MessageReactionSummary>($"api/posts/{bar.post.Id}/images/{imageId}/reactions", new PersonalPostImageReaction(bar.imageAccess, body, null), token)
+                        : await bar.state.Profile.Client.Put<MessageReactionSummary>($"api/posts/{bar.post.Id}/reactions", body, token);
+                    if(bar.IsCurrent() && request == bar.epoch && summary.MessageId == bar.post.Id && summary.MessageRevision == bar.post.Revision)
                     {
-                        eeu.values = summary.Reactions;eeu.imageSummary = summary;eeu.visibleAttention = new();eeu.imageSeenSince = DateTime.UtcNow;eeu.nextRefresh = DateTime.UtcNow.AddSeconds(15);
-                        eeu.feedback.Visibility = eeu.retry.Visibility = Visibility.Collapsed;
+                        bar.values = summary.Reactions;bar.imageSummary = summary;bar.visibleAttention = new();bar.imageSeenSince = DateTime.UtcNow;bar.nextRefresh = DateTime.UtcNow.AddSeconds(15);
+                        bar.feedback.Visibility = bar.retry.Visibility = Visibility.Collapsed;
                     }
                 }
                 catch(OperationCanceledException) when(token.IsCancellationRequested) { }
                 catch(Exception problem)
                 {
-                    if(eeu.eej() && request == eeu.epoch)
+                    if(bar.IsCurrent() && request == bar.epoch)
                     {
-                        eeu.known = false;eeu.values = [];
-                        eeu.feedback.Text = "Could not update reaction. " + MainWindow.Friendly(problem);
-                        eeu.feedback.Visibility = eeu.retry.Visibility = Visibility.Visible;
+                        bar.known = false;bar.values = [];
+                        bar.feedback.Text = "Could not update reaction. " + MainWindow.Friendly(problem);
+                        bar.feedback.Visibility = bar.retry.Visibility = Visibility.Visible;
                     }
                 }
                 finally
                 {
-                    if(request == eeu.epoch)
+                    if(request == bar.epoch)
                     {
-                        eeu.busy = false;
-                        if(eeu.eej())eeu.eel();
+                        bar.busy = false;
+                        if(bar.IsCurrent())bar.Render();
                     }
                 }
             }

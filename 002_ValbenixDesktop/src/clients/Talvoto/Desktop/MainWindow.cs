@@ -15,6 +15,18 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
+    private static List<string> NormalizeInterestVocabulary(IEnumerable<string> values)
+    {
+        var output = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        foreach (var value in values)
+        {
+            var label = InterestLabels.Display(value);
+            if (label.Length is 0 or > 80 || label.Any(char.IsControl)) continue;
+            output.TryAdd(InterestLabels.Key(label), label);
+        }
+        return [.. output.Values];
+    }
+
     private async Task RefreshInterestVocabulary()
     {
         var owner = account; var client = api; var cache = local;

@@ -26,7 +26,8 @@ public partial class MainWindow : Window {
 				row.Children.Add(AdminText(item.DisplayName + " (@" + item.Username + ")", true));
 				row.Children.Add(AdminText("Blocked " + item.ChangedAtUtc.ToLocalTime().ToString("g"), false));
 				row.Children.Add(UserBlockButton(item.UserId, item.DisplayName));
-				blockedPeopleList.Children.Add(AdminCard(row));
+				var card = AdminCard(row); card.Tag = item.UserId;
+				blockedPeopleList.Children.Add(card);
 			}
 			blockedPeopleNext = page.Next;
 			blockedPeopleMore.Visibility = page.HasMore ? Visibility.Visible : Visibility.Collapsed;
@@ -225,6 +226,14 @@ public partial class MainWindow : Window {
 		}
 	}
 
+	async Task RegisterVaultRecovery(Account owner, LocalStore store, ApiClient client, Guid installation, CancellationToken cancellation) {
+		var key = await client.Get<VaultRecoveryPublicKey>("api/vaults/recovery-key", cancellation);
+		if (account != owner || local != store || api != client) throw new OperationCanceledException(cancellation);
+		if (store.VaultId is not Guid vault) throw new InvalidOperationException("Local history recovery is not available for this account yet.");
+		var registration = store.CreateRecoveryRegistration(key, installation);
+		await client.Post($"api/vaults/{vault}/recovery", registration, cancellation);
+	}
+
 	async Task EnsureVaultRecoveryForSupport(Account owner, LocalStore store, ApiClient client, CancellationToken cancellation) {
 		if (vaultRecoveryOwner != store || vaultRecoveryRegistration is null || vaultRecoveryRegistration.IsFaulted || vaultRecoveryRegistration.IsCanceled)
 			BeginVaultRecoveryRegistration(owner, store, client);
@@ -247,5 +256,32 @@ public partial class MainWindow : Window {
 		vaultRecoveryAuditLoading = false;
 		vaultRecoveryAuditRows.Children.Clear();
 		vaultRecoveryAuditMore.Visibility = Visibility.Collapsed;
+	}
+
+	async Task LoadVaultRecoveryAudit(bool reset) {
+		Account? user = account;
+		ApiClient? client = api;
+		if (user is null || client is null || vaultRecoveryAuditLoading) return;
+		vaultRecoveryAuditLoading = true;
+		vaultRecoveryAuditMore.IsEnabled = false;
+		try {
+			var page = await client.Get<AdminPage<VaultRecoveryAuditEntry>>($"api/auditor/vault-recovery?before={(reset ? 0 : vaultRecoveryAuditBefore)}&limit=50");
+			if (account?.UserId != user.UserId || api != client) return;
+			if (reset) vaultRecoveryAuditRows.Children.Clear();
+			foreach (var entry in page.Items) {
+				var row = new StackPanel();
+				row.Children.Add(AdminText($"{entry.AtUtc.ToLocalTime():g} · @{entry.ActorUsername} opened @{entry.OwnerUsername}'s local history", true));
+				row.Children.Add(AdminText($"Actor: {entry.ActorDisplayName} · Owner: {entry.OwnerDisplayName}\nSupport Ticket: {entry.TicketId}\nReason: {entry.Reason}", false));
+				vaultRecoveryAuditRows.Children.Add(AdminCard(row));
+			}
+			if (vaultRecoveryAuditRows.Children.Count == 0) vaultRecoveryAuditRows.Children.Add(AdminText("No local history recovery access has been recorded.", false));
+			vaultRecoveryAuditBefore = page.Next;
+			vaultRecoveryAuditMore.Visibility = page.HasMore ? Visibility.Visible : Visibility.Collapsed;
+		} catch (Exception ex) {
+			if (account?.UserId == user.UserId && api == client) vaultRecoveryAuditRows.Children.Add(AdminText(Friendly(ex), false));
+		} finally {
+			vaultRecoveryAuditLoading = false;
+			vaultRecoveryAuditMore.IsEnabled = true;
+		}
 	}
 }

@@ -48,7 +48,7 @@ internal static class LocalAccountVault
         var data = Encoding.UTF8.GetBytes(legacyName);
         try
         {
-            var encrypted = LocalStore.Protect(data, local: true);
+            var encrypted = LocalStore.Protect(data, encrypt: true);
             using(var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 stream.Write(encrypted);
@@ -69,7 +69,7 @@ internal static class LocalAccountVault
 
         string ReadOpaque()
         {
-            var clear = LocalStore.Protect(File.ReadAllBytes(mapping), local: false);
+            var clear = LocalStore.Protect(File.ReadAllBytes(mapping), encrypt: false);
             try
             {
                 var opaque = Encoding.UTF8.GetString(clear);
