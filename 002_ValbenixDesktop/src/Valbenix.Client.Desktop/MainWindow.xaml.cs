@@ -13,7 +13,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Automation;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 using Microsoft.Win32;
@@ -54,7 +56,10 @@ public partial class MainWindow : Window
         string selectedProvider = "";
         TextBlock status = new() { Foreground = ThemePalette.Brush("Muted") };
         TextBlock patreonStatus = new() { Foreground = ThemePalette.Brush("Muted") };
-        Expander qrSection = new() { Header = "Show a QR code", Margin = new Thickness(0, 6, 0, 0) };
+        var qr = new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/VenmoSupport.png",UriKind.Absolute)),Width=228,Height=228,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,Stretch=System.Windows.Media.Stretch.Uniform,ToolTip="Venmo QR code for @robinvale"};
+        RenderOptions.SetBitmapScalingMode(qr, BitmapScalingMode.NearestNeighbor);
+        AutomationProperties.SetName(qr,"Venmo QR code for @robinvale");
+        Expander qrSection = new() { Header = "Show a QR code", Content = qr, Margin = new Thickness(0, 6, 0, 0) };
         string address = ServerAddress.Text;
         Account? signedInAccount = account;
         Guid? expectedServer = api?.ServerIdentity?.ServerId;

@@ -308,12 +308,13 @@ public sealed class ApiClient : IDisposable
     {
       throw new UpdateRequiredException(message);
     }
-    throw new InvalidOperationException(message);
+    throw new ApiException(message, r.StatusCode);
   }
   public void Dispose() => http.Dispose();
 }
 
 public sealed class UpdateRequiredException(string message) : Exception(message);
+public sealed class ApiException(string message, System.Net.HttpStatusCode statusCode) : InvalidOperationException(message) { public System.Net.HttpStatusCode StatusCode { get; } = statusCode; }
 public sealed class AccountAccessRevokedException(string message) : UnauthorizedAccessException(message);
 public sealed class ContentDeliveryBlockedException(string message) : Exception(message);
 public sealed class ContentAgreementRequiredException(string message) : Exception(message);

@@ -366,12 +366,12 @@ namespace Valbenix.Desktop
             dialog.Content = root;
             return ValbenixDialog.ShowTask(dialog) == true;
         }
-        private async Task OpenMyPictureLibrary()
+        private void OpenMyPictureLibrary()
         {
             ApiClient? client = api; Account? owner = account; LocalStore? store = local;
             if (client == null || owner == null || store == null) return;
-            await ShowPictureLibrary(this, client,
-                () => ReferenceEquals(api, client) && account?.UserId == owner.UserId && ReferenceEquals(local, store));
+            ShowAccountImagePicker(
+                () => ReferenceEquals(api, client) && account?.UserId == owner.UserId && ReferenceEquals(local, store), null);
         }
         // Use a fresh friends roster if the source friend is newly added.
         private async Task OpenPictureOrigin(

@@ -161,6 +161,8 @@ public partial class MainWindow : Window
         bool IsCurrent() => generation == usageReportGeneration && api == client && account == user;
     }
 
+    private readonly Dictionary<Guid, long> roomNotificationSequences = [];
+
     private async Task CheckRooms(ApiClient client, LocalStore store, IReadOnlyCollection<RoomSummary> rooms)
     {
         if (api != client || local != store || account == null) return;
@@ -190,7 +192,8 @@ public partial class MainWindow : Window
             {
                 RoomPage page = await client.Get<RoomPage>($"api/rooms/{room.Id}/messages");
                 if (api != client || local != store || account == null || account.UserId != recipient) return;
-                RoomMessage? message = page.Messages.Where(m => m.Sequence > cursor.GetValueOrDefault(room.Id)).OrderByDescending(m => m.Sequence).FirstOrDefault();
+                RoomMessage? message = page.Messages.Where(m => m.Sequence > roomNotificationSequences.GetValueOrDefault(room.Id)).OrderByDescending(m => m.Sequence).FirstOrDefault();
+                if (message != null) roomNotificationSequences[room.Id] = message.Sequence;
                 roomNotificationTimes[room.Id] = latest;
                 if (message == null || roomWindows.TryGetValue(room.Id, out chat) && RoomSurfaceActive(chat)) continue;
                 bool available = message.ContentState == "visible";
@@ -201,17 +204,5 @@ public partial class MainWindow : Window
             }
             catch { continue; }
         }
-    }
-
-    private async Task<bool> WarnMinor(Friend friend, bool onboarding)
-    {
-        if (!TagSafety.IgnoresLocalMinor(friend.Age, friend.AgeTag, DateTime.Now)) return true;
-        bool completed = await AdaptiveCardSafety.ShowAdvisory(this, await CatalogueContent.Origination("minor", onboarding: onboarding));
-        if (!completed)
-        {
-            MessageBox.Show(this, onboarding ? "Onboarding is still incomplete. Continue onboarding when you are ready, or sign out." : "Nothing was sent. Tell a Kine moderator if this information is hurting someone right now.", "Continue with care", MessageBoxButton.OK, MessageBoxImage.Information);
-            if (!onboarding) await OpenVentPortal();
-        }
-        return completed;
     }
 }

@@ -264,7 +264,7 @@ public partial class MainWindow
         var store = local;
         if (api is not { } client || account is not { } owner || store is null || !current()) return;
         var generation = AttachmentStagingGeneration(owner.UserId, friend);
-        await ShowPictureLibrary(this, client, () => current() && AttachmentStagingCurrent(store, owner, friend, generation), async (bytes, name, galleryCurrent) =>
+        ShowAccountImagePicker(() => current() && AttachmentStagingCurrent(store, owner, friend, generation), async (bytes, name, galleryCurrent) =>
         {
             if (!galleryCurrent()) return;
             var draft = await store.Attachments.StageBytes(bytes, name);
@@ -287,7 +287,7 @@ public partial class MainWindow
     private async Task ChooseRoomLibrary(RoomChat s)
     {
         var cancelVersion = s.Draft.CancelVersion;
-        await ShowPictureLibrary(s.Window, s.Client, () => s.Root.IsVisible && !s.Closed && s.Draft.CancelVersion == cancelVersion,
+        ShowAccountImagePicker(() => s.Root.IsVisible && !s.Closed && s.Draft.CancelVersion == cancelVersion,
             async (bytes, name, galleryCurrent) =>
             {
                 if (!galleryCurrent()) return;
@@ -303,7 +303,7 @@ public partial class MainWindow
     private async Task ChoosePostLibrary(PostImageComposer draft, TextBlock status)
     {
         if (draft.Busy || !PostDraftCurrent(draft)) return;
-        await ShowPictureLibrary(draft.View.Window, draft.View.Client, () => PostDraftCurrent(draft), async (bytes, name, galleryCurrent) =>
+        ShowAccountImagePicker(() => PostDraftCurrent(draft), async (bytes, name, galleryCurrent) =>
         {
             if (!galleryCurrent()) return;
             if (draft.Busy) throw new InvalidOperationException("Wait for the current picture to finish preparing.");
@@ -318,50 +318,6 @@ public partial class MainWindow
             }
             finally { draft.Busy = false; }
         });
-    }
-
-    private async Task ShowPictureLibrary(Window owner, ApiClient client, Func<bool> current, Func<byte[], string, Func<bool>, Task>? attach = null)
-    {
-        var window = ValbenixDialog.Create(owner, null, 780, 580);
-        var page = new ProfilePictureLibraryPage(client, PokemonEnabled, attach);
-        // Closing the picker invalidates the callback's gallery authority so
-        // a later library selection cannot change state from this session.
-        window.Closed += (_, _) => page.CloseRequested?.Invoke();
-        var routeCancellation = new CancellationTokenSource();
-        owner.Closed += (_, _) => { try { routeCancellation.Cancel(); } catch (ObjectDisposedException) { } };
-        window.Closed += (_, _) => { try { routeCancellation.Cancel(); } catch (ObjectDisposedException) { } };
-        window.Closed += (_, _) => routeCancellation.Dispose();
-        void CurrentAction(Action action)
-        {
-            if (current() && !routeCancellation.IsCancellationRequested && client == api)
-            {
-                action();
-                return;
-            }
-            routeCancellation.Cancel();
-            page.CloseRequested?.Invoke();
-            window.Close();
-        }
-        async Task Current<T>(Func<T> action)
-        {
-            if (current() && !routeCancellation.IsCancellationRequested && client == api)
-            {
-                action();
-                return;
-            }
-            routeCancellation.Cancel();
-            page.CloseRequested?.Invoke();
-            window.Close();
-            await Task.Delay(Timeout.Infinite, routeCancellation.Token);
-        }
-
-        page.CurrentContext = (token, libraryScope, attachScope) =>
-            Current(() => PictureLibraryAuthority.Validate(current(), client, api, token,
-                libraryScope, LibraryAttachmentScope(attach), attachScope));
-        window.Content = page;
-        try { await page.Load(new LibraryChange(LibraryChangeKind.Startup, null, null), routeCancellation.Token); }
-        catch (OperationCanceledException) when (routeCancellation.IsCancellationRequested) { return; }
-        if (!routeCancellation.IsCancellationRequested) ValbenixDialog.ShowTask(window);
     }
 
     private async Task LoadMessengerChoice()
@@ -395,16 +351,13 @@ public partial class MainWindow
         {
             try
             {
-                var bytes = thumbnail ? await client.GetBytesOrNull(path) : await client.GetBytes(path);
+                var bytes = await artworkCache.Read(client.StorageScope, path) ?? (thumbnail ? await client.GetBytesOrNull(path) : await client.GetBytes(path));
                 if (!ReferenceEquals(api, client) || bytes is not { Length: > 0 })
                     return null;
                 // Keep the active store while decoding, so a result is not cached
                 // after local has been replaced.
                 var active = local;
-                var image = active?.Pictures.File(path) ?? Pages.Html.Media.MaterializeResource(
-                    LocalStore.Folder, path, bytes);
-                if (image is null)
-                    return null;
+                await artworkCache.Write(client.StorageScope, path, bytes);
 
                 var decoded = await Dispatcher.InvokeAsync(() =>
                 {
@@ -414,7 +367,7 @@ public partial class MainWindow
                     {
                         var decoded = new BitmapImage();
                         decoded.BeginInit();
-                        decoded.UriSource = new(image, UriKind.Absolute);
+                        decoded.StreamSource = new MemoryStream(bytes);
                         decoded.CacheOption = BitmapCacheOption.OnLoad;
                         decoded.EndInit();
                         if (decoded.IsFrozen)
@@ -434,7 +387,7 @@ public partial class MainWindow
             {
                 // Another process may be evicting this cache entry; re-fetch a
                 // small bounded number of times.
-                client.AttachmentCache.ForgetContent(path);
+                await artworkCache.Remove(client.StorageScope, path);
                 await Task.Delay(Math.Min(400, attempt * 75 + Random.Shared.Next(25)));
             }
         }

@@ -12,128 +12,12 @@ using System.Windows.Threading;
 namespace Valbenix.Desktop;
 public partial class MainWindow
 {
-    private sealed class TopicRoomsView
-    {
-        public MainWindow owner;
-        public string key;
-        public ApiClient client;
-        public Window window;
-        public StackPanel panel;
-        public TextBlock status;
-
-        public async void CreateClicked(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                owner.ShowRoomComposer(key);
-                await LoadAsync();
-            }
-            catch (Exception exception) { status.Text = Friendly(exception); }
-        }
-
-        public async Task LoadAsync()
-        {
-            ApiClient current = client;
-            LocalStore store = owner.local ?? null;
-            status.Text = "Loading chats\x20...";
-            List<RoomSummary> rooms = await current.Get<List<RoomSummary>>("api/rooms/topic/" + key);
-
-            if (!ReferenceEquals(owner.api, current) || owner.local == null || !ReferenceEquals(owner.local, store))
-            {
-                return;
-            }
-         
-            RoomChat retainedHistory = owner.retainedHistory;
-            if (retainedHistory != null && retainedHistory.Window == null)
-            {
-                window.Topmost = false;
-                retainedHistory.Owner = window;
-                retainedHistory.Window = window;
-                window.Closing += (_, eventArgs) =>
-                {
-                    if (!ReferenceEquals(owner.retainedHistory, retainedHistory))
-                    {
-                        return;
-                    }
-                    if (retainedHistory.Editing)
-                    {
-                        eventArgs.Cancel = true;
-                        retainedHistory.Status.Text = "Finish or cancel this edit first.";
-                    }
-                    else if (!retainedHistory.Closed)
-                    {
-                        retainedHistory.Owner = owner;
-                        retainedHistory.Window = null;
-                    }
-                };
-                window.Closed += (_, _) => window.Topmost = true;
-                retainedHistory.Panel = panel;
-                owner.PresentRoomHistorySurface(retainedHistory, false);
-                owner.RenderRoomHistory(retainedHistory);
-                window.Topmost = true;
-                window.Activate();
-                return;
-            }
-
-            status.Text = $"{rooms.Count} chat(s)";
-            if (rooms.Count == 0)
-            {
-                panel.Children.Add(RoomText("No public chats yet."));
-            }
-
-            foreach (RoomSummary item in rooms.Take(20))
-            {
-                Grid row = new();
-                row.Margin = new Thickness(0, 6, 0, 6);
-                row.ColumnDefinitions.Add(new ColumnDefinition
-                {
-                    Width = new GridLength(1, GridUnitType.Star)
-                });
-                row.ColumnDefinitions.Add(new ColumnDefinition
-                {
-                    Width = GridLength.Auto
-                });
-                TextBlock label = RoomText(item.Name + "\n" +item.Kind + "\x00b7" + item.SubscriberCount + " online\n" + item.Status + " · " + item.ActiveMembers + " member" + (item.ActiveMembers == 1 ? "" : "s") + (item.Muted ? " · Muted" : ""));
-                label.IsHitTestVisible = false;
-                row.Children.Add(label);
-                Button action = RoomButton(item.Joined ? "Open" : "Join");
-                Grid.SetColumn(action, 1);
-                row.Children.Add(action);
-                panel.Children.Add(row);
-                action.Click += async (object actionSender, RoutedEventArgs eventArgs) =>
-                {
-                    try
-                    {
-                        RoomSummary opened = item;
-                        if (!opened.Joined)
-                        {
-                            opened = await current.Post<RoomSummary>($"api/rooms/{item.Id}/join", new { });
-
-                            if (ReferenceEquals(owner.api, current) && owner.local != null && ReferenceEquals(owner.local, store))
-                            {
-                                owner.MergeRoomContext(store.Data.Rooms, [opened]);
-                                store.Save();
-                                owner.MergeRoomContext(owner.conversationRooms, [opened]);
-                            }
-                        }
-                        owner.OpenRoomHistory(opened);
-                        window.Close();
-                    }
-                    catch (Exception exception)
-                    {
-                        status.Text = Friendly(exception);
-                    }
-                };
-            }
-        }
-    }
-
     private void ShowTopicRooms(string key, string label)
     {
         if (api == null) {
            return;
         }
-        TopicRoomsView view = new TopicRoomsView();
+        TopicRoomPicker view = new TopicRoomPicker();
         view.owner = this;
         view.key = key;
         view.client = api;
@@ -154,7 +38,7 @@ public partial class MainWindow
         create.Click += view.CreateClicked;
         view.panel.Children.Add(create);
         view.window.Show();
-        view.LoadAsync();
+        _ = view.LoadRooms();
     }
 
     private void ShowRoomComposer(string topic = null, RoomChat existing = null)
@@ -720,32 +604,6 @@ public partial class MainWindow
         RenderConversationRoster(null);
     }
 
-    private readonly Dictionary<Guid, long> roomArrivalCounts = [];
-    private LocalStore? roomArrivalStore;
-
-    private async Task NotifyRoomArrivals(ApiClient client, LocalStore store, List<RoomSummary> rooms)
-    {
-        if (!ReferenceEquals(api, client) || !ReferenceEquals(local, store))
-        {
-            return;
-        }
-        bool baseline = !ReferenceEquals(roomArrivalStore, store);
-        roomArrivalStore = store;
-        List<RoomSummary> arrived = rooms.Where(room => room.Joined && room.UnreadCount > roomArrivalCounts.GetValueOrDefault(room.Id)
-            && !(roomWindows.TryGetValue(room.Id, out RoomChat? open) && RoomSurfaceVisible(open))).ToList();
-        roomArrivalCounts.Clear();
-        foreach (RoomSummary room in rooms)
-        {
-            roomArrivalCounts[room.Id] = room.UnreadCount;
-        }
-        if (baseline || arrived.Count == 0)
-        {
-            return;
-        }
-        Status(arrived.Count == 1 ? $"New message in {arrived[0].Name}." : $"New messages in {arrived.Count} chats.");
-        await Task.CompletedTask;
-    }
-
     private void RefreshNearbyRoomCards(List<RoomSummary> rooms, int nearbyEpoch)
     {
         Dictionary<Guid, RoomSummary> latest = rooms.ToDictionary(room => room.Id);
@@ -804,7 +662,7 @@ public partial class MainWindow
                     ApplyRoomSummary(state, current);
                 }
             }
-            await NotifyRoomArrivals(client, store, rooms);
+            await CheckRooms(client, store, rooms);
             foreach (RoomChat state in roomWindows.Values)
             {
                 RenderRoomPendingSends(state);
