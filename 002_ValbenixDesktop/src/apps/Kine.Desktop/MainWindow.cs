@@ -30,7 +30,8 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow : Window
 {
-    private MainWindow(MainWindow host, Friend friend)
+    /// <summary>The controls and state that the main window and a direct-chat window both start with.</summary>
+    private MainWindow(bool _)
     {
         adminModerationTab = new TabItem { Header = "Moderation", Visibility = Visibility.Collapsed };
         adminSections = new TabControl();
@@ -656,6 +657,10 @@ public partial class MainWindow : Window
         timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         imageFile = string.Empty;
         loadingPreferences = true;
+    }
+
+    private MainWindow(MainWindow host, Friend friend) : this(false)
+    {
         directChatOwner = host;
         detachedFriendId = friend.UserId;
         gate = host.gate;
