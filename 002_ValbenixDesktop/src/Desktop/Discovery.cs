@@ -167,6 +167,9 @@ public partial class MainWindow
         details.Children.Add(discoveryChatsStatus);
         details.Children.Add(discoveryRecentChats);
         details.Children.Add(discoveryNewChat);
+        Button allChats = new() { Content = "All Public Chats", HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(6, 0, 6, 0), MinHeight = 0, ToolTip = "See every public chat for this hashtag, whatever its latest activity" };
+        allChats.Click += (_,_) => { if (discoverySelectedKey.Length > 0) ShowTopicRooms(discoverySelectedKey, discoverySelectedLabel); };
+        details.Children.Add(allChats);
         details.Children.Add(AdminText("People With This Interest"));
         details.Children.Add(discoveryPeopleStatus);
         details.Children.Add(discoveryPeople);
@@ -219,7 +222,7 @@ public partial class MainWindow
         System.Windows.Automation.AutomationProperties.SetName(add, "Add #" + label + " to my interests");
         add.Click += async (_,_) => await AddDiscoveryInterest(key, label);
         discoveryInterestButtons[key] = add;
-        StackPanel content = new(); content.Children.Add(open); content.Children.Add(add);
+        StackPanel content = new(); content.Children.Add(open); content.Children.Add(CreateDiscoveryPublicChatsButton(key, label)); content.Children.Add(add);
         Border card = new() { Child = content, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(4) };
         discoveryCards[key] = (card, count);
     }

@@ -245,10 +245,14 @@ public partial class MainWindow
         legacyNearbyResults = legacyResults;
         nearbyPostFeed = CreatePostFeedSurface("nearby", compose: false);
         friendsPostFeed = CreatePostFeedSurface("friends", compose: true);
+        myPostFeed = CreatePostFeedSurface("mine", compose: true);
         nearbyResultsHost.Content = nearbyPostFeed.Root;
         nearbyPostsTab.Content = nearbyLayout;
         friendsPostsTab.Content = friendsPostFeed.Root;
+        myPostsTab.Content = myPostFeed.Root;
+        postFeedTabs.Items.Add(nearbyPostsTab);
         postFeedTabs.Items.Add(friendsPostsTab);
+        postFeedTabs.Items.Add(myPostsTab);
         postFeedTabs.SelectedItem = friendsPostsTab;
         nearbyTab.Header = "Posts";
         nearbyTab.Content = postFeedTabs;
@@ -423,6 +427,20 @@ public partial class MainWindow
         }
         feed.Time.SelectionChanged += (_, _) =>
         {
+            if (feed.Time.SelectedValue is not int days)
+                return;
+            if (days == 999)
+            {
+                _ = ChoosePostFeedDateRange(feed);
+                return;
+            }
+            feed.Days = days;
+            if (days < 0)
+            {
+                // "2–7", "8–30" and "31–90 Days Ago" end where the range before them begins.
+                feed.UntilUtc = DateTime.UtcNow.AddDays(days switch { -7 => -1, -30 => -7, _ => -30 });
+                feed.SinceUtc = DateTime.UtcNow.AddDays(days);
+            }
             _ = ReloadPostFeed(feed);
         };
         DockPanel.SetDock(toolbar, Dock.Top);

@@ -203,6 +203,14 @@ public partial class MainWindow
         }
     }
 
+    // Suggests people to @mention while typing to the friend whose draft is shown; replaced for each friend.
+    private void AttachDirectMentionComposer()
+    {
+        ResetDirectMentionComposer();
+        if (api is not { } client || local is not { } store || draftFriend is not Guid friend) return;
+        directMentionComposer = new MentionComposer(PokeMessage, new DraftMentionLookup { window = this, client = client, store = store, owner = account?.UserId, friend = friend }.FindCandidates);
+    }
+
     private sealed partial class ReportedMessageRow
     {
         internal void MarkRemoved()

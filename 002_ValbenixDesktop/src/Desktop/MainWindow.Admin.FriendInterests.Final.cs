@@ -13,7 +13,9 @@ public partial class MainWindow
   stack.Children.Add(new TextBlock{Text="Interests",FontWeight=System.Windows.FontWeights.SemiBold});
   stack.Children.Add(mutualInterestSummary);
   var button=new Button{Content=stack,Background=ThemePalette.Brush("Surface"),HorizontalContentAlignment=System.Windows.HorizontalAlignment.Stretch,Padding=new System.Windows.Thickness(8),Margin=new System.Windows.Thickness(0,8,0,0),ToolTip="Friend Interests"};
-  button.Click+=(_,_)=>((ContentControl)((StackPanel)button.Parent).Parent).Content=friendDetailsContent;
+  var handlers=new MutualInterestsButton{owner=this,button=button};
+  button.Click+=handlers.Button_Click;
+  button.ToolTipOpening+=handlers.Button_ToolTipOpening;
   button.ToolTipOpening+=async(_,_)=>RenderFriendInterestGroups(button.ToolTip as System.Windows.Controls.Panel??new System.Windows.Controls.WrapPanel(),await LoadFriendInterestsAsync());
   return button;
  }

@@ -168,14 +168,8 @@ public partial class MainWindow : Window
     void ChooseMessageImage_Click(object sender, RoutedEventArgs e)
     {
         if (!CanComposeImages(out var friend) || sender is not FrameworkElement anchor) return;
-        var owner = account;
-        var store = local;
-        var client = api;
-        ShowPictureSources(
-            anchor,
-            () => ChooseMessageImagesFromPc(),
-            () => ChooseMessageLibrary(friend, () => ReferenceEquals(local, store) && ReferenceEquals(api, client) && IsCurrentComposer(owner!.UserId, friend)),
-            Status);
+        var picker = new MessageImagePicker { window = this, owner = account, store = local, client = api, friend = friend };
+        ShowPictureSources(anchor, picker.ChooseFromLibrary, picker.ChooseFromPc, Status);
     }
 
     private async Task ChooseMessageImagesFromPc()

@@ -375,6 +375,7 @@ public partial class MainWindow
         officialFeaturesCancellation = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var cancellation = officialFeaturesCancellation.Token;
         var mutationEpoch = officialFeaturesMutationEpoch;
+        var load = new OfficialFeaturesLoad { main = this, client = client, user = user.UserId, generation = generation, mutationEpoch = mutationEpoch, cancellation = cancellation };
         try
         {
             // A reset or a probe reads again as many pages as are shown, so the list keeps its length.
@@ -386,7 +387,7 @@ public partial class MainWindow
             while (read < pages)
             {
                 page = await client.Get<OfficialFeaturePage>("api/official-features" + (cursor == null ? "" : "?cursor=" + Uri.EscapeDataString(cursor)), cancellation);
-                if (!Current(client, user) || generation != officialFeaturesGeneration) return;
+                if (!load.Current()) return;
                 if (probe && read == 0 && page.Revision == officialFeaturesRevision) return;
                 if (!fresh && page.ResetRequired) { officialFeaturesRefreshPending = true; return; }
                 loaded.AddRange(page.Items); read++;
@@ -394,7 +395,6 @@ public partial class MainWindow
                 if (cursor == null) break;
             }
             if (page == null) return;
-            if (mutationEpoch != officialFeaturesMutationEpoch) { officialFeaturesRefreshPending = true; return; }
             if (fresh) { officialFeatures.Clear(); officialFeaturesAutoPages = read; } else officialFeaturesAutoPages++;
             foreach (var item in loaded) officialFeatures[item.Id] = item;
             officialFeaturesNext = cursor;
@@ -403,10 +403,10 @@ public partial class MainWindow
             officialFeaturesAdminTab.Visibility = page.CanManage ? Visibility.Visible : Visibility.Collapsed;
             officialFeaturesLoaded = true;
             RenderOfficialFeatures();
-            OfficialFeaturesSetStatus(officialFeatures.Count == 0 ? "No upcoming features right now." : officialFeaturesNext == null ? "" : "Scroll for more upcoming features.");
+            OfficialFeaturesSetStatus(officialFeatures.Count == 0 ? "No official feature announcements right now." : officialFeaturesNext == null ? "" : "Scroll for more upcoming features.");
         }
         catch (OperationCanceledException) { if (Current(client, user)) OfficialFeaturesSetStatus("This is taking longer than expected. We’ll try again automatically."); }
-        catch (Exception ex) { if (Current(client, user)) OfficialFeaturesSetStatus($"Could not load upcoming features. {Friendly(ex)} We’ll try again automatically."); }
+        catch (Exception ex) { if (Current(client, user)) OfficialFeaturesSetStatus($"Could not load announcements. {Friendly(ex)} We’ll try again automatically."); }
         finally
         {
             if (generation == officialFeaturesGeneration)
@@ -415,7 +415,7 @@ public partial class MainWindow
                 if (officialFeaturesRefreshPending)
                 {
                     officialFeaturesRefreshPending = false;
-                    Dispatcher.BeginInvoke(DispatcherPriority.Background, () => _ = LoadOfficialFeatures(true, false));
+                    Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)load.Reload);
                 }
             }
         }

@@ -271,5 +271,6 @@ public partial class MainWindow : Window
         };
         retry.Click += async (_, _) => { try { await LoadGroups(null); } catch (Exception ex) { if (Current()) { status.Text = Friendly(ex); retry.Visibility = Visibility.Visible; } } };
         window.ShowDialog();
+        if (destination is { } origin && downloadedDestination is { } image && client is not null) _ = OpenPictureOrigin(origin, image, client, user);
     }
 }

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             var main=scope.window;
             if((object)main.local!=(object)scope.store||main.account?.UserId!=scope.owner.UserId)return;
             var batch=scope.store.Data.AttachmentBatches.GetValueOrDefault(scope.friend.UserId);
-            index=batch?.FindIndex(d=>d.Id==draft.Id)??-1;
+            index=batch?.FindIndex(new DraftMatch{draft=draft}.Matches)??-1;
             if(index<0)return;
             batch!.RemoveAt(index);
             if(batch.Count==0)scope.store.Data.AttachmentBatches.Remove(scope.friend.UserId);
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             {
                 if(!scope.store.Data.AttachmentBatches.TryGetValue(scope.friend.UserId,out var restored))
                     scope.store.Data.AttachmentBatches[scope.friend.UserId]=restored=new List<AttachmentDraft>();
-                if(!restored.Any(d=>d.Id==draft.Id))restored.Insert(Math.Min(index,restored.Count),draft);
+                if(!restored.Any(new DraftMatch{draft=draft}.Matches))restored.Insert(Math.Min(index,restored.Count),draft);
                 if((object)main.local==(object)scope.store&&main.account?.UserId==scope.owner.UserId)
                 {
                     if((main.FriendsList.SelectedItem as Friend)?.UserId==scope.friend.UserId)main.RefreshAttachmentComposer();

@@ -74,6 +74,7 @@ public partial class MainWindow : System.Windows.Window {
         InitializeDeletionRequests();
         InitializeUsageTracking();
         InitializeDirectReceipts();
+        InitializeTyping();
         NewPokemonBall.ItemsSource = PokemonRewards.Balls; NewPokemonBall.SelectedIndex = 0;
         FanNotice.Text = "Kine is an independent community built around honesty and consent.";
         SourceInitialized += (_, _) => PrivacyWindow.Set(this);

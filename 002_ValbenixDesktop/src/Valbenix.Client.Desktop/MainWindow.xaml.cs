@@ -28,6 +28,9 @@ public partial class MainWindow : Window
         Button paypal = ChatButton("Continue To PayPal");
         Button venmo = ChatButton("Open Venmo");
         Button patreon = ChatButton("Support On Patreon");
+        paypal.Content = ContributionServiceIcon.Label("paypal", "Continue To PayPal", ThemePalette.Brush("Text"));
+        venmo.Content = ContributionServiceIcon.Label("venmo", "Open Venmo", ThemePalette.Brush("Text"));
+        patreon.Content = ContributionServiceIcon.Label("patreon", "Support On Patreon", ThemePalette.Brush("Text"));
         Button continueProvider = ChatButton("Continue");
         TextBox amount = new()
         {

@@ -533,6 +533,7 @@ public partial class MainWindow : Window
         PokemonPickerPanel.Children.Add(At(PokemonList, 3));
         PokemonPickerPanel.Children.Add(At(PokemonPreview, 3, 1));
         PokemonPickerPanel.Children.Add(At(CommandButton("Close", CloseConversationPokemonPicker_Click), 4));
+        PokemonPickerPanel.Children.Add(At(CommandButton("Preview", Preview_Click), 4, 1));
         PokemonPickerStash.Content = PokemonPickerPanel;
 
         var footer = new StackPanel
@@ -591,6 +592,7 @@ public partial class MainWindow : Window
     // Enter sends the message; Shift+Enter starts a new line.
     private void MessageDraft_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
+        if (directMentionComposer?.HandleKey(e) == true) return;
         if (e.Key != System.Windows.Input.Key.Enter
             || System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift)
             || !SendButton.IsEnabled || !SendButton.IsVisible) return;

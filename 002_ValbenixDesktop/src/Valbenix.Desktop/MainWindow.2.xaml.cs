@@ -216,7 +216,7 @@ public partial class MainWindow
         if (atLimit && !discoveryAddingInterest) discoveryInterestStatus.Text = "You already have 100 interests.";
         foreach (var (key, button) in discoveryInterestButtons)
         {
-            var hasTag = discoveryOwnInterests?.Labels.Any(label => InterestLabels.Key(label) == key) == true;
+            var hasTag = discoveryOwnInterests?.Labels.Any(new InterestKeyMatch { key = key }.Matches) == true;
             button.Content = hasTag ? "Added" : "Add";
             button.IsEnabled = discoveryOwnInterests is not null && !hasTag && !atLimit && !discoveryAddingInterest;
             button.ToolTip = hasTag ? "This interest is already on your list."
@@ -287,9 +287,10 @@ public partial class MainWindow
     Button CreateDiscoveryInterestChip(string label)
     {
         var key = InterestLabels.Key(label);
+        var link = new MutualInterestLink { window = this, key = key, label = label };
         var chipLabel = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 240 };
         if (discoveryCountCache.TryGetValue(key, out var cachedCount) && DateTime.UtcNow - cachedCount.checkedAt < TimeSpan.FromSeconds(30))
-            chipLabel.Text = "#" + label + " · " + DiscoveryOtherCount(cachedCount.count);
+            chipLabel.Text = link.CountLabel(cachedCount.count);
         else
         {
             chipLabel.Text = "#" + label + " · Checking Count…";
@@ -300,7 +301,7 @@ public partial class MainWindow
             discoveryCountTimer.Start();
         }
         var chip = new Button { Content = chipLabel, Background = ThemePalette.Brush("Surface"), Padding = new(10, 7, 10, 7), Margin = new(0, 0, 8, 8) };
-        chip.Click += async (_, _) => await OpenDiscoveryTag(key, label);
+        chip.Click += link.OpenTagClicked;
         return chip;
     }
 

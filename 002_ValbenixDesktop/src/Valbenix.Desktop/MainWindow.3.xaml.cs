@@ -40,6 +40,7 @@ namespace Valbenix.Desktop
             if (draftSaveTimer.IsEnabled) { draftSaveTimer.Stop(); local?.Save(); }
             var friend = FriendsList.SelectedItem as Friend;
             draftFriend = friend?.UserId;
+            AttachDirectMentionComposer();
             loadingDraft = true;
             try { PokeMessage.Text = friend is null || local == null ? "" : local.Data.Drafts.GetValueOrDefault(friend.UserId) ?? ""; }
             finally { loadingDraft = false; }

@@ -157,17 +157,7 @@ public partial class MainWindow
         }
 
         var unmute = new MenuItem { Header = "Unmute Notifications", IsEnabled = mutedUntil > DateTime.UtcNow };
-        unmute.Click += async (_, _) =>
-        {
-            if (local == null)
-            {
-                return;
-            }
-
-            local.Data.FriendMutedUntil.Remove(friend.UserId);
-            await local.SaveAsync();
-            Status($"{friend.DisplayName} notifications restored.");
-        };
+        unmute.Click += handlers.Unmute_Click;
         menu.Items.Add(unmute);
         menu.Items.Add(new Separator());
         var remove = new MenuItem { Header = "Remove Friend" };
@@ -567,7 +557,7 @@ public partial class MainWindow
         {
             notifications ??= new WindowsNotifications(this);
             notifications.Show("Kine · " + entry.Person, body,
-                () => account == owner && ReferenceEquals(local, cache) && NotificationPolicy.Allows(cache.Data, entry.From, DateTime.UtcNow),
+                new NotificationCheck { owner = this, cache = cache, recipient = owner.UserId, profanityStamp = cache.Data.ProfanityStamp, entry = entry }.Allowed,
                 () =>
                 {
                     if (account != owner) return;

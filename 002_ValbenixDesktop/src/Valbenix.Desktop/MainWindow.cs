@@ -208,7 +208,7 @@ public partial class MainWindow {
     void RenderCachedMyReports() {
         var owner = account; var client = api; var cache = local;
         if (owner == null || client == null || cache == null) return;
-        var reports = cache.Data.MyReports.Where(r => r.ReporterId == owner.UserId)
+        var reports = cache.Data.MyReports.Where(new MyReportsFilter { owner = owner, window = this }.IsOwn)
             .OrderByDescending(r => r.Sequence).ToArray();
         var signature = owner.UserId + ":" + string.Join("|", reports.Select(r =>
             $"{r.Id}:{r.Responded}:{r.Unread}:{r.Replies.Count}:{r.Replies.LastOrDefault()?.Sequence}"));
@@ -233,7 +233,7 @@ public partial class MainWindow {
             var open = new Button { Content = "Start Investigation", HorizontalAlignment = HorizontalAlignment.Left };
             panel.Children.Add(open);
             var feedback = AdminText("", bold: false); panel.Children.Add(feedback);
-            open.Click += async (_, _) => await OpenInvestigationWorkspace(report.Id, false);
+            open.Click += new ReportInvestigationOpener { open = open, feedback = feedback, card = new MyReportCard { window = this, owner = owner, client = client, report = report } }.OnOpenClick;
             return AdminCard(panel);
         }
         var outer = new StackPanel();
@@ -263,7 +263,7 @@ public partial class MainWindow {
                 await client.Post<string>($"api/reports/{report.Id}/dismiss/{report.Sequence}", null);
                 if (account?.UserId != owner.UserId || api != client) { Restore(); return; }
                 var cache = local;
-                if (cache?.Data.MyReports.FindIndex(r => r.Id == report.Id && r.ReporterId == owner.UserId) is int index and >= 0)
+                if (cache?.Data.MyReports.FindIndex(new ReportMatch { id = report.Id, owner = owner }.IsOwnReport) is int index and >= 0)
                     cache.Data.MyReports.RemoveAt(index);
                 if (cache != null && account?.UserId == owner.UserId) await cache.SaveReportsAsync(owner.UserId);
                 RenderCachedMyReports();

@@ -57,6 +57,50 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>Mutes or unmutes the reported person of the open investigation; a reason is required and recorded.</summary>
+    private void ShowUserMuteDialog(AdminUser user, Guid report, bool unmute)
+    {
+        if (account is not { } owner || api is not { } client || !IsFeatureRequestOwner(owner)) return;
+        MuteDialogState state = new()
+        {
+            window = this, owner = owner, client = client, target = user, report = report, unmute = unmute,
+            dialog = ValbenixDialog.Create(this, unmute ? "Unmute User" : "Mute User", 520, 420, nameof(ShowUserMuteDialog)),
+            reason = new TextBox { MaxLength = 500, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+            duration = new ComboBox { HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 180 },
+            feedback = AdminText(""),
+            confirm = new Button { Content = unmute ? "Unmute User" : "Mute User", IsEnabled = false },
+            cancel = new Button { Content = "Cancel", IsCancel = true }
+        };
+        foreach (MuteDuration option in MuteDuration.Options.Where(option => option.Minutes > 0))
+        {
+            state.duration.Items.Add(new ComboBoxItem { Content = option.Label, Tag = option.Minutes });
+        }
+        state.duration.SelectedIndex = 0;
+        DockPanel panel = new() { Margin = new Thickness(20) };
+        DockPanel actions = ValbenixDialog.Actions(state.confirm, state.cancel);
+        DockPanel.SetDock(actions, Dock.Bottom);
+        panel.Children.Add(actions);
+        StackPanel field = new();
+        field.Children.Add(AdminText($"{user.DisplayName} (@{user.Username})", true));
+        if (!unmute)
+        {
+            field.Children.Add(AdminText("Duration · The mute expires automatically"));
+            field.Children.Add(state.duration);
+        }
+        field.Children.Add(AdminText("Reason · Required"));
+        field.Children.Add(state.reason);
+        field.Children.Add(state.feedback);
+        panel.Children.Add(field);
+        state.dialog.Content = panel;
+        state.reason.TextChanged += state.ReasonChanged;
+        state.confirm.Click += state.ConfirmClicked;
+        state.cancel.Click += state.CancelClicked;
+        state.dialog.Loaded += state.DialogLoaded;
+        state.dialog.Closing += state.DialogClosing;
+        state.dialog.Closed += state.DialogClosed;
+        state.dialog.ShowDialog();
+    }
+
     private sealed class MuteDialogState
     {
         public bool closed;

@@ -96,6 +96,12 @@ internal static class ThemePalette
             Application.Current.Resources["Valbenix.Theme." + role] = brush;
         }
 
+        // A button without its own text colour takes black or white, whichever reads on its background.
+        EventManager.RegisterClassHandler(typeof(System.Windows.Controls.Button), FrameworkElement.LoadedEvent, new RoutedEventHandler(static (sender, _) =>
+        {
+            if (sender is System.Windows.Controls.Button { TemplatedParent: null } button && button.ReadLocalValue(System.Windows.Controls.Control.ForegroundProperty) == DependencyProperty.UnsetValue)
+                button.SetBinding(System.Windows.Controls.Control.ForegroundProperty, new Binding("Background.Color") { RelativeSource = RelativeSource.Self, Converter = new ThemeButtonForeground(), FallbackValue = Brush("Text") });
+        }));
         SystemParameters.StaticPropertyChanged += SystemChanged;
         Application.Current.Exit += (_, _) => SystemParameters.StaticPropertyChanged -= SystemChanged;
         Apply("Kine");

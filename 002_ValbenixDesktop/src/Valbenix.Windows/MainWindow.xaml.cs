@@ -187,13 +187,14 @@ public partial class MainWindow : Window
                 Status("The support conversation is unavailable. You can send a support request instead.");
                 return;
             }
-            var friend = friends.FirstOrDefault(item => item.UserId == contactId);
+            var match = new SupportContactMatch { contactId = contactId, scope = new SupportNavigationScope { generation = generation, main = this, owner = owner, client = client, store = store } };
+            var friend = friends.FirstOrDefault(match.MatchesFriend);
             if (friend is null)
             {
                 var loaded = await client.Get<List<Friend>>("api/friends", deadline.Token);
                 if (!Current()) return;
                 ApplyFriendRoster(loaded);
-                friend = friends.FirstOrDefault(item => item.UserId == contactId);
+                friend = friends.FirstOrDefault(match.MatchesFriendEntry);
             }
             if (friend is null)
             {
@@ -204,7 +205,7 @@ public partial class MainWindow : Window
 
             AppView.SelectedItem = ConversationTab;
             RefreshFriends(true);
-            var tile = friendTiles.FirstOrDefault(item => item.Friend.UserId == contactId);
+            var tile = friendTiles.FirstOrDefault(match.MatchesTile);
             if (tile is null)
             {
                 OpenSupportForm();

@@ -443,4 +443,93 @@ public partial class MainWindow : Window
         public Guid ViewId = Guid.NewGuid();
         public string LastPeople = "";
     }
+
+    // Typing indicators: the composer sends a pulse while its owner types, and the line under it says who else is typing.
+    private void InitializeTyping()
+    {
+        ConversationComposerPanel.Children.Insert(ConversationComposerPanel.Children.IndexOf(PokeMessage) + 1, directTypingLabel);
+        PokeMessage.TextChanged += (_, _) => { SyncDirectTyping(); TypingInput(directTyping); };
+        typingTimer.Tick += (_, _) => RefreshTyping();
+        typingTimer.Start();
+        Closed += (_, _) => { typingTimer.Stop(); if (directTyping is not null) CloseTyping(directTyping); };
+    }
+
+    private void InitializeRoomTyping(RoomChat chat, Panel bottom)
+    {
+        var label = TypingLabel();
+        bottom.Children.Insert(bottom.Children.IndexOf(chat.Input) + 1, label);
+        roomTyping[chat] = new TypingView { Client = chat.Client, Store = chat.Store, User = chat.UserId, Path = $"api/conversations/room/{chat.Room.Id}/typing", Target = chat.Room.Id, Input = chat.Input, Label = label, Visible = () => !chat.Closed && chat.Root.IsVisible };
+        chat.Input.TextChanged += (_, _) => TypingInput(roomTyping.GetValueOrDefault(chat));
+    }
+
+    // The direct view follows the selected friend and the signed-in session.
+    private void SyncDirectTyping()
+    {
+        var friend = FriendsList.SelectedItem as Friend;
+        if (directTyping is { } view && TypingCurrent(view) && view.Target == friend?.UserId) return;
+        if (directTyping is not null) CloseTyping(directTyping);
+        directTyping = null;
+        if (friend is null || api is not { } client || local is not { } store || account is not { } owner) return;
+        directTyping = new TypingView { Client = client, Store = store, User = owner.UserId, Path = $"api/conversations/direct/{friend.UserId}/typing", Target = friend.UserId, Input = PokeMessage, Label = directTypingLabel, Visible = new ConversationFocus { main = this, id = friend.UserId }.IsShowing };
+    }
+
+    // Only keys typed into the focused composer count; a restored draft does not.
+    private void TypingInput(TypingView? view)
+    {
+        if (view is null || !view.Input.IsKeyboardFocusWithin || !TypingCurrent(view) || !view.Visible()) return;
+        view.LastInput = DateTime.UtcNow;
+        if (view.Input.Text.Length == 0) PublishTyping(view, false);
+        else if (!view.Published || DateTime.UtcNow - view.LastPulse > TimeSpan.FromSeconds(3)) PublishTyping(view, true);
+    }
+
+    private void PublishTyping(TypingView view, bool typing)
+    {
+        if (!typing && !view.Published) return;
+        view.Published = typing;
+        view.LastPulse = DateTime.UtcNow;
+        _ = new TypingPublish { view = view, pulse = new TypingPulse(view.ViewId, ++view.Revision, typing), main = this }.PublishAsync();
+    }
+
+    private void RefreshTyping()
+    {
+        SyncDirectTyping();
+        foreach (var view in roomTyping.Values.Append(directTyping).OfType<TypingView>().ToArray())
+        {
+            var now = DateTime.UtcNow;
+            if (view.Published && (now - view.LastInput > TimeSpan.FromSeconds(5) || !view.Visible())) PublishTyping(view, false);
+            if (view.LastPeople.Length > 0 && now > view.Expires) { view.Label.Text = ""; view.LastPeople = ""; }
+            if (!view.Reading && now >= view.NextRead && view.Visible() && TypingCurrent(view)) _ = ReadTyping(view);
+        }
+    }
+
+    private async Task ReadTyping(TypingView view)
+    {
+        view.Reading = true;
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            var snapshot = await view.Client.Get<TypingSnapshot>(view.Path, timeout.Token);
+            if (!TypingCurrent(view)) return;
+            var people = snapshot.Participants.Where(p => p.UserId != view.User).Select(p => p.DisplayName).ToList();
+            var names = string.Join(", ", people);
+            view.Expires = DateTime.UtcNow.AddMilliseconds(snapshot.ExpiresAfterMilliseconds);
+            if (names.Length > 0 && view.LastPeople.Length == 0 && DateTime.UtcNow - view.LastCue > TimeSpan.FromSeconds(30)
+                && view.Store.Data.TypingSoundEnabled && AutomaticNotificationsAllowed)
+            {
+                view.LastCue = DateTime.UtcNow;
+                TypingCueSound.Play();
+            }
+            view.LastPeople = names;
+            view.Label.Text = people.Count == 0 ? "" : names + (people.Count == 1 ? " is typing…" : " are typing…");
+        }
+        catch
+        {
+            if (TypingCurrent(view)) { view.Label.Text = ""; view.LastPeople = ""; }
+        }
+        finally
+        {
+            view.Reading = false;
+            view.NextRead = DateTime.UtcNow.AddSeconds(2);
+        }
+    }
 }

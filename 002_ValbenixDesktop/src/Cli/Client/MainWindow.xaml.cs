@@ -41,12 +41,12 @@ public partial class MainWindow : Window
             string path = $"{(admin ? "api/admin/reports" : "api/reports")}?before={before}";
             MessageReportInbox inbox = await source.Get<MessageReportInbox>(path, cancellation.Token);
             if (generation != reportGeneration || account?.UserId != owner.UserId || api != source || local != store) return;
+            MyReportsFilter filter = new() { owner = owner, window = this };
             if (admin)
             {
                 bool existing = moderationReportCards.Count > 0;
-                foreach (MessageReport report in inbox.Items)
+                foreach (MessageReport report in inbox.Items.Where(filter.IsUnfinished))
                 {
-                    if (finishedModerationReports.Contains(report.Id)) continue;
                     if (!moderationReportCards.TryGetValue(report.Id, out (long Sequence, Border Card) card))
                     {
                         moderationReportCards[report.Id] = (report.Sequence, ReportCard(report, true, owner, source, false));
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
             else
             {
                 Dictionary<Guid, MessageReport> byId = store.Data.MyReports.Where(r => !r.Dismissed).ToDictionary(r => r.Id);
-                foreach (MessageReport report in inbox.Items.Where(r => r.ReporterId == owner.UserId))
+                foreach (MessageReport report in inbox.Items.Where(filter.IsOwn))
                 {
                     if (report.Dismissed) byId.Remove(report.Id);
                     else byId[report.Id] = report with { Evidence = null, SenderId = null, RecipientId = null, AttachmentId = null, AttachmentIds = null };

@@ -146,7 +146,14 @@ public partial class MainWindow : Window
         messages.Children.Add(adminMessagesMore);
         adminMessagesMore.Click += async (_, _) => await LoadAdminMessages(false);
 
-        foreach (var (title, content) in new[] { ("Users", users), ("Messages", messages) })
+        var audit = new StackPanel { Margin = new Thickness(16), MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Left };
+        audit.Children.Add(ScreenHelp.Heading("Audit",
+            "Recorded moderation actions, newest first: bans, role changes, mutes, and username or display-name changes, with who acted and why.", 16));
+        audit.Children.Add(adminAudit);
+        audit.Children.Add(adminAuditMore);
+        adminAuditMore.Click += async (_, _) => await LoadAdminAudit(false);
+
+        foreach (var (title, content) in new[] { ("Users", users), ("Messages", messages), ("Audit", audit) })
         {
             var item = new TabItem { Header = title, Content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
             adminSections.Items.Add(item);
@@ -179,6 +186,8 @@ public partial class MainWindow : Window
             if (!ReferenceEquals(e.Source, adminSections) || !IsFeatureRequestOwner(account)) return;
             if (adminSections.SelectedIndex == 1 && adminMessages.Children.Count == 0)
                 await LoadAdminMessages(true);
+            else if (adminSections.SelectedIndex == 2 && adminAudit.Children.Count == 0)
+                await LoadAdminAudit(true);
         };
     }
 
@@ -375,6 +384,33 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) { if (generation == messagesGeneration && account?.UserId == owner.UserId) adminStatus.Text = Friendly(ex); }
         finally { if (generation == messagesGeneration) { messagesLoading = false; adminMessagesMore.IsEnabled = true; } }
+    }
+
+    private async Task LoadAdminAudit(bool reset)
+    {
+        var owner = account; var client = api;
+        if (!IsFeatureRequestOwner(owner) || client is null || !reset && auditLoading) return;
+        int generation = ++auditGeneration; if (reset) { auditAfter = 0; adminAudit.Children.Clear(); }
+        auditLoading = true; adminAuditMore.IsEnabled = false; adminStatus.Text = "Loading audit…";
+        try
+        {
+            var page = await client.Get<AdminPage<AdminAudit>>($"api/admin/audit?after={auditAfter}&limit=50");
+            if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) || generation != auditGeneration) return;
+            foreach (var entry in page.Items)
+            {
+                var stack = new StackPanel();
+                stack.Children.Add(AdminText($"{entry.Action} · {entry.AtUtc.ToLocalTime():g}", true));
+                stack.Children.Add(AdminText($"By @{entry.ActorUsername} ({entry.ActorId})" + (entry.TargetId is { } targetId ? $" · Account: {(entry.TargetUsername is { } target ? "@" + target + " " : "")}({targetId})" : "")));
+                if (entry.OldDisplayName is not null || entry.NewDisplayName is not null)
+                    stack.Children.Add(AdminText($"Display Name: {entry.OldDisplayName} → {entry.NewDisplayName}"));
+                if (!string.IsNullOrWhiteSpace(entry.Reason)) stack.Children.Add(AdminText("Reason: " + entry.Reason));
+                adminAudit.Children.Add(AdminCard(stack));
+            }
+            auditAfter = page.Next; adminAuditMore.Visibility = page.HasMore ? Visibility.Visible : Visibility.Collapsed;
+            adminStatus.Text = adminAudit.Children.Count == 0 ? "No audit events yet." : $"Showing {adminAudit.Children.Count} audit events.";
+        }
+        catch (Exception ex) { if (generation == auditGeneration && account?.UserId == owner.UserId) adminStatus.Text = Friendly(ex); }
+        finally { if (generation == auditGeneration) { auditLoading = false; adminAuditMore.IsEnabled = true; } }
     }
 
     private void ResetAdminBadges()

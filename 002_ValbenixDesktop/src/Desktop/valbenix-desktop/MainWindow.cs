@@ -146,8 +146,8 @@ void InitializeNearbyUI()
  nearbySearch.LostKeyboardFocus+=handlers.SearchFocusLost;
  nearbySearch.KeyDown+=handlers.SearchKeyDown;
  nearbyTab.Unloaded+=(_,_)=>{nearbySearchCancellation?.Cancel();nearbyRoomsCancellation?.Cancel();};
- Deactivated+=(_,_)=>CloseNearbySuggestions();
- AppView.SelectionChanged+=(_,e)=>{if(!ReferenceEquals(AppView.SelectedItem,nearbyTab))CloseNearbySuggestions();};
+ Deactivated+=handlers.WindowDeactivated;
+ AppView.SelectionChanged+=handlers.TabSelectionChanged;
  nearbySearch.TextChanged+=async(_,_)=>{var selectedName=nearbySelected?.Label;if(ReferenceEquals(nearbyPlaces.SelectedItem,nearbySelected)&&
   (nearbySearch.Text!=selectedName&&nearbySearch.Text!=(selectedName??String.Empty).Split(',')[0])){nearbySelected=null;nearbyOffset=null;nearbySelectedLabel.Text="Select a place to see public posts.";CloseNearbySuggestions();await LoadNearbyRooms(true);}await SearchNearbyPlaces(debounce:true);};
  intro.Children.Add(ScreenHelp.Heading("Pinned Location Chats","Open Location Chats to find existing chats. Right-click a chat, or press Shift+F10, to pin or unpin it.",14));
@@ -172,7 +172,7 @@ void InitializeNearbyUI()
  posts.Children.Add(new ScrollViewer{Content=nearbyRooms,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
  var contentHost=new ContentControl{HorizontalContentAlignment=HorizontalAlignment.Stretch,VerticalContentAlignment=VerticalAlignment.Stretch};
  main.Children.Add(contentHost);split.Children.Add(main);
- nearbyMore.Click+=async(_,_)=>await LoadNearbyRooms(false);
+ nearbyMore.Click+=handlers.RoomsRefreshClicked;
  InitializePostFeeds(split,contentHost,posts);
  AppView.Items.Insert(Math.Min(4,AppView.Items.Count),nearbyTab);
  nearbyTab.IsVisibleChanged+=async(_,_)=>{if(AppView.SelectedItem==nearbyTab)await LoadNearbyPins();};

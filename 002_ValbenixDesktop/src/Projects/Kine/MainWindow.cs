@@ -351,13 +351,21 @@ public partial class MainWindow
         {
             try
             {
-                var bytes = await artworkCache.Read(client.StorageScope, path) ?? (thumbnail ? await client.GetBytesOrNull(path) : await client.GetBytes(path));
-                if (!ReferenceEquals(api, client) || bytes is not { Length: > 0 })
+                var bytes = await artworkCache.Read(client.StorageScope, path, PokemonArtworkTransparency.Version);
+                if (bytes is null)
+                {
+                    var raw = await artworkCache.Read(client.StorageScope, path) ?? (thumbnail ? await client.GetBytesOrNull(path) : await client.GetBytes(path));
+                    if (!ReferenceEquals(api, client) || raw is not { Length: > 0 })
+                        return null;
+                    await artworkCache.Write(client.StorageScope, path, raw);
+                    bytes = await Task.Run(() => PokemonArtworkTransparency.Process(BitmapFrame.Create(new MemoryStream(raw), BitmapCreateOptions.None, BitmapCacheOption.OnLoad)));
+                    await artworkCache.Write(client.StorageScope, path, bytes, PokemonArtworkTransparency.Version);
+                }
+                if (!ReferenceEquals(api, client))
                     return null;
                 // Keep the active store while decoding, so a result is not cached
                 // after local has been replaced.
                 var active = local;
-                await artworkCache.Write(client.StorageScope, path, bytes);
 
                 var decoded = await Dispatcher.InvokeAsync(() =>
                 {

@@ -234,7 +234,7 @@ public partial class MainWindow {
             foreach (var item in batch) { usagePending.Remove(item); usageSealed.Remove(item.EventId); }
         } catch (OperationCanceledException) when (token.IsCancellationRequested || generation?.IsCancellationRequested == true) {
           // Scope changed; retain.
-        } catch (ApiException ex) when ((int)ex.StatusCode is 400 or 404 or 409) { usagePending.RemoveAll(e => batch.Any(b => b.EventId == e.EventId)); }
+        } catch (ApiException ex) when ((int)ex.StatusCode is 400 or 404 or 409) { usagePending.RemoveAll(new UsageEventFilter { ids = batch.Select(b => b.EventId).ToHashSet() }.Contains); }
         catch { /* local reporting is never a product failure */ }
       }));
     } catch (OperationCanceledException) when (token.IsCancellationRequested || generation?.IsCancellationRequested == true) { /* retain */ } catch { }

@@ -672,6 +672,7 @@ public partial class MainWindow : Window
         InitializeInterestsUI();
         InitializeProfilesUI();
         InitializeDirectReceipts();
+        InitializeTyping();
         api = host.api;account=host.account;local=host.local;connection=host.connection;CopyDirectChatContext(host);friends = [friend];if(api?.ServerIdentity is{}serverIdentity)ApplyEnvironmentIdentity(serverIdentity);
         Title = $"Kine · {friend.DisplayName}{(api?.ServerIdentity?.IsPrivateTest == true ? " — TEST ENVIRONMENT" : "")}";Owner=host;Icon=host.Icon;ShowInTaskbar=true;Width=1050;Height=780;MinWidth=720;MinHeight=520;WindowStartupLocation=WindowStartupLocation.CenterOwner;
         ((Panel)ConversationWorkspace.Parent).Children.Remove(ConversationWorkspace);

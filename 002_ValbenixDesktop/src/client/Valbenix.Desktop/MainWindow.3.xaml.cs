@@ -602,5 +602,23 @@ public partial class MainWindow : Window
         {
             if (IsCurrent()) window.ShowInteractionInvestigation(reportId);
         }
+
+        /// <summary>Opens the mute (or unmute) dialog for the reported person of this investigation.</summary>
+        internal async Task MuteReportedUser(bool unmute)
+        {
+            if (!IsCurrent() || currentPage is null) return;
+            try
+            {
+                AdminPage<AdminUser> users = await client.Get<AdminPage<AdminUser>>($"api/admin/users?userId={currentPage.Reported.UserId}&limit=1", token);
+                if (!IsCurrent()) return;
+                AdminUser? user = users.Items.FirstOrDefault(x => x.UserId == currentPage.Reported.UserId);
+                if (user is not null) window.ShowUserMuteDialog(user, reportId, unmute);
+                else status.Text = "This account is no longer available.";
+            }
+            catch (Exception error)
+            {
+                if (IsCurrent()) status.Text = Friendly(error);
+            }
+        }
     }
 }

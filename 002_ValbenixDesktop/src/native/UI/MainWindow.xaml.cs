@@ -173,8 +173,8 @@ private async Task RefreshPostNotifications(bool more)
             notifications ??= new WindowsNotifications(this);
             var detail = PostNotificationPreview(newest);
             notifications.Show(newest.DisplayName + " " + PostNotificationContext(newest), detail,
-                () => NotificationPanelVisible,
-                TogglePostNotificationPanel);
+                () => CanOpenNewestPostNotification(owner, client, store, epoch, newest),
+                () => OpenNewestPostNotification(owner, client, store, epoch, newest));
             pendingWindowsPostNotification = newest.Id; pendingWindowsPostPreview = detail;
         }
         if (newest is not null && (cursor is null || newest.Sequence > cursor.Value))

@@ -21,7 +21,7 @@ public partial class MainWindow
     async void Preview_Click(object sender, RoutedEventArgs e) => await Run(async () =>
     {
         if (!PokemonEnabled) return;
-        var c=chosenMessenger??throw new InvalidOperationException("Choose a Pokémon first."); var entry=new HistoryEntry{Id=Guid.NewGuid(),Person="Preview",Pokemon=c,Text=string.IsNullOrWhiteSpace(PokeMessage.Text)?"Pika pika!":PokeMessage.Text};
+        var c=(pokemonPickerFriendId is { } friendId ? ConversationPokemonMine(friendId) : chosenMessenger)??throw new InvalidOperationException("Choose a Pokémon first."); var entry=new HistoryEntry{Id=Guid.NewGuid(),Person="Preview",Pokemon=c,Text=string.IsNullOrWhiteSpace(PokeMessage.Text)?"Pika pika!":PokeMessage.Text};
         var previewOwner = account; var previewClient = api; var previewGeneration = pokemonFeatureGeneration;
         var image=await Picture(c); if (!PokemonEnabled || account != previewOwner || !ReferenceEquals(api, previewClient) || pokemonFeatureGeneration != previewGeneration) return;
         var popup=new PokeWindow(entry,image){Owner=this};popups.Add(popup);popup.Closed+=(_,_)=>popups.Remove(popup);popup.Show();Status("Preview only. No message was sent or saved.");

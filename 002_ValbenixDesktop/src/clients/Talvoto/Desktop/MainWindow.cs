@@ -174,7 +174,7 @@ public partial class MainWindow : Window
                     var sequence = report.Replies.Max(x => x.Sequence);
                     await client.Post($"api/reports/{report.Id}/read", new ReportRead(sequence));
                     if (!Current()) return;
-                    var index = cache.Data.MyReports.FindIndex(x => x.Id == report.Id);
+                    var index = cache.Data.MyReports.FindIndex(new ReportMatch { id = report.Id, owner = owner }.IsReport);
                     if (index >= 0) { cache.Data.MyReports[index] = cache.Data.MyReports[index] with { Unread = false }; reportsChanged = true; }
                     changed = true;
                 }

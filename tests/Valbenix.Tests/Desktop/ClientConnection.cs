@@ -1,0 +1,21 @@
+using System.Text.Json;
+
+namespace Valbenix.Desktop;
+
+// ApiClient's constructor reads ClientConnection, which stands in a WPF file
+// (002_ValbenixDesktop/src/source/Desktop/AppWindow.cs) and cannot be linked.
+// The same body, copied here so ApiClient compiles.
+static class ClientConnection
+{
+    public static HostConnection? Load()
+    {
+        if (PrivateTestInstall.Enabled) return PrivateTestInstall.Load();
+        var external = HostConnection.ReadExecutable(Environment.ProcessPath!);
+        if (external is not null) return external;
+        var path = Path.Combine(AppContext.BaseDirectory, "kine.connection.json");
+        if (!File.Exists(path)) path = Path.Combine(AppContext.BaseDirectory, "valbenix.connection.json");
+        if (!File.Exists(path)) return null;
+        var service = JsonSerializer.Deserialize<HostConnection>(File.ReadAllText(path)) ?? throw new InvalidDataException("Missing Kine host connection.");
+        service.Validate(true); return service;
+    }
+}
