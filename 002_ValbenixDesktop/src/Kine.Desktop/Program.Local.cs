@@ -216,7 +216,7 @@ public sealed class LocalStore {
             }
             finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes); }
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or JsonException) { }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or JsonException) { }
     }
 
     public Task SaveBadgeSeenAsync() => badgeStore.SaveAsync(new(Data.AdminBadgeSeen));

@@ -215,9 +215,8 @@ public class AdminBadgeStoreTests
         Assert.Equal(new Dictionary<string, long> { ["reports"] = 5, ["requests"] = 2, ["posts"] = 4 }, seen);
     }
 
-    // Restore and SaveAsync skip unreadable badge files, but Read's own InvalidDataException (another account's
-    // file, an oversized file) is not among the caught types: InvalidDataException is not an IOException.
-    [Fact(Skip = "Desktop slip: AdminBadgeStore.Restore/SaveAsync let Read's InvalidDataException through (reported).")]
+    // Restore and SaveAsync skip unreadable badge files, Read's own InvalidDataException (another account's file) included.
+    [Fact]
     public async Task Cursors_saved_for_another_history_are_ignored()
     {
         using var folder = new TempFolder();

@@ -19,7 +19,7 @@ internal sealed class AdminBadgeStore(string vaultPath, LocalVaultProtection? pr
     internal void Restore(Dictionary<string, long> seen)
     {
         try { Merge(seen, Read()); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException) { }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or JsonException) { }
     }
 
     internal Task SaveAsync(Dictionary<string, long> snapshot) => Task.Run(async () =>
@@ -29,7 +29,7 @@ internal sealed class AdminBadgeStore(string vaultPath, LocalVaultProtection? pr
         try
         {
             try { Merge(snapshot, Read()); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException) { }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or JsonException) { }
 
             var json = JsonSerializer.SerializeToUtf8Bytes(new BadgeData(scope, snapshot));
             var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";

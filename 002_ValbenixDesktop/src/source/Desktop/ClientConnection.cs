@@ -2,15 +2,12 @@ using System.Text.Json;
 
 namespace Valbenix.Desktop;
 
-// ApiClient's constructor reads ClientConnection, which stands in a WPF file
-// (002_ValbenixDesktop/src/source/Desktop/AppWindow.cs) and cannot be linked.
-// The same body, copied here so ApiClient compiles.
 static class ClientConnection
 {
     public static HostConnection? Load()
     {
         if (PrivateTestInstall.Enabled) return PrivateTestInstall.Load();
-        var external = HostConnection.ReadExecutable(Environment.ProcessPath!);
+        var external = HostConnection.ReadExecutable(Environment.ProcessPath);
         if (external is not null) return external;
         var path = Path.Combine(AppContext.BaseDirectory, "kine.connection.json");
         if (!File.Exists(path)) path = Path.Combine(AppContext.BaseDirectory, "valbenix.connection.json");
