@@ -38,6 +38,7 @@ public sealed class App : Application
         progress.Closed += (_, _) => cancelled = deciding;
         progress.Show();
         HostConnection? connection = null;
+        Task recorded = Task.CompletedTask;
         try
         {
             connection = ClientConnection.Load();
@@ -60,11 +61,12 @@ public sealed class App : Application
         catch (Exception error)
         {
             if (connection is not null)
-                Valbenix.Diagnostics.InstallationFailureQueue.Record(connection.ServerId, "UpdateFailed", error.HResult, UpdateManager.Current.ToString());
+                recorded = Task.Run(() => Valbenix.Diagnostics.InstallationFailureQueue.Record(connection.ServerId, "UpdateFailed", error.HResult, UpdateManager.Current.ToString()));
         }
         deciding = false;
         if (cancelled)
         {
+            await Valbenix.Diagnostics.InstallationFailureQueue.FinishBeforeExit(recorded);
             app.Shutdown();
             return;
         }
