@@ -41,6 +41,18 @@ public partial class MainWindow
         if (full) mentionNotificationUnread = 0;
     }
 
+    // A notification panel row: the whole row is one button.
+    private static Button NotificationRowButton(StackPanel panel) => new()
+    {
+        Content = panel,
+        HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        HorizontalAlignment = HorizontalAlignment.Stretch,
+        Padding = new Thickness(10, 8, 10, 8),
+        Margin = new Thickness(0, 0, 0, 6),
+        Background = ThemePalette.Brush("Surface"),
+        Foreground = ThemePalette.Brush("Text")
+    };
+
     private FrameworkElement MentionNotificationRow(ConversationAttentionNotification notification, Func<bool> current)
     {
         var attention = notification.Attention;
@@ -48,16 +60,7 @@ public partial class MainWindow
         panel.Children.Add(new TextBlock { Text = (attention.Read ? "" : "● ") + notification.DisplayName + (attention.Mentioned ? " mentioned you" : " replied to you") + (attention.Scope == "room" ? " in a group chat" : " in your conversation"), FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(new TextBlock { Text = attention.CreatedAtUtc.ToLocalTime().ToString("g"), Foreground = ThemePalette.Brush("Muted"), Margin = new Thickness(0, 3, 0, 3) });
         panel.Children.Add(new TextBlock { Text = notification.Preview ?? "", TextWrapping = TextWrapping.Wrap });
-        var button = new Button
-        {
-            Content = panel,
-            HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            Padding = new Thickness(10, 8, 10, 8),
-            Margin = new Thickness(0, 0, 0, 6),
-            Background = ThemePalette.Brush("Surface"),
-            Foreground = ThemePalette.Brush("Text")
-        };
+        var button = NotificationRowButton(panel);
         button.Click += new MentionNotificationItem { current = current, window = this, attention = attention }.Open;
         return button;
     }
@@ -125,16 +128,7 @@ public partial class MainWindow
         var panel = new StackPanel();
         panel.Children.Add(new TextBlock { Text = (item.Read ? "" : "● ") + item.DisplayName + " reacted " + ReactionChoices.Label(item.Key) + (item.Scope == "room" ? " to your message in a group chat" : " to your message"), FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(new TextBlock { Text = item.CreatedAtUtc.ToLocalTime().ToString("g"), Foreground = ThemePalette.Brush("Muted"), Margin = new Thickness(0, 3, 0, 3) });
-        var button = new Button
-        {
-            Content = panel,
-            HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            Padding = new Thickness(10, 8, 10, 8),
-            Margin = new Thickness(0, 0, 0, 6),
-            Background = ThemePalette.Brush("Surface"),
-            Foreground = ThemePalette.Brush("Text")
-        };
+        var button = NotificationRowButton(panel);
         var row = new ReactionNotificationRow { current = current, window = this, item = item, button = button };
         button.Click += row.OnOpenClick;
         button.Loaded += row.OnLoaded;
