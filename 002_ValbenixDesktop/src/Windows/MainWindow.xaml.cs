@@ -41,6 +41,7 @@ public partial class MainWindow : Window
             sections.Children.Add(previousSection);
             sections.Children.Add(nextSection);
             sections.Children.Add(appendSection);
+            sections.Children.Add(Button("Paste Full Document", PasteFullDocument));
             Field(guidance ? "Title" : "Phrase", title);
             if (guidance)
             {
@@ -364,6 +365,20 @@ public partial class MainWindow : Window
                 e.CancelCommand();
                 status.Text = "This text is longer than one section. Use Paste Full Document to replace the document without truncating it.";
             }
+        }
+
+        // Replaces the whole document with the clipboard text, split into sections as OpenDocument splits a stored one.
+        private Task PasteFullDocument()
+        {
+            var text = Clipboard.GetText();
+            if (text.Length == 0) { status.Text = "The clipboard holds no text."; return Task.CompletedTask; }
+            chunks = Enumerable.Range(0, (text.Length + SectionSize - 1) / SectionSize)
+                .Select(i => text.Substring(i * SectionSize, Math.Min(SectionSize, text.Length - i * SectionSize))).ToList();
+            chunkIndex = 0;
+            ShowSection();
+            dirty = true;
+            status.Text = $"Pasted {text.Length:N0} characters in {chunks.Count} sections. Save to replace the document.";
+            return Task.CompletedTask;
         }
 
         private Task PreviousSection() => MoveSection(-1);

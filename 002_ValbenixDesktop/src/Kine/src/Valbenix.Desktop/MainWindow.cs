@@ -473,11 +473,10 @@ public partial class MainWindow : Window
             var client = api;
             var owner = account;
             if (!IsFeatureRequestOwner(owner) || client is null) return;
-            var access = BeginReportBadgeSnapshot("access-failures-v2");
-            var installations = BeginReportBadgeSnapshot("installation-failures-v2");
+            var snapshots = badgeTabs.Keys.ToDictionary(key => key, BeginReportBadgeSnapshot);
             var activity = await client.Get<Dictionary<string, long>>("api/admin/activity");
             if (!ReferenceEquals(api, client) || account?.UserId != owner!.UserId) return;
-            ApplyReportBadgeSnapshot("access-failures-v2", activity.GetValueOrDefault("access-failures-v2"), access);
-            ApplyReportBadgeSnapshot("installation-failures-v2", activity.GetValueOrDefault("installation-failures-v2"), installations);
+            foreach (var (key, value) in activity)
+                if (snapshots.TryGetValue(key, out var generation)) ApplyReportBadgeSnapshot(key, value, generation);
         }
     }
