@@ -70,7 +70,7 @@ public sealed class App : Application
             app.Shutdown();
             return;
         }
-        var main = new MainWindow();
+        var main = new MainWindow { WindowState = WindowState.Minimized };
         app.MainWindow = main;
         app.ShutdownMode = ShutdownMode.OnMainWindowClose;
         main.Show();

@@ -158,6 +158,7 @@ public partial class MainWindow : Window
 
     private void InitializeComponent()
     {
+        Title = "Kine";
         Loaded += ConversationLayout_Loaded;
         SizeChanged += MainResponsive_SizeChanged;
 

@@ -343,7 +343,7 @@ public partial class MainWindow
         ApiClient? client = api;
         LocalStore? cache = local;
         if (owner is null || client is null || cache is null) return false;
-        bool OwnerIsCurrent() => ReferenceEquals(account, owner) && ReferenceEquals(api, client) && ReferenceEquals(local, cache);
+        bool OwnerIsCurrent() => account?.UserId == owner.UserId && ReferenceEquals(api, client) && ReferenceEquals(local, cache);
         if (owner.AgeSetupRequired)
         {
             Window dialog = CompactOnboardingDialog("Private Age Setup", 500);
@@ -378,7 +378,7 @@ public partial class MainWindow
         ApiClient? client = api;
         LocalStore? cache = local;
         if (owner is null || client is null || cache is null) return false;
-        bool OwnerIsCurrent() => ReferenceEquals(account, owner) && ReferenceEquals(api, client) && ReferenceEquals(local, cache);
+        bool OwnerIsCurrent() => account?.UserId == owner.UserId && ReferenceEquals(api, client) && ReferenceEquals(local, cache);
         try
         {
             // A brand-new account needs its date of birth before the client asks

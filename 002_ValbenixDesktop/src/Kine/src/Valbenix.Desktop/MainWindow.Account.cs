@@ -85,6 +85,7 @@ public partial class MainWindow
         ResetProfilesUI();
         ResetDiscoveryUI();
         ResetSupportUI();
+        ResetDeletionRequests();
         LoadNotificationPreferences();
         LoadCelebrationSoundPreferences();
         LoadDistanceUnits();

@@ -195,6 +195,8 @@ public partial class MainWindow
         var test = identity.IsPrivateTest == true || PrivateTestInstall.Enabled;
         Resources["Valbenix.IsPrivateTest"] = test;
         Title = test ? environmentBaseTitle + " — TEST ENVIRONMENT" : environmentBaseTitle;
+        EnvironmentBannerText.Text = test ? "TEST ENVIRONMENT" : "";
+        EnvironmentBanner.Visibility = test ? Visibility.Visible : Visibility.Collapsed;
     }
 
     // A private test host admits only its allowlisted accounts.
