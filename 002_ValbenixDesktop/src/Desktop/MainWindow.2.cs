@@ -469,7 +469,7 @@ public partial class MainWindow : Window
         try
         {
             await s.Store.SaveAsync();
-            if (!activeRoomSends.Contains(attempt.Id)) await DrainRoomAttachmentCleanup(s.Client, s.Store);
+            if (!activeRoomSends.Contains(attempt.Id)) { await RecoverRoomAttachmentCleanupDeletions(); await DrainRoomAttachmentCleanup(s.Client, s.Store); }
             if (!s.Closed) s.Status.Text = "Retries stopped. If the host already accepted this message, it remains in chat history.";
         }
         catch (Exception exception)

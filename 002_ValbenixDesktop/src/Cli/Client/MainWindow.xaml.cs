@@ -192,7 +192,7 @@ public partial class MainWindow : Window
             {
                 RoomPage page = await client.Get<RoomPage>($"api/rooms/{room.Id}/messages");
                 if (api != client || local != store || account == null || account.UserId != recipient) return;
-                RoomMessage? message = page.Messages.Where(m => m.Sequence > roomNotificationSequences.GetValueOrDefault(room.Id)).OrderByDescending(m => m.Sequence).FirstOrDefault();
+                RoomMessage? message = page.Messages.Where(m => m.Sequence > roomNotificationSequences.GetValueOrDefault(room.Id) && RoomMessageNotifies(m, recipient, store, prior, latest)).OrderByDescending(m => m.Sequence).FirstOrDefault();
                 if (message != null) roomNotificationSequences[room.Id] = message.Sequence;
                 roomNotificationTimes[room.Id] = latest;
                 if (message == null || roomWindows.TryGetValue(room.Id, out chat) && RoomSurfaceActive(chat)) continue;
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
                 string title = available ? $"{message.DisplayName} · {room.Name}" : $"New Kine · {room.Name}";
                 string preview = available ? string.IsNullOrEmpty(message.Text) ? "Sent an image." : message.Text : message.ContentState == "pending" ? "A new post is available." : "A new post is hidden by your content settings or this chat’s age rules.";
                 notifications ??= new(this);
-                notifications.Show(title, preview, () => roomWindows.TryGetValue(room.Id, out RoomChat? conversation) && RoomSurfaceActive(conversation), null, $"room:{recipient:N}:{room.Id:N}");
+                notifications.Show(title, preview, () => RoomNotificationStillAllowed(message, recipient, store), null, $"room:{recipient:N}:{room.Id:N}");
             }
             catch { continue; }
         }

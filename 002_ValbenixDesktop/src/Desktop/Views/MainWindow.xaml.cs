@@ -446,15 +446,17 @@ public partial class MainWindow : Window
                 if (s.Closed) return;
                 s.Consent = consent;
                 s.ConsentError = "";
+                s.RenderConsent?.Invoke(consent);
             }
             catch (OperationCanceledException) when (s.Closed)
             {
                 return;
             }
-            catch
+            catch (Exception exception)
             {
                 if (s.Closed) return;
-                if (s.Consent is null) s.ConsentError = "";
+                if (s.Consent is null) s.ConsentError = "Could not check chat boundaries. Choose Review Before Chatting to retry. " + Friendly(exception);
+                s.ConsentUnavailable?.Invoke();
             }
             if (s.Closed) return;
             RenderRoomConsentGate(s);

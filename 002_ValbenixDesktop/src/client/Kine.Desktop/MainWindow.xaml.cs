@@ -641,6 +641,7 @@ public partial class MainWindow
             if (force)
             {
                 RenderRoomList(store.Data.Rooms);
+                await RecoverRoomAttachmentCleanupDeletions();
             }
             DrainRoomAttachmentCleanup(client, store);
             List<RoomSummary> rooms = await client.Get<List<RoomSummary>>("api/rooms");
