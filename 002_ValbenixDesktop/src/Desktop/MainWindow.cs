@@ -57,18 +57,14 @@ public partial class MainWindow
             _ = ShowNextPokemonReveal();
         };
         reveal.Show();
-        _ = EnsureFontPreviewImage();
+        _ = ShowRevealPicture(reveal, item.Pokemon);
         return Task.CompletedTask;
     }
-    // The picture of the next queued celebration is fetched while this one plays, so it opens with its Pokémon.
-    async Task EnsureFontPreviewImage()
+    // The celebration opens at once; the card's picture joins its stage as soon as it is loaded.
+    async Task ShowRevealPicture(CatchWindow reveal, PokemonCard card)
     {
-        foreach (var (card, _) in revealQueue.ToArray())
-        {
-            if (images.ContainsKey(card.ImagePath) || images.ContainsKey(card.ThumbnailPath)) continue;
-            try { await Picture(card, false); }
-            catch { /* The celebration opens without its picture; the collection still shows it. */ }
-        }
+        try { if (await Picture(card, false) is { } picture) reveal.SetPicture(picture); }
+        catch { /* The celebration plays without its picture; the collection still shows it. */ }
     }
     void InitializeCelebrationSoundUI()
     {

@@ -387,7 +387,7 @@ public partial class MainWindow
             while (read < pages)
             {
                 page = await client.Get<OfficialFeaturePage>("api/official-features" + (cursor == null ? "" : "?cursor=" + Uri.EscapeDataString(cursor)), cancellation);
-                if (!load.Current()) return;
+                if (!load.Current()) { if (mutationEpoch != officialFeaturesMutationEpoch) officialFeaturesRefreshPending = true; return; }
                 if (probe && read == 0 && page.Revision == officialFeaturesRevision) return;
                 if (!fresh && page.ResetRequired) { officialFeaturesRefreshPending = true; return; }
                 loaded.AddRange(page.Items); read++;
@@ -403,10 +403,10 @@ public partial class MainWindow
             officialFeaturesAdminTab.Visibility = page.CanManage ? Visibility.Visible : Visibility.Collapsed;
             officialFeaturesLoaded = true;
             RenderOfficialFeatures();
-            OfficialFeaturesSetStatus(officialFeatures.Count == 0 ? "No official feature announcements right now." : officialFeaturesNext == null ? "" : "Scroll for more upcoming features.");
+            OfficialFeaturesSetStatus(officialFeatures.Count == 0 ? "No upcoming features right now." : officialFeaturesNext == null ? "" : "Scroll for more upcoming features.");
         }
         catch (OperationCanceledException) { if (Current(client, user)) OfficialFeaturesSetStatus("This is taking longer than expected. We’ll try again automatically."); }
-        catch (Exception ex) { if (Current(client, user)) OfficialFeaturesSetStatus($"Could not load announcements. {Friendly(ex)} We’ll try again automatically."); }
+        catch (Exception ex) { if (Current(client, user)) OfficialFeaturesSetStatus($"Could not load upcoming features. {Friendly(ex)} We’ll try again automatically."); }
         finally
         {
             if (generation == officialFeaturesGeneration)

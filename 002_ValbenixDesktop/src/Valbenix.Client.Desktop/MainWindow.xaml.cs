@@ -59,9 +59,9 @@ public partial class MainWindow : Window
         string selectedProvider = "";
         TextBlock status = new() { Foreground = ThemePalette.Brush("Muted") };
         TextBlock patreonStatus = new() { Foreground = ThemePalette.Brush("Muted") };
-        var qr = new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/VenmoSupport.png",UriKind.Absolute)),Width=228,Height=228,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,Stretch=System.Windows.Media.Stretch.Uniform,ToolTip="Venmo QR code for @robinvale"};
+        var qr = new Image{Source=new BitmapImage(new Uri("pack://application:,,,/Assets/VenmoSupport.png",UriKind.Absolute)),Width=228,Height=228,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,Stretch=System.Windows.Media.Stretch.Uniform,ToolTip="Venmo QR code for @examplecreator"};
         RenderOptions.SetBitmapScalingMode(qr, BitmapScalingMode.NearestNeighbor);
-        AutomationProperties.SetName(qr,"Venmo QR code for @robinvale");
+        AutomationProperties.SetName(qr,"Venmo QR code for @examplecreator");
         Expander qrSection = new() { Header = "Show a QR code", Content = qr, Margin = new Thickness(0, 6, 0, 0) };
         string address = ServerAddress.Text;
         Account? signedInAccount = account;

@@ -428,10 +428,6 @@ public partial class MainWindow
         UpdateNotificationCount();
     }
 
-    // A desktop notification about post activity opens the notification panel, like the bell does.
-    private void TogglePostNotificationPanel() =>
-        notificationBell.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, notificationBell));
-
     private static bool IsNotificationDescendant(DependencyObject target, DependencyObject ancestor)
     {
         for (var current = target; current != null; current = current is Visual or System.Windows.Media.Media3D.Visual3D

@@ -65,7 +65,7 @@ public partial class MainWindow
         collectionRefreshClient = client;
         collectionRefreshStore = store;
         collectionFullRefreshRequested = full;
-        return collectionRefreshTask = RefreshCollectionCore(full);
+        return collectionRefreshTask = CollectionRefreshLoop(client, store, owner)();
     }
 
     private async Task RefreshCollectionCore(bool full)
@@ -208,13 +208,11 @@ public partial class MainWindow
         tradeCatalog = catalog;
         TradeStatus.Text = TradeUnavailableReason() ?? (currentTrade.TheirPokemon is not null
             ? AllowsAutomaticFriendContent(friend.UserId)
-                ? friend.DisplayName + " offered " + CardById(currentTrade.TheirPokemon.Value).Name + " — open Trade Pokémon to review."
+                ? friend.DisplayName + " offered " + OfferName(currentTrade.TheirPokemon, new() { catalog = catalog }) + " — open Trade Pokémon to review."
                 : "Trade content is hidden by your preferences. Open Trade Pokémon to review your options."
-            : currentTrade.YourPokemon is not null ? $"You offered {CardById(currentTrade.YourPokemon.Value).Name}. Waiting for {friend.DisplayName}."
+            : currentTrade.YourPokemon is not null ? $"You offered {OfferName(currentTrade.YourPokemon, new() { catalog = catalog })}. Waiting for {friend.DisplayName}."
             : "Exchange Pokémon with this friend.");
     }
-
-    private PokemonCard CardById(Guid id) => (tradeCatalog ?? []).First(card => card.Id == id);
 
     private async Task LoadProfilePreferences()
     {

@@ -245,13 +245,14 @@ public sealed class PokeWindow : Window
 /// A preview plays without music.</summary>
 public sealed class CatchWindow : Window
 {
+    readonly PokemonCelebrationStage stage;
     public CatchWindow(PokemonCard card, ImageSource? image, bool first, bool preview, Func<bool, IDisposable?> playMusic)
     {
         Title = "Kine — " + (first ? "Your first Pokémon" : card.Name + " joins you");
         Width = 760; Height = 700; MinWidth = 400; MinHeight = 380; WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
         Background = new SolidColorBrush(Color.FromRgb(9, 16, 34));
         SourceInitialized += (_, _) => { ValbenixDialog.Apply(this); PrivacyWindow.Set(this); };
-        var stage = new PokemonCelebrationStage(card, image, first);
+        stage = new PokemonCelebrationStage(card, image, first);
         var close = new System.Windows.Controls.Button { Content = "Skip animation", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 18), Padding = new Thickness(24, 10, 24, 10) };
         var root = new System.Windows.Controls.Grid();
         root.Children.Add(new System.Windows.Controls.Viewbox { Child = stage, Stretch = Stretch.Uniform, Margin = new Thickness(12, 12, 12, 64) });
@@ -295,4 +296,7 @@ public sealed class CatchWindow : Window
             music?.Dispose(); music = null;
         };
     }
+
+    /// <summary>Hands the Pokémon's picture to the stage when it arrives after the window has opened.</summary>
+    public void SetPicture(ImageSource picture) => stage.SetPicture(picture);
 }

@@ -8,7 +8,6 @@ public sealed record AccountDeletionRequestStatus(AccountDeletionRequest? Reques
 /// <summary>Status values of an account deletion request.</summary>
 public static class DeletionRequestStatuses
 {
-    public const string PendingReview = "PendingReview";
     public const string Reviewing = "Reviewing";
     public const string NeedsFurtherReview = "NeedsFurtherReview";
     public const string ClearedAwaitingErasure = "ClearedAwaitingErasure";

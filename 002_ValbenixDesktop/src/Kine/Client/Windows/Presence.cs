@@ -5,7 +5,7 @@ namespace Valbenix.Desktop;
 /// <summary>The presence states the host understands.</summary>
 internal static class PresenceService
 {
-    internal const string Online = "Online", Away = "Away", Offline = "Offline";
+    internal const string Online = "Online";
 }
 
 /// <summary>Small Windows calls used by presence tracking.</summary>
