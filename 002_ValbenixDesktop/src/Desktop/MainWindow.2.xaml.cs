@@ -421,7 +421,7 @@ public partial class MainWindow
             if (scope == "mine")
             {
                 var pictures = RoomButton("My Pictures");
-                pictures.Click += (_, _) => _ = ShowPersonalGallery();
+                pictures.Click += (_, _) => OpenMyPictureLibrary();
                 toolbar.Children.Add(pictures);
             }
         }
@@ -452,14 +452,6 @@ public partial class MainWindow
     }
 
     void ShowComposePost() => _ = ComposePersonalPost(null, "", RefreshActivePostFeed);
-
-    Task ShowPersonalGallery()
-    {
-        if (account is not { } owner || api is not { } client)
-            return Task.CompletedTask;
-        ShowAccountImagePicker(() => account?.UserId == owner.UserId && ReferenceEquals(api, client), null);
-        return Task.CompletedTask;
-    }
 
     /// Each source toggle of the feed carries a dot that appears when that source has posts you have not scrolled past.
     void AttachFeedUnreadIndicator(PostFeedSurface feed, ToggleButton source)

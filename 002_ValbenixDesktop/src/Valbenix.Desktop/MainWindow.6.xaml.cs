@@ -221,72 +221,38 @@ public partial class MainWindow
         var epoch = state.ImageEpoch;
         ClosePostImageGallery(state);
         var overlay = new Grid { Background = ThemePalette.Brush("Background") };
-        FullScreenImageOverlay(state.Profile.Window, overlay, () => ClosePostImageGallery(state));
+        var gallery = new lm { owner = this, state = state, post = post, reveal = reveal, epoch = epoch, selected = selected, overlay = overlay };
+        FullScreenImageOverlay(state.Profile.Window, overlay, gallery.Close);
         var layout = ImageDiscussionLayout(overlay, true);
         var images = new StackPanel();
+        gallery.layout = layout; gallery.images = images;
         var imageScroll = new ScrollViewer { Content = images, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         layout.Image.Children.Add(imageScroll);
         var close = ChatButton("Close Pictures");
         close.HorizontalAlignment = HorizontalAlignment.Left; close.VerticalAlignment = VerticalAlignment.Top; overlay.Children.Add(close);
         UsageSurface.TrackOverlay(overlay, "image-viewer");
         state.Timer.Stop(); state.PostImageOverlay = overlay; state.PostImageHost = window; window.Children.Add(overlay);
-        close.Click += (_, _) => ClosePostImageGallery(state);
-        var checking = false;
+        close.Click += gallery.OnCloseClick;
         var watcher = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         state.PostImageTimer = watcher;
-        watcher.Tick += async (_, _) =>
-        {
-            if (checking || state.PostImageOverlay != overlay || !PersonalCurrent(state)) return;
-            checking = true;
-            try { if (!await PostImageStillCurrent(state, post, reveal, epoch)) ClosePostImageGallery(state); }
-            catch { ClosePostImageGallery(state); }
-            finally { checking = false; }
-        };
+        watcher.Tick += gallery.OnCurrentCheck;
         watcher.Start();
         if (reveal)
         {
-            try { post = await state.Profile.Client.Post<PersonalPost>($"api/posts/{post.Id}/open", new PersonalPostOpen(post.Revision, true), state.Profile.Cancellation.Token); }
+            try { gallery.post = post = await state.Profile.Client.Post<PersonalPost>($"api/posts/{post.Id}/open", new PersonalPostOpen(post.Revision, true), state.Profile.Cancellation.Token); }
             catch (Exception exception) { state.Status.Text = Friendly(exception); ClosePostImageGallery(state); return; }
         }
         if (state.PostImageOverlay != overlay) return;
         var entries = post.Attachments ?? []; if (entries.Count == 0) { ClosePostImageGallery(state); return; }
-        var index = Math.Max(0, entries.FindIndex(entry => entry.Id == selected));
-        var navigationEpoch = 0;
+        gallery.entries = entries; gallery.index = Math.Max(0, entries.FindIndex(gallery.IsSelected));
         var controls = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top };
         var previous = ChatButton("<"); previous.ToolTip = "Previous Picture"; var next = ChatButton(">"); next.ToolTip = "Next Picture"; var count = AdminText("");
         controls.Children.Add(previous); controls.Children.Add(count); controls.Children.Add(next);
         overlay.Children.Add(controls);
-        previous.Click += async (_, _) => { var value = ++navigationEpoch; index = index == 0 ? entries.Count - 1 : index - 1; await LoadGalleryPicture(); };
-        next.Click += async (_, _) => { var value = ++navigationEpoch; index = (index + 1) % entries.Count; await LoadGalleryPicture(); };
-        await LoadGalleryPicture();
-        async Task LoadGalleryPicture()
-        {
-            var target = index;
-            var value = navigationEpoch;
-            count.Text = entries.Count == 1 ? "" : $"{target + 1} of {entries.Count}";
-            previous.IsEnabled = entries.Count > 1; next.IsEnabled = entries.Count > 1;
-            images.Children.Clear(); images.Children.Add(AdminText("Loading picture…", false));
-            if (!await PostImageStillCurrent(state, post, reveal, epoch)) { ClosePostImageGallery(state); return; }
-            if (state.PostImageOverlay != overlay) return;
-            index = target;
-            var attachment = entries[index];
-            var bytes = reveal ? await state.Profile.Client.PostBytes($"api/posts/{post.Id}/images/{attachment.Id}/open", new PersonalPostImageOpen(post.Revision, post.ImageVisibility, true, true), state.Profile.Cancellation.Token) : await state.Profile.Client.GetBytes($"api/posts/{post.Id}/images/{attachment.Id}", state.Profile.Cancellation.Token);
-            if (!await PostImageStillCurrent(state, post, reveal, epoch)) { CryptographicOperations.ZeroMemory(bytes); ClosePostImageGallery(state); return; }
-            if (state.PostImageOverlay != overlay || target != index || navigationEpoch != value) { CryptographicOperations.ZeroMemory(bytes); return; }
-            try
-            {
-                var bitmap = await Task.Run(() => ProfileBitmap(bytes));
-                if (!await PostImageStillCurrent(state, post, reveal, epoch)) return;
-                if (state.PostImageOverlay != overlay || target != index || navigationEpoch != value) return;
-                images.Children.Clear();
-                images.Children.Add(new Image { Source = bitmap, MaxHeight = Math.Max(180, state.Profile.Window.ActualHeight - (string.IsNullOrWhiteSpace(attachment.Caption) ? 180 : 260)), Stretch = Stretch.Uniform });
-                if (!string.IsNullOrWhiteSpace(attachment.Caption)) images.Children.Add(AdminText(attachment.Caption, false));
-                state.CloseImageDiscussion?.Invoke();
-                state.CloseImageDiscussion = MountImageDiscussion(state, post, attachment.Id, layout.Discussion, () => state.PostImageOverlay == overlay, reveal);
-            }
-            catch (Exception exception) { if (PersonalCurrent(state)) state.Status.Text = Friendly(exception); ClosePostImageGallery(state); return; }
-            finally { CryptographicOperations.ZeroMemory(bytes); }
-        }
+        gallery.previous = previous; gallery.next = next; gallery.count = count;
+        previous.Click += gallery.OnPreviousClick;
+        next.Click += gallery.OnNextClick;
+        await gallery.enh();
     }
     private static void ClosePostImageGallery(PersonalPostView state)
     {

@@ -166,113 +166,13 @@ public partial class MainWindow
         };
         var controls = new StackPanel();
         panel.Children.Add(controls);
-        GenderSharingState? state = null;
-        bool busy = false;
-        bool closed = false;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-
-        bool Current() => !closed && ReferenceEquals(api, client) && account?.UserId == user;
-
-        void AddAction(string label, string? action)
-        {
-            var button = new Button { Content = label, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 4) };
-            button.Click += async (_, _) => await RefreshAsync(action);
-            controls.Children.Add(button);
-        }
-
-        // Each person approves sharing their own gender (incoming requests); asking to see the
-        // friend's gender is the outgoing side.
-        void Render()
-        {
-            controls.Children.Clear();
-            if (state is null) return;
-            controls.Children.Add(GenderText(state.OutgoingState switch
-            {
-                "approved" => string.IsNullOrWhiteSpace(state.FriendGender)
-                    ? friend.DisplayName + " allows you to see their gender but has not entered one."
-                    : friend.DisplayName + "'s gender: " + state.FriendGender,
-                "pending" => "You asked to see " + friend.DisplayName + "'s gender. They have not answered yet.",
-                "declined" or "revoked" => friend.DisplayName + " is keeping their gender private.",
-                _ => "You have not asked to see " + friend.DisplayName + "'s gender."
-            }));
-            if (state.OutgoingState is not ("pending" or "approved" or "declined" or "revoked")) AddAction("Ask To See Their Gender", "request");
-            if (state.IncomingState == "pending")
-            {
-                controls.Children.Add(GenderText(friend.DisplayName + " asks to see your gender."));
-                AddAction("Keep My Gender Private", "decline");
-                AddAction("Allow Revealing My Gender", "approve");
-            }
-            else if (state.IncomingState == "approved")
-            {
-                controls.Children.Add(GenderText("You have approved revealing your gender to " + friend.DisplayName + "."));
-                AddAction("Stop Revealing My Gender", "revoke");
-            }
-            else AddAction("Allow Revealing My Gender", "approve");
-        }
-
-        async Task RefreshAsync(string? action = null)
-        {
-            if (!Current() || busy || client is null) return;
-            busy = true;
-            foreach (var button in controls.Children.OfType<Button>()) button.IsEnabled = false;
-            try
-            {
-                var updated = action is not null && state is not null
-                    ? await client.Post<GenderSharingState>("api/gender-sharing/" + friend.UserId + "/" + action,
-                        new GenderSharingChange(action is "approve" or "decline" or "revoke" ? state.IncomingRevision : state.OutgoingRevision))
-                    : await client.Get<GenderSharingState>("api/gender-sharing/" + friend.UserId);
-                if (!Current()) return;
-                var changed = updated != state;
-                state = updated;
-                if (changed) Render();
-                else foreach (var button in controls.Children.OfType<Button>()) button.IsEnabled = true;
-                await SetOutgoingStateAsync(false);
-            }
-            catch (Exception error) when (error is not OperationCanceledException)
-            {
-                if (!Current()) return;
-                state = null;
-                controls.Children.Clear();
-                controls.Children.Add(GenderText("Gender remains private until sharing permission is confirmed. " + Friendly(error)));
-                AddAction("Check Sharing Permission", null);
-            }
-            finally { busy = false; }
-        }
-
-        // The conversation header shows the friend's gender only while sharing is approved. On closing
-        // (refresh: true) the final state is read once more so the header matches what was decided.
-        async Task SetOutgoingStateAsync(bool refresh)
-        {
-            if (refresh && client is not null)
-            {
-                try { state = await client.Get<GenderSharingState>("api/gender-sharing/" + friend.UserId); }
-                catch (Exception error) when (error is not OperationCanceledException) { state = null; }
-            }
-            if (!ReferenceEquals(api, client) || account?.UserId != user || genderFriend != friend.UserId) return;
-            genderGeneration++;
-            genderSharingState = state;
-            genderValidUntil = state is null ? DateTime.MinValue : DateTime.UtcNow.AddSeconds(8);
-            RenderGenderSharing();
-        }
+        var sharing = new GenderSharingPanel { client = client!, window = this, user = user, controls = controls, friend = friend, timer = timer };
 
         controls.Children.Add(GenderText("Checking gender-sharing permission…"));
-        timer.Tick += async (_, _) => await RefreshAsync();
-        dialog.Loaded += async (_, _) =>
-        {
-            timer.Start();
-            await RefreshAsync();
-        };
-        dialog.Closed += (_, _) =>
-        {
-            closed = true;
-            timer.Stop();
-            if (client is { SessionGeneration: { } generation } &&
-                ReferenceEquals(api, client) && api?.SessionGeneration == generation &&
-                account?.UserId == user && !busy)
-            {
-                _ = SetOutgoingStateAsync(true);
-            }
-        };
+        timer.Tick += sharing.OnTick;
+        dialog.Loaded += sharing.OnLoaded;
+        dialog.Closed += sharing.OnClosed;
         return panel;
     }
 

@@ -379,6 +379,7 @@ public partial class MainWindow
         panel.Children.Add(editor.phrases);
         panel.Children.Add(editor.strict);
         if (friend is null) panel.Children.Add(editor.profanity);
+        else panel.Children.Add(GenderConsentSection(dialog, friend));
         var cancel = new Button { Content = onboarding ? "Finish Later" : "Cancel" };
         cancel.Click += editor.fpc;
         editor.save.Click += editor.fpd;

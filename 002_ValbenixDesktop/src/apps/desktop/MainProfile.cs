@@ -96,6 +96,27 @@ public partial class MainWindow
             DockPanel.SetDock(caption, Dock.Bottom);
             layout.Children.Add(caption);
             caption.Children.Add(view.Status);
+            var save = RoomButton("Save Changes");
+            var cancel = RoomButton("Cancel");
+            save.Visibility = cancel.Visibility = Visibility.Collapsed;
+            view.PrimaryAction = save;
+            view.CloseAction = cancel;
+            caption.Children.Add(ValbenixDialog.Actions(save, cancel));
+            save.Click += async (_, _) =>
+            {
+                if (view.Busy || !view.Editing || view.Profile is null) return;
+                save.IsEnabled = false;
+                try { await SaveUserProfile(view); }
+                finally { save.IsEnabled = true; }
+            };
+            cancel.Click += async (_, _) =>
+            {
+                if (view.Busy || !view.Editing) return;
+                view.Editing = false;
+                ClearProfileDraft(view);
+                RenderUserProfile(view);
+                await RefreshProfileOnEvent(view);
+            };
             edit.Click += (_, _) => { if (ProfileCurrent(view)) OpenUserProfile(view.Target, null, true, null); };
             layout.Children.Add(CreateProfileScroll(view));
             view.PhotoTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
