@@ -19,15 +19,6 @@ public partial class MainWindow
   button.ToolTipOpening+=async(_,_)=>RenderFriendInterestGroups(button.ToolTip as System.Windows.Controls.Panel??new System.Windows.Controls.WrapPanel(),await LoadFriendInterestsAsync());
   return button;
  }
- FrameworkElement friendDetailsContent
- {
-  get
-  {
-   var panel=new StackPanel{Margin=new System.Windows.Thickness(8)};
-   RenderFriendInterestGroups(panel,FriendsList.SelectedItem is Friend friend?local?.Data.MutualInterests.GetValueOrDefault(friend.UserId):null);
-   return new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
-  }
- }
  void RenderFriendInterestGroups(System.Windows.Controls.Panel target,MutualInterests? row)
  {
   target.Children.Clear();
@@ -48,6 +39,7 @@ public partial class MainWindow
    var interests=await client.Get<MutualInterests>($"api/profiles/people/{friend.UserId}/mutual-interests");
    if(account?.UserId!=owner.UserId||!ReferenceEquals(api,client)||!ReferenceEquals(local,cache))return;
    cache.Data.MutualInterests[friend.UserId]=interests;
+   interestsCheckedAt=DateTime.UtcNow;
    await cache.SaveAsync();
    if(account?.UserId!=owner.UserId||!ReferenceEquals(local,cache))return;
    if(FriendsList.SelectedItem is Friend selected&&selected.UserId==friend.UserId)mutualInterestSummary.Text=InterestSummary(interests);

@@ -548,7 +548,7 @@ public partial class MainWindow : Window
 			view.Status.Text = "Loading left chats…";
 			try
 			{
-				RetainedRoomPage page = await view.Client.Get<RetainedRoomPage>($"api/rooms/history-retained?offset={offset}&limit=30", view.Cancellation.Token);
+				RetainedRoomPage page = await view.Client.Get<RetainedRoomPage>($"api/rooms/retained-history?offset={offset}&limit=30", view.Cancellation.Token);
 				if (!window.RetainedCurrent(view))
 				{
 					return;

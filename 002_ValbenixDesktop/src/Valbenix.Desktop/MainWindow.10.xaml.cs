@@ -251,6 +251,9 @@ public partial class MainWindow : Window
 
         ConversationSidebarHeading.Children.Add(new TextBlock { Text = "Friends" });
         ConversationSidebarHeading.Children.Add(CommandButton("New conversation", NewConversation_Click));
+        conversationArchiveView = new ComboBox { Items = { "Chats", "Archived Chats", "Left Chats" }, SelectedIndex = 0 };
+        conversationArchiveView.SelectionChanged += ConversationArchiveView_SelectionChanged;
+        ConversationSidebarHeading.Children.Add(conversationArchiveView);
 
         var friendItemStyle = new Style(typeof(ListBoxItem));
         friendItemStyle.Setters.Add(new EventSetter(ContextMenuOpeningEvent, new ContextMenuEventHandler(FriendContextMenuOpening)));

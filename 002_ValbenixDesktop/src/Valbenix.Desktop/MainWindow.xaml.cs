@@ -69,6 +69,14 @@ public partial class MainWindow
         menu.PlacementTarget = b; menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
         b.ContextMenu = menu; menu.IsOpen = true;
     }
+    /// The roster's archive view: current chats, archived chats, or the read-only history of chats the user left.
+    private void ConversationArchiveView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (conversationArchiveView?.SelectedIndex == 2) { _ = ShowRetainedRoomList(); return; }
+        showingArchivedChats = conversationArchiveView?.SelectedIndex == 1;
+        if (retainedHistoryView is not null) HideRoomWorkspace();
+        RefreshFriends(true);
+    }
     /// Pronouns are optional presentation metadata. A bounded lookup owns its own
     /// cancellation so rapid friend changes cannot pile up requests or let one
     /// profile's label attach to another conversation.
@@ -186,6 +194,7 @@ public partial class MainWindow
         });
         var ordered = friendTiles.Select(t => (Tile: (object)t, t.IsPinned, t.LatestActivity, t.DisplayName))
             .Concat(rooms.Select(t => (Tile: (object)t, t.IsPinned, t.LatestActivity, t.DisplayName)))
+            .Where(t => local.Data.ArchivedConversations.ContainsKey(ConversationKey(t.Tile)!) == showingArchivedChats)
             .OrderByDescending(t => t.IsPinned).ThenByDescending(t => t.LatestActivity)
             .ThenBy(t => t.DisplayName, StringComparer.CurrentCultureIgnoreCase)
             .Select(t => t.Tile).ToList();

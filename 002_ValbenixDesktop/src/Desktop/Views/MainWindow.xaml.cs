@@ -269,12 +269,29 @@ public partial class MainWindow : Window
                 {
                     var border = new Border { BorderBrush = Brushes.Black, BorderThickness = new Thickness(1), Margin = new Thickness(4), Padding = new Thickness(10) };
                     var row = new StackPanel();
+                    row.Children.Add(RoomText(group.Name));
                     row.Children.Add(RoomText(GroupAccessLabel(group.AccessMode)));
                     row.Children.Add(RoomText(GroupAccessDescription(group.AccessMode)));
                     row.Children.Add(RoomText($"{group.MemberCount} active members"));
                     var use = RoomButton("Use Name");
                     use.Click += (_, _) => search.Text = group.Name;
                     row.Children.Add(use);
+                    var join = RoomButton("Join Group");
+                    join.Click += async (_, _) =>
+                    {
+                        if (!active || !ReferenceEquals(api, client) || !ReferenceEquals(local, store)) return;
+                        join.IsEnabled = false;
+                        status.Text = "Joining group…";
+                        try
+                        {
+                            var room = await client.Post<RoomSummary>($"api/rooms/{group.Id}/join", new { });
+                            if (!active || !ReferenceEquals(api, client) || !ReferenceEquals(local, store)) return;
+                            window.Close();
+                            await OpenRoom(room);
+                        }
+                        catch (Exception exception) { if (active) { status.Text = Friendly(exception) + " Retry when ready."; join.IsEnabled = true; } }
+                    };
+                    row.Children.Add(join);
                     border.Child = row; results.Children.Add(border);
                 }
                 var more = pending is not null;
@@ -304,7 +321,7 @@ public partial class MainWindow : Window
                 var response = await client.Post<OpenGroupDirectoryResponse>("api/rooms/open/suggestions",
                     new OpenGroupDirectoryRequest(pending.SnapshotQuery));
                 if (!active || pending is null) return;
-                if (response.Groups.Count > 0) { status.Text = "Type more characters for better matches, then press Enter or Search."; return; }
+                if (response.Groups.Count == 0) { status.Text = "No Open groups matched that name."; return; }
             }
             catch (Exception exception) { if (active) status.Text = Friendly(exception) + " Select the button again to retry, or change the name."; return; }
             finally { filling = false; searchButton.IsEnabled = true; }

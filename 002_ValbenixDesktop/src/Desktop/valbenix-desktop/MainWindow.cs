@@ -148,14 +148,14 @@ void InitializeNearbyUI()
  nearbyTab.Unloaded+=(_,_)=>{nearbySearchCancellation?.Cancel();nearbyRoomsCancellation?.Cancel();};
  Deactivated+=handlers.WindowDeactivated;
  AppView.SelectionChanged+=handlers.TabSelectionChanged;
- nearbySearch.TextChanged+=async(_,_)=>{var selectedName=nearbySelected?.Label;if(ReferenceEquals(nearbyPlaces.SelectedItem,nearbySelected)&&
-  (nearbySearch.Text!=selectedName&&nearbySearch.Text!=(selectedName??String.Empty).Split(',')[0])){nearbySelected=null;nearbyOffset=null;nearbySelectedLabel.Text="Select a place to see public posts.";CloseNearbySuggestions();await LoadNearbyRooms(true);}await SearchNearbyPlaces(debounce:true);};
+ nearbySearch.TextChanged+=async(_,_)=>{var selectedName=nearbySelected?.Label;if(nearbyPlaces.SelectedItem is ListBoxItem{Tag:ChatPlace chosen}&&ReferenceEquals(chosen,nearbySelected)&&
+  (nearbySearch.Text!=selectedName&&nearbySearch.Text!=(selectedName??String.Empty).Split(',')[0])){nearbySelected=null;nearbyOffset=null;nearbySelectedLabel.Text="Select a place to see public posts.";CloseNearbySuggestions();await RefreshNearbyContent(true);}await SearchNearbyPlaces(debounce:true);};
  intro.Children.Add(ScreenHelp.Heading("Pinned Location Chats","Open Location Chats to find existing chats. Right-click a chat, or press Shift+F10, to pin or unpin it.",14));
  DockPanel.SetDock(intro,Dock.Top);
  controls.Children.Add(intro);
  controls.Children.Add(new ScrollViewer{Content=nearbyPins,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
  split.Children.Add(controls);
- nearbyRadius.SelectionChanged+=async(_,_)=>{if(nearbySelected!=null&&nearbyRadius.SelectedValue is int value){nearbyRange=value;nearbyRangeMetric=nearbyMetric;nearbyOffset=null;await LoadNearbyRooms(true);}};
+ nearbyRadius.SelectionChanged+=async(_,_)=>{if(nearbySelected!=null&&nearbyRadius.SelectedValue is int value){nearbyRange=value;nearbyRangeMetric=nearbyMetric;nearbyOffset=null;await RefreshNearbyContent(true);}};
  var main=new DockPanel();Grid.SetColumn(main,1);
  var search=new StackPanel();search.Children.Add(nearbySelectedLabel);search.Children.Add(AdminText("Within"));
  var distance=new StackPanel{Orientation=Orientation.Horizontal};distance.Children.Add(nearbyRadius);distance.Children.Add(InitializeNearbyLocations());search.Children.Add(distance);
@@ -373,7 +373,7 @@ void ClearNearbyChatPreviews()
 }
 void ShowNearbyComposer()
 {
- if(nearbySelected is not { } place||api is null||local is null)return;
+ if(nearbySelected is not { } place||api is null||local is null||!ReviewNewChatTerms())return;
  var dialog=new NewNearbyChatDialog{owner=this,client=api,store=local,user=account?.UserId,place=place,
   window=ValbenixDialog.Create(this,"New Chat · "+place.Label,560,440),name=new TextBox{MaxLength=100},opening=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=90,MaxLength=4000},
   status=new TextBlock{TextWrapping=TextWrapping.Wrap},create=RoomButton("Create Chat")};

@@ -700,5 +700,6 @@ public partial class MainWindow : Window
         var friend = FriendsList.SelectedItem as Friend;
         if (mutualInterestsWindow is not null && friendDetailsId != friend?.UserId) mutualInterestsWindow.Close();
         _ = RefreshFriendDetails();
+        _ = RefreshMutualInterests();
     }
 }

@@ -180,7 +180,8 @@ public partial class MainWindow : Window
             open.Activate();
             return false;
         }
-        Window dialog = new() { Title = "Edit My Interests", Owner = this, Width = 760, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        Window dialog = ValbenixDialog.Create(this, "Edit My Interests", 760, 640, "EditInterests");
+        dialog.SizeToContent = SizeToContent.Height;
         InterestEditor editor = CreateInterestEditor(dialog, onboarding);
         Button done = new() { Content = "Done", IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(16, 4, 16, 4) };
         done.Click += editor.Done_Click;
