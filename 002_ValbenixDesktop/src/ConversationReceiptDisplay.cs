@@ -97,7 +97,7 @@ public partial class MainWindow
 			{
 				int count = store.Data.History.Count;
 				HashSet<(Guid Id, int Revision)> selected = [];
-				static void addIfIncomingCurrent(HistoryEntry entry, Account account, LocalStore local, List<HistoryEntry> received, HashSet<(Guid Id, int Revision)> chosen)
+				void addIfIncomingCurrent(HistoryEntry entry, Account account, LocalStore local, List<HistoryEntry> received, HashSet<(Guid Id, int Revision)> chosen)
 				{
 					if (entry.From == account.UserId || entry.ContentHeld || entry.ContentBlocked || entry.DeletePending || entry.PendingAck) return;
 					if (chosen.Contains((entry.Id, entry.Revision))) return;
@@ -111,8 +111,7 @@ public partial class MainWindow
 						if (candidate.ContentHeld || candidate.ContentBlocked || candidate.DeletePending || candidate.PendingAck || candidate.SendCancelled) continue;
 						if (candidate.Revision > entry.Revision) return;
 					}
-					received.Add(entry);
-					chosen.Add((entry.Id, entry.Revision));
+					CollectDeliveredReceipt(entry, account, chosen, received);
 				}
 				// Keep live receipts responsive even if later rows are large attachment broadcast rows.
 				for (int index = count - 1; index >= Math.Max(0, count - 50) && incoming.Count < 25; index--) addIfIncomingCurrent(store.Data.History[index], owner, store, incoming, selected);

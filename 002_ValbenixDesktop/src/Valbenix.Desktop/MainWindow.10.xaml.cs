@@ -264,7 +264,28 @@ public partial class MainWindow : Window
         var friendActions = TemplateButton("...", FriendActions_Click);
         friendActions.SetValue(DockPanel.DockProperty, Dock.Right);
         friendItem.AppendChild(friendActions);
-        friendItem.AppendChild(BoundText());
+        var friendBadge = Shown(new FrameworkElementFactory(typeof(Border)), "BadgeVisibility");
+        friendBadge.SetValue(DockPanel.DockProperty, Dock.Right);
+        friendBadge.SetBinding(ToolTipProperty, new Binding("BadgeDescription"));
+        friendBadge.AppendChild(BoundText("Badge"));
+        friendItem.AppendChild(friendBadge);
+        var friendPin = Shown(new FrameworkElementFactory(typeof(TextBlock)), "PinVisibility");
+        friendPin.SetValue(TextBlock.TextProperty, "📌");
+        friendPin.SetValue(DockPanel.DockProperty, Dock.Right);
+        friendItem.AppendChild(friendPin);
+        var friendText = new FrameworkElementFactory(typeof(StackPanel));
+        friendText.AppendChild(BoundText("DisplayName"));
+        friendText.AppendChild(BoundText("Preview"));
+        var friendPresence = Shown(new FrameworkElementFactory(typeof(StackPanel)), "PresenceVisibility");
+        friendPresence.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var presenceDot = new FrameworkElementFactory(typeof(Ellipse));
+        presenceDot.SetValue(WidthProperty, 8d);
+        presenceDot.SetValue(HeightProperty, 8d);
+        presenceDot.SetBinding(Shape.FillProperty, new Binding("PresenceBrush"));
+        friendPresence.AppendChild(presenceDot);
+        friendPresence.AppendChild(BoundText("Presence"));
+        friendText.AppendChild(friendPresence);
+        friendItem.AppendChild(friendText);
         FriendsList.ItemTemplate = new DataTemplate { VisualTree = friendItem };
 
         var conversationSidebar = new DockPanel();
@@ -324,28 +345,60 @@ public partial class MainWindow : Window
         StarterBanner.Child = StarterEncouragement;
         ConversationCapturePanel.Children.Add(StarterBanner);
 
+        // The bubble keeps its name: direct read receipts measure how much of "MessageBubble" is in view.
+        var messageBubble = new FrameworkElementFactory(typeof(Border), "MessageBubble");
+        messageBubble.SetBinding(Border.BackgroundProperty, new Binding("Bubble"));
+        messageBubble.SetBinding(HorizontalAlignmentProperty, new Binding("Side"));
         var message = new FrameworkElementFactory(typeof(StackPanel));
-        message.AppendChild(BoundText());
+        messageBubble.AppendChild(message);
+        message.AppendChild(BoundText("Caption"));
+        var messageReply = Shown(new FrameworkElementFactory(typeof(StackPanel)), "ReplyVisibility");
+        messageReply.AppendChild(BoundText("ReplyPerson"));
+        messageReply.AppendChild(BoundText("ReplyText"));
+        message.AppendChild(messageReply);
+        var messageText = Shown(BoundText("Text"), "BodyVisibility");
+        messageText.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+        message.AppendChild(messageText);
+        var messageEditor = Shown(new FrameworkElementFactory(typeof(StackPanel)), "EditorVisibility");
+        var messageEditText = new FrameworkElementFactory(typeof(TextBox));
+        messageEditText.SetBinding(TextBox.TextProperty, new Binding("Edit.Text") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        messageEditor.AppendChild(messageEditText);
+        messageEditor.AppendChild(BoundText("Edit.Error"));
+        messageEditor.AppendChild(Enabled(TemplateButton("Cancel", CancelInlineEdit_Click), "Edit.CanChange"));
+        messageEditor.AppendChild(Enabled(TemplateButton("Save", SaveInlineEdit_Click), "Edit.CanChange"));
+        message.AppendChild(messageEditor);
         message.AppendChild(TemplateButton("...", MessageActions_Click));
         var messageLinks = new FrameworkElementFactory(typeof(StackPanel));
         messageLinks.AddHandler(LoadedEvent, new RoutedEventHandler(MessageLinks_Loaded));
         message.AppendChild(messageLinks);
-        message.AppendChild(TemplateButton("Open attachment", OpenAttachment_Click));
-        message.AppendChild(TemplateButton("Open", OpenAttachment_Click));
-        message.AppendChild(TemplateButton("Keep closed", KeepAttachmentClosed_Click));
-        message.AppendChild(TemplateButton("Open anyway", ConfirmAttachment_Click));
-        message.AppendChild(TemplateButton("Cancel", CancelInlineEdit_Click));
-        message.AppendChild(TemplateButton("Save", SaveInlineEdit_Click));
+        var messageAttachment = Shown(new FrameworkElementFactory(typeof(StackPanel)), "AttachmentVisibility");
+        var messagePicture = Shown(new FrameworkElementFactory(typeof(Image)), "AttachmentThumbnailVisibility");
+        messagePicture.SetValue(MaxHeightProperty, 240d);
+        messagePicture.SetBinding(Image.SourceProperty, new Binding("AttachmentPicture"));
+        messageAttachment.AppendChild(messagePicture);
+        messageAttachment.AppendChild(Shown(TemplateButton("Open attachment", OpenAttachment_Click), "AttachmentThumbnailVisibility"));
+        var messageAttachmentClosed = Shown(new FrameworkElementFactory(typeof(StackPanel)), "AttachmentClosedVisibility");
+        messageAttachmentClosed.AppendChild(BoundText("AttachmentNotice"));
+        messageAttachmentClosed.AppendChild(Enabled(Shown(TemplateButton("Open", OpenAttachment_Click), "AttachmentPromptVisibility"), "CanOpenAttachment"));
+        messageAttachmentClosed.AppendChild(Shown(TemplateButton("Keep closed", KeepAttachmentClosed_Click), "AttachmentConfirmationVisibility"));
+        messageAttachmentClosed.AppendChild(Shown(TemplateButton("Open anyway", ConfirmAttachment_Click), "AttachmentConfirmationVisibility"));
+        messageAttachment.AppendChild(messageAttachmentClosed);
+        message.AppendChild(messageAttachment);
         var messageReactions = new FrameworkElementFactory(typeof(WrapPanel));
         messageReactions.AddHandler(LoadedEvent, new RoutedEventHandler(MessageReactions_Loaded));
         messageReactions.AddHandler(LoadedEvent, new RoutedEventHandler(TrackMessageReactionsDataContext));
         message.AppendChild(messageReactions);
-        message.AppendChild(TemplateButton("Reveal", RevealContent_Click));
-        message.AppendChild(TemplateButton("Cancel", CancelQueuedMessage_Click));
-        message.AppendChild(TemplateButton("Retry", RetryQueuedMessage_Click));
-        message.AppendChild(TemplateButton("Restore draft", RestoreCancelledDraft_Click));
-        message.AppendChild(TemplateButton("Trade", HistoryTrade_Click));
-        ConversationList.ItemTemplate = new DataTemplate { VisualTree = message };
+        message.AppendChild(Shown(TemplateButton("Reveal", RevealContent_Click), "RevealVisibility"));
+        message.AppendChild(Enabled(Shown(TemplateButton("Cancel", CancelQueuedMessage_Click), "CancelSendVisibility"), "CanCancelSend"));
+        message.AppendChild(Shown(TemplateButton("Retry", RetryQueuedMessage_Click), "RetryVisibility"));
+        message.AppendChild(Shown(TemplateButton("Restore draft", RestoreCancelledDraft_Click), "RestoreDraftVisibility"));
+        var messageTrade = Enabled(Shown(TemplateButton("Trade", HistoryTrade_Click), "TradeVisibility"), "CanOpenTrade");
+        messageTrade.SetBinding(ContentControl.ContentProperty, new Binding("TradeButtonText"));
+        message.AppendChild(messageTrade);
+        // Rows take the list's width, so a bubble wraps and sits on its side instead of running past the view.
+        ConversationList.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+        ScrollViewer.SetHorizontalScrollBarVisibility(ConversationList, ScrollBarVisibility.Disabled);
+        ConversationList.ItemTemplate = new DataTemplate { VisualTree = messageBubble };
 
         ReplyComposerBanner.Child = new DockPanel
         {
@@ -410,7 +463,8 @@ public partial class MainWindow : Window
 
         var incomingRequest = new FrameworkElementFactory(typeof(StackPanel));
         incomingRequest.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
-        incomingRequest.AppendChild(BoundText());
+        incomingRequest.AppendChild(BoundText("DisplayName"));
+        incomingRequest.AppendChild(BoundText("Username", "@{0}"));
         incomingRequest.AppendChild(TemplateButton("Decline", DeclineFriend_Click));
         incomingRequest.AppendChild(TemplateButton("Accept", AcceptFriend_Click));
         incomingRequest.AppendChild(TemplateButton("Profile", FriendProfile_Click));
@@ -419,7 +473,8 @@ public partial class MainWindow : Window
 
         var outgoingRequest = new FrameworkElementFactory(typeof(StackPanel));
         outgoingRequest.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
-        outgoingRequest.AppendChild(BoundText());
+        outgoingRequest.AppendChild(BoundText("DisplayName"));
+        outgoingRequest.AppendChild(BoundText("Username", "@{0}"));
         outgoingRequest.AppendChild(TemplateButton("Cancel", CancelFriend_Click));
         outgoingRequest.AppendChild(TemplateButton("Profile", FriendProfile_Click));
         outgoingRequest.AppendChild(FriendRequestOriginButton());
@@ -665,11 +720,24 @@ public partial class MainWindow : Window
         return button;
     }
 
-    private static FrameworkElementFactory BoundText()
+    private static FrameworkElementFactory BoundText(string path, string? format = null)
     {
         var text = new FrameworkElementFactory(typeof(TextBlock));
-        text.SetBinding(TextBlock.TextProperty, new Binding());
+        text.SetBinding(TextBlock.TextProperty, new Binding(path) { StringFormat = format });
         return text;
+    }
+
+    // A part of a row template shown or collapsed by its view model's Visibility property.
+    private static FrameworkElementFactory Shown(FrameworkElementFactory part, string visibility)
+    {
+        part.SetBinding(VisibilityProperty, new Binding(visibility));
+        return part;
+    }
+
+    private static FrameworkElementFactory Enabled(FrameworkElementFactory part, string enabled)
+    {
+        part.SetBinding(IsEnabledProperty, new Binding(enabled));
+        return part;
     }
 
     private static Button CommandButton(string text, RoutedEventHandler click)

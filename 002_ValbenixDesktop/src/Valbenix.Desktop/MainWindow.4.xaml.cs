@@ -180,8 +180,16 @@ public partial class MainWindow
             {
                 return;
             }
-            if (pinned) local.Data.PinnedConversations.Remove(key);
-            else local.Data.PinnedConversations.Add(key);
+            if (pinned)
+            {
+                local.Data.PinnedConversations.Remove(key);
+                local.Data.UnpinnedDefaultConversations.Add(key);
+            }
+            else
+            {
+                local.Data.PinnedConversations.Add(key);
+                local.Data.UnpinnedDefaultConversations.Remove(key);
+            }
             RefreshFriends(true);
             await SaveNotificationChange();
         };
@@ -215,7 +223,7 @@ public partial class MainWindow
         var path = $"api/conversations/{kind}/{id}/notifications";
         var choices = new Dictionary<string, RadioButton>();
         var loading = true;
-        foreach (var (mode, label) in new[] { ("All", "All Messages"), ("Mentions", "Only Mentions And Replies"), ("None", "No Notifications") })
+        foreach (var (mode, label) in new[] { ("All", "All Messages"), ("RepliesAndMentions", "Only Mentions And Replies"), ("Muted", "No Notifications") })
         {
             var button = new RadioButton { Content = label, GroupName = "notifications-" + kind + id, IsEnabled = false, Margin = new Thickness(0, 2, 0, 2) };
             button.Checked += async (_, _) =>
@@ -544,8 +552,10 @@ public partial class MainWindow
     {
         var owner = account;
         var cache = local;
-        if (owner is null || cache is null || entry.From == owner.UserId || !NotificationPolicy.Allows(cache.Data, entry.From, DateTime.UtcNow)) return;
+        if (owner is null || cache is null || entry.From == owner.UserId || entry.SuppressNotification || entry.NotificationPreferenceSuppressed
+            || !NotificationPolicy.Allows(cache.Data, entry.From, DateTime.UtcNow)) return;
         if (IsActive && ReferenceEquals(AppView.SelectedItem, ConversationTab) && (FriendsList.SelectedItem as Friend)?.UserId == entry.From) return;
+        if (directChatWindows.TryGetValue(entry.From, out var popout) && popout.IsActive) return;
         await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         if (account != owner || !ReferenceEquals(local, cache)) return;
         var body = entry.Attachment is not null && entry.Text.Length == 0 ? "Sent you an image." : "Sent you a message.";

@@ -37,7 +37,7 @@ internal static class UserProfileCard
         card.Children.Add(new TextBlock { Text = friend is FriendTile tile ? tile.Presence : friend.Online ? friend.Presence : "Offline", Foreground = ThemePalette.Brush("Muted") });
         card.Children.Add(new TextBlock { Text = "Right-click for conversation choices.", Foreground = ThemePalette.Brush("Muted"), Margin = new Thickness(0, 6, 0, 0) });
         Warm.DataContext = friend;
-        Warm.Child = new Border { Child = card, Background = ThemePalette.Brush("Surface"), BorderBrush = ThemePalette.Brush("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), MinWidth = 200 };
+        Warm.Child = new Border { Child = card, Background = ThemePalette.Brush("Surface"), BorderBrush = ThemePalette.Brush("Border"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), MinWidth = 200 };
         Warm.PlacementTarget = row;
         Warm.IsOpen = true;
     }
