@@ -40,6 +40,7 @@ public partial class MainWindow : Window
         ["Account & Password"] = "account", ["Windows Startup"] = "windows-startup", ["About & Privacy"] = "about",
         ["Users"] = "users", ["Audit"] = "audit", ["Access Attempts"] = "access-attempts",
         ["App Installations"] = "app-installations", ["Reports"] = "reports",
+        ["Profile"] = "profile", ["Consent"] = "consents", ["Presence"] = "presence", ["Account"] = "account",
     };
 
     private bool IsCurrentValidation(OfferValidationOperation operation)

@@ -126,7 +126,11 @@ public partial class MainWindow : System.Windows.Window {
     private void InitializeRememberedWindowPlacement() {
         string[] args = Environment.GetCommandLineArgs();
         bool? secondary = args.Contains("--secondary-monitor") ? true : args.Contains("--primary-monitor") ? false : null;
-        SourceInitialized += (_, _) => { if (!WindowPlacement.RestoreSaved(this, secondary)) WindowPlacement.ApplyFirstOpenSize(this, secondary); };
+        SourceInitialized += (_, _) => {
+            var requested = WindowState;
+            if (!WindowPlacement.RestoreSaved(this, secondary)) WindowPlacement.ApplyFirstOpenSize(this, secondary);
+            if (requested == WindowState.Minimized) WindowState = WindowState.Minimized;
+        };
         LocationChanged += (_, _) => WindowPlacement.SaveCurrent(this);
         SizeChanged += (_, _) => WindowPlacement.SaveCurrent(this);
         StateChanged += (_, _) => WindowPlacement.SaveCurrent(this);

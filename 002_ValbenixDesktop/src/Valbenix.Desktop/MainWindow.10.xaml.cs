@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     internal TextBlock AlwaysProgress = new();
     internal TextBlock ConnectionStatus = new();
     internal Button UpdateNowButton = new() { Content = "Update now" };
-    internal Button LogoutButton = new() { Content = "Log out" };
+    internal Button LogoutButton = new() { Content = "Log out", Visibility = Visibility.Collapsed };
     internal Border EnvironmentBanner = new() { Visibility = Visibility.Collapsed };
     internal TextBlock EnvironmentBannerText = new();
     internal ScrollViewer AccountView = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -243,10 +243,12 @@ public partial class MainWindow : Window
             }
         };
 
-        AccountLayout.ColumnDefinitions.Add(AccountFormColumn);
         AccountLayout.ColumnDefinitions.Add(new ColumnDefinition());
-        AccountLayout.Children.Add(At(AccountIntro, 0, 1));
-        AccountLayout.Children.Add(At(AccountForm, 0));
+        AccountLayout.ColumnDefinitions.Add(AccountFormColumn);
+        AccountLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        AccountLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        AccountLayout.Children.Add(At(AccountIntro, 0));
+        AccountLayout.Children.Add(At(AccountForm, 0, 1));
         AccountView.Content = AccountLayout;
 
         ConversationSidebarHeading.Children.Add(new TextBlock { Text = "Friends" });
@@ -418,6 +420,8 @@ public partial class MainWindow : Window
         ComposerPrimaryActions.Children.Add(SendButton);
         ComposerActionsLayout.ColumnDefinitions.Add(new ColumnDefinition());
         ComposerActionsLayout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        ComposerActionsLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        ComposerActionsLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         ComposerActionsLayout.Children.Add(At(ComposerSecondaryActions, 0, 0));
         ComposerActionsLayout.Children.Add(At(ComposerPrimaryActions, 0, 1));
         ConversationSendActions.Children.Add(ComposerActionsLayout);
@@ -443,9 +447,11 @@ public partial class MainWindow : Window
         ConversationBody.Children.Add(At(ConversationComposerPanel, 3));
 
         ConversationWorkspace.RowDefinitions.Add(ConversationRailRow);
-        ConversationWorkspace.RowDefinitions.Add(new RowDefinition());
+        ConversationWorkspace.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        ConversationWorkspace.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
+        ConversationWorkspace.ColumnDefinitions.Add(new ColumnDefinition());
         ConversationWorkspace.Children.Add(At(ConversationDetailsSidebar, 0));
-        ConversationWorkspace.Children.Add(At(ConversationBody, 1));
+        ConversationWorkspace.Children.Add(At(ConversationBody, 0, 2));
 
         ConversationsLayout.ColumnDefinitions.Add(ConversationsListColumn);
         ConversationsLayout.ColumnDefinitions.Add(new ColumnDefinition());
@@ -545,7 +551,7 @@ public partial class MainWindow : Window
         SetupCategories.Items.Add(new TabItem { Header = "Notifications", Content = SetupNotificationsSection });
         SetupCategories.Items.Add(new TabItem { Header = "Celebrations", Content = SetupCelebrationSection });
         SetupCategories.Items.Add(new TabItem { Header = "Presence", Content = SetupPresenceSection });
-        SetupCategories.Items.Add(new TabItem { Header = "Account", Content = SetupAccountSection });
+        SetupCategories.Items.Add(new TabItem { Header = "Account", Content = Scrolling(SetupAccountSection) });
         SetupPanel.Children.Add(SetupCategories);
         SetupTab.Content = SetupPanel;
 

@@ -187,7 +187,10 @@ public partial class MainWindow
     {
         environmentBaseTitle = Title;
         Resources["Valbenix.IsPrivateTest"] = PrivateTestInstall.Enabled;
-        if (PrivateTestInstall.Enabled) Title = environmentBaseTitle + " — TEST ENVIRONMENT";
+        if (!PrivateTestInstall.Enabled) return;
+        Title = environmentBaseTitle + " — TEST ENVIRONMENT";
+        EnvironmentBannerText.Text = "TEST ENVIRONMENT";
+        EnvironmentBanner.Visibility = Visibility.Visible;
     }
 
     void ApplyEnvironmentIdentity(ServerInfo identity)
