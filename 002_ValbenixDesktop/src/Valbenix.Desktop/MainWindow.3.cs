@@ -116,6 +116,7 @@ namespace Valbenix.Desktop
             {
                 FriendsList.SelectedItem = conversationTiles.OfType<RoomConversationTile>()
                     .FirstOrDefault(tile => tile.Room.Id == chat.Room.Id);
+                activeConversationKey = ConversationKey(FriendsList.SelectedItem);
             }
             finally
             {

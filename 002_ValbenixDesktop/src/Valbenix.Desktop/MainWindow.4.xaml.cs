@@ -288,7 +288,12 @@ public partial class MainWindow
         else
         {
             e.Handled = true;
+            return;
         }
+        var menu = ((FrameworkElement)sender).ContextMenu!;
+        menu.PlacementTarget = (UIElement)sender;
+        menu.IsOpen = true;
+        e.Handled = true;
     }
 
     private void FriendActions_Click(object sender, RoutedEventArgs e)

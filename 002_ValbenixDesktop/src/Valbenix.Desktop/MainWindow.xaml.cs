@@ -74,7 +74,7 @@ public partial class MainWindow
     {
         if (conversationArchiveView?.SelectedIndex == 2) { _ = ShowRetainedRoomList(); return; }
         showingArchivedChats = conversationArchiveView?.SelectedIndex == 1;
-        if (retainedHistoryView is not null) HideRoomWorkspace();
+        if (retainedHistoryView is not null) ActivateSelectedConversation();
         RefreshFriends(true);
     }
     /// Pronouns are optional presentation metadata. A bounded lookup owns its own
@@ -473,7 +473,8 @@ public partial class MainWindow
             ItemsControl.ContainerFromElement(ConversationList, source) is ListBoxItem row)
         {
             ConfigureMessageMenu(row);
+            row.ContextMenu!.IsOpen = true;
         }
-        else e.Handled = true;
+        e.Handled = true;
     }
 }
