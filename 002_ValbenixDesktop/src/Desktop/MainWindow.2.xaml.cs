@@ -284,6 +284,7 @@ public partial class MainWindow
         };
         Deactivated += (_, _) =>
         {
+            if (postGallerySaveOpen) return;
             postFeedTimer.Stop();
             foreach (var feed in PostFeedSurfaces())
             {

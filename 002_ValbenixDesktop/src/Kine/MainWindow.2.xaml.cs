@@ -87,6 +87,7 @@ public partial class MainWindow : Window
         public StackPanel panel;
         public MainWindow window;
         public DispatcherTimer refresh;
+        public bool postGallery;
 
         internal void Render()
         {
@@ -179,7 +180,12 @@ public partial class MainWindow : Window
             }
             var extension=gif?".gif":".png";
             var picker=new SaveFileDialog{Title="Save Image",Filter=gif?"GIF Image|*.gif":"PNG Image|*.png",DefaultExt=extension,AddExtension=true,FileName="Kine Image"+extension,OverwritePrompt=true};
-            if(ValbenixDialog.ShowFileDialog(picker,Window.GetWindow(panel)??window,"file-save")!=true||!current())return;
+            // The post surfaces under the gallery clear on deactivation, except for this dialog.
+            window.postGallerySaveOpen=postGallery;
+            bool? chosen;
+            try{chosen=ValbenixDialog.ShowFileDialog(picker,Window.GetWindow(panel)??window,"file-save");}
+            finally{window.postGallerySaveOpen=false;}
+            if(chosen!=true||!current())return;
             busy=true;save.IsEnabled=false;choice.IsEnabled=false;
             status.Text="Downloading the permitted image…";
             byte[]? bytes=null;

@@ -194,9 +194,9 @@ public partial class MainWindow
     }
     private async Task<bool> PostImageStillCurrent(PersonalPostView state, PersonalPost post, bool reveal, int epoch)
     {
-        if (!PersonalCurrent(state) || !state.Profile.Window.IsActive || epoch != state.ImageEpoch) return false;
+        if (!PersonalCurrent(state) || !(state.Profile.Window.IsActive || postGallerySaveOpen) || epoch != state.ImageEpoch) return false;
         var current = reveal ? await state.Profile.Client.Post<PersonalPost>($"api/posts/{post.Id}/open", new PersonalPostOpen(post.Revision, true), state.Profile.Cancellation.Token) : await state.Profile.Client.Get<PersonalPost>($"api/posts/{post.Id}", state.Profile.Cancellation.Token);
-        return PersonalCurrent(state) && state.Profile.Window.IsActive && epoch == state.ImageEpoch && !current.Deleted && !current.Blocked && !current.Held && current.CanRevealImages && current.ImageVisibility == post.ImageVisibility && (reveal || !current.ImagesHeld);
+        return PersonalCurrent(state) && (state.Profile.Window.IsActive || postGallerySaveOpen) && epoch == state.ImageEpoch && !current.Deleted && !current.Blocked && !current.Held && current.CanRevealImages && current.ImageVisibility == post.ImageVisibility && (reveal || !current.ImagesHeld);
     }
     private async Task LoadPostThumbnail(PersonalPostView state, PersonalPost post, PersonalPostAttachment attachment, Image image, Button button, bool reveal)
     {

@@ -214,7 +214,7 @@ public partial class MainWindow
         state.More.Click += async (_, _) => await LoadPersonalPosts(state, true);
         state.Timer.Tick += async (_, _) => { if (view.Window.IsActive) await LoadPersonalPosts(state, false); };
         view.Window.Activated += (_, _) => { if (PersonalCurrent(state)) { state.Timer.Start(); _ = LoadPersonalPosts(state); } };
-        view.Window.Deactivated += (_, _) => ClearPersonalPostContent(state);
+        view.Window.Deactivated += (_, _) => { if (!postGallerySaveOpen) ClearPersonalPostContent(state); };
         if (view.Scroll is { } scroll) scroll.ScrollChanged += (_, e) => { if (e.VerticalChange != 0d) state.AutomaticPages = 0; QueuePersonalPostFill(state); };
         view.Window.Closed += (_, _) => { ClearPersonalPostImages(state); state.Timer.Stop(); state.LoadingCancellation?.Cancel(); state.Rows.Children.Clear(); state.Items.Clear(); state.Threads.Clear(); };
         ArrangeProfilePosts(view, state);

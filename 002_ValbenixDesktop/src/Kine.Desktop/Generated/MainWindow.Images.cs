@@ -347,7 +347,7 @@ public partial class MainWindow
         }
     }
 
-    private void ImageDownloadControls(Panel host, ApiClient client, string policyPath, Func<Task<byte[]?>> freshDownload, Func<bool> current)
+    private void ImageDownloadControls(Panel host, ApiClient client, string policyPath, Func<Task<byte[]?>> freshDownload, Func<bool> current, bool postGallery = false)
     {
         var panel = new StackPanel { Margin = new Thickness(8) };
         host.Children.Add(new Border
@@ -375,7 +375,7 @@ public partial class MainWindow
             window = this, panel = panel, status = status, choice = choice, save = save, client = client, policyPath = policyPath,
             freshDownload = async () => await freshDownload() ?? throw new InvalidOperationException("This image is no longer available to download."),
             current = () => current() && ReferenceEquals(client, api),
-            refresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) }
+            refresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) }, postGallery = postGallery
         };
         choice.Click += state.OnChoiceChanged;
         save.Click += state.OnSaveClick;

@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 namespace Valbenix.Desktop;
 public partial class MainWindow
 {
+    bool postGallerySaveOpen;
     async Task ShowPostImageAsync(PersonalPostView state, PersonalPost post, Grid overlay,StackPanel images, TextBlock count, Button previous, Button next,(Grid, Grid, StackPanel layout) layout,List<PersonalPostAttachment> entries, int index, bool reveal, int epoch, lm gallery)
     {
         var request=++gallery.navigationEpoch;
@@ -29,7 +30,7 @@ public partial class MainWindow
             state.CloseImageDiscussion=MountImageDiscussion(state,post,attachment.Id,layout.layout,()=>request==gallery.navigationEpoch&&state.PostImageOverlay==overlay,reveal);
             ImageDownloadControls(images,state.Profile.Client,$"api/posts/{post.Id}/images/{attachment.Id}/download-consent",
                 ()=>state.Profile.Client.PostBytes($"api/posts/{post.Id}/images/{attachment.Id}/download",new PersonalPostImageOpen(post.Revision,post.ImageVisibility,reveal,false),state.Profile.Cancellation.Token),
-                ()=>PersonalCurrent(state)&&state.ImageEpoch==epoch&&request==gallery.navigationEpoch&&state.PostImageOverlay==overlay);
+                ()=>PersonalCurrent(state)&&state.ImageEpoch==epoch&&request==gallery.navigationEpoch&&state.PostImageOverlay==overlay,true);
             bitmap=null;
         }
         catch(Exception exception){if(request==gallery.navigationEpoch&&state.PostImageOverlay==overlay){images.Children.Clear();images.Children.Add(AdminText(Friendly(exception)));}}

@@ -249,7 +249,10 @@ namespace Valbenix.Desktop
                 await Load(false);
             }
 
-            internal void Clear(object a, EventArgs b) => owner.ClearPersonalPostContent(state);
+            internal void Clear(object a, EventArgs b)
+            {
+                if (!owner.postGallerySaveOpen) owner.ClearPersonalPostContent(state);
+            }
 
             internal void Close(object a, EventArgs b)
             {
