@@ -324,11 +324,11 @@ public partial class MainWindow : Window
         OwnPokemonRail.Children.Add(At(MessengerLabel, 0));
         OwnPokemonRail.Children.Add(At(OwnPokemonArtwork, 1));
         OwnPokemonRail.Children.Add(At(ChangeConversationPokemonButton, 2));
-        OwnPokemonRail.Children.Add(At(ConversationSharedGender, 3));
 
         FriendConversationDetails.Children.Add(ConversationConsentSummaryButton);
         FriendConversationDetails.Children.Add(ConversationConsentButton);
         FriendConversationDetails.Children.Add(ContentAgreementStatus);
+        FriendConversationDetails.Children.Add(ConversationSharedGender);
 
         ConversationPokemonCards.ColumnDefinitions.Add(FriendPokemonColumn);
         ConversationPokemonCards.ColumnDefinitions.Add(OwnPokemonColumn);
@@ -336,10 +336,7 @@ public partial class MainWindow : Window
         ConversationPokemonCards.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         ConversationPokemonCards.Children.Add(At(FriendPokemonRail, 0, 0));
         ConversationPokemonCards.Children.Add(At(OwnPokemonRail, 0, 1));
-        var friendDetails = At(FriendConversationDetails, 1);
-        Grid.SetColumnSpan(friendDetails, 2);
-        ConversationPokemonCards.Children.Add(friendDetails);
-        ConversationDetailsSidebar.Content = ConversationPokemonCards;
+        ConversationDetailsSidebar.Content = new StackPanel { Children = { ConversationPokemonCards, FriendConversationDetails } };
 
         var conversationHeader = new DockPanel();
         var conversationHeaderActions = new StackPanel

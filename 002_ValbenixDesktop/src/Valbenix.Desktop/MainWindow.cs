@@ -276,6 +276,8 @@ public partial class MainWindow {
             int generation = reportGeneration;
             var stack = new StackPanel();
             card.Child = stack;
+            (outer.Parent as Panel)?.Children.Remove(outer);
+            stack.Children.Add(outer);
             async Task Capture(Guid attachment) {
                 Button Button(string text, RoutedEventHandler click) {
                     var button = new Button { Content = text, Tag = attachment, HorizontalAlignment = HorizontalAlignment.Left };

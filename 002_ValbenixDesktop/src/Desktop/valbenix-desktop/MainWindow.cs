@@ -175,7 +175,7 @@ void InitializeNearbyUI()
  nearbyMore.Click+=handlers.RoomsRefreshClicked;
  InitializePostFeeds(split,contentHost,posts);
  AppView.Items.Insert(Math.Min(4,AppView.Items.Count),nearbyTab);
- nearbyTab.IsVisibleChanged+=async(_,_)=>{if(AppView.SelectedItem==nearbyTab)await LoadNearbyPins();};
+ nearbyTab.IsVisibleChanged+=handlers.TabVisibilityChanged;
  nearbySelectedLabel.Text="Select a place to browse nearby posts.";
  InitializeDistanceUnits();
  preferredDistanceUnit.SelectionChanged+=handlers.DistanceUnitChanged;
