@@ -137,7 +137,7 @@ public sealed class LocalAttachments
         {
             if (!Directory.Exists(directory)) return;
             foreach (var path in Directory.EnumerateFiles(directory, pattern, SearchOption.TopDirectoryOnly))
-                try { File.Delete(path); } catch (FileNotFoundException) { }
+                try { File.Delete(path); } catch (IOException) { }
         }
         finally { files.Release(); }
     });
