@@ -37,14 +37,20 @@ public partial class MainWindow : System.Windows.Window
                     device.Focus();
                     return;
                 }
-                installationId = deviceText.Length != 0 ? Guid.Parse(deviceText) : null;
-                ipSnapshot = ip.Text.Trim();
-                if (ipSnapshot.Length > 0 && !IPAddress.TryParse(ipSnapshot, out _))
+                var ipText = ip.Text.Trim();
+                if (ipText.Length > 0 && !IPAddress.TryParse(ipText, out _))
                 {
                     status.Text = "Enter a complete IPv4 or IPv6 address, or leave it blank.";
                     ip.Focus();
                     return;
                 }
+                if (through.SelectedDate?.Date == DateTime.MaxValue.Date)
+                {
+                    status.Text = "Choose a through date before December 31, 9999.";
+                    return;
+                }
+                installationId = deviceText.Length != 0 ? Guid.Parse(deviceText) : null;
+                ipSnapshot = ipText;
                 networkCursor = null;
                 personSnapshot = first.Text.Trim();
                 secondSnapshot = second.Text.Trim();
@@ -52,11 +58,6 @@ public partial class MainWindow : System.Windows.Window
                 sourceSnapshot = (sources.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
                 firstId = window.SelectedAdminIdentity(first);
                 secondId = window.SelectedAdminIdentity(second);
-                if (through.SelectedDate?.Date == DateTime.MaxValue.Date)
-                {
-                    status.Text = "Choose a through date before December 31, 9999.";
-                    return;
-                }
                 fromUtc = from.SelectedDate?.Date.ToUniversalTime();
                 toUtc = through.SelectedDate?.Date.AddDays(1).ToUniversalTime();
                 cursors.Clear();
