@@ -199,7 +199,7 @@ async Task SearchNearbyPlaces(bool debounce=false)
 {
  // Clearing the text always reveals saved suggestions, even where the API
  // deliberately returns no place for an empty query.
- if(nearbySearch.Text.Trim().Length<2&&!debounce)await OpenSavedNearbyPlaces();
+ if(nearbySearch.Text.Trim().Length<2&&!debounce){await OpenSavedNearbyPlaces();return;}
  var query=nearbySearch.Text.Trim();if(query.Length<2){CloseNearbySuggestions();nearbySearchCancellation?.Cancel();return;}if(nearbyPlaces.SelectedItem is ListBoxItem{Tag:ChatPlace chosen}&&ReferenceEquals(chosen,nearbySelected)&&query==nearbySelected?.Label)return;
  var cancellation=new CancellationTokenSource();var previous=nearbySearchCancellation;
  previous?.Cancel();previous?.Dispose();nearbySearchCancellation=cancellation;
