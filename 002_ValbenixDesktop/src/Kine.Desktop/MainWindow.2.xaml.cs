@@ -230,7 +230,7 @@ public partial class MainWindow : Window
                 chosen.Clear();
                 foreach (var check in checks.Values) check.IsChecked = false;
                 if (SelectedGroup() is not null && !included)
-                    await Load();
+                { generation++; cursor = null; more = true; seen.Clear(); checks.Clear(); tiles.Children.Clear(); }
             });
         }
         addGroup.Click += async (_, _) => await ChangeMembership(true);
