@@ -34,9 +34,9 @@ public partial class MainWindow : Window
         AutomationProperties.SetName(input,"Comment on this picture");
         parent.Children.Add(input);
         var send=ChatButton("Comment");var clear=ChatButton("Clear");
-        parent.Children.Add(ValbenixDialog.Actions(send,clear));
+        var actions=ValbenixDialog.Actions(send,clear);parent.Children.Add(actions);
         var status=AdminText("");parent.Children.Add(status);
-        parent.Children.Add(AdminText("Picture Reactions"));var reactions=new WrapPanel();parent.Children.Add(reactions);
+        var reactionsHeading=AdminText("Picture Reactions");parent.Children.Add(reactionsHeading);var reactions=new WrapPanel();parent.Children.Add(reactions);
         var path=room is null?"api/history":$"api/rooms/{room}";
         var view=new ImageDiscussionView{window=this,client=client,store=store,user=user,room=room,friend=friend,image=image,parent=parent,valid=valid,closeUnavailable=closeUnavailable,
             saved=saved,key=key,token=account?.SessionToken,path=path,rows=rows,older=older,send=send,input=input,status=status,target=parentNotice,reactions=reactions};
@@ -51,6 +51,7 @@ public partial class MainWindow : Window
             view.SaveDraft();
             input.TextChanged-=InputChanged;
             send.Click-=SendComment;
+            clear.Click-=ClearComposer;
             input.PreviewKeyDown-=InputPreviewKeyDown;
             older.Click-=MoreClick;
             timer.Tick-=Tick;
@@ -95,6 +96,7 @@ public partial class MainWindow : Window
         {
             Stop();
             parent.Children.Remove(input);parent.Children.Remove(send);parent.Children.Remove(status);parent.Children.Remove(rows);parent.Children.Remove(older);parent.Children.Remove(reactions);parent.Children.Remove(parentNotice);
+            parent.Children.Remove(title);parent.Children.Remove(actions);parent.Children.Remove(reactionsHeading);
         };
     }
 
