@@ -386,7 +386,11 @@ public partial class MainWindow
                     catch (IOException) { return null; }
                 });
                 if (decoded is null)
-                    continue;
+                {
+                    if (!ReferenceEquals(api, client) || !ReferenceEquals(active, local))
+                        return null;
+                    throw new IOException("The cached artwork could not be decoded.");
+                }
                 if (ReferenceEquals(api, client)) images[path] = decoded;
                 return decoded;
             }
