@@ -132,7 +132,15 @@ public partial class MainWindow
                 }
 
                 local.Data.FriendMutedUntil[friend.UserId] = d.Until(DateTime.UtcNow);
-                await local.SaveAsync();
+                try
+                {
+                    await local.SaveAsync();
+                }
+                catch (Exception ex)
+                {
+                    Status("Could not save notification preferences: " + ex.Message);
+                    return;
+                }
                 Status($"{friend.DisplayName} notifications muted for {d.Label.ToLowerInvariant()}.");
             };
             muteMenu.Items.Add(item);
