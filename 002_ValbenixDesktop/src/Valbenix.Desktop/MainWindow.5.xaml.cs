@@ -167,6 +167,7 @@ public partial class MainWindow : Window
         }
         finally
         {
+            var resume = ReferenceEquals(state.LoadingCancellation, cancellation) && !cancellation.IsCancellationRequested;
             if (ReferenceEquals(state.LoadingCancellation, cancellation))
             {
                 state.LoadingCancellation = null;
@@ -175,8 +176,9 @@ public partial class MainWindow : Window
                 if (feed.Batch is null) { CancelPostFeedNotice(feed); feed.Loading.Text = ""; }
             }
             cancellation.Dispose();
-            if (PostFeedActive(feed) && feed.Batch is null && (state.HasMore || feed.DiscussionHasMore))
-                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () => _ = LoadPostFeed(feed, true));
+            if (resume && PostFeedActive(feed) && feed.Batch is not null)
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () => _ = LoadPostFeed(feed, more));
+            else if (PostFeedActive(feed) && feed.Batch is null) QueueMergedFeedFill(feed);
         }
     }
 
