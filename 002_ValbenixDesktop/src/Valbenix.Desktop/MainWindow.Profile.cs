@@ -72,7 +72,7 @@ public partial class MainWindow
             Status("Could not load your Pokémon choices. " + Friendly(ex));
             return;
         }
-        if (!PokemonEnabled || account?.UserId != userId || (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId)
+        if (!PokemonEnabled || account?.UserId != userId || (FriendsList.SelectedItem as Friend)?.UserId != friend.UserId || conversationPokemonPicker is not null)
             return;
         pokemonPickerFriendId = friend.UserId;
         var dialog = ContentDialog("Your Pokémon With " + friend.DisplayName, "ChangeConversationPokemon_Click");
