@@ -297,7 +297,7 @@ public partial class MainWindow {
     }
 
     async Task ShowReportedRoomImage(Guid attachment, Account owner, ApiClient client, Guid? personalPostReport = null, Guid? investigationReport = null) {
-        if (account?.UserId != owner.UserId || api != client || !IsFeatureRequestOwner(owner) || !owner.CanExchangeImages) return;
+        if (account?.UserId != owner.UserId || api != client || (personalPostReport == null && !IsFeatureRequestOwner(owner)) || !owner.CanExchangeImages) return;
         var dialog = ValbenixDialog.Create(this, personalPostReport == null ? "Retained Room Image" : "Reported Post Picture", 840, 680); reportWindows.Add(dialog);
         investigationImageWindows.Add(dialog);
         var panel = new DockPanel { Margin = new Thickness(18) };
@@ -311,7 +311,9 @@ public partial class MainWindow {
         try {
             bytes = await client.GetBytes(personalPostReport == null
                 ? $"api/admin/room-attachments/{attachment}?reportId={investigationReport ?? selectedModerationReportId}"
-                : $"api/admin/reports/{personalPostReport}/post-images/{attachment}");
+                : IsFeatureRequestOwner(owner)
+                    ? $"api/admin/reports/{personalPostReport}/post-images/{attachment}"
+                    : $"api/reports/{personalPostReport}/post-images/{attachment}");
             if (!active || account?.UserId != owner.UserId || api != client) return;
             var snapshot = bytes;
             var decoded = await Task.Run(() => AnimatedPictures.Decode(snapshot));
