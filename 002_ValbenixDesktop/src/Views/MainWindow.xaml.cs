@@ -233,6 +233,7 @@ namespace Valbenix.Desktop
                             draft.Clear();
                         }
                         attemptText = "";
+                        parent = source.Id;
                         state.Signature = "";
                         sent = true;
                         ele.InvalidatePostNotificationPreviews();
