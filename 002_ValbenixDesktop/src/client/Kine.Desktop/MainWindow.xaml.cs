@@ -414,6 +414,7 @@ public partial class MainWindow
         catch (Exception exception)
         {
             s.Status.Text = Friendly(exception);
+            await RenderRoomDraftImages(s);
         }
     }
 
