@@ -262,8 +262,8 @@ public partial class MainWindow : Window
         void Arrange()
         {
             var portrait = grid.ActualWidth < 1120;
-            if (portrait) { Grid.SetRow(reports, 0); Grid.SetColumn(reports, 0); Grid.SetRow(workspace, 1); Grid.SetColumn(workspace, 0); grid.ColumnDefinitions[1].Width = new GridLength(420); grid.RowDefinitions[0].Height = GridLength.Auto; }
-            else { Grid.SetRow(reports, 0); Grid.SetColumn(reports, 0); Grid.SetRow(workspace, 0); Grid.SetColumn(workspace, 1); grid.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star); grid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star); }
+            if (portrait) { Grid.SetRow(reports, 0); Grid.SetColumn(reports, 0); Grid.SetRow(workspace, 1); Grid.SetColumn(workspace, 0); grid.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star); grid.ColumnDefinitions[1].Width = new GridLength(0); grid.RowDefinitions[0].Height = GridLength.Auto; }
+            else { Grid.SetRow(reports, 0); Grid.SetColumn(reports, 0); Grid.SetRow(workspace, 0); Grid.SetColumn(workspace, 1); grid.ColumnDefinitions[0].Width = new GridLength(390); grid.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star); grid.RowDefinitions[0].Height = new GridLength(1, GridUnitType.Star); }
         }
         grid.SizeChanged += (_, _) => Arrange();
         workspace.IsVisibleChanged += (_, e) => { if ((bool)e.NewValue) Arrange(); };
