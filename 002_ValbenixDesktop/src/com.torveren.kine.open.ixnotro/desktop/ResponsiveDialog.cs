@@ -1,4 +1,6 @@
+using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Interop;
 
 namespace Valbenix.Desktop;
 
@@ -19,7 +21,7 @@ public static class ResponsiveDialog
 
     private static void Fit(Window window)
     {
-        var area = SystemParameters.WorkArea;
+        var area = WorkArea(window);
         window.MinWidth = Math.Min(window.MinWidth, area.Width);
         window.MinHeight = Math.Min(window.MinHeight, area.Height);
         if (double.IsNaN(window.Width) || window.Width > area.Width) window.MaxWidth = area.Width;
@@ -34,4 +36,29 @@ public static class ResponsiveDialog
             window.Top = Math.Clamp(window.Top, area.Top, Math.Max(area.Top, area.Bottom - height));
         }
     }
+
+    private static Rect WorkArea(Window window)
+    {
+        var handle = new WindowInteropHelper(window).Handle;
+        var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
+        if (handle == IntPtr.Zero || !GetMonitorInfo(MonitorFromWindow(handle, 2), ref info)) return SystemParameters.WorkArea;
+        var target = PresentationSource.FromVisual(window)?.CompositionTarget;
+        if (target is null) return SystemParameters.WorkArea;
+        var transform = target.TransformFromDevice;
+        return new Rect(transform.Transform(new Point(info.Work.Left, info.Work.Top)),
+            transform.Transform(new Point(info.Work.Right, info.Work.Bottom)));
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct NativeRect { public int Left, Top, Right, Bottom; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MonitorInfo { public int Size; public NativeRect Monitor; public NativeRect Work; public uint Flags; }
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint flags);
+
+    [DllImport("user32.dll", EntryPoint = "GetMonitorInfoW")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo info);
 }
