@@ -133,7 +133,8 @@ private async Task RefreshPostNotifications(bool more)
                 (postNotificationCache.Count > 0 || !postNotificationHasMore))
                 { postNotificationCache.Clear(); postNotificationValidatedPages = 0; postNotificationNext = 0; }
             var seen = head.Items.Select(item => item.Id).ToHashSet();
-            foreach (var retainedItem in postNotificationCache.Values.Where(x => now - x.ReceivedAt <= TimeSpan.FromSeconds(15)).ToArray())
+            foreach (var retainedItem in postNotificationCache.Values.Where(x => now - x.ReceivedAt <= TimeSpan.FromSeconds(15) &&
+                (!head.HasMore || head.Items.Any(h => h.Sequence <= x.Notification.Sequence))).ToArray())
                 if (!seen.Contains(retainedItem.Notification.Id)) postNotificationCache.Remove(retainedItem.Notification.Id);
             foreach (var item in head.Items) postNotificationCache[item.Id] = (item, now);
             if (postNotificationValidatedPages == 0 || !head.HasMore)
