@@ -102,7 +102,7 @@ internal static class AnimatedPictures
     private static int Preflight(byte[] bytes)
     {
         if (bytes.Length < 6 || bytes[0] != 'G' || bytes[1] != 'I' || bytes[2] != 'F') return 1;
-        if (bytes.Length < 13 || bytes.Length > 10_000_000) throw new InvalidDataException("Choose a valid GIF up to 10 MB.");
+        if (bytes.Length < 13 || bytes.Length > LocalAttachments.MaximumBytes) throw new InvalidDataException("Choose a valid GIF up to 10 MB.");
         var logicalWidth = Word(6);
         var logicalHeight = Word(8);
         var count = 0;

@@ -255,7 +255,7 @@ public partial class MainWindow : Window
                     try
                     {
                         bytes = await client.GetBytes(ImageUrl(item, false), stop.Token);
-                        if (bytes.Length > 10_000_000) throw new InvalidOperationException("Images must be no larger than 10 MB.");
+                        if (bytes.Length > LocalAttachments.MaximumBytes) throw new InvalidOperationException("Images must be no larger than 10 MB.");
                         if (!Current()) return;
                         await attach(bytes, item.Name, Current);
                         var key = (item.Source, item.Id, item.Revision);

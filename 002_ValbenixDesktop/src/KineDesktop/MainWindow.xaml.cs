@@ -35,10 +35,10 @@ public partial class MainWindow:Window
             byte[]? bytes = null;
             try
             {
-                if (new FileInfo(dialog.FileName).Length > 10_000_000L)
+                if (new FileInfo(dialog.FileName).Length > LocalAttachments.MaximumBytes)
                     throw new InvalidOperationException("Choose an image up to 10 MB.");
                 bytes = await File.ReadAllBytesAsync(dialog.FileName, view.Cancellation.Token);
-                if (bytes.Length is < 1 or > 10_000_000)
+                if (bytes.Length is < 1 or > LocalAttachments.MaximumBytes)
                     throw new InvalidOperationException("Choose an image up to 10 MB.");
                 if (!ProfileCurrent(view)) return;
                 ClearProfileDraft(view);

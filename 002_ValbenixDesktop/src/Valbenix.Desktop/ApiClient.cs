@@ -167,7 +167,7 @@ public sealed class ApiClient : IDisposable
   { using var r = await PostJsonResponse(path, body, cancellation); await Check(r); return await r.Content.ReadAsByteArrayAsync(cancellation); }
   public async Task<UserProfile> UploadProfilePhoto(long revision, byte[] bytes, CancellationToken cancellation)
   {
-    if (bytes.Length is < 1 or > 10_000_000) throw new ArgumentException("Choose an image up to 10 MB.");
+    if (bytes.Length is < 1 or > LocalAttachments.MaximumBytes) throw new ArgumentException("Choose an image up to 10 MB.");
     using var content = new ByteArrayContent(bytes);
     content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
     using var response = await PostResponse($"api/profiles/me/photo?expectedRevision={revision}", content, cancellation);
@@ -176,7 +176,7 @@ public sealed class ApiClient : IDisposable
   }
   public async Task<PersonalPostAttachment> UploadPostImage(Guid id, byte[] bytes, CancellationToken cancellation)
   {
-    if (bytes.Length is < 1 or > 10_000_000) throw new ArgumentException("Choose an image up to 10 MB.");
+    if (bytes.Length is < 1 or > LocalAttachments.MaximumBytes) throw new ArgumentException("Choose an image up to 10 MB.");
     using var content = new ByteArrayContent(bytes);
     content.Headers.ContentType = new("application/octet-stream");
     using var response = await PostResponse($"api/post-images/{id}", content, cancellation);
@@ -185,7 +185,7 @@ public sealed class ApiClient : IDisposable
   }
   public async Task<RoomAttachment> UploadRoomAttachment(Guid room, Guid id, byte[] bytes)
   {
-    if (bytes.Length is < 1 or > 10_000_000) throw new ArgumentException("Choose an image up to 10 MB.");
+    if (bytes.Length is < 1 or > LocalAttachments.MaximumBytes) throw new ArgumentException("Choose an image up to 10 MB.");
     using var content = new ByteArrayContent(bytes);
     content.Headers.ContentType = new("application/octet-stream");
     using var response = await PostResponse($"api/rooms/{room}/attachments/{id}", content);

@@ -101,7 +101,7 @@ public partial class MainWindow
         outer.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         panel.Children.Add(ScreenHelp.Heading("New Post", placeId is not null ? "This is a public post about the selected place. It does not save that place as your personal location." : "Choose an audience for this post. Comments and replies follow its current audience.", 22d));
         if (placeId is not null) panel.Children.Add(AdminText("Place: " + placeLabel, true));
-        var text = new TextBox { MaxLength = 5000, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 150d, MaxHeight = 280d, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var text = new TextBox { MaxLength = IdentityLimits.PostBodyMaximum, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 150d, MaxHeight = 280d, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         MessageMarkup.EnableComposer(text); panel.Children.Add(text);
         var audienceLabel = AdminText("Choose who can see this post.", false); panel.Children.Add(audienceLabel);
         var composer = new PostComposer { owner = this, view = view, dialog = dialog, text = text, audienceLabel = audienceLabel, placeId = placeId, attemptId = Guid.NewGuid(), attemptPayload = "", client = api, viewer = viewer, refreshed = refreshed };

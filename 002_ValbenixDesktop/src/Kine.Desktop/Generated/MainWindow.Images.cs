@@ -158,7 +158,7 @@ public partial class MainWindow
             try
             {
                 if (!StillCurrent()) return;
-                if (bytes.Length > 10_000_000)
+                if (bytes.Length > LocalAttachments.MaximumBytes)
                     throw new InvalidOperationException("Images must be no larger than 10 MB (10,000,000 bytes).");
                 var image = await DecodeAttachment(bytes, true);
                 if (!StillCurrent()) return;

@@ -186,7 +186,7 @@ public partial class MainWindow:Window {
        :await s.Client.GetBytes(endpoint,s.Cancellation.Token);
       try
       {
-       if(bytes.Length>10_000_000)throw new InvalidOperationException("This image exceeds the supported size.");
+       if(bytes.Length>LocalAttachments.MaximumBytes)throw new InvalidOperationException("This image exceeds the supported size.");
        var bitmap=await Task.Run(()=>RoomBitmap(bytes));
        if(!RetainedCurrent(s)||epoch!=s.Epoch||!card.IsVisible)return;
        var preview=ValbenixDialog.Create(this,"Retained Chat Image",720,620);

@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                 var input = new TextBox
                 {
                     Text = draft.Body,
-                    MaxLength = 5000,
+                    MaxLength = IdentityLimits.PostBodyMaximum,
                     AcceptsReturn = true,
                     TextWrapping = TextWrapping.Wrap,
                     MinHeight = 70
@@ -357,7 +357,7 @@ public partial class MainWindow : Window
                 var input = new TextBox
                 {
                     Text = state.ReplyDrafts.GetValueOrDefault(post.Id) ?? "",
-                    MaxLength = 5000,
+                    MaxLength = IdentityLimits.PostBodyMaximum,
                     AcceptsReturn = true,
                     TextWrapping = TextWrapping.Wrap,
                     MinHeight = 60
