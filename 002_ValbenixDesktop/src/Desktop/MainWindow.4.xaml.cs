@@ -263,7 +263,7 @@ public partial class MainWindow
 
         public InvestigationConversationPage page;
 
-        public MainWindow.aaf investigation;
+        public MainWindow.InvestigationWorkspace investigation;
 
         internal void SaveDraft()
         {

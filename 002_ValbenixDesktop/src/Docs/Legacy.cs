@@ -9,9 +9,9 @@ namespace Valbenix.Desktop;
 
 public partial class MainWindow
 {
-    private sealed partial class vb
+    private sealed partial class ContentAgreementReview
     {
-        public MainWindow foh;
+        public MainWindow main;
 
         public Account owner;
 
@@ -43,7 +43,7 @@ public partial class MainWindow
 
         public bool submitting;
 
-        internal void foi(ContentAgreement agreement)
+        internal void Render(ContentAgreement agreement)
         {
             shown = agreement;
             this.panel.Children.Remove(table);
@@ -62,23 +62,23 @@ public partial class MainWindow
             reviewed.Visibility = accept.Visibility = canAgree ? Visibility.Visible : Visibility.Collapsed;
             reviewed.IsEnabled = canAgree && !agreement.YouAcknowledged && !submitting;
             accept.IsEnabled = reviewed.IsEnabled && reviewed.IsChecked == true;
-            table.Content = agreement.AdultTalkingToTeen ? AdminText(AgreementStatusText(agreement), true) : foh.BuildMutualConsentReviewBody(agreement);
+            table.Content = agreement.AdultTalkingToTeen ? AdminText(AgreementStatusText(agreement), true) : main.BuildMutualConsentReviewBody(agreement);
         }
 
-        internal void foj(object sender, RoutedEventArgs e)
+        internal void Reviewed_Checked(object sender, RoutedEventArgs e)
         {
             accept.IsEnabled = (shown.RequiresAgreement || shown.AdultTalkingToTeen) && !shown.AgeSetupRequired && !shown.YouAcknowledged && !this.submitting;
         }
 
-        internal void fok(object sender, RoutedEventArgs e)
+        internal void Reviewed_Unchecked(object sender, RoutedEventArgs e)
         {
             accept.IsEnabled = false;
         }
 
-        internal async void fol(object sender, RoutedEventArgs e)
+        internal async void Accept_Click(object sender, RoutedEventArgs e)
         {
             ContentAgreement agreement = shown;
-            if (reviewed.IsChecked != true || shown.YouAcknowledged || this.submitting || this.foh.account?.UserId != owner.UserId || this.foh.api != client) return;
+            if (reviewed.IsChecked != true || shown.YouAcknowledged || this.submitting || this.main.account?.UserId != owner.UserId || this.main.api != client) return;
             this.submitting = true;
             accept.IsEnabled = false;
             reviewed.IsEnabled = false;
@@ -86,31 +86,31 @@ public partial class MainWindow
             try
             {
                 ContentAgreement acknowledged = await client.Post<ContentAgreement>($"api/content/friends/{friend.UserId}/agreement/acknowledge", new ContentAgreementAcknowledgment(agreement.Version));
-                if (this.foh.account?.UserId != owner.UserId || this.foh.api != client || (this.foh.FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
-                this.foh.contentAgreementGeneration++;
-                this.foh.currentContentAgreement = acknowledged;
-                this.foh.contentAgreementSignature = "";
-                this.foh.ContentAgreementStatus.Text = AgreementStatusText(acknowledged);
-                this.foh.RefreshConversationConsentGate();
-                foi(acknowledged);
+                if (this.main.account?.UserId != owner.UserId || this.main.api != client || (this.main.FriendsList.SelectedItem as Friend)?.UserId != friend.UserId) return;
+                this.main.contentAgreementGeneration++;
+                this.main.currentContentAgreement = acknowledged;
+                this.main.contentAgreementSignature = "";
+                this.main.ContentAgreementStatus.Text = AgreementStatusText(acknowledged);
+                this.main.RefreshConversationConsentGate();
+                Render(acknowledged);
                 feedback.Text = "Your agreement was saved.";
                 if (AgreementAllowsMessages(acknowledged))
                 {
-                    await this.foh.SyncServerHistory();
-                    this.foh.RefreshConversation();
+                    await this.main.SyncServerHistory();
+                    this.main.RefreshConversation();
                 }
                 if (acknowledged.FriendId == friend.UserId && AgreementAllowsMessages(acknowledged))
                 {
                     dialog.Close();
-                    if (this.foh.CurrentFriendAllowsMessages()) this.foh.ConversationComposerPanel.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
+                    if (this.main.CurrentFriendAllowsMessages()) this.main.ConversationComposerPanel.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
                 }
             }
             catch (Exception ex)
             {
-                if (this.foh.account?.UserId == owner.UserId && this.foh.api == client)
+                if (this.main.account?.UserId == owner.UserId && this.main.api == client)
                 {
                     feedback.Text = Friendly(ex);
-                    await this.foh.RefreshContentAgreement();
+                    await this.main.RefreshContentAgreement();
                 }
             }
             finally
@@ -121,35 +121,35 @@ public partial class MainWindow
             }
         }
 
-        internal void fom(object sender, RoutedEventArgs e)
+        internal void Baseline_Click(object sender, RoutedEventArgs e)
         {
             dialog.Close();
-            this.foh.NavigateToConsentDefaults();
+            this.main.NavigateToConsentDefaults();
         }
 
-        internal async void fon(object sender, RoutedEventArgs e)
+        internal async void Edit_Click(object sender, RoutedEventArgs e)
         {
             dialog.Close();
-            if (await this.foh.OpenContentPreferences(friend, false)) { if (this.foh.account?.UserId == owner.UserId && this.foh.api == client) await this.foh.OpenContentAgreement(); }
+            if (await this.main.OpenContentPreferences(friend, false)) { if (this.main.account?.UserId == owner.UserId && this.main.api == client) await this.main.OpenContentAgreement(); }
         }
 
-        internal async void foo(object sender, RoutedEventArgs e)
+        internal async void Refresh_Click(object sender, RoutedEventArgs e)
         {
-            await this.foh.RefreshContentAgreement();
+            await this.main.RefreshContentAgreement();
         }
 
-        internal void fop(object sender, RoutedEventArgs e)
+        internal void Close_Click(object sender, RoutedEventArgs e)
         {
             dialog.Close();
         }
 
-        internal void foq(object? sender, EventArgs e)
+        internal void Dialog_Closed(object? sender, EventArgs e)
         {
-            if (this.foh.contentAgreementWindow == dialog) { this.foh.contentAgreementWindow = null; this.foh.contentAgreementWindowFriend = null; this.foh.renderContentAgreement = null; }
+            if (this.main.contentAgreementWindow == dialog) { this.main.contentAgreementWindow = null; this.main.contentAgreementWindowFriend = null; this.main.renderContentAgreement = null; }
         }
     }
 
-    private sealed class ve
+    private sealed class ContentPreferencesEditor
     {
         public Dictionary<string, FrameworkElement> categoryRows;
 
@@ -159,7 +159,7 @@ public partial class MainWindow
 
         public Window dialog;
 
-        public MainWindow fou;
+        public MainWindow main;
 
         public Account owner;
 
@@ -183,7 +183,7 @@ public partial class MainWindow
 
         public bool saved;
 
-        internal void foy()
+        internal void UpdateCategoryVisibility()
         {
             foreach (ContentCategory child in ContentPolicy.Categories.Where(category => category.Parents.Count > 0 && categoryRows.ContainsKey(category.Id)))
             {
@@ -199,19 +199,19 @@ public partial class MainWindow
             }
         }
 
-        internal void fpb(object sender, RoutedEventArgs e)
+        internal void Category_Checked(object sender, RoutedEventArgs e)
         {
-            foy();
+            UpdateCategoryVisibility();
         }
 
-        internal void fpc(object sender, RoutedEventArgs e)
+        internal void Cancel_Click(object sender, RoutedEventArgs e)
         {
             dialog.Close();
         }
 
-        internal async void fpd(object sender, RoutedEventArgs e)
+        internal async void Save_Click(object sender, RoutedEventArgs e)
         {
-            if (this.fou.account?.UserId != owner.UserId || this.fou.api != client || this.fou.local != cache) { dialog.Close(); return; }
+            if (this.main.account?.UserId != owner.UserId || this.main.api != client || this.main.local != cache) { dialog.Close(); return; }
             var modes = new Dictionary<string, string>();
             foreach ((string category, Dictionary<string, RadioButton> buttons) in selections)
             {
@@ -230,45 +230,45 @@ public partial class MainWindow
             }
             save.IsEnabled = false;
             error.Text = "Saving your receiving preferences…";
-            this.fou.contentPreferencesSaving = true;
-            this.fou.InvalidateContentPreferences();
+            this.main.contentPreferencesSaving = true;
+            this.main.InvalidateContentPreferences();
             try
             {
                 await client.Post("api/content/preferences", preferences);
-                if (this.fou.account?.UserId != owner.UserId || this.fou.api != client || this.fou.local != cache) { dialog.Close(); return; }
-                this.fou.contentPreferencesSaving = false;
-                await this.fou.RefreshContentPreferences();
+                if (this.main.account?.UserId != owner.UserId || this.main.api != client || this.main.local != cache) { dialog.Close(); return; }
+                this.main.contentPreferencesSaving = false;
+                await this.main.RefreshContentPreferences();
                 saved = true;
-                this.fou.currentContentAgreement = null;
-                await this.fou.RefreshContentAgreement();
-                this.fou.Status("Your consents were saved. Review Mutual Consent with your friend if the shared choices changed.");
+                this.main.currentContentAgreement = null;
+                await this.main.RefreshContentAgreement();
+                this.main.Status("Your consents were saved. Review Mutual Consent with your friend if the shared choices changed.");
                 dialog.Close();
             }
             catch (Exception ex)
             {
-                if (this.fou.account?.UserId == owner.UserId && this.fou.api == client) error.Text = "Consents could not be confirmed. " + Friendly(ex);
+                if (this.main.account?.UserId == owner.UserId && this.main.api == client) error.Text = "Consents could not be confirmed. " + Friendly(ex);
             }
             finally
             {
-                if (this.fou.account?.UserId == owner.UserId && this.fou.api == client && this.fou.local == cache) this.fou.contentPreferencesSaving = false;
+                if (this.main.account?.UserId == owner.UserId && this.main.api == client && this.main.local == cache) this.main.contentPreferencesSaving = false;
                 save.IsEnabled = true;
             }
         }
     }
 
-    private sealed class vg
+    private sealed class HistoryRecordMatch
     {
         public HistoryRecord row;
 
-        internal bool fpg(HistoryEntry x)
+        internal bool MatchesRecord(HistoryEntry x)
         {
             return x.Id == this.row.Id;
         }
     }
 
-    private sealed partial class vh
+    private sealed partial class ContributionActivityScope
     {
-        public MainWindow fph;
+        public MainWindow main;
 
         public ApiClient? client;
 
@@ -276,9 +276,9 @@ public partial class MainWindow
 
         public int generation;
 
-        internal bool fpi()
+        internal bool IsCurrent()
         {
-            return this.fph.api == this.client && this.fph.account?.UserId == this.user.UserId && this.fph.account?.SessionToken == this.user.SessionToken && (this.fph.account?.IsAdministrator ?? false) && this.fph.contributionActivityGeneration == this.generation;
+            return this.main.api == this.client && this.main.account?.UserId == this.user.UserId && this.main.account?.SessionToken == this.user.SessionToken && (this.main.account?.IsAdministrator ?? false) && this.main.contributionActivityGeneration == this.generation;
         }
     }
 }

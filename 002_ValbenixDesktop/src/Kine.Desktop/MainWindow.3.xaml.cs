@@ -555,7 +555,7 @@ public partial class MainWindow : Window
 				}
 				foreach (RetainedRoomSummary room in page.Items)
 				{
-					pe entry = new pe();
+					RetainedRoomEntry entry = new RetainedRoomEntry();
 					entry.history = this;
 					entry.room = room;
 					Button button = ChatButton(entry.room.Name + " · Left " + entry.room.LeftAtUtc.ToLocalTime().ToString("g"));
@@ -603,7 +603,7 @@ public partial class MainWindow : Window
 		}
 	}
 
-	private sealed partial class pe
+	private sealed partial class RetainedRoomEntry
 	{
 		public RetainedRoomSummary room;
 

@@ -10,7 +10,7 @@ using System.Windows.Threading;
 namespace Valbenix.Desktop;
 public partial class MainWindow
 {
-    private sealed partial class sm
+    private sealed partial class SupportContactForm
     {
         public MainWindow main;
         public Account? owner;
@@ -454,7 +454,7 @@ public partial class MainWindow
         public HashSet<Guid> ids;
         internal bool Contains(UsageEvent e) => ids.Contains(e.EventId);
     }
-    private sealed partial class ti
+    private sealed partial class UserBlockChoiceForm
     {
         public bool active;
         public MainWindow main;

@@ -221,7 +221,7 @@ public partial class MainWindow
         var epoch = state.ImageEpoch;
         ClosePostImageGallery(state);
         var overlay = new Grid { Background = ThemePalette.Brush("Background") };
-        var gallery = new lm { owner = this, state = state, post = post, reveal = reveal, epoch = epoch, selected = selected, overlay = overlay };
+        var gallery = new PostImageGallery { owner = this, state = state, post = post, reveal = reveal, epoch = epoch, selected = selected, overlay = overlay };
         FullScreenImageOverlay(state.Profile.Window, overlay, gallery.Close);
         var layout = ImageDiscussionLayout(overlay, true);
         var images = new StackPanel();
@@ -252,7 +252,7 @@ public partial class MainWindow
         gallery.previous = previous; gallery.next = next; gallery.count = count;
         previous.Click += gallery.OnPreviousClick;
         next.Click += gallery.OnNextClick;
-        await gallery.enh();
+        await gallery.ShowAsync();
     }
     private static void ClosePostImageGallery(PersonalPostView state)
     {

@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         close.Click += (_, _) => dialog.Close();
         panel.Children.Add(ValbenixDialog.Actions(send, close));
 
-        var form = new sm { main = this, owner = owner, signedClient = signedClient, address = address, expectedServer = expectedServer, dialog = dialog, email = email, subject = subject, message = message, attachment = attachment, status = status, send = send };
+        var form = new SupportContactForm { main = this, owner = owner, signedClient = signedClient, address = address, expectedServer = expectedServer, dialog = dialog, email = email, subject = subject, message = message, attachment = attachment, status = status, send = send };
         attachment.Click += form.AttachHistory;
         send.Click += form.SendClicked;
         dialog.Closed += form.DialogClosed;

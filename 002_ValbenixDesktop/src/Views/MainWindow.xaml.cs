@@ -12,8 +12,8 @@ namespace Valbenix.Desktop
     {
         private Action MountImageDiscussion(PersonalPostView owner, PersonalPost source, Guid imageId, Panel parent, Func<bool> valid, bool reveal)
         {
-            ky discussion = new ky();
-            discussion.ele = this;
+            PictureDiscussion discussion = new PictureDiscussion();
+            discussion.window = this;
             discussion.owner = owner;
             discussion.source = source;
             discussion.imageId = imageId;
@@ -57,9 +57,9 @@ namespace Valbenix.Desktop
             };
         }
 
-        private sealed partial class ky
+        private sealed partial class PictureDiscussion
         {
-            public MainWindow ele;
+            public MainWindow window;
             public PersonalPostView owner, state;
             public PersonalPost source;
             public Guid imageId, rootId, parent, attemptId;
@@ -74,11 +74,11 @@ namespace Valbenix.Desktop
             public TextBox draft;
             public string attemptText = "";
 
-            internal bool elg() => !cancellation.IsCancellationRequested && valid() && ele.PersonalCurrent(owner);
+            internal bool IsCurrent() => !cancellation.IsCancellationRequested && valid() && window.PersonalCurrent(owner);
 
-            internal Task eli() => LoadAsync();
+            internal Task RefreshAsync() => LoadAsync();
 
-            internal void elh(PersonalPost item)
+            internal void ReplyTo(PersonalPost item)
             {
                 parent = item.Id;
                 state.Status.Text = "Replying to " + item.DisplayName + ".";
@@ -87,7 +87,7 @@ namespace Valbenix.Desktop
 
             internal async Task LoadAsync()
             {
-                if (loading | sending || !elg())
+                if (loading | sending || !IsCurrent())
                 {
                     return;
                 }
@@ -103,7 +103,7 @@ namespace Valbenix.Desktop
                     {
                         current = await owner.Profile.Client.Get<PersonalPost>($"api/posts/{source.Id}", cancellation.Token);
                     }
-                    if (!elg())
+                    if (!IsCurrent())
                     {
                         return;
                     }
@@ -122,7 +122,7 @@ namespace Valbenix.Desktop
                     for (int pageIndex = 0; pageIndex < pageCount; pageIndex++)
                     {
                         page = await owner.Profile.Client.Post<PersonalPostPage>($"api/posts/{source.Id}/images/{imageId}/comments/query", new PersonalPostImageDiscussionRead(imageAccess, cursor), cancellation.Token);
-                        if (!elg())
+                        if (!IsCurrent())
                         {
                             return;
                         }
@@ -171,13 +171,13 @@ namespace Valbenix.Desktop
                                     button.Click += reply.OnReplyClick;
                                     stackPanel.Children.Add(button);
                                 }
-                                ele.AddPersonalPostReactions(state, comment, stackPanel, null, null, imageContext);
+                                window.AddPersonalPostReactions(state, comment, stackPanel, null, null, imageContext);
                             }
                             state.Rows.Children.Add(stackPanel);
                         }
                         rootReactions.Children.Clear();
                         rootReactions.Children.Add(MainWindow.AdminText("Picture Reactions", false));
-                        ele.AddPersonalPostReactions(state, current, rootReactions, imageId, imageAccess, null);
+                        window.AddPersonalPostReactions(state, current, rootReactions, imageId, imageAccess, null);
                     }
                     send.IsEnabled = draft.IsEnabled = current.CanComment;
                     more.Visibility = page?.HasMore == true ? Visibility.Visible : Visibility.Collapsed;
@@ -188,7 +188,7 @@ namespace Valbenix.Desktop
                 }
                 catch (Exception ex)
                 {
-                    if (elg())
+                    if (IsCurrent())
                     {
                         state.Rows.Children.Clear();
                         rootReactions.Children.Clear();
@@ -205,7 +205,7 @@ namespace Valbenix.Desktop
 
             internal async Task SendAsync()
             {
-                if (!elg() | sending || !send.IsEnabled || string.IsNullOrWhiteSpace(draft.Text))
+                if (!IsCurrent() | sending || !send.IsEnabled || string.IsNullOrWhiteSpace(draft.Text))
                 {
                     return;
                 }
@@ -224,7 +224,7 @@ namespace Valbenix.Desktop
                     try
                     {
                         await owner.Profile.Client.Post<PersonalPost>("api/posts", new PersonalPostCreate(attemptId, body, null, parent, null, null, true, null, imageId, source.Id, imageContext), cancellation.Token);
-                        if (!elg())
+                        if (!IsCurrent())
                         {
                             return;
                         }
@@ -236,14 +236,14 @@ namespace Valbenix.Desktop
                         parent = source.Id;
                         state.Signature = "";
                         sent = true;
-                        ele.InvalidatePostNotificationPreviews();
+                        window.InvalidatePostNotificationPreviews();
                     }
                     catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
                     {
                     }
                     catch (Exception ex)
                     {
-                        if (elg())
+                        if (IsCurrent())
                         {
                             state.Status.Text = MainWindow.Friendly(ex) + " Your comment is still here.";
                         }
@@ -252,11 +252,11 @@ namespace Valbenix.Desktop
                 finally
                 {
                     sending = false;
-                    if (elg())
+                    if (IsCurrent())
                     {
                         if (sent)
                         {
-                            await eli();
+                            await RefreshAsync();
                         }
                         else
                         {
@@ -271,7 +271,7 @@ namespace Valbenix.Desktop
         {
             public PersonalPost item;
 
-            public MainWindow.ky discussion;
+            public MainWindow.PictureDiscussion discussion;
 
             public CommentReply()
             {
@@ -279,7 +279,7 @@ namespace Valbenix.Desktop
 
             internal void OnReplyClick(object sender, RoutedEventArgs e)
             {
-                discussion.elh(item);
+                discussion.ReplyTo(item);
             }
         }
 
@@ -391,7 +391,7 @@ namespace Valbenix.Desktop
             }
         }
 
-        private sealed partial class lm
+        private sealed partial class PostImageGallery
         {
             public PersonalPostView state;
 
@@ -425,11 +425,11 @@ namespace Valbenix.Desktop
 
             public Grid overlay;
 
-            public lm()
+            public PostImageGallery()
             {
             }
 
-            internal Task enh() => owner.ShowPostImageAsync(state, post, overlay, images, count, previous, next, layout, entries, index, reveal, epoch, this);
+            internal Task ShowAsync() => owner.ShowPostImageAsync(state, post, overlay, images, count, previous, next, layout, entries, index, reveal, epoch, this);
 
             internal void Close()
             {
@@ -483,7 +483,7 @@ namespace Valbenix.Desktop
                     return;
                 }
                 index--;
-                await enh();
+                await ShowAsync();
             }
 
             internal async void OnNextClick(object sender, RoutedEventArgs e)
@@ -493,7 +493,7 @@ namespace Valbenix.Desktop
                     return;
                 }
                 index++;
-                await enh();
+                await ShowAsync();
             }
         }
     }

@@ -151,7 +151,7 @@ public partial class MainWindow
             content.Children.Add(count);
             button.Content = content;
             bar.buttons[choice.Kind] = (button, count);
-            button.Click += new iy { bar = bar, choice = choice }.ToggleReaction;
+            button.Click += new PostReactionToggle { bar = bar, choice = choice }.ToggleReaction;
         }
         bar.Render();
         row.Loaded += bar.OnLoaded;

@@ -272,19 +272,19 @@ public partial class MainWindow
         var refresh = new Button { Content = "Refresh" };
         var close = new Button { Content = "Close" };
         actions.Children.Add(ValbenixDialog.Actions(edit, close, baseline, refresh));
-        // The dialog's state and handlers live in vb: rendering, agreeing, editing and refreshing.
-        var review = new vb { foh = this, owner = owner, client = client, friend = friend, dialog = dialog, panel = panel, table = table,
+        // The dialog's state and handlers live in ContentAgreementReview: rendering, agreeing, editing and refreshing.
+        var review = new ContentAgreementReview { main = this, owner = owner, client = client, friend = friend, dialog = dialog, panel = panel, table = table,
             introduction = introduction, feedback = feedback, reviewed = reviewed, accept = accept, edit = edit, baseline = baseline };
-        renderContentAgreement = review.foi;
-        review.foi(initialAgreement);
-        reviewed.Checked += review.foj;
-        reviewed.Unchecked += review.fok;
-        accept.Click += review.fol;
-        baseline.Click += review.fom;
-        edit.Click += review.fon;
-        refresh.Click += review.foo;
-        close.Click += review.fop;
-        dialog.Closed += review.foq;
+        renderContentAgreement = review.Render;
+        review.Render(initialAgreement);
+        reviewed.Checked += review.Reviewed_Checked;
+        reviewed.Unchecked += review.Reviewed_Unchecked;
+        accept.Click += review.Accept_Click;
+        baseline.Click += review.Baseline_Click;
+        edit.Click += review.Edit_Click;
+        refresh.Click += review.Refresh_Click;
+        close.Click += review.Close_Click;
+        dialog.Closed += review.Dialog_Closed;
         DockPanel.SetDock(actions, Dock.Bottom);
         root.Children.Add(actions);
         root.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
@@ -306,7 +306,7 @@ public partial class MainWindow
     }
 
     // The consent editor: your defaults for everyone, or your extra choices for one friend. Its state and
-    // handlers live in ve. Returns whether the choices were saved.
+    // handlers live in ContentPreferencesEditor. Returns whether the choices were saved.
     private async Task<bool> OpenContentPreferences(Friend? friend, bool onboarding)
     {
         var owner = account;
@@ -322,9 +322,9 @@ public partial class MainWindow
         }
         if (account?.UserId != owner.UserId || !ReferenceEquals(api, client) || !ReferenceEquals(local, cache)) return false;
         var dialog = ContentDialog(friend is null ? onboarding ? "Set Your Consent Defaults" : "Consent Defaults" : "Consents With " + friend.DisplayName);
-        var editor = new ve
+        var editor = new ContentPreferencesEditor
         {
-            fou = this, owner = owner, client = client, cache = cache, friend = friend, dialog = dialog, current = current,
+            main = this, owner = owner, client = client, cache = cache, friend = friend, dialog = dialog, current = current,
             categoryRows = [], selections = [], basicModes = [],
             phrases = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxLength = 4000 },
             strict = new CheckBox { Content = "Ask me before showing every permitted incoming message" },
@@ -366,7 +366,7 @@ public partial class MainWindow
             foreach (var (mode, label) in options)
             {
                 var button = new RadioButton { Content = label, GroupName = "category-" + category.Id, Margin = new(0, 2, 14, 2), IsChecked = mode == selected };
-                button.Checked += editor.fpb;
+                button.Checked += editor.Category_Checked;
                 buttons[mode] = button;
                 choices.Children.Add(button);
             }
@@ -381,8 +381,8 @@ public partial class MainWindow
         if (friend is null) panel.Children.Add(editor.profanity);
         else panel.Children.Add(GenderConsentSection(dialog, friend));
         var cancel = new Button { Content = onboarding ? "Finish Later" : "Cancel" };
-        cancel.Click += editor.fpc;
-        editor.save.Click += editor.fpd;
+        cancel.Click += editor.Cancel_Click;
+        editor.save.Click += editor.Save_Click;
         var actions = new StackPanel();
         actions.Children.Add(editor.error);
         actions.Children.Add(ValbenixDialog.Actions(editor.save, cancel));
@@ -391,7 +391,7 @@ public partial class MainWindow
         root.Children.Add(actions);
         root.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         dialog.Content = root;
-        editor.foy();
+        editor.UpdateCategoryVisibility();
         ValbenixDialog.ShowTask(dialog);
         return editor.saved && account?.UserId == owner.UserId && ReferenceEquals(api, client);
     }

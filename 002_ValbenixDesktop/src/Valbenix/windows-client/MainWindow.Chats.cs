@@ -311,7 +311,7 @@ public partial class MainWindow {
     panel.Children.Add(ValbenixDialog.Actions(save, cancel));
     window.Content = panel;
     var generation = blockedPeopleGeneration;
-    var form = new ti { active = true, main = this, owner = owner, client = client, save = save, retry = retry, status = status, person = person, explanation = explanation, dialog = window, displayName = displayName };
+    var form = new UserBlockChoiceForm { active = true, main = this, owner = owner, client = client, save = save, retry = retry, status = status, person = person, explanation = explanation, dialog = window, displayName = displayName };
     cancel.Click += form.CloseClicked;
     retry.Click += form.RetryClicked;
     window.Loaded += form.DialogLoaded;

@@ -9,7 +9,7 @@ namespace Valbenix.Desktop;
 public partial class MainWindow
 {
     bool postGallerySaveOpen;
-    async Task ShowPostImageAsync(PersonalPostView state, PersonalPost post, Grid overlay,StackPanel images, TextBlock count, Button previous, Button next,(Grid, Grid, StackPanel layout) layout,List<PersonalPostAttachment> entries, int index, bool reveal, int epoch, lm gallery)
+    async Task ShowPostImageAsync(PersonalPostView state, PersonalPost post, Grid overlay,StackPanel images, TextBlock count, Button previous, Button next,(Grid, Grid, StackPanel layout) layout,List<PersonalPostAttachment> entries, int index, bool reveal, int epoch, PostImageGallery gallery)
     {
         var request=++gallery.navigationEpoch;
         state.CloseImageDiscussion?.Invoke();state.CloseImageDiscussion=null;layout.layout.Children.Clear();

@@ -561,7 +561,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class aaf
+    private sealed partial class InvestigationWorkspace
     {
         public int generation;
         public MainWindow window = null!;

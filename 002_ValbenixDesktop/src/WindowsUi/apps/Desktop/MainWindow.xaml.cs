@@ -11,7 +11,7 @@ namespace Valbenix.Desktop
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class iy
+        private sealed partial class PostReactionToggle
         {
             public PostReactionBar bar;
             public (string Kind, string Emoji, string Name) choice;
@@ -263,7 +263,7 @@ namespace Valbenix.Desktop
             }
         }
 
-        private sealed partial class jh
+        private sealed partial class AttachmentStagingScope
         {
             public Func<bool> current;
             public MainWindow window;
